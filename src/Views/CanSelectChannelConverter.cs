@@ -1,0 +1,37 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+
+namespace Maps.UI.Views
+{
+	[ValueConversion(typeof(bool), typeof(string))]
+	class CanSelectChannelConverter : IValueConverter
+	{
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			// Any non-boolean input, null included, throws instead of returning a fallback text.
+			if (value is Boolean)
+			{
+				var canSelectChannel = (bool)value;
+				if (!canSelectChannel)
+				{
+					return "Only one channel is available";
+				}
+				else
+				{
+					return "Select a channel";
+				}
+			}
+			else
+			{
+				throw new NotSupportedException($"The value ({value}) should be a boolean.");
+			}
+		}
+
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			// One-way converter; binding back to the source always throws.
+			throw new NotSupportedException($"{typeof(CanSelectChannelConverter)} should not be able to convert back.");
+		}
+	}
+}
