@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;

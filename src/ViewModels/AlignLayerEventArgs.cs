@@ -1,4 +1,4 @@
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 using System;
 using System.Collections.Generic;
 

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.SAL;
-using Fei.Types;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.SAL;
+using Rendario.Types;
 using Maps.Common.Extensions;
 using Maps.Plugins.Services;
-using LayerGroup = Fei.Applications.Perseus.Project.LayerGroup;
+using LayerGroup = Rendario.Applications.Perseus.Project.LayerGroup;
 
 namespace Maps.UI.ViewModels
 {
@@ -222,7 +222,7 @@ namespace Maps.UI.ViewModels
             Angle revAngle;
             if(this.CurrentStagePosition.HasR)
             {
-                revAngle = new Angle(this.CurrentStagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.DegreeAngle), AngleUnit.Degrees) - angle;
+                revAngle = new Angle(this.CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.DegreeAngle), AngleUnit.Degrees) - angle;
             }
             else
             {

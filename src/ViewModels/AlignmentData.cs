@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 
 using Maps.Plugins.Interfaces.Services;
 

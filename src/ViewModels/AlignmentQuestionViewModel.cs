@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using Fei.Applications.Perseus.Base.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Project;
 
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.ViewModels;

@@ -8,11 +8,11 @@ using Color = System.Windows.Media.Color;
 
 
 
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 
-using Fei.Imaging;
+using Rendario.Imaging;
 
-using Fei.Stitching.Types;
+using Rendario.Stitching.Types;
 
 
 

@@ -4,12 +4,12 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.SAL;
-using Fei.Common.Quantities;
-using Fei.Types;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.SAL;
+using Rendario.Common.Quantities;
+using Rendario.Types;
 using Maps.Plugins.ViewModels;
 
 namespace Maps.UI.ViewModels

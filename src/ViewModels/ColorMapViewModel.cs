@@ -3,7 +3,7 @@ using Rendario.Applications.Perseus.Project;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.ViewModels;
-using Perseus.Base.Types;
+using Rendario.Applications.Perseus.Base.Types;
 using Maps.Common.Various;
 using Maps.Common.Types;
 using System.Windows.Media;

@@ -1,5 +1,5 @@
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Extensions;
 using Maps.Common.Various;
 using Maps.Plugins.ViewModels;
@@ -45,7 +45,7 @@ namespace Maps.UI.ViewModels
         private Dictionary<IVisibleLayer, TransformData> transformDatas;
         private Point compucentricCenter;
         private bool usingTransformation;
-        protected Dictionary<IVisibleLayer, Fei.Applications.SAL.Position> initialPositions;
+        protected Dictionary<IVisibleLayer, Rendario.Applications.SAL.Position> initialPositions;
         private bool isCompucentric;
         private bool isCompucentricVisible;
         private bool isContained;
@@ -53,10 +53,10 @@ namespace Maps.UI.ViewModels
         private bool isScaleVisible = true;
         private bool displayDelta;
 
-        private Fei.Types.Length shiftX;
-        private Fei.Types.Length shitfY;
-        private Fei.Types.Length initPosY;
-        private Fei.Types.Length initPosX;
+        private Rendario.Types.Length shiftX;
+        private Rendario.Types.Length shitfY;
+        private Rendario.Types.Length initPosY;
+        private Rendario.Types.Length initPosX;
 
         #endregion //Private fields
 
@@ -129,8 +129,8 @@ namespace Maps.UI.ViewModels
 
             // The starting deltas are kept so the displayed shift is always start plus accumulated
             // offset.
-            this.initPosX = new Fei.Types.Length(deltaPointX);
-            this.initPosY = new Fei.Types.Length(deltaPointY);
+            this.initPosX = new Rendario.Types.Length(deltaPointX);
+            this.initPosY = new Rendario.Types.Length(deltaPointY);
             this.ShiftX = this.initPosX;
             this.ShiftY = this.initPosY;
 
@@ -139,7 +139,7 @@ namespace Maps.UI.ViewModels
             // Fresh dictionaries per session; Cancel walks them to undo only what this session
             // changed.
             this.transformDatas = new Dictionary<IVisibleLayer, TransformData>();
-            this.initialPositions = new Dictionary<IVisibleLayer, Fei.Applications.SAL.Position>();
+            this.initialPositions = new Dictionary<IVisibleLayer, Rendario.Applications.SAL.Position>();
 
             OnStarted();
         }
@@ -185,13 +185,13 @@ namespace Maps.UI.ViewModels
                 {
                     // Example: layer at 30 degrees with the stage at 10 degrees gives a 20 degree
                     // rotation.
-                    mat.Rotate(alignmentLayers[0].StagePosition.GetRotation().GetValue(Fei.Types.AngleUnit.Degrees)
+                    mat.Rotate(alignmentLayers[0].StagePosition.GetRotation().GetValue(Rendario.Types.AngleUnit.Degrees)
                         - this.PerseusApplication.ActiveMicroscopeManager.CurrentStagePosition.R.GetValueOrDefault().Degrees);
                 }
                 else
                 {
                     mat.Rotate(alignmentLayers[0].StagePosition.GetRotation()
-                        .GetValue(Fei.Types.AngleUnit.Degrees));
+                        .GetValue(Rendario.Types.AngleUnit.Degrees));
                 }
                 mat.Transform(pt);
 
@@ -276,11 +276,11 @@ namespace Maps.UI.ViewModels
                     var newposition = initialPositions[layer];
                     // Only the offset is used on this path; rotation and scale in the matrix are
                     // ignored, which is why those buttons are hidden here.
-                    var shift = new Fei.Types.PointD(transform.OffsetX, transform.OffsetY);
-                    var pt = new Fei.Types.PointD((double)newposition.X, (double)newposition.Y) + shift;
+                    var shift = new Rendario.Types.PointD(transform.OffsetX, transform.OffsetY);
+                    var pt = new Rendario.Types.PointD((double)newposition.X, (double)newposition.Y) + shift;
                     var lqpos = layer.StagePosition;
-                    lqpos.X = new Fei.Common.Quantities.Length(pt.X);                    
-                    lqpos.Y = new Fei.Common.Quantities.Length(pt.Y);                    
+                    lqpos.X = new Rendario.Common.Quantities.Length(pt.X);                    
+                    lqpos.Y = new Rendario.Common.Quantities.Length(pt.Y);                    
                     layer.StagePosition = lqpos;
                 }
             }
@@ -290,9 +290,9 @@ namespace Maps.UI.ViewModels
 
             //Fix for Bug 35941 - Wrong Delta Position display in FA  
             // Keeps displayed deltas accurate.
-            this.ShiftX = this.initPosX + new Fei.Types.Length(fineAlignmentMatrix.OffsetX);
+            this.ShiftX = this.initPosX + new Rendario.Types.Length(fineAlignmentMatrix.OffsetX);
 
-            this.ShiftY = this.initPosY + new Fei.Types.Length(fineAlignmentMatrix.OffsetY);
+            this.ShiftY = this.initPosY + new Rendario.Types.Length(fineAlignmentMatrix.OffsetY);
         }
 
         /// <summary>
@@ -301,18 +301,18 @@ namespace Maps.UI.ViewModels
         /// </summary>
         /// <param name="angle"></param>
         /// <param name="transform"></param>
-        private void FixForAngle(Fei.Common.Quantities.Angle angle,
+        private void FixForAngle(Rendario.Common.Quantities.Angle angle,
             ref Matrix transform)
         {
-            Fei.Common.Quantities.Angle relativeRotation;
+            Rendario.Common.Quantities.Angle relativeRotation;
 
             // Without a stage R value the layer angle is taken against zero.
             if (this.CurrentStagePosition.HasR)
             {
                 relativeRotation =
-                    new Fei.Common.Quantities.Angle(
-                        this.CurrentStagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.Degrees),
-                        Fei.Common.Quantities.AngleUnit.Degrees) - angle;
+                    new Rendario.Common.Quantities.Angle(
+                        this.CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees),
+                        Rendario.Common.Quantities.AngleUnit.Degrees) - angle;
             }
             else
             {
@@ -320,7 +320,7 @@ namespace Maps.UI.ViewModels
             }
 
             // Transform information was initially being applied backwards
-            double degreesToUndo = -relativeRotation.GetValue(Fei.Common.Quantities.AngleUnit.Degrees);
+            double degreesToUndo = -relativeRotation.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees);
             // Rotating on both sides turns the matrix into the layer's frame: the linear part
             // keeps its effect while the offset is rotated by the relative angle.
             transform.RotatePrepend(degreesToUndo);
@@ -535,7 +535,7 @@ namespace Maps.UI.ViewModels
             AppendTransform(m);
         }
 
-        public Fei.Types.Length ShiftX
+        public Rendario.Types.Length ShiftX
         {
             get { return shiftX; }
             set
@@ -545,7 +545,7 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        public Fei.Types.Length ShiftY
+        public Rendario.Types.Length ShiftY
         {
             get { return shitfY; }
             set
@@ -642,7 +642,7 @@ namespace Maps.UI.ViewModels
             var m = new Matrix();
             // The screen-space step is rotated by the viewer rotation so the arrow moves along
             // what the user sees as down.
-            m.Rotate(Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             // Down is negative Y here; the layer's Y axis points up, opposite to screen Y.
             var pt = new[] { new Point(0, -this.translateBase * this.SensitivityFactor) };
@@ -661,7 +661,7 @@ namespace Maps.UI.ViewModels
         private void MoveRight()
         {
             var m = new Matrix();
-            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(this.translateBase * this.SensitivityFactor, 0) };
             m.Transform(pt);
@@ -679,7 +679,7 @@ namespace Maps.UI.ViewModels
         private void MoveLeft()
         {
             var m = new Matrix();
-            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(-this.translateBase * this.SensitivityFactor, 0) };
             m.Transform(pt);
@@ -699,7 +699,7 @@ namespace Maps.UI.ViewModels
             var m = new Matrix();
             m.Rotate(
                 (float)this.Root.ViewerControlViewModel.ViewerRotation.GetValue(
-                    Fei.Types.AngleUnit.Degrees));
+                    Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(0, this.translateBase * this.SensitivityFactor) };
             m.Transform(pt);
@@ -719,7 +719,7 @@ namespace Maps.UI.ViewModels
         private void MoveDownRight()
         {
             var m = new Matrix();
-            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             // Both axes take the same step, so a diagonal moves about 1.41 times the single-axis
             // distance.
@@ -740,7 +740,7 @@ namespace Maps.UI.ViewModels
         {
             var m = new Matrix();
 
-            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(this.translateBase * this.SensitivityFactor, this.translateBase * this.SensitivityFactor) };
             m.Transform(pt);
@@ -759,7 +759,7 @@ namespace Maps.UI.ViewModels
         {
             var m = new Matrix();
 
-            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate(this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(-this.translateBase * this.SensitivityFactor, this.translateBase * this.SensitivityFactor) };
             m.Transform(pt);
@@ -777,7 +777,7 @@ namespace Maps.UI.ViewModels
         private void MoveDownLeft()
         {
             var m = new Matrix();
-            m.Rotate((float)this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate((float)this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new[] { new Point(-this.translateBase * this.SensitivityFactor, -this.translateBase * this.SensitivityFactor) };
             m.Transform(pt);
@@ -788,10 +788,10 @@ namespace Maps.UI.ViewModels
         }
 
         // For 2D panel navigation
-        public void Move(Fei.Types.PointD moveVector)
+        public void Move(Rendario.Types.PointD moveVector)
         {
             var m = new Matrix();
-            m.Rotate((float)this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Fei.Types.AngleUnit.Degrees));
+            m.Rotate((float)this.Root.ViewerControlViewModel.ViewerRotation.GetValue(Rendario.Types.AngleUnit.Degrees));
 
             var pt = new Point(moveVector.X, moveVector.Y);
             m.Transform(new[] { pt });

@@ -1,5 +1,5 @@
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Common.Types;
 using Maps.Common.Various;

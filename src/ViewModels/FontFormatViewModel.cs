@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
-using Fei;
+using Rendario;
 using Maps.Common.Types;
 using Maps.Common.Various;
 using Maps.Plugins.ViewModels;

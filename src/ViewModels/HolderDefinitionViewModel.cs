@@ -6,14 +6,14 @@ namespace Maps.UI.ViewModels
 	/// </summary>
 	public class HolderDefinitionViewModel : ViewModelBase
 	{
-		private Fei.Applications.Perseus.HolderManager.HolderDefinition holderDefinition;
+		private Rendario.Applications.Perseus.HolderManager.HolderDefinition holderDefinition;
 
-		public HolderDefinitionViewModel(Fei.Applications.Perseus.HolderManager.HolderDefinition holderDefinition)
+		public HolderDefinitionViewModel(Rendario.Applications.Perseus.HolderManager.HolderDefinition holderDefinition)
 		{
 			this.holderDefinition = holderDefinition;
 		}
 
-		public Fei.Applications.Perseus.HolderManager.HolderDefinition HolderDefinition
+		public Rendario.Applications.Perseus.HolderManager.HolderDefinition HolderDefinition
 		{
 			get
 			{

@@ -6,14 +6,14 @@ using System.ComponentModel;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.ViewModels;
 using System.Linq;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common;
 using Maps.Common.Services;
 using Maps.Common.Utils;
 using Maps.Common.Extensions;
-using Fei.Types;
-using Fei.Common.Quantities;
+using Rendario.Types;
+using Rendario.Common.Quantities;
 
 namespace Maps.UI.ViewModels
 {

@@ -1,8 +1,8 @@
-using Fei.Applications.Perseus.Base.Interfaces.Extensions;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.HolderManager;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces;
@@ -31,7 +31,7 @@ namespace Maps.UI.ViewModels
         private HolderDefinitionViewModel holderDefinitionViewModel;
 
         public IPerseusApplication Application { get; private set; }
-        IViewerSettings viewerSettings => MapsServices.GetService<Fei.Applications.Perseus.Interfaces.IConfigurationService>()?.GetSettings<IViewerSettings>();
+        IViewerSettings viewerSettings => MapsServices.GetService<Rendario.Applications.Perseus.Interfaces.IConfigurationService>()?.GetSettings<IViewerSettings>();
         ITileLayerService tileLayerService => MapsServices.GetService<ITileLayerService>();
         IDispatcherService dispatcherService => MapsServices.GetService<IDispatcherService>();
 
@@ -139,12 +139,12 @@ namespace Maps.UI.ViewModels
             InitializeTemplateSelection();
         }
 
-        private void TileLayerService_TemplateRemoved(object sender, Fei.EventArgs<TileSetTemplate> e)
+        private void TileLayerService_TemplateRemoved(object sender, Rendario.EventArgs<TileSetTemplate> e)
         {
             SynchronizeTemplates();
         }
 
-        private void TileLayerService_TemplateAdded(object sender, Fei.EventArgs<TileSetTemplate> e)
+        private void TileLayerService_TemplateAdded(object sender, Rendario.EventArgs<TileSetTemplate> e)
         {
             SynchronizeTemplates();
         }

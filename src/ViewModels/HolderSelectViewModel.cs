@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fei.Applications.Perseus.HolderManager;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
@@ -21,17 +21,17 @@ namespace Maps.UI.ViewModels
 
         private IMicroscopeManager activeMicroscopeManager;
 
-        private Fei.Applications.Perseus.HolderManager.HolderDefinition selectedHolderType;
+        private Rendario.Applications.Perseus.HolderManager.HolderDefinition selectedHolderType;
 
         private IDialogService dialogService => MapsServices.GetService<IDialogService>();
         private IHolderManagerService holderManagerService => MapsServices.GetService<IHolderManagerService>();
 
         private HolderDefinitionViewModel holderDefinitionViewModel;
 
-        private Fei.Applications.Perseus.Project.PerseusProject currentProject => projectService.CurrentProject;
+        private Rendario.Applications.Perseus.Project.PerseusProject currentProject => projectService.CurrentProject;
 
 
-        public Fei.Applications.Perseus.HolderManager.HolderDefinition SelectedHolderType
+        public Rendario.Applications.Perseus.HolderManager.HolderDefinition SelectedHolderType
         {
             get => selectedHolderType;
             set
@@ -44,7 +44,7 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        public IEnumerable<Fei.Applications.Perseus.HolderManager.HolderDefinition> HolderOptions { get; private set; }
+        public IEnumerable<Rendario.Applications.Perseus.HolderManager.HolderDefinition> HolderOptions { get; private set; }
 
         public HolderDefinitionViewModel HolderDefinitionViewModel
         {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fei.Applications.Perseus.HolderManager;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Plugins.ViewModels;
 
 namespace Maps.UI.ViewModels

@@ -1,6 +1,6 @@
-using Fei;
-using Fei.Applications.Perseus.Project;
-using Fei.Types;
+using Rendario;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Maps.Common.ImageAnalysis;
 using Maps.Common.Utils;
 using Maps.Common.Types;

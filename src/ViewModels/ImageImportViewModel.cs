@@ -21,8 +21,8 @@ using Maps.Plugins.Services;
 using Maps.Plugins.Services.DataImportService.Importers.XLEF;
 using Maps.Plugins.ViewModels;
 using Maps.UI.ViewModels.ImageImport;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
 
 namespace Maps.UI.ViewModels
 {
@@ -346,7 +346,7 @@ namespace Maps.UI.ViewModels
         /// </returns>
         private ILayerGroup GetTargetLayer()
         {
-            Fei.Applications.Perseus.Project.ILayer currentLayer = this.projectService.CurrentProject.CurrentLayer;
+            Rendario.Applications.Perseus.Project.ILayer currentLayer = this.projectService.CurrentProject.CurrentLayer;
             // Climbs from the current layer toward the root until a plain layer group is found; a
             // null parent ends the walk and leads to creating a new group.
             while (IsNotBasicLayerGroup(currentLayer) && currentLayer != null)
@@ -378,7 +378,7 @@ namespace Maps.UI.ViewModels
         /// <param name="layer">the layer to check</param>
         /// <returns>true\false</returns>
         private bool IsNotBasicLayerGroup(
-            Fei.Applications.Perseus.Project.ILayer layer)
+            Rendario.Applications.Perseus.Project.ILayer layer)
         {
             // A layer qualifies only if it is a LayerGroup and none of the listed specialised
             // kinds, since those derive from or behave as groups but hold their own data and must

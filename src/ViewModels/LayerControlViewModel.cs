@@ -1,9 +1,9 @@
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
-using Fei.Common.Quantities;
-using Fei.Imaging.RawImage.Base;
-using Fei.Types;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Common.Quantities;
+using Rendario.Imaging.RawImage.Base;
+using Rendario.Types;
 using GongSolutions.Wpf.DragDrop;
 using Maps.Common;
 using Maps.Common.EventAggregatorTypes;
@@ -33,7 +33,7 @@ using Maps.UI.ViewModels.Messages;
 using Maps.UI.ViewModels.Utility;
 using Maps.UI.Views;
 using Maps.UsageTracking;
-using Perseus.Base.Types;
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1198,7 +1198,7 @@ namespace Maps.UI.ViewModels
             FovRectangle fovParams = ViewerControlViewModel.ActualFieldOfView ?? ViewerControlViewModel.MicroscopeFieldOfView as FovRectangle ?? new FovRectangle();
             // Z and the second angle are left null, so only X, Y and rotation define where the
             // layer is placed.
-            Fei.Applications.SAL.Position stageLocation = new Fei.Applications.SAL.Position(fovParams.X.ToQuantity(), fovParams.Y.ToQuantity(), null, fovParams.Angle.ToQuantity(), null);
+            Rendario.Applications.SAL.Position stageLocation = new Rendario.Applications.SAL.Position(fovParams.X.ToQuantity(), fovParams.Y.ToQuantity(), null, fovParams.Angle.ToQuantity(), null);
             AddTileLayer(stageLocation);
         }
 
@@ -1333,7 +1333,7 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        public void AddTileLayer(Fei.Applications.SAL.Position stageLocation)
+        public void AddTileLayer(Rendario.Applications.SAL.Position stageLocation)
         {
             ILayer layer;
             try
@@ -2189,14 +2189,14 @@ namespace Maps.UI.ViewModels
             return MicroscopeManager != null && !IsMultiSelect && (TestStageRotation(visibleLayer.StagePosition.GetRotation()) || MicroscopeManager.CanRotateStage);
         }
 
-        private bool TestStageRotation(Fei.Types.Angle requiredAngle)
+        private bool TestStageRotation(Rendario.Types.Angle requiredAngle)
         {
-            Fei.Types.Angle current;
+            Rendario.Types.Angle current;
 
             if (MicroscopeManager.CurrentStagePosition.R == null)
             {
                 // An unknown stage rotation is treated as 0 degrees.
-                current = new Fei.Types.Angle(0, Fei.Types.AngleUnit.Degrees);
+                current = new Rendario.Types.Angle(0, Rendario.Types.AngleUnit.Degrees);
             }
             else
             {
@@ -2204,19 +2204,19 @@ namespace Maps.UI.ViewModels
             }
 
             IStagePrecision stagePrecision = MicroscopeManager as IStagePrecision;
-            Fei.Types.Angle deltaRbase;
+            Rendario.Types.Angle deltaRbase;
 
             if (stagePrecision == null || stagePrecision.RPrecision == null)
             {
                 // Without a stage precision value, the tolerance falls back to 0.01 degrees.
-                deltaRbase = new Fei.Types.Angle(0.01f, Fei.Types.AngleUnit.Degrees);
+                deltaRbase = new Rendario.Types.Angle(0.01f, Rendario.Types.AngleUnit.Degrees);
             }
             else
             {
                 deltaRbase = stagePrecision.RPrecision.Value.ToFeiType();
             }
 
-            Fei.Types.Angle deltaR = deltaRbase;
+            Rendario.Types.Angle deltaR = deltaRbase;
             // The raw difference is compared without wrapping. Angles about 360 degrees apart
             // count as different.
             return Math.Abs((current - requiredAngle).RawValue) <= deltaR.RawValue;
@@ -2256,16 +2256,16 @@ namespace Maps.UI.ViewModels
 
                 if (MicroscopeManager != null && !TestStageRotation(visibleLayer.StagePosition.GetRotation()))
                 {
-                    Fei.Applications.SAL.Position current = MicroscopeManager.CurrentStagePosition.ToSal();
+                    Rendario.Applications.SAL.Position current = MicroscopeManager.CurrentStagePosition.ToSal();
 
-                    var originalRotation = new Fei.Types.Angle((double)current.R, Fei.Types.AngleUnit.Radians);
+                    var originalRotation = new Rendario.Types.Angle((double)current.R, Rendario.Types.AngleUnit.Radians);
                     var originalX = current.X;
                     var originalY = current.Y;
 
                     // The target rotation is the layer's recorded stage rotation plus its tilt in
                     // the image.
-                    current.R = new Fei.Common.Quantities.Angle(layerTheta, Fei.Common.Quantities.AngleUnit.Radians) + visibleLayer.StagePosition.GetRotation().ToQuantity();
-                    var angleOffset = (Fei.Types.Angle)originalRotation - visibleLayer.StagePosition.GetRotation();
+                    current.R = new Rendario.Common.Quantities.Angle(layerTheta, Rendario.Common.Quantities.AngleUnit.Radians) + visibleLayer.StagePosition.GetRotation().ToQuantity();
+                    var angleOffset = (Rendario.Types.Angle)originalRotation - visibleLayer.StagePosition.GetRotation();
 
                     // Rotates the current X and Y by the difference between the present and
                     // recorded rotation, so the stage keeps the same area in view after rotating.
@@ -2521,7 +2521,7 @@ namespace Maps.UI.ViewModels
                     Matrix matrix = layer.TransformHistory.Aggregate();
                     matrix.Transform(points);
                     Matrix matrix2 = new Matrix();
-                    Fei.Applications.Perseus.Base.Types.Position microscopePosition = new Fei.Applications.Perseus.Base.Types.Position();
+                    Rendario.Applications.Perseus.Base.Types.Position microscopePosition = new Rendario.Applications.Perseus.Base.Types.Position();
 
                     double currentMicroscopeTheta = 0;
                     if (MicroscopeManager != null && MicroscopeManager.CanRotateStage)
@@ -2535,19 +2535,19 @@ namespace Maps.UI.ViewModels
                     double targetTheta = 0;
                     if (layer.StagePosition.HasR)
                     {
-                        targetTheta = layer.StagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.Degrees);
+                        targetTheta = layer.StagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees);
                     }
                     matrix2.Rotate(targetTheta - currentMicroscopeTheta);
                     matrix2.Transform(points);
 
-                    Fei.Applications.Perseus.Base.Types.Length? x = Fei.Applications.Perseus.Base.Types.Length.FromMeters(points[0].X);
-                    Fei.Applications.Perseus.Base.Types.Length? y = Fei.Applications.Perseus.Base.Types.Length.FromMeters(points[0].Y);
+                    Rendario.Applications.Perseus.Base.Types.Length? x = Rendario.Applications.Perseus.Base.Types.Length.FromMeters(points[0].X);
+                    Rendario.Applications.Perseus.Base.Types.Length? y = Rendario.Applications.Perseus.Base.Types.Length.FromMeters(points[0].Y);
                     // Only X and Y are sent, so height, rotation and tilts stay as they are.
-                    Fei.Applications.Perseus.Base.Types.Length? z = null;
-                    Fei.Applications.Perseus.Base.Types.Angle? r = null;
-                    Fei.Applications.Perseus.Base.Types.Angle? t = null;
-                    Fei.Applications.Perseus.Base.Types.Angle? s = null;
-                    microscopePosition = new Fei.Applications.Perseus.Base.Types.Position(x, y, z, r, t, s);
+                    Rendario.Applications.Perseus.Base.Types.Length? z = null;
+                    Rendario.Applications.Perseus.Base.Types.Angle? r = null;
+                    Rendario.Applications.Perseus.Base.Types.Angle? t = null;
+                    Rendario.Applications.Perseus.Base.Types.Angle? s = null;
+                    microscopePosition = new Rendario.Applications.Perseus.Base.Types.Position(x, y, z, r, t, s);
                     MicroscopeManager.MoveToAsync(this, microscopePosition);
                 }
             }

@@ -11,9 +11,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 
-using Fei.Applications.Common.Utils;
-using Fei.Applications.Perseus.Base.Interfaces;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Common.Utils;
+using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Services;

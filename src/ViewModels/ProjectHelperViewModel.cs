@@ -1,4 +1,4 @@
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Services;
 
 namespace Maps.UI.ViewModels

@@ -1,5 +1,5 @@
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Data.Projects.Adapters;

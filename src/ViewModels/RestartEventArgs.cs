@@ -8,7 +8,7 @@ namespace Maps.UI.ViewModels
     public class RestartEventArgs : EventArgs
     {
         public string[] CommandLineArgs { get; private set; }
-        public RestartEventArgs(string[] cmdLineArgs)
+        public RestartEventArgs(params string[] cmdLineArgs)
         {
             CommandLineArgs = cmdLineArgs;
         }

@@ -8,7 +8,7 @@ namespace Maps.UI.ViewModels
     /// </summary>
     public class SaveSelectionRequestEventArgs : EventArgs
     {
-        public SaveSelectionRequestEventArgs(AreaSelectionEventArgs area, string filename, Fei.Applications.Perseus.Project.ImageFormat fileFormat, Size targetSize, bool addScaleBar)
+        public SaveSelectionRequestEventArgs(AreaSelectionEventArgs area, string filename, Rendario.Applications.Perseus.Project.ImageFormat fileFormat, Size targetSize, bool addScaleBar)
         {
             Area = area;
             Filename = filename;
@@ -19,7 +19,7 @@ namespace Maps.UI.ViewModels
 
         public AreaSelectionEventArgs Area { get; private set; }
         public string Filename { get; private set; }
-        public Fei.Applications.Perseus.Project.ImageFormat FileFormat { get; private set; }
+        public Rendario.Applications.Perseus.Project.ImageFormat FileFormat { get; private set; }
         public Size TargetSize { get; private set; }
         public bool AddScaleBar { get; private set; }
     }

@@ -5,9 +5,9 @@ using System.Windows.Media;
 
 
 
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 
 
 

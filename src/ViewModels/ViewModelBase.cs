@@ -1,9 +1,9 @@
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Interfaces.Registration;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.Perseus.UI.Models;
-using Fei.Imaging.Wpf;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces.Registration;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.UI.Models;
+using Rendario.Imaging.Wpf;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.DataTypes;
@@ -229,15 +229,15 @@ namespace Maps.UI.ViewModels
         /// <param name="cmd">Command-line parameter to parse</param>
         /// <param name="position">Parsed regular position</param>
         /// <param name="derotatedPosition">Parsed derotated position</param>
-        public static void ParseSALPositionFromParameter(string cmd, out Fei.Applications.SAL.Position position, out Fei.Applications.SAL.Position derotatedPosition)
+        public static void ParseSALPositionFromParameter(string cmd, out Rendario.Applications.SAL.Position position, out Rendario.Applications.SAL.Position derotatedPosition)
         {
             // The expected format is "x;y;r;dx;dy;dr". The first three fields give the regular
             // position and the next three give the derotated one. Either half may be empty.
             string[] values = cmd.Split(';');
 
-            Fei.Common.Quantities.Length x = null;
-            Fei.Common.Quantities.Length y = null;
-            Fei.Common.Quantities.Angle r = null;
+            Rendario.Common.Quantities.Length x = null;
+            Rendario.Common.Quantities.Length y = null;
+            Rendario.Common.Quantities.Angle r = null;
 
             // XYR
             if (values.Length >= 2
@@ -246,18 +246,18 @@ namespace Maps.UI.ViewModels
             {
                 // The values are passed straight into Length with no conversion, unlike
                 // ParsePositionFromParameter, which uses FromMeters.
-                x = new Fei.Common.Quantities.Length(float.Parse(values[0]));
-                y = new Fei.Common.Quantities.Length(float.Parse(values[1]));
+                x = new Rendario.Common.Quantities.Length(float.Parse(values[0]));
+                y = new Rendario.Common.Quantities.Length(float.Parse(values[1]));
             }
             if (values.Length >= 3
                 && !string.IsNullOrEmpty(values[2]))
             {
                 // it's important to preserve trailing zeros in the angle, so
                 // convert to radians immediately rather than using FromDegrees
-                r = new Fei.Common.Quantities.Angle(float.Parse(values[2]) * Math.PI / 180.0);
+                r = new Rendario.Common.Quantities.Angle(float.Parse(values[2]) * Math.PI / 180.0);
             }
 
-            position = new Fei.Applications.SAL.Position { X = x, Y = y, R = r };
+            position = new Rendario.Applications.SAL.Position { X = x, Y = y, R = r };
 
             // The locals are reset so that the derotated position does not inherit the regular
             // position's values when fields 3 to 5 are missing or empty.
@@ -270,20 +270,20 @@ namespace Maps.UI.ViewModels
                 && !string.IsNullOrEmpty(values[3])
                 && !string.IsNullOrEmpty(values[4]))
             {
-                x = new Fei.Common.Quantities.Length(float.Parse(values[3]));
-                y = new Fei.Common.Quantities.Length(float.Parse(values[4]));
+                x = new Rendario.Common.Quantities.Length(float.Parse(values[3]));
+                y = new Rendario.Common.Quantities.Length(float.Parse(values[4]));
             }
             if (values.Length >= 6
                 && !string.IsNullOrEmpty(values[5]))
             {
                 // it's important to preserve trailing zeros in the angle, so
                 // convert to radians immediately rather than using FromDegrees
-                r = new Fei.Common.Quantities.Angle(float.Parse(values[5]) * Math.PI / 180.0);
+                r = new Rendario.Common.Quantities.Angle(float.Parse(values[5]) * Math.PI / 180.0);
             }
 
             // For example, "1;2;90;3;4;180" gives R = pi/2 for the regular position and R = pi for
             // the derotated one.
-            derotatedPosition = new Fei.Applications.SAL.Position { X = x, Y = y, R = r };
+            derotatedPosition = new Rendario.Applications.SAL.Position { X = x, Y = y, R = r };
         }
 
         #endregion
@@ -613,7 +613,7 @@ namespace Maps.UI.ViewModels
         /// active tile layer and its tiles. The project provides the template
         /// data. The application will ask the user for the template's parameters.
         /// </summary>
-        public static event EventHandler<Fei.EventArgs<TileSetTemplate>> CreateTemplate;
+        public static event EventHandler<Rendario.EventArgs<TileSetTemplate>> CreateTemplate;
 
         protected void OnShowTemplates()
         {
@@ -622,7 +622,7 @@ namespace Maps.UI.ViewModels
 
         protected void OnCreateTemplate(TileSetTemplate template)
         {
-            CreateTemplate?.Invoke(this, new Fei.EventArgs<TileSetTemplate>(template));
+            CreateTemplate?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(template));
         }
 
         #endregion

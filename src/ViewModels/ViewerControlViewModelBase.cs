@@ -9,15 +9,15 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using Fei.Applications.Common;
-using Fei.Applications.Perseus.Base.Interfaces.Extensions;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Configuration.InputsProfiles;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.SAL;
-using Fei.Common.Quantities;
-using Fei.Types;
+using Rendario.Applications.Common;
+using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Configuration.InputsProfiles;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.SAL;
+using Rendario.Common.Quantities;
+using Rendario.Types;
 using Maps.Common;
 using Maps.Common.Extensions;
 using Maps.Common.Pyramid;
@@ -34,16 +34,16 @@ using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 using System.Windows.Controls;
 using System.Linq.Expressions;
-using Angle = Fei.Types.Angle;
-using AngleUnit = Fei.Types.AngleUnit;
-using Length = Fei.Types.Length;
-using Position = Fei.Applications.SAL.Position;
+using Angle = Rendario.Types.Angle;
+using AngleUnit = Rendario.Types.AngleUnit;
+using Length = Rendario.Types.Length;
+using Position = Rendario.Applications.SAL.Position;
 using Point = System.Windows.Point;
 using Size = System.Drawing.Size;
 using FontFamily = System.Drawing.FontFamily;
-using ILayer = Fei.Applications.Perseus.Project.ILayer;
-using IVisibleLayer = Fei.Applications.Perseus.Project.IVisibleLayer;
-using ILayerGroup = Fei.Applications.Perseus.Project.ILayerGroup;
+using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+using IVisibleLayer = Rendario.Applications.Perseus.Project.IVisibleLayer;
+using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
 using Decimal = Maps.Common.Types.Decimal;
 #endregion
 
@@ -319,7 +319,7 @@ namespace Maps.UI.ViewModels
 
         #region Service callback handlers
 
-        private void ViewerService_CurrentFovChanged(object sender, Fei.Applications.Perseus.Base.Types.EventArgs<FovRectangle> e)
+        private void ViewerService_CurrentFovChanged(object sender, Rendario.Applications.Perseus.Base.Types.EventArgs<FovRectangle> e)
         {
             ViewerServiceCurrentFovChanged(e);
         }
@@ -398,7 +398,7 @@ namespace Maps.UI.ViewModels
 
         #region Service call handlers
 
-        protected virtual void ViewerServiceCurrentFovChanged(Fei.Applications.Perseus.Base.Types.EventArgs<FovRectangle> args)
+        protected virtual void ViewerServiceCurrentFovChanged(Rendario.Applications.Perseus.Base.Types.EventArgs<FovRectangle> args)
         {
             CurrentFieldOfView = args.Data;
         }
@@ -536,8 +536,8 @@ namespace Maps.UI.ViewModels
             }
             else if (StageLimits.HasValue)
             {
-                Fei.Common.Quantities.Length width = StageLimits.Value.Max.X - StageLimits.Value.Min.X;
-                Fei.Common.Quantities.Length height = StageLimits.Value.Max.Y - StageLimits.Value.Min.Y;
+                Rendario.Common.Quantities.Length width = StageLimits.Value.Max.X - StageLimits.Value.Min.X;
+                Rendario.Common.Quantities.Length height = StageLimits.Value.Max.Y - StageLimits.Value.Min.Y;
                 var fov = FovRectangleFactory.Create(new PointLength(0, 0, LinearUnit.Meters),
                                                     new SizeLength(width.ToFeiType(), height.ToFeiType()));
                 // Inflate the view a bit
@@ -695,8 +695,8 @@ namespace Maps.UI.ViewModels
                             // The clicked point is in metres. The stage move is requested
                             // asynchronously, and only errors thrown by the call itself are caught
                             // here.
-                            PerseusApplication.ActiveMicroscopeManager.MoveToAsync(this, new Fei.Applications.Perseus.Base.Types.Position(new Fei.Applications.Perseus.Base.Types.Length(stagePosition.X, Fei.Applications.Perseus.Base.Types.Length.LengthUnit.Meters),
-                                                                                                      new Fei.Applications.Perseus.Base.Types.Length(stagePosition.Y, Fei.Applications.Perseus.Base.Types.Length.LengthUnit.Meters)));
+                            PerseusApplication.ActiveMicroscopeManager.MoveToAsync(this, new Rendario.Applications.Perseus.Base.Types.Position(new Rendario.Applications.Perseus.Base.Types.Length(stagePosition.X, Rendario.Applications.Perseus.Base.Types.Length.LengthUnit.Meters),
+                                                                                                      new Rendario.Applications.Perseus.Base.Types.Length(stagePosition.Y, Rendario.Applications.Perseus.Base.Types.Length.LengthUnit.Meters)));
                         }
                         catch (Exception ex)
                         {
@@ -809,7 +809,7 @@ namespace Maps.UI.ViewModels
             // FOV by the shape's angle, and at the same time rotate by the stage angle because the shape was defined in viewer coordinates, which were
             // rotated by the stage angle. Then we need to calculate the center of that  FOV because 
             // the zoomAndCenterTo method expects to center on the center of the fov and now we have the bottom and left edges as our input.
-            double stageRotationAngle = CurrentStagePosition.R != null?CurrentStagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.Radians):0;
+            double stageRotationAngle = CurrentStagePosition.R != null?CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Radians):0;
 
             AngleValue stageAngle = new AngleValue(stageRotationAngle);
             AngleValue layerAngle = newFov.Angle;
@@ -826,8 +826,8 @@ namespace Maps.UI.ViewModels
             centerOfRotation = rotationMatrix.Transform(centerOfRotation);
 
             // Convert to a center for the new FovRectangle object with width being left to right, and height being bottom to top
-            var newRect = new FovRectangle(Fei.Applications.Perseus.Base.Types.Length.FromMeters(centerOfRotation.X), Fei.Applications.Perseus.Base.Types.Length.FromMeters(centerOfRotation.Y),
-                                           Fei.Applications.Perseus.Base.Types.Length.FromMeters(newFov.Width.Meters), Fei.Applications.Perseus.Base.Types.Length.FromMeters(newFov.Height.Meters), Fei.Applications.Perseus.Base.Types.Angle.FromRadians(stageAngle.Radians));
+            var newRect = new FovRectangle(Rendario.Applications.Perseus.Base.Types.Length.FromMeters(centerOfRotation.X), Rendario.Applications.Perseus.Base.Types.Length.FromMeters(centerOfRotation.Y),
+                                           Rendario.Applications.Perseus.Base.Types.Length.FromMeters(newFov.Width.Meters), Rendario.Applications.Perseus.Base.Types.Length.FromMeters(newFov.Height.Meters), Rendario.Applications.Perseus.Base.Types.Angle.FromRadians(stageAngle.Radians));
 
             // The viewer is turned by the layer angle plus the shape's own rotation, minus the
             // stage angle. This runs before SetFov so that the zoom is applied in the rotated
@@ -995,7 +995,7 @@ namespace Maps.UI.ViewModels
             double layerAngle = fov.Angle.ToBaseType().Degrees;
             // The layer's recorded angle is subtracted from the live stage angle, so only the
             // rotation since acquisition is applied.
-            double stageRotation = CurrentStagePosition.HasR ? CurrentStagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.Degrees) - layerAngle : 0 - layerAngle;
+            double stageRotation = CurrentStagePosition.HasR ? CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees) - layerAngle : 0 - layerAngle;
             transform.Rotate(-stageRotation);
             // The matrix is built for stage to viewer, so inverting it maps viewer points back to
             // stage coordinates.
@@ -1026,7 +1026,7 @@ namespace Maps.UI.ViewModels
             fovTransform.RotateAtPrepend(fov.RotationAngle.ToBaseType().Degrees, fovOffsetX, fovOffsetY);
 
             double layerAngle = fov.Angle.ToBaseType().Degrees;
-            double stageRotation = CurrentStagePosition.HasR ? CurrentStagePosition.R.GetValue(Fei.Common.Quantities.AngleUnit.Degrees) - layerAngle : 0 - layerAngle;
+            double stageRotation = CurrentStagePosition.HasR ? CurrentStagePosition.R.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees) - layerAngle : 0 - layerAngle;
             
             fovTransform.Rotate(-stageRotation);
             fovTransform.Transform(transformedFov);
@@ -1058,8 +1058,8 @@ namespace Maps.UI.ViewModels
                     }
                     else
                     {
-                        rect.Width = Fei.Applications.Perseus.Base.Types.Length.FromMicrometers(1000).ToPluginType();
-                        rect.Height = Fei.Applications.Perseus.Base.Types.Length.FromMicrometers(1000).ToPluginType();
+                        rect.Width = Rendario.Applications.Perseus.Base.Types.Length.FromMicrometers(1000).ToPluginType();
+                        rect.Height = Rendario.Applications.Perseus.Base.Types.Length.FromMicrometers(1000).ToPluginType();
                     }
                 }
             }
@@ -1128,7 +1128,7 @@ namespace Maps.UI.ViewModels
                 Position pos;
                 // Without a connected microscope, or without a stage R, the tile set is created at
                 // 0°.
-                Fei.Applications.Perseus.Base.Types.Angle rotation = Fei.Applications.Perseus.Base.Types.Angle.FromDegrees(0);
+                Rendario.Applications.Perseus.Base.Types.Angle rotation = Rendario.Applications.Perseus.Base.Types.Angle.FromDegrees(0);
 
                 if (PerseusApplication.ActiveMicroscopeManager != null && PerseusApplication.ActiveMicroscopeManager.IsConnected)
                 {
@@ -1138,7 +1138,7 @@ namespace Maps.UI.ViewModels
                     }
                 }
 
-                pos = new Position { X = new Fei.Common.Quantities.Length(origin.X), Y = new Fei.Common.Quantities.Length(origin.Y), R = rotation.ToQuantity() };
+                pos = new Position { X = new Rendario.Common.Quantities.Length(origin.X), Y = new Rendario.Common.Quantities.Length(origin.Y), R = rotation.ToQuantity() };
 
                 var creationParams = new TileLayerCreationParameters(pos.ToBaseType(), true)
                 {
@@ -1162,7 +1162,7 @@ namespace Maps.UI.ViewModels
                     // place before the mask is built.
                     if (creationParams.Position.R != null && tileLayer.Origin.R.ToBaseType() != creationParams.Position.R.Value)
                     {
-                        Fei.Applications.Perseus.Base.Types.Angle rotationDiff = creationParams.Position.R.Value - tileLayer.Origin.R.ToBaseType();
+                        Rendario.Applications.Perseus.Base.Types.Angle rotationDiff = creationParams.Position.R.Value - tileLayer.Origin.R.ToBaseType();
                         System.Windows.Media.Matrix rotationMatrix = new System.Windows.Media.Matrix();
                         rotationMatrix.Rotate(rotationDiff.Degrees);
                         rotationMatrix.Transform(polygonShape);
@@ -1172,7 +1172,7 @@ namespace Maps.UI.ViewModels
                     // rotation is corrected about the layer origin, for the same reason.
                     if (creationParams.AreaRotation != null && tileLayer.LayerRotation.ToBaseType() != creationParams.AreaRotation.Value)
                     {
-                        Fei.Applications.Perseus.Base.Types.Angle rotationDiff = creationParams.AreaRotation.Value - tileLayer.LayerRotation.ToBaseType();
+                        Rendario.Applications.Perseus.Base.Types.Angle rotationDiff = creationParams.AreaRotation.Value - tileLayer.LayerRotation.ToBaseType();
                         System.Windows.Media.Matrix rotationMatrix = new System.Windows.Media.Matrix();
                         rotationMatrix.RotateAt(rotationDiff.Degrees, tileLayer.Origin.X.Value, tileLayer.Origin.Y.Value);
                         rotationMatrix.Transform(polygonShape);
@@ -1426,17 +1426,17 @@ namespace Maps.UI.ViewModels
             CreateAnnotationViewModel viewModel = new CreateAnnotationViewModel(PerseusApplication.ActiveMicroscopeManager) { DialogTitle = "New Annotation", Name = typeName };
             if (ShowCreateAnnotation(viewModel) == PromptResult.Ok)
             {
-                Fei.Applications.Perseus.Base.Types.Angle rotation = Fei.Applications.Perseus.Base.Types.Angle.FromDegrees(0);
+                Rendario.Applications.Perseus.Base.Types.Angle rotation = Rendario.Applications.Perseus.Base.Types.Angle.FromDegrees(0);
                 if (PerseusApplication.ActiveMicroscopeManager != null && PerseusApplication.ActiveMicroscopeManager.IsConnected)
                 {
-                    Fei.Applications.Perseus.Base.Types.Position stagePosition = PerseusApplication.ActiveMicroscopeManager.CurrentStagePosition;
+                    Rendario.Applications.Perseus.Base.Types.Position stagePosition = PerseusApplication.ActiveMicroscopeManager.CurrentStagePosition;
                     if (stagePosition.R != null)
                     {
                         rotation = stagePosition.R.Value;
                     }
                 }
 
-                Position pos = new Position { X = new Fei.Common.Quantities.Length(origin.X), Y = new Fei.Common.Quantities.Length(origin.Y), R = rotation.ToQuantity() };
+                Position pos = new Position { X = new Rendario.Common.Quantities.Length(origin.X), Y = new Rendario.Common.Quantities.Length(origin.Y), R = rotation.ToQuantity() };
 
                 CreateAnnotationLayer(pos, size, additionalRotation ?? new Angle(0, AngleUnit.Degrees), viewModel.Name, viewModel);
             }
@@ -1502,7 +1502,7 @@ namespace Maps.UI.ViewModels
                                 microscopeOrigin.HasZ && viewModel.OriginZVisible && viewModel.OriginZChecked
                                     ? (Decimal.DoubleEqualsWithDelta(0, microscopeOrigin.Z.Value)
                                         // If the microscope supports Z, but the value is 0, something's wrong
-                                        ? new Fei.Common.Quantities.Length(1, Fei.Common.Types.SIPrefix.Nano)
+                                        ? new Rendario.Common.Quantities.Length(1, Rendario.Common.Types.SIPrefix.Nano)
                                         : microscopeOrigin.Z)
                                     : null, originalOrigin.HasR ? originalOrigin.R : null,
                                 microscopeOrigin.HasAT && viewModel.OriginATVisible && viewModel.OriginATChecked

@@ -1,5 +1,5 @@
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.UI.Substates;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.UI.Substates;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.UI.Properties;

@@ -1,10 +1,10 @@
-using Fei.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Base.Interfaces;
 using System.Linq;
 using System.Windows;
 using System.ComponentModel;
 
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Plugins.Services;
 
 namespace Maps.UI.ViewModels

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Base.Interfaces;
 
 using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Interfaces.Services;

@@ -1,10 +1,10 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
-using Fei.Types;
+using Rendario.Types;
 namespace Maps.UI.ViewModels
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Maps.Plugins.Services;
 
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 
 namespace Maps.UI.ViewModels
 {

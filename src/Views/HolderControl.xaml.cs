@@ -1,11 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Configuration;
-using Fei.Applications.Perseus.HolderManager;
-using Fei.GraphicsInterface.WPF;
-using Fei.Types;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Configuration;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.GraphicsInterface.WPF;
+using Rendario.Types;
 using Maps.Common.Extensions;
 using Microsoft.Practices.ServiceLocation;
 using Maps.Common.Types;

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Maps.UI.ViewModels;
-using Fei.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.HolderManager;
 using Maps.Common.Extensions;
 using Maps.Common.Types;
 using Maps.Plugins.DataTypes;

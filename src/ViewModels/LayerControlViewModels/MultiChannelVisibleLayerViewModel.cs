@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 using Maps.Plugins.Services;
 using System.Windows.Data;
 using System.Windows;

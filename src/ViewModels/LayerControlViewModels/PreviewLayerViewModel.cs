@@ -1,5 +1,5 @@
 using System.Linq;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Data.Adapters;

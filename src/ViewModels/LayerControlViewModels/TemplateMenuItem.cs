@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Plugins.ViewModels;
 

@@ -1,6 +1,6 @@
-using Fei.Applications.Perseus.App;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.App;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
 using Maps.Common.Threads;
@@ -284,12 +284,12 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
             ClearTemplateItems();
         }
 
-        private void TileLayerManager_TemplateRemoved(object sender, Fei.EventArgs<TileSetTemplate> e)
+        private void TileLayerManager_TemplateRemoved(object sender, Rendario.EventArgs<TileSetTemplate> e)
         {
             ClearTemplateItems();
         }
 
-        private void TileLayerManager_TemplateAdded(object sender, Fei.EventArgs<TileSetTemplate> e)
+        private void TileLayerManager_TemplateAdded(object sender, Rendario.EventArgs<TileSetTemplate> e)
         {
             ClearTemplateItems();
         }

@@ -7,7 +7,7 @@ using BitMiracle.LibTiff.Classic;
 using Maps.Common.Utils;
 using Maps.Common.Various;
 using Maps.Plugins.Interfaces;
-using Perseus.Base.Types;
+using Rendario.Applications.Perseus.Base.Types;
 using Compression = BitMiracle.LibTiff.Classic.Compression;
 
 namespace Maps.UI.Views.Utilities

@@ -8,22 +8,22 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-using Fei.Applications.Perseus.Base.Types;
-using Length = Fei.Applications.Perseus.Base.Types.Length;
-using Angle = Fei.Applications.Perseus.Base.Types.Angle;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.SAL;
-using Fei.Common.Quantities;
-using Fei.Common.Types;
-using PositionMode = Fei.Common.Quantities.PositionMode;
-using QuantityUnits = Fei.Common.Quantities.QuantityUnits;
-using SizeMode = Fei.Common.Quantities.SizeMode;
+using Rendario.Applications.Perseus.Base.Types;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
+using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.SAL;
+using Rendario.Common.Quantities;
+using Rendario.Common.Types;
+using PositionMode = Rendario.Common.Quantities.PositionMode;
+using QuantityUnits = Rendario.Common.Quantities.QuantityUnits;
+using SizeMode = Rendario.Common.Quantities.SizeMode;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
-using Fei.Types;
-using Fei.Applications.Perseus.Base;
+using Rendario.Types;
+using Rendario.Applications.Perseus.Base;
 using Maps.Common;
-using Fei.Imaging.DisplayClient;
+using Rendario.Imaging.DisplayClient;
 using Maps.Common.Extensions;
 using Maps.UI.ViewModels;
 using System.Windows.Forms;
@@ -223,7 +223,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     // Tile height follows the scan aspect ratio. Example: a 100 µm HFW at 1024x768
                     // gives a 75 µm tile height.
-                    Fei.Types.Length h = tileLayer.TileHfw / (double)tileLayer.ScanResolution.Width * tileLayer.ScanResolution.Height;
+                    Rendario.Types.Length h = tileLayer.TileHfw / (double)tileLayer.ScanResolution.Width * tileLayer.ScanResolution.Height;
                     StagePositioning stagePos = new StagePositioning(new PointLength((double)(Quantity)tileLayer.Origin.X, (double)(Quantity)tileLayer.Origin.Y, LinearUnit.Meters), tileLayer.Columns, tileLayer.Rows, tileLayer.TileHfw, h, tileLayer.OverlapHorizontal, tileLayer.OverlapVertical);
                     for (int i = 0; i < tileLayer.Tiles.GetLength(0); i++)
                     {
@@ -272,7 +272,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                             if (point.Edge == EdgeMode.BottomLeft || point.Edge == EdgeMode.BottomRight || point.Edge == EdgeMode.TopLeft || point.Edge == EdgeMode.TopRight)
                             {
                                 PointD viewerPoint = viewportTransform.ViewToStageWithRotation(new Point((int)point.ViewerPoint.X, (int)point.ViewerPoint.Y));
-                                Fei.Applications.Perseus.Base.Types.FovRectangle viewCorner = new Fei.Applications.Perseus.Base.Types.FovRectangle(
+                                Rendario.Applications.Perseus.Base.Types.FovRectangle viewCorner = new Rendario.Applications.Perseus.Base.Types.FovRectangle(
                                     new Length(viewerPoint.X, Length.LengthUnit.Meters),
                                     new Length(viewerPoint.Y, Length.LengthUnit.Meters),
                                     new Length(0, Length.LengthUnit.Meters),
@@ -568,8 +568,8 @@ namespace Maps.UI.Views.ViewerControlComponents
                 myMatrix.TransformVectors(transformVectors);
 
                 Position positionToUse = ResizeLayer.StagePosition.Copy();
-                positionToUse.X = DragLayer.StagePosition.X + new Fei.Common.Quantities.Length(transformVectors[0].X);
-                positionToUse.Y = DragLayer.StagePosition.Y + new Fei.Common.Quantities.Length(transformVectors[0].Y);
+                positionToUse.X = DragLayer.StagePosition.X + new Rendario.Common.Quantities.Length(transformVectors[0].X);
+                positionToUse.Y = DragLayer.StagePosition.Y + new Rendario.Common.Quantities.Length(transformVectors[0].Y);
                 ResizeLayer.StagePosition = positionToUse;
                 
                 // this will process resize of the layer only once
@@ -581,9 +581,9 @@ namespace Maps.UI.Views.ViewerControlComponents
             //orginal position retrieved is updated and we always get it as a zero, this is done to fix the issue
             if (startDragPosition.X != null && startDragPosition.Y != null && startDragPosition.R != null)
             {
-                var dx = (finalPosition.X ?? new Fei.Common.Quantities.Length(0)) - startDragPosition.X;
-                var dy = (finalPosition.Y ?? new Fei.Common.Quantities.Length(0)) - startDragPosition.Y;
-                var dw = (finalPosition.R ?? new Fei.Common.Quantities.Angle(0)) - startDragPosition.R;
+                var dx = (finalPosition.X ?? new Rendario.Common.Quantities.Length(0)) - startDragPosition.X;
+                var dy = (finalPosition.Y ?? new Rendario.Common.Quantities.Length(0)) - startDragPosition.Y;
+                var dw = (finalPosition.R ?? new Rendario.Common.Quantities.Angle(0)) - startDragPosition.R;
                 DragLayer.DragFinished?.Invoke(DragLayer, new LayerDraggedEventArgs(
                     dx.ToPluginType(),
                     dy.ToPluginType(),
@@ -655,20 +655,20 @@ namespace Maps.UI.Views.ViewerControlComponents
                         SizeLength dSize = new SizeLength(DragLayer.TotalHfw, DragLayer.TotalVfw);
                         if ((Edge & EdgeMode.Right) == EdgeMode.Right)
                         {
-                            dSize.Width = DragLayer.TotalHfw + new Fei.Types.Length(d_m.X, LinearUnit.Meters);
+                            dSize.Width = DragLayer.TotalHfw + new Rendario.Types.Length(d_m.X, LinearUnit.Meters);
                         }
                         else if ((Edge & EdgeMode.Left) == EdgeMode.Left)
                         {
-                            dSize.Width = DragLayer.TotalHfw - new Fei.Types.Length(d_m.X, LinearUnit.Meters);
+                            dSize.Width = DragLayer.TotalHfw - new Rendario.Types.Length(d_m.X, LinearUnit.Meters);
                         }
 
                         if ((Edge & EdgeMode.Top) == EdgeMode.Top)
                         {
-                            dSize.Height = DragLayer.TotalVfw + new Fei.Types.Length(d_m.Y, LinearUnit.Meters);
+                            dSize.Height = DragLayer.TotalVfw + new Rendario.Types.Length(d_m.Y, LinearUnit.Meters);
                         }
                         else if ((Edge & EdgeMode.Bottom) == EdgeMode.Bottom)
                         {
-                            dSize.Height = DragLayer.TotalVfw - new Fei.Types.Length(d_m.Y, LinearUnit.Meters);
+                            dSize.Height = DragLayer.TotalVfw - new Rendario.Types.Length(d_m.Y, LinearUnit.Meters);
                         }
                         if (dSize.Height < 0)
                             dSize.Height = -dSize.Height;
@@ -727,8 +727,8 @@ namespace Maps.UI.Views.ViewerControlComponents
                                 fieldPosition.Y = DragLayer.StagePosition.Y - ((dSize.Height - newSize.Height) / 2).ToQuantity();
                             }
 
-                            Fei.Common.Quantities.Length deltaX = fieldPosition.X - DragLayer.StagePosition.X;
-                            Fei.Common.Quantities.Length deltaY = fieldPosition.Y - DragLayer.StagePosition.Y;
+                            Rendario.Common.Quantities.Length deltaX = fieldPosition.X - DragLayer.StagePosition.X;
+                            Rendario.Common.Quantities.Length deltaY = fieldPosition.Y - DragLayer.StagePosition.Y;
 
                             // The center shift is in stage axes, so it is rotated into the layer
                             // frame for the drag event. TryDrag rotates it back.
@@ -1058,8 +1058,8 @@ namespace Maps.UI.Views.ViewerControlComponents
             if (transform.TryTransform(p, out q))
             {
                 Position newpos = draggableLayer.StagePosition;
-                newpos.X = new Fei.Common.Quantities.Length(q.X);
-                newpos.Y = new Fei.Common.Quantities.Length(q.Y);
+                newpos.X = new Rendario.Common.Quantities.Length(q.X);
+                newpos.Y = new Rendario.Common.Quantities.Length(q.Y);
                 draggableLayer.StagePosition = newpos;
             }
         }
@@ -1096,7 +1096,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 return false;
             }
             bool bHit = false;
-            Fei.Types.Length tolerancePt = viewportTransform.ViewToStage(7f);
+            Rendario.Types.Length tolerancePt = viewportTransform.ViewToStage(7f);
             PointLength ptInTarget = new PointLength(InitialDragPoint.X, InitialDragPoint.Y, LinearUnit.Meters);
             for (int i = 0; i < layer.MeasurementPoints.Count; i++)
             {
@@ -1142,7 +1142,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             {
                 return bHit;
             }
-            Fei.Types.Length tolerancePt = viewportTransform.ViewToStage(7f);
+            Rendario.Types.Length tolerancePt = viewportTransform.ViewToStage(7f);
             if (CheckCurrentLine(layer.MeasurementPoints[0], layer.MeasurementPoints[1], tolerancePt))
             {
                 MeasureMode = DragMeasureMode.Line;
@@ -1161,7 +1161,7 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// Example: for a segment (0,0) to (10,0) with tolerance 1, the press point (5,0.5) hits
         /// and (11,0) misses.
         /// </summary>
-        private bool CheckCurrentLine(PointLength s1, PointLength s2, Fei.Types.Length tolerance)
+        private bool CheckCurrentLine(PointLength s1, PointLength s2, Rendario.Types.Length tolerance)
         {
             PointLength mid1 = new PointLength();
 
@@ -1257,7 +1257,7 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// degrees gives 190, which folds to 10 and yields SizeWE. Any other edge, including None,
         /// throws.
         /// </summary>
-        private static Cursor DetermineResizeCursor(EdgeMode edge, Fei.Types.Angle angle)
+        private static Cursor DetermineResizeCursor(EdgeMode edge, Rendario.Types.Angle angle)
         {
             var cursor = angle;
             switch (edge)
@@ -1267,15 +1267,15 @@ namespace Maps.UI.Views.ViewerControlComponents
                     break;
                 case EdgeMode.Top:
                 case EdgeMode.Bottom:
-                    cursor = cursor + new Fei.Types.Angle(90, AngleUnit.Degrees);
+                    cursor = cursor + new Rendario.Types.Angle(90, AngleUnit.Degrees);
                     break;
                 case EdgeMode.TopLeft:
                 case EdgeMode.BottomRight:
-                    cursor = cursor + new Fei.Types.Angle(45, AngleUnit.Degrees);
+                    cursor = cursor + new Rendario.Types.Angle(45, AngleUnit.Degrees);
                     break;
                 case EdgeMode.TopRight:
                 case EdgeMode.BottomLeft:
-                    cursor = cursor + new Fei.Types.Angle(135, AngleUnit.Degrees);
+                    cursor = cursor + new Rendario.Types.Angle(135, AngleUnit.Degrees);
                     break;
                 default:
                     throw new InvalidOperationException("Unknown EdgeMode with DragMode.Resize");
@@ -1285,21 +1285,21 @@ namespace Maps.UI.Views.ViewerControlComponents
             // than 0 so that angles just below zero still count as near 0.
             while (cursor.GetValue(AngleUnit.Degrees) < -Tolerance)
             {
-                cursor = cursor + new Fei.Types.Angle(360, AngleUnit.Degrees);
+                cursor = cursor + new Rendario.Types.Angle(360, AngleUnit.Degrees);
             }
 
             // Lower the angle until it is at most 360. The half-turn fold below then maps [157.5,
             // 360] onto [-22.5, 180].
             while (cursor.GetValue(AngleUnit.Degrees) > 360)
             {
-                cursor = cursor - new Fei.Types.Angle(360, AngleUnit.Degrees);
+                cursor = cursor - new Rendario.Types.Angle(360, AngleUnit.Degrees);
             }
 
             // A double arrow at 180 - x looks the same as one at -x. Example: 170 becomes -10,
             // which is near 0 and gives SizeWE.
             if (cursor.GetValue(AngleUnit.Degrees) >= 180 - Tolerance)
             {
-                cursor = cursor - new Fei.Types.Angle(180, AngleUnit.Degrees);
+                cursor = cursor - new Rendario.Types.Angle(180, AngleUnit.Degrees);
             }
 
             if (IsNear(cursor, 0))
@@ -1332,7 +1332,7 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// at the boundaries. The earlier checks win a tie, for example 22.5 gives SizeWE rather
         /// than SizeNWSE.
         /// </summary>
-        private static bool IsNear(Fei.Types.Angle angle, double degrees)
+        private static bool IsNear(Rendario.Types.Angle angle, double degrees)
         {
             var val = angle.GetValue(AngleUnit.Degrees);
             return val >= degrees - Tolerance && val <= degrees + Tolerance;

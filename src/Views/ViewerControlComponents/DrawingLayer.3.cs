@@ -4,16 +4,16 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Project.VectorGraphics;
-using Fei.Imaging.DisplayClient;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Project.VectorGraphics;
+using Rendario.Imaging.DisplayClient;
 using static Maps.UI.Views.AnnotationsPropertiesView;
-using Fei.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Various;
 using Maps.Common.Pyramid;
 using Maps.Common;
-using Fei.Applications.Perseus.Project;
-using Fei.Types;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Maps.Common.Extensions;
 
 namespace Maps.UI.Views.ViewerControlComponents
@@ -150,20 +150,20 @@ namespace Maps.UI.Views.ViewerControlComponents
         {
             if (!HideAllAnnotations)
             {
-                List<Fei.Applications.Perseus.Project.IVisibleLayer> orderedLayers = new List<Fei.Applications.Perseus.Project.IVisibleLayer>();
-                foreach (Fei.Applications.Perseus.Project.IVisibleLayer visibleLayer in
+                List<Rendario.Applications.Perseus.Project.IVisibleLayer> orderedLayers = new List<Rendario.Applications.Perseus.Project.IVisibleLayer>();
+                foreach (Rendario.Applications.Perseus.Project.IVisibleLayer visibleLayer in
                         ProjectData.AllLayers(group => { return group.Visible; })
-                            .OfType<Fei.Applications.Perseus.Project.IVisibleLayer>()
+                            .OfType<Rendario.Applications.Perseus.Project.IVisibleLayer>()
                             .Where(w => w.Visible && w.IsSelected))
                 {
                     orderedLayers.Add(visibleLayer);
                 }
-                foreach (Fei.Applications.Perseus.Project.IVisibleLayer visibleLayer in
-                        orderedLayers.Where(w => w is Fei.Applications.Perseus.Project.AnnotationLayer ||
-                            w is Fei.Applications.Perseus.Project.TileLayer || w is Fei.Applications.Perseus.Project.ImagePyramidLayer))
+                foreach (Rendario.Applications.Perseus.Project.IVisibleLayer visibleLayer in
+                        orderedLayers.Where(w => w is Rendario.Applications.Perseus.Project.AnnotationLayer ||
+                            w is Rendario.Applications.Perseus.Project.TileLayer || w is Rendario.Applications.Perseus.Project.ImagePyramidLayer))
                 {
                     System.Windows.Point[] outline = viewportTransform.LayerToView(visibleLayer, visibleLayer.GetVisibleBounds());
-                    if (visibleLayer is Fei.Applications.Perseus.Project.IRotatableLayer && ((Fei.Applications.Perseus.Project.IRotatableLayer)visibleLayer).CanRotate)
+                    if (visibleLayer is Rendario.Applications.Perseus.Project.IRotatableLayer && ((Rendario.Applications.Perseus.Project.IRotatableLayer)visibleLayer).CanRotate)
                     {
                         DrawLayerLollipop(gfx, visibleLayer);
                     }
@@ -202,20 +202,20 @@ namespace Maps.UI.Views.ViewerControlComponents
         private Pen GetOverlappedOutlineSelection(IVisibleLayer selectedLayer)
         {
             Color color = selectedLayerOutlineColor;
-            if (selectedLayer is Fei.Applications.Perseus.Project.TileLayer)
+            if (selectedLayer is Rendario.Applications.Perseus.Project.TileLayer)
             {
-                color = GetTileSetOutlineColor(selectedLayer as Fei.Applications.Perseus.Project.TileLayer);
+                color = GetTileSetOutlineColor(selectedLayer as Rendario.Applications.Perseus.Project.TileLayer);
             }
             Pen pen = new Pen(Color.FromArgb(90, color));
             pen.Width = 4;
-            if (selectedLayer is Fei.Applications.Perseus.Project.AnnotationLayer)
+            if (selectedLayer is Rendario.Applications.Perseus.Project.AnnotationLayer)
             {
                 pen.Width = 2;
             }
             return pen;
         }
 
-        private void DrawImagePyramidLayer(Graphics gfx, Fei.Applications.Perseus.Project.IMultiChannelVisibleLayer pyramidLayer,
+        private void DrawImagePyramidLayer(Graphics gfx, Rendario.Applications.Perseus.Project.IMultiChannelVisibleLayer pyramidLayer,
             double finalOpacity, Rectangle client, Rectangle dirty, bool highQualityLowSpeed, bool isParentPreviewLayer)
         {
             Color layerColor = pyramidLayer.IsSelected ? Color.Cyan : Color.Aquamarine;
@@ -295,7 +295,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
         }
 
-        private static bool NoOpacityChange(Fei.Applications.Perseus.Project.IVisibleLayer pyramidLayer, double finalOpacity)
+        private static bool NoOpacityChange(Rendario.Applications.Perseus.Project.IVisibleLayer pyramidLayer, double finalOpacity)
         {
             return finalOpacity >= 1.0;
         }
@@ -495,7 +495,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 rectangle.Y = (float)visibleBounds[0].Y;
                 rectangle.Width = (float)Math.Sqrt(Math.Pow(visibleBounds[1].X - visibleBounds[0].X, 2) + Math.Pow(visibleBounds[1].Y - visibleBounds[0].Y, 2));
                 rectangle.Height = (float)Math.Sqrt(Math.Pow(visibleBounds[2].X - visibleBounds[1].X, 2) + Math.Pow(visibleBounds[2].Y - visibleBounds[1].Y, 2));
-                Fei.Types.Angle rotated = new Fei.Types.Angle(Math.Atan2(visibleBounds[1].Y - visibleBounds[0].Y, visibleBounds[1].X - visibleBounds[0].X), AngleUnit.Radians);
+                Rendario.Types.Angle rotated = new Rendario.Types.Angle(Math.Atan2(visibleBounds[1].Y - visibleBounds[0].Y, visibleBounds[1].X - visibleBounds[0].X), AngleUnit.Radians);
                 matrix.RotateAt((float)rotated.GetValue(AngleUnit.Degrees), rectangle.Location);
             }
 

@@ -1,10 +1,10 @@
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.HolderManager;
-using Fei.Applications.Perseus.Project;
-using Fei.Applications.Perseus.Interfaces;
-using Fei.Applications.Perseus.MicroscopeRepresentation;
-using Fei.Imaging.DisplayClient;
-using Fei.Types;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.MicroscopeRepresentation;
+using Rendario.Imaging.DisplayClient;
+using Rendario.Types;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using Maps.Common;
 using Maps.Common.Extensions;
@@ -643,23 +643,5 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
             
         }
-
-        #region Nested helper classes
-
-        /// <summary>
-        /// Cache entry. It owns the GraphicsPath, which is released in Dispose.
-        /// </summary>
-        class VectorPathEntry : IDisposable
-        {
-            public GraphicsPath GraphicsPath { get; set; }
-            public Color? FillColor { get; set; }
-
-            public void Dispose()
-            {
-                GraphicsPath.Dispose();
-            }
-        }
-
-        #endregion Nested helper classes
     }
 }

@@ -5,11 +5,11 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows;
 
-using Fei.Applications.Common;
-using Fei.Applications.Perseus.Base.Types;
-using Fei.Applications.Perseus.Project;
-using Fei.Imaging.DisplayClient;
-using Fei.Types;
+using Rendario.Applications.Common;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Imaging.DisplayClient;
+using Rendario.Types;
 
 using Maps.Common.Extensions;
 using Maps.Common.TilingMath;

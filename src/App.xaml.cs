@@ -1,0 +1,25 @@
+using System;
+using System.Linq;
+using System.Windows;
+
+namespace Maps.UI
+{
+    /// <summary>
+    /// The start: reads the command line and shows the main window.
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+
+            bool startOfflineViewer = e.Args.Contains("-offlineviewer", StringComparer.OrdinalIgnoreCase);
+            bool isLaunchedByUIAutomation = e.Args.Contains("-uiautomation", StringComparer.OrdinalIgnoreCase);
+            int projectIndex = Array.FindIndex(e.Args, a => string.Equals(a, "-project", StringComparison.OrdinalIgnoreCase));
+            string projectFolderPath = projectIndex >= 0 && projectIndex + 1 < e.Args.Length ? e.Args[projectIndex + 1] : null;
+
+            MainWindow = new MainWindow(startOfflineViewer, isLaunchedByUIAutomation, projectFolderPath);
+            MainWindow.Show();
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the plug-in framework's UI-thread dispatcher interface.
+using System;
+
+namespace Maps.Plugins.Interfaces.Services
+{
+    public interface IDispatcherService
+    {
+        void Invoke(Action action);
+
+        void Invoke(Delegate method, params object[] args);
+
+        void BeginInvoke(Action action);
+
+        void BeginInvoke(Delegate method, params object[] args);
+    }
+}

@@ -1,0 +1,51 @@
+// Stand-in for the plug-in framework's command: runs its delegate when its condition allows it.
+using System;
+using Maps.Plugins.Interfaces;
+
+namespace Maps.Plugins.ViewModels
+{
+    public class MapsCommand : IMapsCommand
+    {
+        private readonly Action<object> execute;
+        private readonly Func<object, bool> canExecute;
+
+        public MapsCommand(Action<object> execute, string name = null, bool isLayerManipulationCommand = true)
+            : this(execute, (Func<object, bool>)null, name, isLayerManipulationCommand)
+        {
+        }
+
+        public MapsCommand(Action<object> execute, Func<bool> canExecute, string name = null, bool isLayerManipulationCommand = true)
+            : this(execute, canExecute == null ? null : new Func<object, bool>(_ => canExecute()), name, isLayerManipulationCommand)
+        {
+        }
+
+        public MapsCommand(Action<object> execute, Func<object, bool> canExecute, string name = null, bool isLayerManipulationCommand = true)
+        {
+            this.execute = execute;
+            this.canExecute = canExecute;
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute(object parameter)
+        {
+            return canExecute == null || canExecute(parameter);
+        }
+
+        public void Execute(object parameter)
+        {
+            if (CanExecute(parameter))
+            {
+                execute(parameter);
+            }
+        }
+
+        public void RaiseCanExecuteChanged()
+        {
+            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

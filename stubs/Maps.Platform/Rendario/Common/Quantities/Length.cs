@@ -1,0 +1,29 @@
+// Stand-in for the application core's length quantity, in meters.
+using System;
+using Rendario.Common.Types;
+
+namespace Rendario.Common.Quantities
+{
+    public class Length : Quantity
+    {
+        public Length(double meters)
+            : base(meters)
+        {
+        }
+
+        public Length(double value, SIPrefix prefix)
+            : base(value * Math.Pow(10, (int)prefix))
+        {
+        }
+
+        public static Length operator +(Length a, Length b) => new Length(a.Value + b.Value);
+
+        public static Length operator -(Length a, Length b) => new Length(a.Value - b.Value);
+
+        public Rendario.Applications.Perseus.Base.Types.Length ToBaseType() => Rendario.Applications.Perseus.Base.Types.Length.FromMeters(Value);
+
+        public Rendario.Types.Length ToFeiType() => new Rendario.Types.Length(Value);
+
+        public Rendario.Types.Length ToRendarioType() => new Rendario.Types.Length(Value);
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for the application core's event arguments that carry one value.
+namespace Rendario
+{
+    public class EventArgs<T> : System.EventArgs
+    {
+        public EventArgs(T value)
+        {
+            Value = value;
+        }
+
+        public T Value { get; }
+    }
+}

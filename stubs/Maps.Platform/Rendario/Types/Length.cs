@@ -1,0 +1,84 @@
+// Stand-in for the application core's length, kept in meters.
+using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Rendario.Types
+{
+    public class Length : UnitBase<LinearUnit, Length>
+    {
+        public static readonly Length Empty = new Length(0);
+
+        public static readonly Length Zero = new Length(0);
+
+        public Length(double meters)
+            : base(meters)
+        {
+        }
+
+        public Length(double value, LinearUnit unit)
+            : base(value / Factor(unit))
+        {
+        }
+
+        public double Meters => RawValue;
+
+        public static Length FromMeters(double meters) => new Length(meters);
+
+        public static Length FromMicrometers(double micrometers) => new Length(micrometers, LinearUnit.Micrometers);
+
+        public override double GetValue(LinearUnit unit) => RawValue * Factor(unit);
+
+        /// <summary>Reads a text such as "12.5 um" or "3mm"; a number without unit is in meters.</summary>
+        public static Length ParseForValueAndUnit(string text)
+        {
+            Match match = Regex.Match(text ?? string.Empty, @"^\s*([-+]?[0-9]*\.?[0-9]+(?:[eE][-+]?[0-9]+)?)\s*([a-zA-Zµ]*)\s*$");
+            if (!match.Success)
+            {
+                throw new FormatException($"'{text}' is not a length.");
+            }
+            double value = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            switch (match.Groups[2].Value)
+            {
+                case "":
+                case "m": return new Length(value);
+                case "mm": return new Length(value, LinearUnit.Millimeters);
+                case "um":
+                case "µm": return new Length(value, LinearUnit.Micrometers);
+                case "nm": return new Length(value, LinearUnit.Nanometers);
+                default: throw new FormatException($"'{match.Groups[2].Value}' is not a length unit.");
+            }
+        }
+
+        private static double Factor(LinearUnit unit)
+        {
+            switch (unit)
+            {
+                case LinearUnit.Millimeters: return 1e3;
+                case LinearUnit.Micrometers: return 1e6;
+                case LinearUnit.Nanometers: return 1e9;
+                default: return 1;
+            }
+        }
+
+        public static Length operator +(Length a, Length b) => new Length(a.RawValue + b.RawValue);
+
+        public static Length operator -(Length a, Length b) => new Length(a.RawValue - b.RawValue);
+
+        public static Length operator -(Length a) => new Length(-a.RawValue);
+
+        public static Length operator *(Length a, double b) => new Length(a.RawValue * b);
+
+        public static Length operator *(double a, Length b) => new Length(a * b.RawValue);
+
+        public static Length operator /(Length a, double b) => new Length(a.RawValue / b);
+
+        public static double operator /(Length a, Length b) => a.RawValue / b.RawValue;
+
+        public Rendario.Applications.Perseus.Base.Types.Length ToBaseType() => Rendario.Applications.Perseus.Base.Types.Length.FromMeters(RawValue);
+
+        public Rendario.Common.Quantities.Length ToQuantity() => new Rendario.Common.Quantities.Length(RawValue);
+
+        public override string ToString() => RawValue.ToString(CultureInfo.InvariantCulture) + " m";
+    }
+}
