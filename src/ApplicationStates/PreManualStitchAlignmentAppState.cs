@@ -6,6 +6,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using System.Collections.Generic;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
+using Maps.UI.ViewModels;
 
 namespace Maps.UI.ApplicationStates
 {

@@ -17,6 +17,7 @@ namespace Maps.UI.ViewModels
     using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
     using Maps.Plugins.Services;
     using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.Buttons;
+    using Angle = Rendario.Common.Quantities.Angle;
 
     /// <summary>
     /// View model for two-point rotational alignment: the user places two points, then either the

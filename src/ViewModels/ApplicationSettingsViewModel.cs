@@ -18,6 +18,7 @@ using Rendario.Applications.Common.Utils;
 using Maps.UsageTracking;
 using Rendario.Types;
 using Maps.Common.PerseusBase.Settings;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

@@ -7,7 +7,6 @@ using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Logging;
 using Maps.Plugins.ViewModels;
-using Maps.UI.DataTypes;
 
 namespace Maps.UI.ViewModels
 {

@@ -11,6 +11,7 @@ using Rendario.Applications.SAL;
 using Rendario.Common.Quantities;
 using Rendario.Types;
 using Maps.Plugins.ViewModels;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Maps.UI.ViewModels
 {

@@ -8,6 +8,7 @@ using Maps.Plugins.ViewModels;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

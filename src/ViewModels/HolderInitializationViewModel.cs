@@ -26,6 +26,7 @@ using System.Windows;
 using System.Runtime.CompilerServices;
 using Rendario.Applications.Perseus.HolderManager;
 using Maps.Plugins.DataTypes.WorkflowStatus;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

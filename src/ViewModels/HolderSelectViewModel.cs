@@ -8,6 +8,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.ViewModels;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

@@ -23,6 +23,7 @@ using Maps.Plugins.ViewModels;
 using Maps.UI.ViewModels.ImageImport;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Interfaces;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

@@ -16,6 +16,7 @@ using Maps.Plugins.ViewModels.Interfaces.Commands;
 using Maps.Plugins.Views.Delegate;
 using Maps.Plugins.Views.Interfaces;
 using Maps.Plugins.Views.Interfaces.Messages;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 
 namespace Maps.UI.ViewModels

@@ -26,7 +26,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDial
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services;
-using Maps.Plugins.Data.Adapters;
+using static Maps.Plugins.Data.Adapters;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Messaging;
 using Maps.UI.ViewModels.Messages;

@@ -28,6 +28,7 @@ using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Messaging;
 using Maps.UI.ViewModels.Messages;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

@@ -15,6 +15,7 @@ namespace Maps.UI.ViewModels
     using WpfTranslationLibrary;
     using Maps.Licensing.Interfaces;
     using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
     /// <summary>
     /// Properties panel for the selected measurement layer; its values read as empty, zero or black

@@ -1,6 +1,7 @@
 namespace Maps.UI.ViewModels
 {
     using Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
     /// <summary>
     /// Model of a message box button in the MessageBoxDialog

@@ -2,6 +2,7 @@ namespace Maps.UI.ViewModels
 {
     using System.Collections.ObjectModel;
     using Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
     /// <summary>
     /// Model of a message box in UI

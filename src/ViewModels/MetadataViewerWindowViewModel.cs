@@ -12,6 +12,7 @@ namespace Maps.UI.ViewModels
     using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
     using Maps.Common.Services;
     using Maps.Common.Services.Metadata.Interfaces;
+    using Rendario.Applications.Perseus.Project;
 
     /// <summary>
     /// Non-modal window that shows one tab for each non-empty .xml or .ini metadata entry of a

@@ -7,16 +7,13 @@ using Rendario.Common.Quantities;
 using Rendario.Imaging.DisplayClient;
 using Rendario.Types;
 using Maps.Common.Extensions;
-using Maps.Plugins.Data.Adapters;
+using static Maps.Plugins.Data.Adapters;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.Views.Services;
-using Maps.UI.Implementation;
-using Maps.UI.ViewModels.VisualObjects;
-using Maps.UI.Views.Dialogs;
-using Maps.UI.Views.Dialogs.DialogView;
+using Angle = Rendario.Common.Quantities.Angle;
 
 namespace Maps.UI.ViewModels
 {

@@ -18,6 +18,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialo
 using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 using Maps.Common.Services;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

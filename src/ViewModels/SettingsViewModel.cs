@@ -9,6 +9,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using Rendario.Applications.Perseus.Base.Interfaces;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

@@ -6,6 +6,8 @@ using Rendario.Common.Quantities;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Angle = Rendario.Common.Quantities.Angle;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Maps.UI.ViewModels
 {

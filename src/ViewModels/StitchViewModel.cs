@@ -11,6 +11,7 @@ using Maps.Plugins.ViewModels;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

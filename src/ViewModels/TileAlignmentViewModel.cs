@@ -21,6 +21,7 @@ using SystemColors = System.Drawing.SystemColors;
 using SystemIcons = System.Drawing.SystemIcons;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 
 namespace Maps.UI.ViewModels

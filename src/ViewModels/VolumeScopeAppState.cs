@@ -3,7 +3,6 @@ using Rendario.Applications.Perseus.UI.Substates;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.UI.Properties;
-using Maps.UI.UserControls;
 using System.Collections.Generic;
 
 namespace Maps.UI.ViewModels

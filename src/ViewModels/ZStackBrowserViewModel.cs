@@ -18,6 +18,7 @@ using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Stitching.Types;
 using Rendario.Types;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels
 {

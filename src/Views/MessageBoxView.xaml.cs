@@ -7,6 +7,7 @@ namespace Maps.UI.Views
 {
     using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
     using Maps.UI.ViewModels;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
     public partial class MessageBoxView : UserControl
     {

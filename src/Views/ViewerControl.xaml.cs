@@ -37,15 +37,14 @@ using Maps.Plugins.Services;
 using Maps.Plugins.Views.Controls;
 using Maps.UI.ViewModels;
 using Maps.UI.ViewModels.LayerSelection;
-using Maps.UI.Views.Extensions;
 using Maps.UI.Views.Utilities;
 using Maps.UI.Views.ViewerControlComponents;
-using Maps.UI.Views.ViewerControlComponents.TileSelect;
 using Maps.UsageTracking;
 using PointD = Rendario.Types.PointD;
 using Angle = Rendario.Types.Angle;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.Views
 {

@@ -15,7 +15,6 @@ using Maps.UI.Views.Utilities;
 using Maps.Common.Services;
 using System.Windows.Threading;
 using Maps.Common.Types;
-using Maps.UI.Views.Utilities.Input;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Controls;
 using Rendario.Types;
 using UnifiedUI.Controls;

@@ -5,9 +5,6 @@ using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.ViewModels;
-using Maps.UI.Helpers;
-using Maps.UI.Services;
-using Maps.UI.Views.JobControlView;
 using UnifiedUI.Assets;
 using UnifiedUI.Utils.IconControl;
 

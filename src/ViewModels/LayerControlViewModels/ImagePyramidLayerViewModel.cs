@@ -23,6 +23,7 @@ using Maps.Plugins.Services;
 using Maps.Plugins.Interfaces.Services.NotificationPopupService;
 
 using Size = System.Drawing.Size;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels.LayerControlViewModels
 {

@@ -12,8 +12,6 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
     using Maps.Plugins.Interfaces.Navigation;
     using Maps.Plugins.ViewModels;
 
-    using Maps.UI.Resources;
-    using Maps.UI.Resources.Strings;
 
     /// <summary>
     /// Tree view-model for a measurement layer. It adds delete and clear-alignment commands and

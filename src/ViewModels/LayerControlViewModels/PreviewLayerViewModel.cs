@@ -2,7 +2,7 @@ using System.Linq;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
-using Maps.Plugins.Data.Adapters;
+using static Maps.Plugins.Data.Adapters;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.ViewModels;

@@ -4,6 +4,7 @@ using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Plugins.ViewModels;
+using Maps.Plugins.Interfaces;
 
 namespace Maps.UI.ViewModels.LayerControlViewModels
 {

@@ -22,7 +22,6 @@ using Maps.Plugins.ViewModels.Messaging;
 using Maps.UI.ViewModels.Dialogs;
 using Maps.UI.ViewModels.Messages;
 using Maps.UI.ViewModels.Utility;
-using Maps.UI.Views.LayerControl.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -30,6 +29,7 @@ using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Windows;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.ViewModels.LayerControlViewModels
 {

@@ -35,6 +35,8 @@ using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Licensing.Interfaces;
 using Maps.Common.TilingMath;
+using EdgeMode = Rendario.Imaging.DisplayClient.EdgeMode;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {

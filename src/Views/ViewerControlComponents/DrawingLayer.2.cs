@@ -18,7 +18,6 @@ using Maps.Common.Various;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Maps.UI.Properties;
-using Maps.UI.Views.ViewerControlComponents.ToolControlComponents;
 using Angle = Rendario.Types.Angle;
 using AngleUnit = Rendario.Types.AngleUnit;
 using Colors = System.Windows.Media.Colors;

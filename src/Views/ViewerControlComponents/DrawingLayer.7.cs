@@ -9,7 +9,6 @@ using Maps.Common.Various;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Maps.UI.Properties;
-using Maps.UI.ViewerControlProxy;
 using Maps.UI.ViewModels;
 using System;
 using System.Collections.Generic;

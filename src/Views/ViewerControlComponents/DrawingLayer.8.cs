@@ -17,7 +17,6 @@ namespace Maps.UI.Views.ViewerControlComponents
     using Maps.Common.Utils;
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Services;
-    using Maps.UI.CustomControls;
     using Maps.UI.ViewModels;
     using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
     using Length = Rendario.Applications.Perseus.Base.Types.Length;

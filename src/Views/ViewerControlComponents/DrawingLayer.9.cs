@@ -29,6 +29,8 @@ using Maps.Common.Types;
 using Maps.Common.Extensions;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
+using Angle = Rendario.Types.Angle;
+using Length = Rendario.Types.Length;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {

@@ -15,13 +15,11 @@ using Maps.Common.Services;
 using Maps.LoggingService;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.ViewModels;
-using Maps.UI.Views.UserControls;
 using Maps.UI.Views.Utilities;
 
 using Maps.Common.Various;
 
 using Maps.Common.Types;
-using Maps.UI.Views.Views.Viewer;
 
 using Point = System.Drawing.Point;
 using Matrix = System.Windows.Media.Matrix;

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Maps.UI.Workflows.Interfaces;
+using ViewModelBase = Maps.UI.ViewModels.ViewModelBase;
 
 namespace Maps.UI.Workflows.ViewModels
 {

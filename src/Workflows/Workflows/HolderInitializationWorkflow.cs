@@ -270,7 +270,7 @@ namespace Maps.UI.Workflows.Workflows
                             caption: "Holder alignment",
                             message: @"Holder initialization was successfull. It is recommended to continue with the holder alignment before you start to work with the project.
 You can also run the alignment later.
-Do you want to start the alignment now?") == Maps.Plugins.Services.Dialogs.MessageDialog.Result.Yes)
+Do you want to start the alignment now?") == Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Yes)
                     {
                         workflowService.StartHolderAlignment();
                     }

@@ -16,6 +16,7 @@ using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
 using ILayerLockService = Maps.Plugins.Interfaces.Services.ILayerLockService;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
 namespace Maps.UI.Workflows.Workflows
 {

@@ -17,6 +17,7 @@ namespace Maps.UI.Workflows.Workflows
     using System.Linq;
     using System.Windows;
     using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 
     /// <summary>
     /// Five-step workflow: select layers, select reference layers, multi-point alignment, drag

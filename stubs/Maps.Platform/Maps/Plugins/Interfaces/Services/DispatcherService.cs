@@ -9,9 +9,9 @@ namespace Maps.Plugins.Interfaces.Services
     {
         private readonly SynchronizationContext context = SynchronizationContext.Current;
 
-        public void Invoke(Action action) => Invoke((Delegate)action);
+        public void Invoke(Action action) => Invoke((System.Delegate)action);
 
-        public void Invoke(Delegate method, params object[] args)
+        public void Invoke(System.Delegate method, params object[] args)
         {
             if (context == null || context == SynchronizationContext.Current)
             {
@@ -30,9 +30,9 @@ namespace Maps.Plugins.Interfaces.Services
             }
         }
 
-        public void BeginInvoke(Action action) => BeginInvoke((Delegate)action);
+        public void BeginInvoke(Action action) => BeginInvoke((System.Delegate)action);
 
-        public void BeginInvoke(Delegate method, params object[] args)
+        public void BeginInvoke(System.Delegate method, params object[] args)
         {
             if (context == null)
             {

@@ -7,10 +7,10 @@ namespace Maps.Plugins.Interfaces.Services
     {
         void Invoke(Action action);
 
-        void Invoke(Delegate method, params object[] args);
+        void Invoke(System.Delegate method, params object[] args);
 
         void BeginInvoke(Action action);
 
-        void BeginInvoke(Delegate method, params object[] args);
+        void BeginInvoke(System.Delegate method, params object[] args);
     }
 }
