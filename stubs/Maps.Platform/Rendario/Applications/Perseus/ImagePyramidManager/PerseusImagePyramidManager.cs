@@ -1,0 +1,177 @@
+// Stand-in for the application core's image pyramid manager: a layer's pyramid lies in the Pyramid folder of the layer's folder in the project (parameters in pyramid.xml, tiles in data); it opens them read-only and describes them. It builds no pyramids itself.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Xml.Linq;
+using Maps.Common.Pyramid;
+using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
+
+namespace Rendario.Applications.Perseus.ImagePyramidManager
+{
+    public class PerseusImagePyramidManager : IImagePyramidManager
+    {
+        private const string ParametersFileName = "pyramid.xml";
+        private const long TileCacheBytes = 64L * 1024 * 1024;
+        private readonly Func<PerseusProject> currentProject;
+        private readonly Dictionary<Guid, ImagePyramid> pyramids = new Dictionary<Guid, ImagePyramid>();
+        private readonly Dictionary<Guid, ImagePyramid.PyramidParameters> parameters = new Dictionary<Guid, ImagePyramid.PyramidParameters>();
+        private readonly List<PerseusTileImageProvider> providers = new List<PerseusTileImageProvider>();
+
+        public PerseusImagePyramidManager(Func<PerseusProject> currentProject)
+        {
+            this.currentProject = currentProject;
+        }
+
+        /// <summary>Raised by no stand-in: stored pyramids do not change.</summary>
+        public event EventHandler<ImageChangedEventArgs> ImageChanged
+        {
+            add { }
+            remove { }
+        }
+
+        /// <summary>Raised by no stand-in: it builds no pyramids.</summary>
+        public event EventHandler<PyramidChangedEventArgs> ImagePyramidAdded
+        {
+            add { }
+            remove { }
+        }
+
+        public event EventHandler ImagePyramidSuccessiveErrors
+        {
+            add { }
+            remove { }
+        }
+
+        /// <summary>A pyramid's folder; channelIndex -1 is the layer's own pyramid, otherwise that channel's.</summary>
+        public static string GetPyramidLocation(PerseusProject project, ILayer layer, int channelIndex)
+        {
+            return Location(project.FileSystemLocation, layer.ProjectFileSystemPath, channelIndex);
+        }
+
+        public static void WritePyramidParameters(string location, ImagePyramid pyramid)
+        {
+            ImagePyramid.PyramidParameters values = pyramid.Parameters;
+            XElement element = new XElement("Pyramid",
+                new XAttribute("Width", values.ImageSize.Width),
+                new XAttribute("Height", values.ImageSize.Height),
+                new XAttribute("TileWidth", values.TileSize.Width),
+                new XAttribute("TileHeight", values.TileSize.Height));
+            if (values.PhysicalSize != null)
+            {
+                element.Add(new XAttribute("PhysicalWidth", values.PhysicalSize.Width.RawValue), new XAttribute("PhysicalHeight", values.PhysicalSize.Height.RawValue));
+            }
+            Directory.CreateDirectory(location);
+            element.Save(Path.Combine(location, ParametersFileName));
+        }
+
+        public ImagePyramid Get(Guid layerGuid)
+        {
+            lock (pyramids)
+            {
+                if (pyramids.TryGetValue(layerGuid, out ImagePyramid open))
+                {
+                    return open;
+                }
+                string location = LocationOf(layerGuid);
+                ImagePyramid.PyramidParameters values = location == null ? null : ReadParameters(location);
+                if (values == null)
+                {
+                    return null;
+                }
+                PerseusTileImageProvider provider = new PerseusTileImageProvider(Path.Combine(location, "data"), values.TileSize, ImagePyramid.DefaultTilePathTemplate, TileCacheBytes, true);
+                providers.Add(provider);
+                ImagePyramid pyramid = new ImagePyramid(values.TileSize, Point.Empty, values.ImageSize, provider) { PhysicalSize = values.PhysicalSize };
+                pyramids[layerGuid] = pyramid;
+                return pyramid;
+            }
+        }
+
+        /// <summary>The stand-in writes no pyramid in the background, so none is locked.</summary>
+        public bool IsLocked(Guid layerGuid)
+        {
+            return false;
+        }
+
+        /// <summary>The layer's recorded parameters, one shared object a layer; null when it has no pyramid.</summary>
+        public ImagePyramid.PyramidParameters GetPyramidParameters(Guid layerGuid)
+        {
+            lock (pyramids)
+            {
+                if (!parameters.TryGetValue(layerGuid, out ImagePyramid.PyramidParameters values))
+                {
+                    string location = LocationOf(layerGuid);
+                    values = location == null ? null : ReadParameters(location);
+                    if (values != null)
+                    {
+                        parameters[layerGuid] = values;
+                    }
+                }
+                return values;
+            }
+        }
+
+        public IImagePyramidAttributes GetPyramidAttributes(Guid layerGuid)
+        {
+            return Get(layerGuid) == null ? null : new PyramidAttributes();
+        }
+
+        public string GetPyramidLocation(ImagePyramidLayer layer)
+        {
+            return Location(currentProject()?.FileSystemLocation, layer.ProjectFileSystemPath, -1);
+        }
+
+        /// <summary>The stand-in queues no pyramid updates, so there is nothing to stop.</summary>
+        public void StopQueuedPyramidUpdates(TileLayer tileLayer)
+        {
+        }
+
+        public void InitializePyramids()
+        {
+            lock (pyramids)
+            {
+                providers.ForEach(provider => provider.Dispose());
+                providers.Clear();
+                pyramids.Clear();
+                parameters.Clear();
+            }
+        }
+
+        private static string Location(string projectFolder, string layerFolder, int channelIndex)
+        {
+            return Path.Combine(projectFolder ?? string.Empty, layerFolder ?? string.Empty, channelIndex < 0 ? "Pyramid" : "Pyramid_" + channelIndex.ToString(CultureInfo.InvariantCulture));
+        }
+
+        private static ImagePyramid.PyramidParameters ReadParameters(string location)
+        {
+            string file = Path.Combine(location, ParametersFileName);
+            if (!File.Exists(file))
+            {
+                return null;
+            }
+            XElement element = XElement.Load(file);
+            ImagePyramid.PyramidParameters values = new ImagePyramid.PyramidParameters
+            {
+                ImageSize = new Size((int)element.Attribute("Width"), (int)element.Attribute("Height")),
+                TileSize = new Size((int)element.Attribute("TileWidth"), (int)element.Attribute("TileHeight")),
+            };
+            if (element.Attribute("PhysicalWidth") != null)
+            {
+                values.PhysicalSize = new SizeLength(new Length((double)element.Attribute("PhysicalWidth")), new Length((double)element.Attribute("PhysicalHeight")));
+                values.PixelSize = new SizeLength(values.PhysicalSize.Width / values.ImageSize.Width, values.PhysicalSize.Height / values.ImageSize.Height);
+            }
+            return values;
+        }
+
+        private string LocationOf(Guid layerGuid)
+        {
+            PerseusProject project = currentProject();
+            ILayer layer = project?.FindLayer(layerGuid);
+            return layer == null ? null : Location(project.FileSystemLocation, layer.ProjectFileSystemPath, -1);
+        }
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for the application core's stitch job of a tile layer into one image: reports its steps and finishes; the image itself is not made.
+using Maps.Common.PerseusBase;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    public class StitchJob : JobBase
+    {
+        public StitchJob(TileLayer tileLayer, int planeIndex, int timeFrame, TileLayerSelection selection, string projectLocation, string targetFilename,
+            bool cropImage, bool blendTiles, bool normalizeBrightness, bool drawScaleBar)
+            : base("Stitch to '" + System.IO.Path.GetFileName(targetFilename) + "'", tileLayer)
+        {
+            TileLayer = tileLayer;
+            PlaneIndex = planeIndex;
+            TimeFrame = timeFrame;
+            Selection = selection;
+            ProjectLocation = projectLocation;
+            TargetFilename = targetFilename;
+            CropImage = cropImage;
+            BlendTiles = blendTiles;
+            NormalizeBrightness = normalizeBrightness;
+            DrawScaleBar = drawScaleBar;
+        }
+
+        public TileLayer TileLayer { get; }
+
+        /// <summary>-1: every plane into one image.</summary>
+        public int PlaneIndex { get; }
+
+        public int TimeFrame { get; }
+
+        public TileLayerSelection Selection { get; }
+
+        public string ProjectLocation { get; }
+
+        public string TargetFilename { get; }
+
+        public bool CropImage { get; }
+
+        public bool BlendTiles { get; }
+
+        public bool NormalizeBrightness { get; }
+
+        public bool DrawScaleBar { get; }
+
+        public bool UseCalculatedPositions { get; set; }
+
+        public bool Flattened { get; set; }
+
+        public bool ImportPyramidToProject { get; set; }
+
+        public ImageFormat ImageFormat { get; set; }
+
+        public bool WaitForRegistration { get; set; }
+
+        public int? TargetImagePixelWidth { get; set; }
+
+        public override void Run(JobContext context)
+        {
+            string[] steps = { "Registering tiles", "Stitching tiles", "Writing image" };
+            RunSteps(context, steps.Length, i => steps[i]);
+        }
+    }
+}

@@ -1,0 +1,194 @@
+// Stand-in for the application core's tile layer service: keeps the tile set templates in memory with the active one and the defaults per holder, copies tile sets, and writes and reads tile grids (.gridx) and templates as XML.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Rendario.Types;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    public class TileLayerService : ITileLayerService
+    {
+        private readonly Func<string> currentMode;
+        private readonly Dictionary<Guid, Guid> holderDefaults = new Dictionary<Guid, Guid>();
+        private TileSetTemplate activeTemplate;
+
+        /// <summary>currentMode gives the connected microscope's mode, which new templates are for.</summary>
+        public TileLayerService(Func<string> currentMode)
+        {
+            this.currentMode = currentMode;
+        }
+
+        public event EventHandler<Rendario.EventArgs<TileSetTemplate>> ActiveTemplateChanged;
+
+        public event EventHandler TemplatesChanged;
+
+        public event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateAdded;
+
+        public event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateRemoved;
+
+        public IList<TileSetTemplate> Templates { get; } = new List<TileSetTemplate>();
+
+        public TileSetTemplate ActiveTemplate
+        {
+            get => activeTemplate;
+            set
+            {
+                if (activeTemplate != value)
+                {
+                    activeTemplate = value;
+                    ActiveTemplateChanged?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(value));
+                }
+            }
+        }
+
+        public void AddTemplate(TileSetTemplate template)
+        {
+            Templates.Add(template);
+            TemplateAdded?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(template));
+            TemplatesChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void RemoveTemplate(TileSetTemplate template)
+        {
+            if (!Templates.Remove(template))
+            {
+                return;
+            }
+            if (ActiveTemplate == template)
+            {
+                ActiveTemplate = null;
+            }
+            TemplateRemoved?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(template));
+            TemplatesChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public IEnumerable<TileSetTemplate> GetTemplatesForLayer(TileLayer tileLayer)
+        {
+            return Templates.Where(template => template.TileLayer.PluginGuid == tileLayer.PluginGuid).ToList();
+        }
+
+        public TileSetTemplate CreateTemplateFromTileLayer(TileLayer tileLayer)
+        {
+            return new TileSetTemplate((TileLayer)tileLayer.Copy(), currentMode());
+        }
+
+        public void CopyTileLayerToTemplate(TileLayer tileLayer, TileSetTemplate template)
+        {
+            int index = Templates.IndexOf(template);
+            if (index < 0)
+            {
+                return;
+            }
+            TileSetTemplate copy = new TileSetTemplate((TileLayer)tileLayer.Copy(), template.Mode)
+            {
+                Guid = template.Guid,
+                DisplayName = template.DisplayName,
+                IsDefault = template.IsDefault,
+                IsFactory = template.IsFactory,
+            };
+            Templates[index] = copy;
+            if (ActiveTemplate == template)
+            {
+                ActiveTemplate = copy;
+            }
+            TemplatesChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public Guid GetDefaultTemplateIdForHolder(Guid holderGuid)
+        {
+            return holderDefaults.TryGetValue(holderGuid, out Guid templateGuid) ? templateGuid : Guid.Empty;
+        }
+
+        public void SetDefaultTemplateForHolder(Guid holderGuid, Guid templateGuid)
+        {
+            holderDefaults[holderGuid] = templateGuid;
+        }
+
+        public TileLayer CopyGrid(TileLayer tileLayer, ILayerGroup targetGroup, string name)
+        {
+            TileLayer copy = (TileLayer)tileLayer.Copy();
+            copy.DisplayName = name;
+            targetGroup.Layers.Add(copy);
+            return copy;
+        }
+
+        public void ExportGrid(TileLayer tileLayer, string filename)
+        {
+            GridToXml(tileLayer).Save(filename);
+        }
+
+        public TileLayer ImportGrid(ILayerGroup targetGroup, string filename)
+        {
+            TileLayer tileLayer = GridFromXml(XElement.Load(filename));
+            targetGroup.Layers.Add(tileLayer);
+            return tileLayer;
+        }
+
+        public void ExportTemplates(string filename, bool overwrite)
+        {
+            if (!overwrite && File.Exists(filename))
+            {
+                throw new IOException($"'{filename}' exists already.");
+            }
+            new XElement("TileSetTemplates", Templates.Where(template => !template.IsFactory).Select(template => new XElement("Template",
+                new XAttribute("Guid", template.Guid),
+                new XAttribute("Name", template.DisplayName ?? string.Empty),
+                new XAttribute("Mode", template.Mode ?? string.Empty),
+                new XAttribute("IsDefault", template.IsDefault),
+                GridToXml(template.TileLayer)))).Save(filename);
+        }
+
+        public void ImportTemplates(string filename)
+        {
+            List<TileSetTemplate> imported;
+            try
+            {
+                imported = XElement.Load(filename).Elements("Template").Select(element => new TileSetTemplate(GridFromXml(element.Element("Grid")), (string)element.Attribute("Mode"))
+                {
+                    Guid = (Guid)element.Attribute("Guid"),
+                    DisplayName = (string)element.Attribute("Name"),
+                    IsDefault = (bool)element.Attribute("IsDefault"),
+                }).ToList();
+            }
+            catch (Exception exception)
+            {
+                throw new TemplateFileLoadFailedException($"'{Path.GetFileName(filename)}' is not a tile set template file.", exception);
+            }
+            foreach (TileSetTemplate template in Templates.Where(template => !template.IsFactory).ToList())
+            {
+                RemoveTemplate(template);
+            }
+            foreach (TileSetTemplate template in imported)
+            {
+                AddTemplate(template);
+            }
+        }
+
+        private static XElement GridToXml(TileLayer tileLayer)
+        {
+            return new XElement("Grid",
+                new XAttribute("Name", tileLayer.DisplayName ?? string.Empty),
+                new XAttribute("Columns", tileLayer.Columns),
+                new XAttribute("Rows", tileLayer.Rows),
+                new XAttribute("TileHfw", tileLayer.TileHfw.RawValue),
+                new XAttribute("ScanWidth", tileLayer.ScanResolution.Width),
+                new XAttribute("ScanHeight", tileLayer.ScanResolution.Height),
+                new XAttribute("OverlapHorizontal", tileLayer.OverlapHorizontal.Value),
+                new XAttribute("OverlapVertical", tileLayer.OverlapVertical.Value));
+        }
+
+        private static TileLayer GridFromXml(XElement element)
+        {
+            return new TileLayer((uint)element.Attribute("Columns"), (uint)element.Attribute("Rows"))
+            {
+                DisplayName = (string)element.Attribute("Name"),
+                TileHfw = new Length((double)element.Attribute("TileHfw")),
+                ScanResolution = new System.Drawing.Size((int)element.Attribute("ScanWidth"), (int)element.Attribute("ScanHeight")),
+                OverlapHorizontal = new Percentage((double)element.Attribute("OverlapHorizontal")),
+                OverlapVertical = new Percentage((double)element.Attribute("OverlapVertical")),
+            };
+        }
+    }
+}
