@@ -18,6 +18,8 @@ namespace Maps.UI.ViewModels
     using Maps.Plugins.Services;
     using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.Buttons;
     using Angle = Rendario.Common.Quantities.Angle;
+    using Position = Rendario.Applications.SAL.Position;
+    using Length = Rendario.Common.Quantities.Length;
 
     /// <summary>
     /// View model for two-point rotational alignment: the user places two points, then either the

@@ -12,6 +12,9 @@ using Rendario.Common.Quantities;
 using Rendario.Types;
 using Maps.Plugins.ViewModels;
 using Position = Rendario.Applications.SAL.Position;
+using Angle = Rendario.Types.Angle;
+using AngleUnit = Rendario.Types.AngleUnit;
+using Length = Rendario.Common.Quantities.Length;
 
 namespace Maps.UI.ViewModels
 {

@@ -12,6 +12,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using Angle = Rendario.Types.Angle;
+using AngleUnit = Rendario.Types.AngleUnit;
+using Length = Rendario.Common.Quantities.Length;
 
 namespace Maps.UI.ViewModels
 {

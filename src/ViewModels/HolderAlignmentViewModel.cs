@@ -1377,7 +1377,7 @@ namespace Maps.UI.ViewModels
         /// <summary>
         /// Begins alignment operation.
         /// </summary>
-        private void BeginAlignMode()
+        internal void BeginAlignMode()
         {
             // The holder layer is write-locked for the length of alignment mode; EndAlignmentMode
             // releases the lock.

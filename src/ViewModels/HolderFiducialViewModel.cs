@@ -14,6 +14,8 @@ using Maps.Common.Utils;
 using Maps.Common.Extensions;
 using Rendario.Types;
 using Rendario.Common.Quantities;
+using AngleUnit = Rendario.Common.Quantities.AngleUnit;
+using Length = Rendario.Types.Length;
 
 namespace Maps.UI.ViewModels
 {

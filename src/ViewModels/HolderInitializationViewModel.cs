@@ -27,6 +27,8 @@ using System.Runtime.CompilerServices;
 using Rendario.Applications.Perseus.HolderManager;
 using Maps.Plugins.DataTypes.WorkflowStatus;
 using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Angle = Rendario.Common.Quantities.Angle;
+using ImageFormat = Rendario.Applications.Perseus.Project.ImageFormat;
 
 namespace Maps.UI.ViewModels
 {

@@ -29,6 +29,7 @@ using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Messaging;
 using Maps.UI.ViewModels.Messages;
 using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace Maps.UI.ViewModels
 {

@@ -3,6 +3,7 @@ namespace Maps.UI.ViewModels
     using System.Collections.Generic;
     using Rendario.Applications.Perseus.Interfaces;
     using Maps.Plugins.Interfaces.Services;
+    using Maps.UI.ApplicationStates;
 
     /// <summary>
     /// Two-step sequence, a pre-alignment state followed by the alignment state, started by a

@@ -283,6 +283,16 @@ namespace Maps.UI.ViewModels
             derotatedPosition = new Rendario.Applications.SAL.Position { X = x, Y = y, R = r };
         }
 
+        /// <summary>
+        /// Parse a point from the standard Perseus command parameter "x;y" (as in
+        /// ParsePositionFromParameter, without the rotation).
+        /// </summary>
+        protected static Rendario.Types.PointD ParseCommandParameter(string cmd)
+        {
+            string[] values = cmd.Split(';');
+            return new Rendario.Types.PointD(double.Parse(values[0]), double.Parse(values[1]));
+        }
+
         #endregion
 
         #region Events
@@ -544,6 +554,12 @@ namespace Maps.UI.ViewModels
         {
             HideRangeEdit?.Invoke(this, EventArgs.Empty);
         }
+
+        #endregion
+
+        #region ShowHolderAlignment
+
+        public static event EventHandler ShowHolderAlignment;
 
         #endregion
 

@@ -44,5 +44,9 @@ namespace Maps.UI.ViewModels
         SelectPoint,
 
         Line,
+
+        None,
+
+        FocalReferencePlane,
     }
 }

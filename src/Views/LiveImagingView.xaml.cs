@@ -7,6 +7,7 @@ using System.Windows.Media;
 namespace Maps.UI.Views
 {
     using Maps.Plugins.ViewModels;
+    using System.Windows.Data;
 
     public partial class LiveImagingView : UserControl
     {

@@ -45,6 +45,7 @@ using Angle = Rendario.Types.Angle;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Label = System.Windows.Controls.Label;
 
 namespace Maps.UI.Views
 {

@@ -37,6 +37,7 @@ using Maps.Licensing.Interfaces;
 using Maps.Common.TilingMath;
 using EdgeMode = Rendario.Imaging.DisplayClient.EdgeMode;
 using Position = Rendario.Applications.SAL.Position;
+using AngleUnit = Rendario.Types.AngleUnit;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {

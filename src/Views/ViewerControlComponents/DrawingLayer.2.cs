@@ -30,6 +30,7 @@ using Length = Rendario.Types.Length;
 using LinearUnit = Rendario.Types.LinearUnit;
 using Position = Rendario.Applications.SAL.Position;
 using SystemFonts = System.Drawing.SystemFonts;
+using Log = Maps.UI.Properties.Log;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Project.VectorGraphics;
 using Rendario.Imaging.DisplayClient;
-using static Maps.UI.Views.AnnotationsPropertiesView;
 using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common.Various;
 using Maps.Common.Pyramid;

@@ -28,6 +28,8 @@ using System.Windows;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
 using SystemFonts = System.Drawing.SystemFonts;
+using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
+using Length = Rendario.Types.Length;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {

@@ -21,6 +21,8 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Types;
 
 using Point = System.Windows.Point;
+using Angle = Rendario.Types.Angle;
+using Length = Rendario.Types.Length;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {
@@ -745,7 +747,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             float dotSize = 4;
             // Nothing is drawn when the tile's first edge is shorter than 20 px (twice
             // menuDiameter).
-            if (this.DistanceBetween(new System.Windows.Point(tileViewRect[0].X, tileViewRect[0].Y), new System.Windows.Point(tileViewRect[1].X, tileViewRect[1].Y)) < menuDiameter * 2)
+            if (DistanceBetween(new System.Windows.Point(tileViewRect[0].X, tileViewRect[0].Y), new System.Windows.Point(tileViewRect[1].X, tileViewRect[1].Y)) < menuDiameter * 2)
             {
                 return;
             }

@@ -20,6 +20,9 @@ using System.Linq;
 using System.Numerics;
 using Color32 = System.Drawing.Color;
 using Length = Rendario.Types.Length;
+using Angle = Rendario.Types.Angle;
+using Position = Rendario.Applications.SAL.Position;
+using Log = Maps.UI.Properties.Log;
 
 namespace Maps.UI.Views.ViewerControlComponents
 {
@@ -133,7 +136,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             var isContainer = false;
             if (allPointsAreSame)
             {
-                isContainer = Utilities.ArePolygonsIntersecting(rect, points);
+                isContainer = Pyramid.Utilities.ArePolygonsIntersecting(rect, points);
             }
             else
             {

@@ -18,6 +18,7 @@ namespace Maps.UI.Workflows.Workflows
     using System.Windows;
     using ILayer = Rendario.Applications.Perseus.Project.ILayer;
     using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+    using Log = Maps.UI.Properties.Log;
 
     /// <summary>
     /// Five-step workflow: select layers, select reference layers, multi-point alignment, drag
