@@ -81,7 +81,7 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        protected void ReapplyAlignmentToLayer(IVisibleLayer layer, IList<PointMapping> points, string description)
+        protected void ReapplyAlignmentToLayer(IVisibleLayer layer, IList<PointMapping> points, string description = null)
         {
             try
             {

@@ -15,6 +15,7 @@ using System.Windows.Media;
 using Angle = Rendario.Types.Angle;
 using AngleUnit = Rendario.Types.AngleUnit;
 using Length = Rendario.Common.Quantities.Length;
+using Maps.Plugins.ViewModels;
 
 namespace Maps.UI.ViewModels
 {

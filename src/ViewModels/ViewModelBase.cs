@@ -287,7 +287,7 @@ namespace Maps.UI.ViewModels
         /// Parse a point from the standard Perseus command parameter "x;y" (as in
         /// ParsePositionFromParameter, without the rotation).
         /// </summary>
-        protected static Rendario.Types.PointD ParseCommandParameter(string cmd)
+        protected Rendario.Types.PointD ParseCommandParameter(string cmd)
         {
             string[] values = cmd.Split(';');
             return new Rendario.Types.PointD(double.Parse(values[0]), double.Parse(values[1]));

@@ -265,10 +265,10 @@ namespace Maps.UI.Views.ViewerControlComponents
                     alignmentWorkflow.CanDragLayer(ActiveLayer.Guid))
                 {
                     drag = DragHandler.GetDragHandlerAtPoint(
-                        layer: ActiveLayer,
-                        guiLayer: this,
-                        p: point,
-                        xf: viewportTransform);
+                        dragLayer: ActiveLayer,
+                        draggingLayer: this,
+                        point: point,
+                        viewportTransform: viewportTransform);
                     
                     // A null handler means the press missed the layer, so the caller reports the
                     // event as not taken.

@@ -41,7 +41,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             gfx.SmoothingMode = SmoothingMode.AntiAlias;
             FovRectangle layerBounds = layer.GetVisibleBounds();
             double layerRotation =
-                ((Angle) (viewportTransform.TransformForLayer(layer, flipY: true)).GetAngle())
+                ((Angle) (viewportTransform.TransformForLayer(layer)).GetAngle())
                 .GetValue(AngleUnit.Degrees);
             Point[] mapLayerPoints = viewportTransform
                 .LayerToView(layer, layerBounds).ToArray();
@@ -125,7 +125,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             double layerRotation =
                 ((Angle)
                     (viewportTransform
-                        .TransformForLayer((IVisibleLayer)selectedLayer, flipY: true))
+                        .TransformForLayer((IVisibleLayer)selectedLayer))
                         .GetAngle())
                     .GetValue(AngleUnit.Degrees);
             Point[] mapLayerPoints = viewportTransform
@@ -297,7 +297,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 double angle =
                     ((Angle)
                         (viewportTransform
-                            .TransformForLayer(layer, flipY: true))
+                            .TransformForLayer(layer))
                             .GetAngle())
                         .GetValue(AngleUnit.Degrees);
 

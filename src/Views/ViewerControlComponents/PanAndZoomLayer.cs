@@ -942,7 +942,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             Pan(currentValues, targetValues);
         }
 
-        public void SetPositionAndScale(double? x, double? y, double? scale, double? angle)
+        public void SetPositionAndScale(double? x = null, double? y = null, double? scale = null, double? angle = null)
         {
             if (!scale.HasValue) // default if not set by optional argument. implicit zoom
                 scale = CurrentZoom;

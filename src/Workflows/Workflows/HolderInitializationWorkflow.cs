@@ -260,7 +260,7 @@ namespace Maps.UI.Workflows.Workflows
                     {
                         // Quick alignment and the full-alignment prompt can both run when both
                         // flags are set; the quick one always comes first.
-                        HolderAlignmentViewModel.QuickAlignToHolder(stagePointIndex: 3, pluginGuid: PluginGuid);
+                        HolderAlignmentViewModel.QuickAlignToHolder(pointCount: 3, oldPlatform: null, newPlatform: PluginGuid);
                     }
                     // The user is asked only when the alignment workflow could really start; a
                     // reason for not starting is dropped silently.

@@ -11,7 +11,7 @@ namespace Maps.LoggingService
 
         public void LogInfo(string message, Originator originator) => Write("INFO", message, originator, null);
 
-        public void LogWarning(string message, Originator originator, Exception exception = null) => Write("WARNING", message, originator, exception);
+        public void LogWarning(string message, Originator originator = Originator.UI, Exception exception = null) => Write("WARNING", message, originator, exception);
 
         public void LogError(string message, Originator originator, Exception exception = null) => Write("ERROR", message, originator, exception);
 

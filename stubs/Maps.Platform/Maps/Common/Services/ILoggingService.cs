@@ -9,7 +9,7 @@ namespace Maps.Common.Services
 
         void LogInfo(string message, Originator originator);
 
-        void LogWarning(string message, Originator originator, Exception exception = null);
+        void LogWarning(string message, Originator originator = Originator.UI, Exception exception = null);
 
         void LogError(string message, Originator originator, Exception exception = null);
     }
