@@ -40,6 +40,8 @@ namespace Rendario.Types
 
         public Rendario.Applications.Perseus.Base.Types.Angle ToBaseType() => Rendario.Applications.Perseus.Base.Types.Angle.FromRadians(RawValue);
 
+        public Rendario.Applications.Perseus.Project.AngleValue ToPluginType() => new Rendario.Applications.Perseus.Project.AngleValue(RawValue);
+
         public Rendario.Common.Quantities.Angle ToQuantity() => new Rendario.Common.Quantities.Angle(RawValue);
 
         public override string ToString() => GetValue(AngleUnit.Degrees).ToString(CultureInfo.InvariantCulture) + "°";

@@ -1,5 +1,4 @@
 // Stand-in for the application core's length, kept in meters.
-using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -29,24 +28,31 @@ namespace Rendario.Types
 
         public override double GetValue(LinearUnit unit) => RawValue * Factor(unit);
 
-        /// <summary>Reads a text such as "12.5 um" or "3mm"; a number without unit is in meters.</summary>
-        public static Length ParseForValueAndUnit(string text)
+        /// <summary>Reads a text such as "12.5 um" or "3mm" (a number without unit is in meters); false if it is not a length.</summary>
+        public static bool ParseForValueAndUnit(string text, out double value, out LinearUnit unit)
         {
+            value = 0;
+            unit = LinearUnit.Meters;
             Match match = Regex.Match(text ?? string.Empty, @"^\s*([-+]?[0-9]*\.?[0-9]+(?:[eE][-+]?[0-9]+)?)\s*([a-zA-Zµ]*)\s*$");
-            if (!match.Success)
+            if (!match.Success || !TryUnitOf(match.Groups[2].Value, out unit))
             {
-                throw new FormatException($"'{text}' is not a length.");
+                return false;
             }
-            double value = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-            switch (match.Groups[2].Value)
+            value = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+            return true;
+        }
+
+        private static bool TryUnitOf(string symbol, out LinearUnit unit)
+        {
+            switch (symbol)
             {
                 case "":
-                case "m": return new Length(value);
-                case "mm": return new Length(value, LinearUnit.Millimeters);
+                case "m": unit = LinearUnit.Meters; return true;
+                case "mm": unit = LinearUnit.Millimeters; return true;
                 case "um":
-                case "µm": return new Length(value, LinearUnit.Micrometers);
-                case "nm": return new Length(value, LinearUnit.Nanometers);
-                default: throw new FormatException($"'{match.Groups[2].Value}' is not a length unit.");
+                case "µm": unit = LinearUnit.Micrometers; return true;
+                case "nm": unit = LinearUnit.Nanometers; return true;
+                default: unit = LinearUnit.Meters; return false;
             }
         }
 
@@ -75,7 +81,13 @@ namespace Rendario.Types
 
         public static double operator /(Length a, Length b) => a.RawValue / b.RawValue;
 
+        public static bool operator <(Length a, double meters) => a.RawValue < meters;
+
+        public static bool operator >(Length a, double meters) => a.RawValue > meters;
+
         public Rendario.Applications.Perseus.Base.Types.Length ToBaseType() => Rendario.Applications.Perseus.Base.Types.Length.FromMeters(RawValue);
+
+        public Maps.Plugins.DataTypes.LengthValue ToPluginType() => new Maps.Plugins.DataTypes.LengthValue(RawValue);
 
         public Rendario.Common.Quantities.Length ToQuantity() => new Rendario.Common.Quantities.Length(RawValue);
 

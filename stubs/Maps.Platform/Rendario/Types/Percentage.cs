@@ -3,11 +3,24 @@ namespace Rendario.Types
 {
     public struct Percentage
     {
-        public Percentage(double value)
+        public Percentage(double rawValue)
         {
-            Value = value;
+            RawValue = rawValue;
         }
 
-        public double Value { get; }
+        /// <summary>The percentage, 50 for half.</summary>
+        public double RawValue { get; }
+
+        public static bool operator ==(Percentage a, Percentage b) => a.RawValue == b.RawValue;
+
+        public static bool operator !=(Percentage a, Percentage b) => a.RawValue != b.RawValue;
+
+        public static bool operator <(Percentage a, Percentage b) => a.RawValue < b.RawValue;
+
+        public static bool operator >(Percentage a, Percentage b) => a.RawValue > b.RawValue;
+
+        public override bool Equals(object obj) => obj is Percentage other && other.RawValue == RawValue;
+
+        public override int GetHashCode() => RawValue.GetHashCode();
     }
 }

@@ -5,6 +5,11 @@ namespace Rendario.Types
     {
         public static readonly PointLength Empty = new PointLength(Length.Zero, Length.Zero);
 
+        public PointLength()
+            : this(Length.Zero, Length.Zero)
+        {
+        }
+
         public PointLength(Length x, Length y)
         {
             X = x;
@@ -19,5 +24,18 @@ namespace Rendario.Types
         public Length X { get; set; }
 
         public Length Y { get; set; }
+
+        /// <summary>A point given in meters.</summary>
+        public static explicit operator PointLength(System.Windows.Point point) => new PointLength(point.X, point.Y, LinearUnit.Meters);
+
+        public static PointLength operator +(PointLength a, PointLength b) => new PointLength(a.X + b.X, a.Y + b.Y);
+
+        public static PointLength operator -(PointLength a, PointLength b) => new PointLength(a.X - b.X, a.Y - b.Y);
+
+        /// <summary>The stage position of this point, its other axes unknown.</summary>
+        public Rendario.Applications.Perseus.Base.Types.Position ToBaseType()
+        {
+            return new Rendario.Applications.Perseus.Base.Types.Position(X.ToBaseType(), Y.ToBaseType());
+        }
     }
 }

@@ -18,5 +18,9 @@ namespace Rendario.Types
         public double Width { get; set; }
 
         public double Height { get; set; }
+
+        public double Left => X;
+
+        public double Top => Y;
     }
 }

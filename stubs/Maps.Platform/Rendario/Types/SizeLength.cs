@@ -3,6 +3,11 @@ namespace Rendario.Types
 {
     public class SizeLength
     {
+        public SizeLength()
+            : this(Length.Zero, Length.Zero)
+        {
+        }
+
         public SizeLength(Length width, Length height)
         {
             Width = width;

@@ -21,6 +21,10 @@ namespace Rendario.Common.Quantities
 
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Value - b.Value);
 
+        public static Angle operator -(Angle a) => new Angle(-a.Value);
+
+        public Rendario.Applications.Perseus.Project.AngleValue ToPluginType() => new Rendario.Applications.Perseus.Project.AngleValue(Value);
+
         public Rendario.Applications.Perseus.Base.Types.Angle ToBaseType() => Rendario.Applications.Perseus.Base.Types.Angle.FromRadians(Value);
 
         public Rendario.Types.Angle ToFeiType() => new Rendario.Types.Angle(Value, Rendario.Types.AngleUnit.Radians);

@@ -16,9 +16,16 @@ namespace Rendario.Common.Quantities
         {
         }
 
+        /// <summary>The value in meters.</summary>
+        public double GetValue() => Value;
+
         public static Length operator +(Length a, Length b) => new Length(a.Value + b.Value);
 
         public static Length operator -(Length a, Length b) => new Length(a.Value - b.Value);
+
+        public static Length operator *(Length a, double b) => new Length(a.Value * b);
+
+        public Maps.Plugins.DataTypes.LengthValue ToPluginType() => new Maps.Plugins.DataTypes.LengthValue(Value);
 
         public Rendario.Applications.Perseus.Base.Types.Length ToBaseType() => Rendario.Applications.Perseus.Base.Types.Length.FromMeters(Value);
 

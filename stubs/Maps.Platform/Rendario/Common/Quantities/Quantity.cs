@@ -10,7 +10,7 @@ namespace Rendario.Common.Quantities
 
         public double Value { get; }
 
-        public static explicit operator double(Quantity quantity)
+        public static implicit operator double(Quantity quantity)
         {
             return quantity.Value;
         }

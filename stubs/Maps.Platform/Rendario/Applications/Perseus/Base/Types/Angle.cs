@@ -39,6 +39,8 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public Rendario.Types.Angle ToFeiType() => new Rendario.Types.Angle(Radians);
 
+        public Rendario.Applications.Perseus.Project.AngleValue ToPluginType() => new Rendario.Applications.Perseus.Project.AngleValue(Radians);
+
         public Rendario.Common.Quantities.Angle ToQuantity() => new Rendario.Common.Quantities.Angle(Radians);
 
         public override string ToString() => Degrees.ToString(CultureInfo.InvariantCulture) + "°";

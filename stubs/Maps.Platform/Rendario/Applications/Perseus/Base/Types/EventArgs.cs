@@ -3,11 +3,11 @@ namespace Rendario.Applications.Perseus.Base.Types
 {
     public class EventArgs<T> : System.EventArgs
     {
-        public EventArgs(T value)
+        public EventArgs(T data)
         {
-            Value = value;
+            Data = data;
         }
 
-        public T Value { get; }
+        public T Data { get; }
     }
 }

@@ -13,6 +13,8 @@ namespace Rendario.Applications.Perseus.Base.Types
             Nanometers
         }
 
+        public static readonly Length Empty = default(Length);
+
         public Length(double value, LengthUnit unit)
         {
             Meters = value / Factor(unit);
@@ -64,6 +66,8 @@ namespace Rendario.Applications.Perseus.Base.Types
         public Rendario.Types.Length ToRendarioType() => new Rendario.Types.Length(Meters);
 
         public Rendario.Types.Length ToFeiType() => new Rendario.Types.Length(Meters);
+
+        public Maps.Plugins.DataTypes.LengthValue ToPluginType() => new Maps.Plugins.DataTypes.LengthValue(Meters);
 
         public Rendario.Common.Quantities.Length ToQuantity() => new Rendario.Common.Quantities.Length(Meters);
 

@@ -13,6 +13,11 @@ namespace Rendario.Applications.Perseus.Base.Types
             Y = y;
         }
 
+        public Position(Length? stageX, Length? stageY, Length? stageZ, Angle? stageR)
+            : this(stageX, stageY, stageZ, stageR, null, null)
+        {
+        }
+
         public Position(Length? x, Length? y, Length? z, Angle? r, Angle? t, Angle? s)
         {
             X = x;

@@ -1,0 +1,10 @@
+// Stand-in for the display client's mask shapes of a tile set.
+namespace Rendario.Imaging.DisplayClient
+{
+    public enum MaskShape
+    {
+        Rectangle,
+        Ellipse,
+        Grid
+    }
+}
