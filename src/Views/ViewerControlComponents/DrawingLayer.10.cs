@@ -78,7 +78,30 @@ namespace Maps.UI.Views.ViewerControlComponents
 
             DrawLine = 13,
 
-            LineSelect = 14
+            LineSelect = 14,
+            DrawingCreateTiles = 15,
+            DrawingCreateEllipseTiles = 16,
+            AreaSelect = 17,
+            MoveImage = 18
+        }
+
+        /// <summary>
+        /// The functions the viewer binds to mouse buttons, by the tool they serve.
+        /// </summary>
+        public enum MouseFunctions
+        {
+            Ruler = Functions.DrawRuler,
+            AngleMeasurement = Functions.AngleMeasure,
+            AddTileSet = Functions.DrawingCreateTiles,
+            AddStampTileSet = Functions.StampTiles,
+            AddAOI = Functions.CreateAnnotation,
+            LineSelect = Functions.LineSelect,
+            Line = Functions.DrawLine,
+            AreaSelect = Functions.AreaSelect,
+            FreeHandSelect = Functions.FreeHandAreaDraw,
+            FreeHandSelectPath = Functions.FreeHandDraw,
+            AddCircularTileSet = Functions.DrawingCreateEllipseTiles,
+            SelectPoint = Functions.SelectPoint
         }
 
         internal enum InvalidatedContent
