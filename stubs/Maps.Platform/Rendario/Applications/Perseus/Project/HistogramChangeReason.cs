@@ -1,0 +1,8 @@
+// Stand-in for the application core's reasons a histogram calculation reports a change.
+namespace Rendario.Applications.Perseus.Project
+{
+    public enum HistogramChangeReason
+    {
+        ModelBlockReadComplete
+    }
+}
