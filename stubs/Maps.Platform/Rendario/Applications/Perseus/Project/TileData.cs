@@ -59,7 +59,7 @@ namespace Rendario.Applications.Perseus.Project
             return imageFilenames.TryGetValue((channel, plane, timeFrame), out string filename) ? filename : null;
         }
 
-        /// <summary>Records an image file; a tile with an image counts as acquired.</summary>
+        /// <summary>Records an image file (null removes it); a tile with an image counts as acquired.</summary>
         public void SetImageFilename(int channel, int plane, int timeFrame, string filename)
         {
             string oldFilename = GetImageFilename(channel, plane, timeFrame);
@@ -70,6 +70,7 @@ namespace Rendario.Applications.Perseus.Project
             if (filename == null)
             {
                 imageFilenames.Remove((channel, plane, timeFrame));
+                Acquired = imageFilenames.Count > 0;
             }
             else
             {

@@ -38,7 +38,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public Guid Guid { get; protected set; }
+        public Guid Guid { get; set; }
 
         public Guid PluginGuid { get; set; }
 
@@ -91,10 +91,15 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>The layer's folder, relative to the project folder; by default named after its Guid.</summary>
         public string ProjectFileSystemPath { get; set; }
 
+        /// <summary>Where the layer is; setting it always notifies, as callers change the returned position in place.</summary>
         public Position StagePosition
         {
             get => stagePosition;
-            set => Set(ref stagePosition, value);
+            set
+            {
+                stagePosition = value;
+                OnPropertyChanged();
+            }
         }
 
         public Angle LayerRotation
