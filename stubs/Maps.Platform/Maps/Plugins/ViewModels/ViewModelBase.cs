@@ -35,12 +35,6 @@ namespace Maps.Plugins.ViewModels
             return true;
         }
 
-        /// <summary>Reads a point given as "x,y" (invariant culture).</summary>
-        protected System.Windows.Point ParseCommandParameter(string parameter)
-        {
-            return System.Windows.Point.Parse(parameter);
-        }
-
         public void Dispose()
         {
             if (!IsDisposed)
