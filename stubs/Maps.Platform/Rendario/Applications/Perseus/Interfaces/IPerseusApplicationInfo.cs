@@ -1,0 +1,15 @@
+// Stand-in for the application core's facts about the running application.
+namespace Rendario.Applications.Perseus.Interfaces
+{
+    public interface IPerseusApplicationInfo
+    {
+        /// <summary>True when the program runs as the offline viewer, without a microscope.</summary>
+        bool IsOfflineViewer { get; }
+
+        /// <summary>The name of the microscope platform, "Offline" without one.</summary>
+        string CurrentPlatform { get; }
+
+        /// <summary>The application version as text.</summary>
+        string Version { get; }
+    }
+}

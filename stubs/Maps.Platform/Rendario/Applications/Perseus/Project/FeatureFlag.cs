@@ -1,0 +1,8 @@
+// Stand-in for the application core's feature flags.
+namespace Rendario.Applications.Perseus.Project
+{
+    public enum FeatureFlag
+    {
+        IsMeasureLineEnabled
+    }
+}

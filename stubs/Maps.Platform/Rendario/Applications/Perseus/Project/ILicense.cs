@@ -1,0 +1,8 @@
+// Stand-in for the application core's licence option.
+namespace Rendario.Applications.Perseus.Project
+{
+    public interface ILicense
+    {
+        bool IsActivated { get; }
+    }
+}

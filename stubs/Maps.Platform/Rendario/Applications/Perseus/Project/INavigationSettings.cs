@@ -1,0 +1,10 @@
+// Stand-in for the application core's navigation camera settings: the alignment of the navigation image.
+using System.Collections.Generic;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    public interface INavigationSettings
+    {
+        List<TransformData> NavigationImageAlignment { get; set; }
+    }
+}
