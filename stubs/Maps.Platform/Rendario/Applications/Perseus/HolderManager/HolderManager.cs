@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rendario.Applications.Perseus.HolderManager
 {
-    public class HolderManager : IHolderManager, IHolderManagerService
+    public class HolderManager : IHolderManager, IHolderManagerService, IHolderDefinitonManager
     {
         private readonly List<HolderDefinition> holders = new List<HolderDefinition>();
 

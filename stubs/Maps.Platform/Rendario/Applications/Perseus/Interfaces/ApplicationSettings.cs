@@ -53,11 +53,21 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         public ObservableCollection<ProjectInfo> Projects { get; } = new ObservableCollection<ProjectInfo>();
 
+        /// <summary>The chosen project data folder (made when chosen), empty until one is chosen.</summary>
         public string ProjectDataFolder
         {
-            get { return GetText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Maps Projects")); }
-            set { SetText(value); }
+            get { return GetText(string.Empty); }
+            set
+            {
+                if (!string.IsNullOrEmpty(value))
+                {
+                    Directory.CreateDirectory(value);
+                }
+                SetText(value);
+            }
         }
+
+        public string DefaultProjectDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Maps Projects");
 
         public string ProjectDataFilename => GetText("Project.xml");
 
@@ -65,7 +75,7 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         public string DefaultImportProjectFolder
         {
-            get { return GetText(ProjectDataFolder); }
+            get { return GetText(DefaultProjectDataFolder); }
             set { SetText(value); }
         }
 
@@ -99,6 +109,30 @@ namespace Rendario.Applications.Perseus.Interfaces
         {
             get { return Point.Parse(GetText("0,0")); }
             set { SetText(value.ToString(CultureInfo.InvariantCulture)); }
+        }
+
+        public bool UseTransparencyCenterTile
+        {
+            get { return GetBool(false); }
+            set { SetBool(value); }
+        }
+
+        public bool UseTransparencyNeighborTiles
+        {
+            get { return GetBool(false); }
+            set { SetBool(value); }
+        }
+
+        public string CenterTileSelectedColor
+        {
+            get { return GetText(string.Empty); }
+            set { SetText(value); }
+        }
+
+        public string NeighborTilesSelectedColor
+        {
+            get { return GetText(string.Empty); }
+            set { SetText(value); }
         }
 
         public string FontFamily
@@ -136,6 +170,9 @@ namespace Rendario.Applications.Perseus.Interfaces
             get { return GetBool(false); }
             set { SetBool(value); }
         }
+
+        /// <summary>The stitching profiles to choose from (kept in memory only, filled by the stitching part of the core).</summary>
+        public List<StitchingProfile> StitchingProfiles { get; } = new List<StitchingProfile>();
 
         /// <summary>Kept in memory only.</summary>
         public StitchingProfile StitchingPreset { get; set; }

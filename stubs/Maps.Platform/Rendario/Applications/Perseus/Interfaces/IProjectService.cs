@@ -53,7 +53,7 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         void CopyProjectToAnotherLocation(string sourceFolder, string targetFolder);
 
-        /// <summary>Deletes the projects' folders and removes them from the history; the current project is kept.</summary>
+        /// <summary>Deletes the projects' folders and removes them from the history; open (locked) projects are kept.</summary>
         void DeleteProjectsInBackground(IEnumerable<ProjectInfo> projects);
 
         void DeleteFromProjectHistory(Guid projectGuid);

@@ -9,6 +9,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         /// <summary>The folder new projects are created in by default.</summary>
         string ProjectDataFolder { get; set; }
 
+        /// <summary>The folder proposed when no project data folder is chosen.</summary>
+        string DefaultProjectDataFolder { get; }
+
         /// <summary>The name of the project file inside a project folder.</summary>
         string ProjectDataFilename { get; }
 

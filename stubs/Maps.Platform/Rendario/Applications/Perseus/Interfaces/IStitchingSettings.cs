@@ -1,4 +1,5 @@
 // Stand-in for the application core's default stitching settings.
+using System.Collections.Generic;
 using Rendario.Stitching.Types;
 
 namespace Rendario.Applications.Perseus.Interfaces
@@ -8,6 +9,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         bool Autostitch { get; set; }
 
         bool Autoalign { get; set; }
+
+        List<StitchingProfile> StitchingProfiles { get; }
 
         StitchingProfile StitchingPreset { get; set; }
 

@@ -156,7 +156,7 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         public void DeleteProjectsInBackground(IEnumerable<ProjectInfo> projects)
         {
-            var toDelete = projects.Where(p => p.Guid != CurrentProject?.Guid).ToList();
+            var toDelete = projects.Where(p => p.Guid != CurrentProject?.Guid && !File.Exists(ProjectFile(p.FileSystemLocation) + ".lock")).ToList();
             Task.Run(() =>
             {
                 foreach (var project in toDelete)

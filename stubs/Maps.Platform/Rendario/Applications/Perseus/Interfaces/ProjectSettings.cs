@@ -22,6 +22,8 @@ namespace Rendario.Applications.Perseus.Interfaces
             set { settings.ProjectDataFolder = value; }
         }
 
+        public string DefaultProjectDataFolder => settings.DefaultProjectDataFolder;
+
         public string ProjectDataFilename => settings.ProjectDataFilename;
 
         public string ProjectLaunchFilename => settings.ProjectLaunchFilename;

@@ -106,7 +106,7 @@ namespace Rendario.Applications.Perseus.Project
                 Permissions = Permissions,
                 HiddenInTreeview = HiddenInTreeview
             };
-            foreach (var group in Layers.OfType<LayerGroup>())
+            foreach (var group in Layers.Where(l => l.GetType() == typeof(LayerGroup)).Cast<LayerGroup>())
             {
                 copy.Layers.Add(group.Copy(includeTileLayers, newGuid));
             }

@@ -24,7 +24,6 @@ namespace Rendario.Applications.Perseus.Project
         private string displayName;
         private string description;
         private ILayer currentLayer;
-        private HolderLayer holder;
         private HolderDefinition holderDefinition;
 
         public PerseusProject(Guid guid, string displayName, Version version)
@@ -68,10 +67,25 @@ namespace Rendario.Applications.Perseus.Project
             set { Set(ref currentLayer, value); }
         }
 
+        /// <summary>The holder layer: the project's layer group that is a holder, if any.</summary>
         public HolderLayer Holder
         {
-            get { return holder; }
-            set { Set(ref holder, value); }
+            get { return LayerGroups.OfType<HolderLayer>().FirstOrDefault(); }
+            set
+            {
+                if (value != Holder)
+                {
+                    foreach (var old in LayerGroups.OfType<HolderLayer>().ToList())
+                    {
+                        LayerGroups.Remove(old);
+                    }
+                    if (value != null)
+                    {
+                        LayerGroups.Add(value);
+                    }
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Holder)));
+                }
+            }
         }
 
         public HolderDefinition HolderDefinition
@@ -227,7 +241,7 @@ namespace Rendario.Applications.Perseus.Project
 
         private static XElement LayerToXml(ILayer layer)
         {
-            var element = new XElement(layer is LayerGroup ? "LayerGroup" : "Layer",
+            var element = new XElement(layer.GetType() == typeof(LayerGroup) ? "LayerGroup" : "Layer",
                 new XAttribute("Guid", layer.Guid),
                 new XAttribute("Name", layer.DisplayName ?? string.Empty),
                 new XAttribute("Kind", layer.GetType().Name),
