@@ -130,9 +130,9 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         /// <summary>Width of the whole grid: one tile plus a step (tile minus overlap) per further column.</summary>
-        public override Length TotalHfw => TileHfw * (1 + (Columns - 1) * (1 - OverlapHorizontal.Value / 100));
+        public override Length TotalHfw => TileHfw * (1 + (Columns - 1) * (1 - OverlapHorizontal.RawValue / 100));
 
-        public override Length TotalVfw => TileVfw * (1 + (Rows - 1) * (1 - OverlapVertical.Value / 100));
+        public override Length TotalVfw => TileVfw * (1 + (Rows - 1) * (1 - OverlapVertical.RawValue / 100));
 
         public int Planes
         {
@@ -450,8 +450,8 @@ namespace Rendario.Applications.Perseus.Project
             if (newOrigin == null)
             {
                 // The centre moves half the added size towards the side that grew, in the layer's rotated frame.
-                double dx = addedColumns * TileHfw.Meters * (1 - OverlapHorizontal.Value / 100) / 2 * (left ? -1 : 1);
-                double dy = addedRows * TileVfw.Meters * (1 - OverlapVertical.Value / 100) / 2 * (up ? 1 : -1);
+                double dx = addedColumns * TileHfw.Meters * (1 - OverlapHorizontal.RawValue / 100) / 2 * (left ? -1 : 1);
+                double dy = addedRows * TileVfw.Meters * (1 - OverlapVertical.RawValue / 100) / 2 * (up ? 1 : -1);
                 double angle = LayerRotation.Radians;
                 double x = (Origin.X?.Value ?? 0) + dx * Math.Cos(angle) - dy * Math.Sin(angle);
                 double y = (Origin.Y?.Value ?? 0) + dx * Math.Sin(angle) + dy * Math.Cos(angle);

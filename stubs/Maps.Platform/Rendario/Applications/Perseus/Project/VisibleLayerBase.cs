@@ -139,6 +139,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public int DragPointRadius { get; set; }
 
+        public List<DragHandlerPoint> DragPoints { get; } = new List<DragHandlerPoint>();
+
         public EventHandler DragStarted { get; set; }
 
         public EventHandler<LayerDraggingEventArgs> Dragging { get; set; }

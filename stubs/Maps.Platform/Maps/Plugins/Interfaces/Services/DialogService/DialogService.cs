@@ -119,7 +119,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
             using (var dialog = new FolderBrowserDialog { RootFolder = rootFolder, SelectedPath = initialPath, Description = description, ShowNewFolderButton = showNewFolderButton })
             {
                 bool ok = dialog.ShowDialog() == DialogResult.OK;
-                return new DirectoryPromptResults { Result = ok ? Result.OK : Result.Cancel, SelectedPath = ok ? dialog.SelectedPath : initialPath };
+                return new DirectoryPromptResults(ok ? Result.OK : Result.Cancel, ok ? dialog.SelectedPath : initialPath);
             }
         }
 
@@ -138,7 +138,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
             using (var dialog = new OpenFileDialog { Title = title, InitialDirectory = initialDirectory, FileName = defaultFileName, Filter = filter, DefaultExt = defaultExtension, Multiselect = true })
             {
                 bool ok = dialog.ShowDialog() == DialogResult.OK;
-                return new MultipleFilesPromptResults { Result = ok ? Result.OK : Result.Cancel, SelectedFilenames = ok ? dialog.FileNames : new string[0] };
+                return new MultipleFilesPromptResults(ok ? Result.OK : Result.Cancel, ok ? dialog.FileNames : new string[0]);
             }
         }
 
