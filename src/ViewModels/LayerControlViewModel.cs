@@ -2307,7 +2307,7 @@ namespace Maps.UI.ViewModels
         /// </summary>
         public async void Handle(ImageImportPrompt message)
         {
-            var result = await imageImportViewModel.ImportImage(priorityImporter: message.PriorityImporter, initialDirectory: message.InitialDirectory, importDialogHeader: message.ImportDialogHeader);
+            var result = await imageImportViewModel.ImportImage(priorityImporter: message.PriorityImporter, initialDirectory: message.InitialDirectory, dialogHeader: message.ImportDialogHeader);
             message.OnFinished(result);
         }
 
