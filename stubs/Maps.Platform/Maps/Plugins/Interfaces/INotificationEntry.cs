@@ -1,0 +1,16 @@
+// Stand-in for the plug-in framework's notification entry: its kind, text and source.
+using System;
+
+namespace Maps.Plugins.Interfaces
+{
+    public interface INotificationEntry
+    {
+        NotificationEntryType EntryType { get; }
+
+        string Message { get; }
+
+        DateTime Time { get; }
+
+        INotificationPipeline Pipeline { get; }
+    }
+}
