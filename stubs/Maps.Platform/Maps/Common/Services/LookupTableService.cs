@@ -1,5 +1,5 @@
 // Stand-in for the plug-in framework's colour lookup tables: gray, the primary and secondary colours, and fire,
-// each given as its colour stops; a gradient brush spreads the stops between the two offsets.
+// each given as its colour stops (ARGB); a gradient brush spreads the stops between the two offsets.
 using System;
 using System.Collections.Generic;
 using System.Windows.Media;
@@ -8,29 +8,31 @@ namespace Maps.Common.Services
 {
     public class LookupTableService : ILookupTableService
     {
-        private static readonly Dictionary<string, Color[]> Tables = new Dictionary<string, Color[]>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, uint[]> Tables = new Dictionary<string, uint[]>(StringComparer.OrdinalIgnoreCase)
         {
-            { "Gray", new[] { Colors.Black, Colors.White } },
-            { "Grey", new[] { Colors.Black, Colors.White } },
-            { "Red", new[] { Colors.Black, Color.FromRgb(255, 0, 0) } },
-            { "Green", new[] { Colors.Black, Color.FromRgb(0, 255, 0) } },
-            { "Blue", new[] { Colors.Black, Color.FromRgb(0, 0, 255) } },
-            { "Cyan", new[] { Colors.Black, Color.FromRgb(0, 255, 255) } },
-            { "Magenta", new[] { Colors.Black, Color.FromRgb(255, 0, 255) } },
-            { "Yellow", new[] { Colors.Black, Color.FromRgb(255, 255, 0) } },
-            { "Fire", new[] { Colors.Black, Color.FromRgb(128, 0, 128), Color.FromRgb(255, 0, 0), Color.FromRgb(255, 255, 0), Colors.White } }
+            { "Gray", new[] { 0xFF000000, 0xFFFFFFFF } },
+            { "Grey", new[] { 0xFF000000, 0xFFFFFFFF } },
+            { "Red", new[] { 0xFF000000, 0xFFFF0000 } },
+            { "Green", new[] { 0xFF000000, 0xFF00FF00 } },
+            { "Blue", new[] { 0xFF000000, 0xFF0000FF } },
+            { "Cyan", new[] { 0xFF000000, 0xFF00FFFF } },
+            { "Magenta", new[] { 0xFF000000, 0xFFFF00FF } },
+            { "Yellow", new[] { 0xFF000000, 0xFFFFFF00 } },
+            { "Fire", new[] { 0xFF000000, 0xFF800080, 0xFFFF0000, 0xFFFFFF00, 0xFFFFFFFF } }
         };
 
-        public LinearGradientBrush CreateGradientBrush(string lookupTableName, double startOffset, double endOffset)
+        public dynamic CreateGradientBrush(string lookupTableName, double startOffset, double endOffset)
         {
-            if (lookupTableName == null || !Tables.TryGetValue(lookupTableName, out Color[] colors))
+            if (lookupTableName == null || !Tables.TryGetValue(lookupTableName, out uint[] colors))
             {
                 return null;
             }
             var brush = new LinearGradientBrush();
             for (int i = 0; i < colors.Length; i++)
             {
-                brush.GradientStops.Add(new GradientStop(colors[i], startOffset + (endOffset - startOffset) * i / (colors.Length - 1)));
+                uint c = colors[i];
+                var color = Color.FromArgb((byte)(c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c);
+                brush.GradientStops.Add(new GradientStop(color, startOffset + (endOffset - startOffset) * i / (colors.Length - 1)));
             }
             return brush;
         }

@@ -1,6 +1,4 @@
 // Stand-in for the plug-in framework's notification entry: its kind, text and source.
-using System;
-
 namespace Maps.Plugins.Interfaces
 {
     public interface INotificationEntry
@@ -8,8 +6,6 @@ namespace Maps.Plugins.Interfaces
         NotificationEntryType EntryType { get; }
 
         string Message { get; }
-
-        DateTime Time { get; }
 
         INotificationPipeline Pipeline { get; }
     }

@@ -39,7 +39,7 @@ namespace Maps.Plugins.Interfaces
             return Path.Combine(Folder, string.Format(TilePathTemplate, level, column, row));
         }
 
-        /// <summary>The tile image, or null when the tile was never written.</summary>
+        /// <summary>A copy of the tile image, or null when the tile was never written.</summary>
         public Bitmap GetTile(int level, int column, int row)
         {
             string path = GetTilePath(level, column, row);
@@ -48,7 +48,7 @@ namespace Maps.Plugins.Interfaces
                 if (cache.TryGetValue(path, out Bitmap cached))
                 {
                     Touch(path);
-                    return cached;
+                    return new Bitmap(cached);
                 }
             }
             if (!File.Exists(path))
@@ -60,7 +60,7 @@ namespace Maps.Plugins.Interfaces
             {
                 tile = new Bitmap(stream);
             }
-            Remember(path, tile);
+            Remember(path, new Bitmap(tile));
             return tile;
         }
 

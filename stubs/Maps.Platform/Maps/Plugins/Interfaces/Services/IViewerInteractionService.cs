@@ -19,24 +19,6 @@ namespace Maps.Plugins.Interfaces.Services
 
         event EventHandler ResetToDefaultControlRequested;
 
-        event EventHandler<AreaSelectionDetails> AreaSelectionCompleted;
-
-        event EventHandler<LineSelectEventArgs> LineSelectCompleted;
-
-        event EventHandler<FreeHandStageCoordinates> FreeHandLineCompleted;
-
-        event EventHandler<ViewerStagePositionEventArgs> StagePointSelectionCompleted;
-
-        event EventHandler InteractionCancelled;
-
-        void RequestAreaSelection();
-
-        void RequestLineSelect();
-
-        void RequestFreeHandLine();
-
-        void RequestStagePoint(StagePointGraphic graphic);
-
         void NotifyAreaSelectionComplete(AreaSelectionDetails details);
 
         void NotifyLineSelectComplete(LineSelectEventArgs line);

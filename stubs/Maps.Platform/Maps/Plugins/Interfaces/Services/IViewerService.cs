@@ -12,10 +12,6 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public interface IViewerService
     {
-        FovRectangle CurrentFov { get; }
-
-        Angle ViewerRotation { get; }
-
         event EventHandler<EventArgs<FovRectangle>> CurrentFovChanged;
 
         event EventHandler<EventArgs<Angle>> ViewerRotationChanged;

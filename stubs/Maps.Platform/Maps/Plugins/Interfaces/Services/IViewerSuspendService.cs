@@ -5,8 +5,6 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public interface IViewerSuspendService
     {
-        bool IsDrawingSuspended { get; }
-
         /// <summary>Suspends drawing until the result is disposed; holds nest.</summary>
         IDisposable SuspendDrawing(string reason);
     }

@@ -16,15 +16,11 @@ namespace Maps.Plugins.Interfaces.Services
 
         bool CanStartWorkflow { get; }
 
-        RequestedWorkflowPanelSize PanelSize { get; }
-
         event EventHandler WorkflowStarted;
 
         event EventHandler WorkflowEnded;
 
         event EventHandler<ChangePanelVisibilityEventArgs> ChangePanelVisibilityRequested;
-
-        event EventHandler ExpandSteppersRequested;
 
         IEnumerable<IWorkflow> GetWorkflows();
 

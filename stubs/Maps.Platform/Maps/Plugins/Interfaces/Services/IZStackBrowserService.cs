@@ -2,7 +2,6 @@
 // plane clearing, and the browser settings.
 using System;
 using System.Collections.Generic;
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 
@@ -10,8 +9,6 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public interface IZStackBrowserService
     {
-        ITileLayer TileLayer { get; }
-
         int Plane { get; }
 
         string PlaneText { get; }
@@ -45,8 +42,6 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<StatusArgs> PlanesNavigationAbilityRequested;
 
         event EventHandler PlaneStatusProviderChanged;
-
-        event EventHandler<EventArgs<ITileLayer>> PlanesResetFinished;
 
         ZStackBrowserSettings GetSettings();
 

@@ -27,7 +27,7 @@ namespace Maps.Plugins.Interfaces.Services
             }
         }
 
-        public IList<Control> GetControls<T>() where T : class
+        public dynamic GetControls<T>() where T : class
         {
             return GetControlInterfaces<T>().OfType<Control>().ToList();
         }

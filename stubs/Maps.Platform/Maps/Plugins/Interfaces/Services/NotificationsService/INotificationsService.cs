@@ -16,8 +16,6 @@ namespace Maps.Plugins.Interfaces.Services.NotificationsService
 
         event EventHandler EntriesChanged;
 
-        void Add(INotificationEntry entry);
-
         void Clear();
     }
 }
