@@ -3,6 +3,5 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public interface ILayout
     {
-        string Name { get; }
     }
 }

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace Rendario.Applications.Perseus.Project
 {
-    public class TileData : INotifyPropertyChanged
+    public class TileData : INotifyPropertyChanged, Maps.Plugins.Interfaces.ITile
     {
         private readonly Dictionary<(int Channel, int Plane, int Frame), string> imageFilenames = new Dictionary<(int, int, int), string>();
         private bool acquired;
@@ -23,6 +23,8 @@ namespace Rendario.Applications.Perseus.Project
         public event PropertyChangedEventHandler PropertyChanged;
 
         public TileLayer TileLayer { get; }
+
+        public System.Guid TileLayerGuid => TileLayer.Guid;
 
         public int Column { get; internal set; }
 

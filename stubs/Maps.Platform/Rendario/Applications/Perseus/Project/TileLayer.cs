@@ -134,6 +134,9 @@ namespace Rendario.Applications.Perseus.Project
 
         public override Length TotalVfw => TileVfw * (1 + (Rows - 1) * (1 - OverlapVertical.RawValue / 100));
 
+        /// <summary>The order in which the tiles are acquired.</summary>
+        public Maps.Plugins.Interfaces.TileAcquisitionOrder TileAcquisitionOrder { get; set; }
+
         public int Planes
         {
             get => planes;

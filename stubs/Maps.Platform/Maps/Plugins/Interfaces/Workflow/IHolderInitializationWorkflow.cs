@@ -1,0 +1,7 @@
+// Stand-in for the plug-in framework's holder initialization workflow type, by which plug-ins ask the workflow service for it.
+namespace Maps.Plugins.Interfaces.Workflow
+{
+    public interface IHolderInitializationWorkflow : IWorkflow
+    {
+    }
+}
