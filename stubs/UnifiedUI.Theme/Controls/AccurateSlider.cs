@@ -1,0 +1,51 @@
+// Stand-in for the unified UI accurate slider: a slider with a fine slider beside it (template part PART_FineSlider)
+// that moves the same value; it reports the value as text when it changes.
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace UnifiedUI.Controls
+{
+    [TemplatePart(Name = "PART_FineSlider", Type = typeof(FineSlider))]
+    public class AccurateSlider : Slider
+    {
+        public static readonly RoutedEvent FineSliderValueTextChangedEvent = EventManager.RegisterRoutedEvent(
+            "FineSliderValueTextChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<string>), typeof(AccurateSlider));
+
+        static AccurateSlider()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(AccurateSlider), new FrameworkPropertyMetadata(typeof(AccurateSlider)));
+        }
+
+        public event RoutedPropertyChangedEventHandler<string> FineSliderValueTextChanged
+        {
+            add { AddHandler(FineSliderValueTextChangedEvent, value); }
+            remove { RemoveHandler(FineSliderValueTextChangedEvent, value); }
+        }
+
+        public FineSlider InternalFineSlider { get; private set; }
+
+        public double RangeTickBarFrequency
+        {
+            get { return TickFrequency; }
+            set { TickFrequency = value; }
+        }
+
+        public double FineDownTickBarFrequency { get; set; }
+
+        public double FineUpTickBarFrequency { get; set; }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            InternalFineSlider = GetTemplateChild("PART_FineSlider") as FineSlider;
+        }
+
+        protected override void OnValueChanged(double oldValue, double newValue)
+        {
+            base.OnValueChanged(oldValue, newValue);
+            RaiseEvent(new RoutedPropertyChangedEventArgs<string>(
+                oldValue.ToString(CultureInfo.CurrentCulture), newValue.ToString(CultureInfo.CurrentCulture), FineSliderValueTextChangedEvent));
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the unified UI spin box: a text box.
+using System.Windows.Controls;
+
+namespace UnifiedUI.Controls
+{
+    public class SpinBox : TextBox
+    {
+    }
+}
