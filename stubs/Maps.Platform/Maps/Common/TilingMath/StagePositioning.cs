@@ -23,8 +23,8 @@ namespace Maps.Common.TilingMath
             this.rows = rows;
             this.tileWidth = tileWidth;
             this.tileHeight = tileHeight;
-            this.overlapHorizontal = overlapHorizontal.Value / 100;
-            this.overlapVertical = overlapVertical.Value / 100;
+            this.overlapHorizontal = overlapHorizontal.RawValue / 100;
+            this.overlapVertical = overlapVertical.RawValue / 100;
         }
 
         /// <summary>The tile's area, placed by its top-left corner (stage Y grows upward); column 0, row 0 is the top-left tile.</summary>
@@ -40,7 +40,7 @@ namespace Maps.Common.TilingMath
         /// <summary>The fewest tiles of the given length, overlapping by overlap percent, that cover totalLength.</summary>
         public static uint GetTileCount(Length tileLength, Length totalLength, Percentage overlap)
         {
-            double step = tileLength.RawValue * (1 - overlap.Value / 100);
+            double step = tileLength.RawValue * (1 - overlap.RawValue / 100);
             if (totalLength.RawValue <= 0 || step <= 0)
             {
                 return 0;

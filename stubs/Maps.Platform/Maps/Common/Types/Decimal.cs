@@ -18,7 +18,7 @@ namespace Maps.Common.Types
         }
 
         /// <summary>True when a and b agree to the given number of decimals.</summary>
-        public static bool DoubleEqualsWithPrecision(double a, double b, int decimals)
+        public static bool DoubleEqualsWithPrecision(double a, double b, int decimals = 9)
         {
             return Math.Abs(a - b) < Math.Pow(10, -decimals);
         }

@@ -3,6 +3,12 @@ namespace Maps.Common.Types
 {
     public class FontFormat
     {
+        /// <summary>The default text format: 12 pixel Arial, neither bold nor italic.</summary>
+        public FontFormat()
+            : this("Arial", 12, false, false)
+        {
+        }
+
         public FontFormat(string fontFamily, int fontSize, bool boldText, bool italicText)
         {
             FontFamily = fontFamily;

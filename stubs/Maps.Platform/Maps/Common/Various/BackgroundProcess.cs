@@ -70,7 +70,7 @@ namespace Maps.Common.Various
             }
             finally
             {
-                Finished?.Invoke(this, new BackgroundProcessFinishedEventArgs());
+                Finished?.Invoke(this, new BackgroundProcessFinishedEventArgs(Cancelled, Exception));
             }
         }
     }

@@ -8,5 +8,17 @@ namespace Maps.Common.Various
         {
             return matrix;
         }
+
+        /// <summary>How much the matrix stretches the x axis.</summary>
+        public static double GetXScaleComponent(this System.Windows.Media.Matrix matrix)
+        {
+            return System.Math.Sqrt(matrix.M11 * matrix.M11 + matrix.M12 * matrix.M12);
+        }
+
+        /// <summary>How much the matrix stretches the y axis.</summary>
+        public static double GetYScaleComponent(this System.Windows.Media.Matrix matrix)
+        {
+            return System.Math.Sqrt(matrix.M21 * matrix.M21 + matrix.M22 * matrix.M22);
+        }
     }
 }

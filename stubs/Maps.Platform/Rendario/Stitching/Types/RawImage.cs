@@ -33,6 +33,12 @@ namespace Rendario.Stitching.Types
         /// <summary>The rows of pixels, Descriptor.Stride bytes each; null once disposed.</summary>
         public byte[] Pixels { get; private set; }
 
+        /// <summary>The image as its pixel bytes, as byte buffers are handed on.</summary>
+        public static implicit operator byte[](RawImage image)
+        {
+            return image?.Pixels;
+        }
+
         public void Dispose()
         {
             Pixels = null;

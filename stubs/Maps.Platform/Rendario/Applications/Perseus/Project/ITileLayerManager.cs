@@ -27,5 +27,10 @@ namespace Rendario.Applications.Perseus.Project
         bool IsStitchingSupported(ITileLayer tileLayer);
 
         ITileLayerLimits GetLimits(ITileLayer tileLayer);
+
+        System.Drawing.Color GetOutlineColor(ITileLayer tileLayer);
+
+        /// <summary>Tells the plug-in that a tile set was split into one tile set a channel.</summary>
+        void OnSplitChannels(ITileLayer original, ITileLayer[] channelLayers);
     }
 }

@@ -28,6 +28,26 @@ namespace Rendario.Applications.Perseus.Project
                 return true;
             }
 
+            /// <summary>True when the polygons overlap: an edge of one crosses the other, or one holds a corner of the other.</summary>
+            public static bool ArePolygonsIntersecting(Point[] polygonA, Point[] polygonB)
+            {
+                if (polygonA.Length == 0 || polygonB.Length == 0)
+                {
+                    return false;
+                }
+                for (int i = 0; i < polygonA.Length; i++)
+                {
+                    for (int j = 0; j < polygonB.Length; j++)
+                    {
+                        if (Cross(polygonA[i], polygonA[(i + 1) % polygonA.Length], polygonB[j], polygonB[(j + 1) % polygonB.Length]))
+                        {
+                            return true;
+                        }
+                    }
+                }
+                return (polygonB.Length > 2 && Contains(polygonB, polygonA[0])) || (polygonA.Length > 2 && Contains(polygonA, polygonB[0]));
+            }
+
             private static bool Contains(Point[] polygon, Point point)
             {
                 bool inside = false;

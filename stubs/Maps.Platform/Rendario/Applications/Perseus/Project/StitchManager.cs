@@ -50,8 +50,8 @@ namespace Rendario.Applications.Perseus.Project
         public Size GetStitchedSize(TileLayer tileLayer, TileLayerSelection selection, bool cropImage)
         {
             Size tile = tileLayer.ScanResolution;
-            double width = tile.Width * (1 + (tileLayer.Columns - 1) * (1 - tileLayer.OverlapHorizontal.Value / 100));
-            double height = tile.Height * (1 + (tileLayer.Rows - 1) * (1 - tileLayer.OverlapVertical.Value / 100));
+            double width = tile.Width * (1 + (tileLayer.Columns - 1) * (1 - tileLayer.OverlapHorizontal.RawValue / 100));
+            double height = tile.Height * (1 + (tileLayer.Rows - 1) * (1 - tileLayer.OverlapVertical.RawValue / 100));
             return new Size((int)Math.Round(width), (int)Math.Round(height));
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the simulated microscope's tile layer manager: it serves every tile set, creates, exports, splits, aligns and stitches them, turns them with the scan rotation and allows up to 100 x 100 tiles.
+// Stand-in for the simulated microscope's tile layer manager: it serves every tile set (outlined in grey), creates, exports, splits, aligns and stitches them, turns them with the scan rotation and allows up to 100 x 100 tiles.
 using System;
 using Maps.Plugins.Interfaces;
 
@@ -44,5 +44,12 @@ namespace Rendario.Applications.Perseus.Project
         public bool IsStitchingSupported(ITileLayer tileLayer) => true;
 
         public ITileLayerLimits GetLimits(ITileLayer tileLayer) => limits;
+
+        public System.Drawing.Color GetOutlineColor(ITileLayer tileLayer) => System.Drawing.Color.Gray;
+
+        /// <summary>The simulated microscope keeps nothing per tile set, so a split changes nothing for it.</summary>
+        public void OnSplitChannels(ITileLayer original, ITileLayer[] channelLayers)
+        {
+        }
     }
 }

@@ -175,8 +175,8 @@ namespace Rendario.Applications.Perseus.Project
                 new XAttribute("TileHfw", tileLayer.TileHfw.RawValue),
                 new XAttribute("ScanWidth", tileLayer.ScanResolution.Width),
                 new XAttribute("ScanHeight", tileLayer.ScanResolution.Height),
-                new XAttribute("OverlapHorizontal", tileLayer.OverlapHorizontal.Value),
-                new XAttribute("OverlapVertical", tileLayer.OverlapVertical.Value));
+                new XAttribute("OverlapHorizontal", tileLayer.OverlapHorizontal.RawValue),
+                new XAttribute("OverlapVertical", tileLayer.OverlapVertical.RawValue));
         }
 
         private static TileLayer GridFromXml(XElement element)

@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Maps.Plugins.Interfaces.Services;
-using Rendario.Applications.Perseus.Base.Types;
+using BaseTypes = Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
@@ -14,25 +14,25 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             remove { }
         }
 
-        public event EventHandler<EventArgs<bool>> AvailabilityChanged
+        public event EventHandler<BaseTypes.EventArgs<bool>> AvailabilityChanged
         {
             add { }
             remove { }
         }
 
-        public event EventHandler<EventArgs<ITaskGroupInfo>> TaskGroupAdded
+        public event EventHandler<BaseTypes.EventArgs<ITaskGroupInfo>> TaskGroupAdded
         {
             add { }
             remove { }
         }
 
-        public event EventHandler<EventArgs<ITaskGroupInfo>> TaskGroupRemoved
+        public event EventHandler<BaseTypes.EventArgs<ITaskGroupInfo>> TaskGroupRemoved
         {
             add { }
             remove { }
         }
 
-        public event EventHandler<EventArgs<ITaskInfo>> TaskProcessingChanged
+        public event EventHandler<BaseTypes.EventArgs<ITaskInfo>> TaskProcessingChanged
         {
             add { }
             remove { }
