@@ -108,7 +108,7 @@ namespace Maps.UI.ViewModels
 
 		private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName == nameof(HolderInitializationViewModel.HolderLocalOffset))
+			if (e.PropertyName == "HolderLocalOffset")
 				OnPropertyChanged(nameof(FiducialApparentRotation));
 		}
 

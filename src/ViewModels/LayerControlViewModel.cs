@@ -897,7 +897,7 @@ namespace Maps.UI.ViewModels
         {
             // Permissions drive RemoveEnabled and ExportToProjectEnabled, so a change recomputes
             // both.
-            if (e.PropertyName.Equals(nameof(LayerViewModelBase.Permissions)))
+            if (e.PropertyName.Equals(nameof(ILayer.Permissions)))
             {
                 UpdateState();
             }

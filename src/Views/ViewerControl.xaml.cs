@@ -2573,7 +2573,7 @@ namespace Maps.UI.Views
                     var origin = ViewportTransform.StageToView(new System.Windows.Point(0, 0));
                     // The bounds center is moved to the middle of the control relative to the
                     // stage origin.
-                    panAndZoomLayer.SetPositionAndScale(positionX: displayClientControl.Width / 2 - (center.X - origin.X), positionY: displayClientControl.Height / 2 - (center.Y - origin.Y));
+                    panAndZoomLayer.SetPositionAndScale(x: displayClientControl.Width / 2 - (center.X - origin.X), y: displayClientControl.Height / 2 - (center.Y - origin.Y));
                 }
             }
         }

@@ -26,7 +26,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Interfaces.Services.JobControl;
 using Maps.Plugins.ViewModels;
 using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
-using Log = Maps.UI.Properties.Log;
+using Log = Maps.Plugins.Services.Log;
 
 namespace Maps.UI.ViewModels.JobControlViewModels
 {

@@ -24,7 +24,7 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
     /// view-models. It subscribes to layer, selection, move and icon-provider events in the
     /// constructor, so it must be disposed to release them.
     /// </summary>
-    public abstract class LayerViewModelBase : ViewModelBase, ILayerDependant
+    public abstract class LayerViewModelBase : Maps.UI.ViewModels.ViewModelBase, ILayerDependant
     {
         #region Private Members
 

@@ -237,7 +237,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
         }
 
-        private void DrawImageLayer(System.Drawing.Graphics gfx, ImageLayer imageLayer, bool isParentPreviewLayer)
+        private void DrawImageLayer(System.Drawing.Graphics gfx, ImageLayer imageLayer, bool isParentPreviewLayer = false)
         {
             if (IgnoreLayerVisibility || imageLayer.IsAligned)
             {

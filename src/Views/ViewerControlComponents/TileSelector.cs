@@ -344,7 +344,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 }
                 // A hit on a layer edge is excluded, so only presses inside the tile area count.
                 // Only the first hit tile is used.
-                if (hitTestResult.InsideLayer && hitTestResult.Edge == DragHandler.LayerEdge.None && hitTestResult.HitTiles.Count > 0)
+                if (hitTestResult.InsideLayer && hitTestResult.Edge == Rendario.Imaging.DisplayClient.EdgeMode.None && hitTestResult.HitTiles.Count > 0)
                 {
                     var tile = this.ActiveTileLayer.Tiles[hitTestResult.HitTiles[0].Column, hitTestResult.HitTiles[0].Row];
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using Rendario.Applications.Perseus.Project;
+using LicenseOption = Maps.Licensing.LicenseOption;
 
 namespace Maps.Licensing.Interfaces
 {
@@ -26,26 +27,13 @@ namespace Maps.Licensing.Interfaces
 
         public bool IsBProtectedRestartRecommended => false;
 
-        public ILicense GetLicense(LicenseOptionName option) => new License(option);
+        public ILicense GetLicense(LicenseOptionName option) => new LicenseOption(option, false, null);
 
         public IReadOnlyList<ILicenseOption> GetLicenseOptions() => new ILicenseOption[0];
 
         public void StartTrialLicense()
         {
             throw new InvalidOperationException("A trial licence cannot be started.");
-        }
-
-        /// <summary>One option of the licence; it is not activated.</summary>
-        private class License : ILicense
-        {
-            public License(LicenseOptionName option)
-            {
-                Option = option;
-            }
-
-            public LicenseOptionName Option { get; }
-
-            public bool IsActivated => false;
         }
     }
 }
