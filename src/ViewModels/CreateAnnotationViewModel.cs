@@ -73,7 +73,7 @@ namespace Maps.UI.ViewModels
             //OriginZ
             if (this.activeMicroscopeManager != null && this.activeMicroscopeManager.CurrentStagePosition.Z != null)
             {
-                this.OriginZ = ((double)this.activeMicroscopeManager.CurrentStagePosition.Z).ToRendarioType();
+                this.OriginZ = this.activeMicroscopeManager.CurrentStagePosition.Z.Value.ToRendarioType();
                 this.OriginZVisible = true;
             }
             else
@@ -85,7 +85,7 @@ namespace Maps.UI.ViewModels
             //OriginAT
             if (this.activeMicroscopeManager != null && this.activeMicroscopeManager.CurrentStagePosition.AT != null)
             {
-                this.OriginAT = ((double)this.activeMicroscopeManager.CurrentStagePosition.AT).ToRendarioType();
+                this.OriginAT = this.activeMicroscopeManager.CurrentStagePosition.AT.Value.ToRendarioType();
                 this.OriginATVisible = true;
             }
             else
@@ -97,7 +97,7 @@ namespace Maps.UI.ViewModels
             //OriginBT
             if (this.activeMicroscopeManager != null && this.activeMicroscopeManager.CurrentStagePosition.BT != null)
             {
-                this.OriginBT = ((double)this.activeMicroscopeManager.CurrentStagePosition.BT).ToRendarioType();
+                this.OriginBT = this.activeMicroscopeManager.CurrentStagePosition.BT.Value.ToRendarioType();
                 this.OriginBTVisible = true;
             }
             else

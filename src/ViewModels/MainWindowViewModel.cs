@@ -1151,7 +1151,7 @@ namespace Maps.UI.ViewModels
 
           if (HolderAlignmentViewModel != null)
           {
-            HolderAlignmentViewModel.QuickAlignToHolder(AlignHolderType.Holder, previousAlignmentPluginGuid, thisComputerPlatformGuid);
+            HolderAlignmentViewModel.QuickAlignToHolder(3, previousAlignmentPluginGuid, thisComputerPlatformGuid);
           }
 
           recommendAlignment = true;

@@ -785,11 +785,11 @@ namespace Maps.UI.ViewModels
 
         public void CenterOn(IVisibleLayer[] layers, bool animate = false)
         {
-            List<Maps.Plugins.Interfaces.IVisibleLayer> pluginVisibleLayer = new List<Maps.Plugins.Interfaces.IVisibleLayer>();
+            List<IVisibleLayer> pluginVisibleLayer = new List<IVisibleLayer>();
 
             foreach (IVisibleLayer perseusVisibleLayer in layers)
             {
-                if (perseusVisibleLayer.CreateAdapter() is Maps.Plugins.Interfaces.IVisibleLayer pluginVisLayer)
+                if (perseusVisibleLayer.CreateAdapter() is IVisibleLayer pluginVisLayer)
                 {
                     pluginVisibleLayer.Add(pluginVisLayer);
                 }
@@ -846,7 +846,7 @@ namespace Maps.UI.ViewModels
 
         public void CenterOn(IVisibleLayer layer, bool animate = false)
         {
-            if (layer.CreateAdapter() is Maps.Plugins.Interfaces.IVisibleLayer pluginVisibleLayer)
+            if (layer.CreateAdapter() is IVisibleLayer pluginVisibleLayer)
             {
                 FovRectangle newfov = ViewerService.GetEncapsulatingFov(pluginVisibleLayer);
                 SetFov(newfov, animate);
@@ -855,7 +855,7 @@ namespace Maps.UI.ViewModels
 
         public void CenterOn(FovRectangle fov, IVisibleLayer layer)
         {
-            if (layer.CreateAdapter() is Maps.Plugins.Interfaces.IVisibleLayer pluginVisibleLayer)
+            if (layer.CreateAdapter() is IVisibleLayer pluginVisibleLayer)
             {
                 FovRectangle newfov = ViewerService.GetRelativeFov(fov, pluginVisibleLayer);
                 SetFov(newfov);

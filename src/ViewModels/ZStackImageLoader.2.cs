@@ -1,7 +1,7 @@
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace Maps.UI.ViewModel
+namespace Maps.UI.ViewModels
 {
     public partial class ZStackImageLoader
     {

@@ -45,5 +45,8 @@ namespace Rendario.Types
         public Rendario.Common.Quantities.Angle ToQuantity() => new Rendario.Common.Quantities.Angle(RawValue);
 
         public override string ToString() => GetValue(AngleUnit.Degrees).ToString(CultureInfo.InvariantCulture) + "°";
+
+        /// <summary>The angle in degrees, the number in the given format.</summary>
+        public string ToString(string format) => GetValue(AngleUnit.Degrees).ToString(format) + "°";
     }
 }

@@ -92,5 +92,22 @@ namespace Rendario.Types
         public Rendario.Common.Quantities.Length ToQuantity() => new Rendario.Common.Quantities.Length(RawValue);
 
         public override string ToString() => RawValue.ToString(CultureInfo.InvariantCulture) + " m";
+
+        /// <summary>The length in the unit that suits its size (nm, µm, mm or m), the number in the given format.</summary>
+        public string ToString(string format)
+        {
+            double meters = System.Math.Abs(RawValue);
+            if (meters != 0 && meters < 1e-6)
+            {
+                return (RawValue * 1e9).ToString(format) + " nm";
+            }
+            if (meters != 0 && meters < 1e-3)
+            {
+                return (RawValue * 1e6).ToString(format) + " µm";
+            }
+            return meters < 1 ? (RawValue * 1e3).ToString(format) + " mm" : RawValue.ToString(format) + " m";
+        }
+
+        public static explicit operator Length(Rendario.Common.Quantities.Length length) => new Length(length.Value);
     }
 }

@@ -22,5 +22,7 @@ namespace Rendario.Types
         public Length Width { get; set; }
 
         public Length Height { get; set; }
+
+        public static SizeLength operator +(SizeLength a, SizeLength b) => new SizeLength(a.Width + b.Width, a.Height + b.Height);
     }
 }

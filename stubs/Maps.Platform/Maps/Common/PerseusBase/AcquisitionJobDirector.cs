@@ -5,9 +5,9 @@ namespace Maps.Common.PerseusBase
 {
     public class AcquisitionJobDirector : JobDirector, IAcquisitionJobDirector
     {
-        public void MarkAsDone(TileLayer tileLayer)
+        public void MarkAsDone(Maps.Plugins.Interfaces.ITileLayer tileLayer)
         {
-            foreach (IJob job in JobsUsing(tileLayer))
+            foreach (IJob job in JobsUsing(Maps.Plugins.Data.Adapters.GetTileLayerForAdapter(tileLayer)))
             {
                 if (job.JobState == JobState.Idle)
                 {

@@ -10,7 +10,7 @@ namespace Maps.Common.PerseusBase
         void PreemptJob(IJob job);
 
         /// <summary>Ends the acquisition of a partly acquired layer: its waiting jobs leave the queue.</summary>
-        void MarkAsDone(TileLayer tileLayer);
+        void MarkAsDone(Maps.Plugins.Interfaces.ITileLayer tileLayer);
 
         bool IsLayerInRunningJob<T>(Guid layerGuid, Func<T, bool> filter) where T : class, IJob;
     }

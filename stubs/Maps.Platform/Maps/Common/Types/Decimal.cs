@@ -12,6 +12,12 @@ namespace Maps.Common.Types
             return Math.Abs(a - b) <= (delta ?? DefaultDelta);
         }
 
+        /// <summary>A missing value equals nothing.</summary>
+        public static bool DoubleEqualsWithDelta(double? a, double b, double? delta = null)
+        {
+            return a.HasValue && a.Value.DoubleEqualsWithDelta(b, delta);
+        }
+
         public static bool FloatEqualsWithDelta(this float a, float b, float? delta = null)
         {
             return Math.Abs(a - b) <= (delta ?? (float)DefaultDelta);
@@ -23,9 +29,9 @@ namespace Maps.Common.Types
             return Math.Abs(a - b) < Math.Pow(10, -decimals);
         }
 
-        public static bool FloatEqualsWithPrecision(float a, float b, int decimals)
+        public static bool FloatEqualsWithPrecision(float? a, float? b, int decimals)
         {
-            return DoubleEqualsWithPrecision(a, b, decimals);
+            return a.HasValue && b.HasValue && DoubleEqualsWithPrecision(a.Value, b.Value, decimals);
         }
     }
 }

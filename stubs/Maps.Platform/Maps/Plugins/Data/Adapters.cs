@@ -45,6 +45,10 @@ namespace Maps.Plugins.Data
             {
                 return layer;
             }
+            if (layer is TileLayer tileLayer)
+            {
+                return CreateAdapter(tileLayer);
+            }
             return (IVisibleLayer)adapters.GetValue(layer, l => new VisibleLayerAdapter((IVisibleLayer)l));
         }
 
@@ -56,6 +60,17 @@ namespace Maps.Plugins.Data
         public static ITileSetTemplate CreateAdapter(this TileSetTemplate template)
         {
             return template == null ? null : (ITileSetTemplate)adapters.GetValue(template, t => new TileSetTemplateAdapter((TileSetTemplate)t));
+        }
+
+        /// <summary>The core layer that an adapter shows, or the layer itself when it is no adapter.</summary>
+        public static ILayer GetLayerForAdapter(this ILayer layer)
+        {
+            return layer is LayerAdapter adapter ? adapter.Layer : layer;
+        }
+
+        public static TileLayer GetTileLayerForAdapter(this ITileLayer tileLayer)
+        {
+            return (tileLayer as TileLayerAdapter)?.TileLayer;
         }
 
         public static ProjectAdapter CreateAdapter(this PerseusProject project)

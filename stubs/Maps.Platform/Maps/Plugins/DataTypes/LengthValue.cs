@@ -13,5 +13,13 @@ namespace Maps.Plugins.DataTypes
         public double Meters { get; }
 
         public static implicit operator Length(LengthValue value) => Length.FromMeters(value.Meters);
+
+        public Length ToBaseType() => Length.FromMeters(Meters);
+
+        public Rendario.Types.Length ToFeiType() => new Rendario.Types.Length(Meters);
+
+        public Rendario.Types.Length ToRendarioType() => new Rendario.Types.Length(Meters);
+
+        public Rendario.Common.Quantities.Length ToQuantity() => new Rendario.Common.Quantities.Length(Meters);
     }
 }

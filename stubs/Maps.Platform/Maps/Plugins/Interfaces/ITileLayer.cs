@@ -19,6 +19,12 @@ namespace Maps.Plugins.Interfaces
 
         int Planes { get; }
 
+        /// <summary>Forgets every tile's images and acquisition.</summary>
+        void Reset();
+
+        /// <summary>Works out again which tiles a grid mask leaves out.</summary>
+        void TryRefreshGridMask();
+
         /// <summary>The tiles of a tile set, by column and row.</summary>
         public interface ITileGrid : IEnumerable<ITile>
         {

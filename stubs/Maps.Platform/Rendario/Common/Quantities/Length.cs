@@ -19,6 +19,8 @@ namespace Rendario.Common.Quantities
         /// <summary>The value in meters.</summary>
         public double GetValue() => Value;
 
+        public static implicit operator Length(Rendario.Types.Length length) => length == null ? null : new Length(length.RawValue);
+
         public static Length operator +(Length a, Length b) => new Length(a.Value + b.Value);
 
         public static Length operator -(Length a, Length b) => new Length(a.Value - b.Value);

@@ -1,4 +1,5 @@
 // Stand-in for the application core's request for a new tile layer: where, how large, turned how and with which template and mask.
+using Rendario.Applications.Common.Utils;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging.DisplayClient;
 using BaseAngle = Rendario.Applications.Perseus.Base.Types.Angle;
@@ -37,6 +38,6 @@ namespace Rendario.Common.Quantities
 
         public ITileLayerManager TileLayerManager { get; set; }
 
-        public TileSetTemplate TileSetTemplate { get; set; }
+        public ITileSetTemplate TileSetTemplate { get; set; }
     }
 }

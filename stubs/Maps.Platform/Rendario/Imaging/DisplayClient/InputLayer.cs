@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Rendario.Imaging.DisplayClient
 {
-    public abstract class InputLayer : Layer
+    public abstract class InputLayer : LayerImpl
     {
         /// <summary>Returns the cursor to show over point for binding index, or null to leave it to other layers.</summary>
         public virtual Cursor OnSetCursor(ILayerMgrInternal mgr, Rectangle client, Point point, int index) => null;

@@ -2,13 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Maps.Plugins.Data.Projects.Adapters;
 using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Interfaces.Services
 {
     public interface ILayerExportService
     {
-        ExportLayersResult ExportLayersToProject(object targetProject, IEnumerable<ILayer> layers, Action<double> progressChanged,
+        ExportLayersResult ExportLayersToProject(ProjectAdapter targetProject, IEnumerable<ILayer> layers, Action<double> progressChanged,
             Action<string> activityChanged, CancellationToken cancellationToken);
     }
 }

@@ -21,7 +21,7 @@ namespace Maps.Plugins.Interfaces.Services
 
         void DeleteChannel(Guid layerGuid, Guid channelGuid);
 
-        void MoveLayer(ILayer layer, ILayerGroup newParent, int index);
+        void MoveLayer(ILayer layer, ILayerGroup newParent, int? index);
 
         bool IsLayerInHiddenGroupLayer(ILayer layer);
 

@@ -7,7 +7,7 @@ namespace Maps.Plugins.Interfaces.Services
     public interface IUIPluginContainer
     {
         /// <summary>The registered objects that implement T.</summary>
-        IEnumerable<T> GetControlInterfaces<T>() where T : class;
+        IList<T> GetControlInterfaces<T>() where T : class;
 
         /// <summary>The registered controls that implement T, as an IList&lt;Control&gt;. Typed dynamic so that the
         /// container can be loaded where WPF is absent (the tests under Mono).</summary>

@@ -1,12 +1,13 @@
 // Stand-in for the plug-in framework's net change of a layer dragged in the viewer.
 using System;
-using Rendario.Types;
+using Maps.Plugins.DataTypes;
+using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Interfaces.Services
 {
     public class LayerDraggedEventArgs : EventArgs
     {
-        public LayerDraggedEventArgs(Length deltaX, Length deltaY, Angle deltaRotation, Length deltaWidth, Length deltaHeight)
+        public LayerDraggedEventArgs(LengthValue deltaX, LengthValue deltaY, AngleValue deltaRotation, LengthValue deltaWidth, LengthValue deltaHeight)
         {
             DeltaX = deltaX;
             DeltaY = deltaY;
@@ -15,14 +16,14 @@ namespace Maps.Plugins.Interfaces.Services
             DeltaHeight = deltaHeight;
         }
 
-        public Length DeltaX { get; }
+        public LengthValue DeltaX { get; }
 
-        public Length DeltaY { get; }
+        public LengthValue DeltaY { get; }
 
-        public Angle DeltaRotation { get; }
+        public AngleValue DeltaRotation { get; }
 
-        public Length DeltaWidth { get; }
+        public LengthValue DeltaWidth { get; }
 
-        public Length DeltaHeight { get; }
+        public LengthValue DeltaHeight { get; }
     }
 }

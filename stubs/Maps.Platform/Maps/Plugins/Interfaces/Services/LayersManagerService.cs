@@ -75,7 +75,7 @@ namespace Maps.Plugins.Interfaces.Services
             deleteChannel(layerGuid, channelGuid);
         }
 
-        public void MoveLayer(ILayer layer, ILayerGroup newParent, int index)
+        public void MoveLayer(ILayer layer, ILayerGroup newParent, int? index)
         {
             ILayer found = Find(layer.Guid, out ILayerGroup oldParent);
             var target = Find(newParent.Guid, out _) as ILayerGroup;
@@ -84,7 +84,7 @@ namespace Maps.Plugins.Interfaces.Services
                 return;
             }
             oldParent.Layers.Remove(found);
-            target.Layers.Insert(Math.Max(0, Math.Min(index, target.Layers.Count)), found);
+            target.Layers.Insert(Math.Max(0, Math.Min(index ?? target.Layers.Count, target.Layers.Count)), found);
             LayerMoved?.Invoke(this, new LayerEventArgs(createAdapter(found)));
         }
 

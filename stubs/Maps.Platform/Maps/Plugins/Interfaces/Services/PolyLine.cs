@@ -4,7 +4,7 @@ using Rendario.Types;
 
 namespace Maps.Plugins.Interfaces.Services
 {
-    public class PolyLine
+    public class PolyLine : Rendario.Imaging.DisplayClient.VectorObject
     {
         public PolyLine(IEnumerable<PointLength> points, bool closeFigure = false)
         {

@@ -19,7 +19,7 @@ namespace Maps.Plugins.Interfaces.Services
             }
         }
 
-        public IEnumerable<T> GetControlInterfaces<T>() where T : class
+        public IList<T> GetControlInterfaces<T>() where T : class
         {
             lock (controls)
             {

@@ -1,7 +1,6 @@
 // Stand-in for the plug-in framework's viewer service. It keeps the field of view and rotation asked for and
 // reports them (the viewer view model follows the reports), takes a layer's field of view from its visible
-// bounds, and passes polygon and area-selection notices between viewer and callers. The rectangle geometry it
-// needs (joining rectangles, placing one in a layer's frame, containment) is given to it by the core.
+// bounds, and passes polygon and area-selection notices between viewer and callers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,26 +9,12 @@ using Rendario.Applications.Perseus.Configuration.InputsProfiles;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
 using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
 namespace Maps.Plugins.Interfaces.Services
 {
     public class ViewerService : IViewerService
     {
-        private readonly Func<IEnumerable<FovRectangle>, FovRectangle> encapsulate;
-        private readonly Func<FovRectangle, IVisibleLayer, FovRectangle> relativeFov;
-        private readonly Func<FovRectangle, FovRectangle, bool> containsFully;
-
-        /// <param name="encapsulate">The smallest field of view holding all the given ones.</param>
-        /// <param name="relativeFov">A field of view given in a layer's frame, placed on the stage.</param>
-        /// <param name="containsFully">Whether the first field of view holds all of the second.</param>
-        public ViewerService(Func<IEnumerable<FovRectangle>, FovRectangle> encapsulate, Func<FovRectangle, IVisibleLayer, FovRectangle> relativeFov,
-            Func<FovRectangle, FovRectangle, bool> containsFully)
-        {
-            this.encapsulate = encapsulate;
-            this.relativeFov = relativeFov;
-            this.containsFully = containsFully;
-        }
-
         public FovRectangle CurrentFov { get; private set; }
 
         public Angle ViewerRotation { get; private set; }
@@ -77,17 +62,25 @@ namespace Maps.Plugins.Interfaces.Services
 
         public FovRectangle GetEncapsulatingFov(IEnumerable<IVisibleLayer> layers)
         {
-            return encapsulate(layers.Select(l => l.GetVisibleBounds()).ToList());
+            var points = layers.Select(l => l.GetVisibleBounds())
+                .SelectMany(f => new[] { new System.Windows.Point(f.Left.Meters, f.Top.Meters), new System.Windows.Point(f.Right.Meters, f.Bottom.Meters) })
+                .ToArray();
+            return FovRectangle.FromPointMeters(points);
         }
 
         public FovRectangle GetRelativeFov(FovRectangle fov, IVisibleLayer layer)
         {
-            return relativeFov(fov, layer);
+            // The rectangle is given in the layer's frame: turned by the layer's rotation and moved by its
+            // stage position.
+            double angle = layer.LayerRotation?.Radians ?? 0;
+            double x = fov.X.Meters * Math.Cos(angle) - fov.Y.Meters * Math.Sin(angle) + (layer.StagePosition.X?.Value ?? 0);
+            double y = fov.X.Meters * Math.Sin(angle) + fov.Y.Meters * Math.Cos(angle) + (layer.StagePosition.Y?.Value ?? 0);
+            return new FovRectangle(Length.FromMeters(x), Length.FromMeters(y), fov.Width, fov.Height, Angle.FromRadians(fov.Angle.Radians + angle));
         }
 
         public bool ContainsFully(FovRectangle fov)
         {
-            return CurrentFov != null && containsFully(CurrentFov, fov);
+            return CurrentFov != null && CurrentFov.Contains(fov);
         }
 
         public void UpdatePolygonPointsOnCurrentLocation(StagePointGraphic graphic)

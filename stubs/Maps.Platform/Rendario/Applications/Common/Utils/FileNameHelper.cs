@@ -28,6 +28,14 @@ namespace Rendario.Applications.Common.Utils
             return message != null;
         }
 
+        /// <summary>True when the folder and name together are in Unicode normalization form C, as file systems compare them.</summary>
+        public static bool IsNormalized(string name, string folder, out string message)
+        {
+            bool normalized = Path.Combine(folder ?? string.Empty, name ?? string.Empty).IsNormalized();
+            message = normalized ? null : "The name and folder must not contain characters in decomposed Unicode form.";
+            return normalized;
+        }
+
         /// <summary>The printable characters a file name can't have, separated by spaces.</summary>
         public static string GetInvalidCharsList()
         {

@@ -36,6 +36,9 @@ namespace Rendario.Applications.Perseus.HolderManager
         public RectangleLength Bounds { get; set; }
 
         /// <summary>The definition of "no holder".</summary>
+        /// <summary>The size of the holder's bounds.</summary>
+        public Rendario.Types.SizeLength Size => new Rendario.Types.SizeLength(GetBounds().Width, GetBounds().Height);
+
         public bool IsEmpty => Guid == Guid.Empty;
 
         public static HolderDefinition GetEmptyHolderDefinition()

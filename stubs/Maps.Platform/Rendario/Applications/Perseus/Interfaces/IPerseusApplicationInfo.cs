@@ -1,4 +1,6 @@
 // Stand-in for the application core's facts about the running application.
+using System;
+
 namespace Rendario.Applications.Perseus.Interfaces
 {
     public interface IPerseusApplicationInfo
@@ -9,7 +11,6 @@ namespace Rendario.Applications.Perseus.Interfaces
         /// <summary>The name of the microscope platform, "Offline" without one.</summary>
         string CurrentPlatform { get; }
 
-        /// <summary>The application version as text.</summary>
-        string Version { get; }
+        Version Version { get; }
     }
 }

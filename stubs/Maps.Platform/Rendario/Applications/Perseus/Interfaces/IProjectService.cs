@@ -74,6 +74,9 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         bool IsProjectPathLengthInLimit(string name, string folder);
 
+        /// <summary>True while the project in the folder is open, in this or another instance.</summary>
+        bool IsProjectLocked(string projectFolder);
+
         bool IsProjectDataFolderAvailable(string name, string folder);
     }
 }

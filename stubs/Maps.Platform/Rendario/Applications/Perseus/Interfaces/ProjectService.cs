@@ -209,6 +209,8 @@ namespace Rendario.Applications.Perseus.Interfaces
             return Path.Combine(folder, name).Length <= MaxPathLength;
         }
 
+        public bool IsProjectLocked(string projectFolder) => File.Exists(ProjectFile(projectFolder) + ".lock");
+
         public bool IsProjectDataFolderAvailable(string name, string folder)
         {
             string path = Path.Combine(folder, name);

@@ -19,5 +19,7 @@ namespace Rendario.Applications.Perseus.Project
         public Rendario.Common.Quantities.Angle ToQuantity() => new Rendario.Common.Quantities.Angle(Radians);
 
         public Rendario.Types.Angle ToFeiType() => new Rendario.Types.Angle(Radians);
+
+        public Rendario.Types.Angle ToRendarioType() => new Rendario.Types.Angle(Radians);
     }
 }

@@ -13,7 +13,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public string MicroscopeModel { get; set; }
 
-        public string MicroscopeVersion { get; set; }
+        public Version MicroscopeVersion { get; set; }
 
         /// <summary>The microscope's focus when the annotation was made, if recorded.</summary>
         public Rendario.Applications.Perseus.Base.Types.Length? Focus { get; set; }

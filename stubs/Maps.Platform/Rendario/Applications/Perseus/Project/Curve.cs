@@ -4,7 +4,7 @@ using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Project
 {
-    public class Curve
+    public class Curve : Rendario.Imaging.DisplayClient.VectorObject
     {
         public List<PointLength> Points { get; } = new List<PointLength>();
     }

@@ -3,7 +3,7 @@ using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Project
 {
-    public class Ellipse
+    public class Ellipse : Rendario.Imaging.DisplayClient.VectorObject
     {
         public Ellipse(FovRectangle fovRectangle)
         {

@@ -6,7 +6,7 @@ namespace Rendario.Applications.Perseus.Project
 {
     public class FiducialRequest
     {
-        public FiducialRequest(FiducialInfo fiducial, Position location)
+        public FiducialRequest(FiducialInfo fiducial, Position? location)
         {
             Fiducial = fiducial;
             Location = location;
@@ -14,6 +14,6 @@ namespace Rendario.Applications.Perseus.Project
 
         public FiducialInfo Fiducial { get; }
 
-        public Position Location { get; set; }
+        public Position? Location { get; set; }
     }
 }

@@ -132,6 +132,12 @@ namespace Rendario.Applications.Perseus.Project
             return Flatten(LayerGroups).Where(l => !visibleOnly || (l.Visible && l.ParentVisible)).OfType<T>();
         }
 
+        /// <summary>The layers of the groups that pass the filter, looking into those groups only.</summary>
+        public IEnumerable<ILayer> AllLayers(Func<ILayerGroup, bool> groupFilter)
+        {
+            return LayerGroups.Where(groupFilter).SelectMany(g => g.Layers.SelectMany(l => l is ILayerGroup child ? (groupFilter(child) ? new[] { l }.Concat(Flatten(child.Layers)) : new ILayer[0]) : new[] { l }));
+        }
+
         public ILayer FindLayer(Guid guid)
         {
             return AllLayers<ILayer>().FirstOrDefault(l => l.Guid == guid);
@@ -248,6 +254,10 @@ namespace Rendario.Applications.Perseus.Project
                 new XAttribute("Opacity", layer.Opacity),
                 new XAttribute("Visible", layer.Visible),
                 new XAttribute("Expanded", layer.IsExpanded));
+            if (layer is VisibleLayerBase)
+            {
+                element.Add(new XAttribute("Folder", layer.ProjectFileSystemPath));
+            }
             if (layer is LayerGroup group)
             {
                 element.Add(new XAttribute("Permissions", (int)group.Permissions), new XAttribute("Hidden", group.HiddenInTreeview));
@@ -267,11 +277,43 @@ namespace Rendario.Applications.Perseus.Project
                 Permissions = (LayerPermission)(int)element.Attribute("Permissions"),
                 HiddenInTreeview = (bool)element.Attribute("Hidden")
             };
-            foreach (var child in element.Elements("LayerGroup"))
+            foreach (var child in element.Elements())
             {
-                group.Layers.Add(GroupFromXml(child));
+                ILayer layer = child.Name == "LayerGroup" ? GroupFromXml(child) : LayerFromXml(child);
+                if (layer != null)
+                {
+                    group.Layers.Add(layer);
+                }
             }
             return group;
+        }
+
+        /// <summary>A layer of a kind that can be made without arguments, with its name, guid and display state; null for other kinds.</summary>
+        private static ILayer LayerFromXml(XElement element)
+        {
+            Type type = typeof(PerseusProject).Assembly.GetType(typeof(PerseusProject).Namespace + "." + (string)element.Attribute("Kind"));
+            if (type == null || !typeof(VisibleLayerBase).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null)
+            {
+                return null;
+            }
+            var layer = (VisibleLayerBase)Activator.CreateInstance(type);
+            layer.Guid = (Guid)element.Attribute("Guid");
+            layer.ProjectFileSystemPath = (string)element.Attribute("Folder") ?? layer.ProjectFileSystemPath;
+            layer.DisplayName = (string)element.Attribute("Name");
+            layer.Opacity = (double)element.Attribute("Opacity");
+            layer.Visible = (bool)element.Attribute("Visible");
+            layer.IsExpanded = (bool)element.Attribute("Expanded");
+            return layer;
+        }
+
+        /// <summary>A copy of the layer with a new guid and folder, as the project file would give it back; null for kinds it can't rebuild.</summary>
+        internal static ILayer CopyLayer(ILayer layer)
+        {
+            XElement element = LayerToXml(layer);
+            Guid guid = Guid.NewGuid();
+            element.SetAttributeValue("Guid", guid);
+            element.SetAttributeValue("Folder", guid.ToString("N"));
+            return element.Name == "LayerGroup" ? null : LayerFromXml(element);
         }
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

@@ -415,7 +415,7 @@ namespace Rendario.Applications.Perseus.Project
         /// Gives the grid other numbers of columns and rows. Tiles are added or removed on the left (else right) and top
         /// (else bottom) side; the centre moves with that side unless a new origin is given.
         /// </summary>
-        public void Resize(Position newOrigin, uint columns, uint rows, bool left, bool up, bool raiseResized, PerseusProject project)
+        public void Resize(Position? newOrigin, uint columns, uint rows, bool left, bool up, bool raiseResized, PerseusProject project)
         {
             int addedColumns = (int)columns - (int)Columns;
             int addedRows = (int)rows - (int)Rows;
@@ -464,7 +464,7 @@ namespace Rendario.Applications.Perseus.Project
             Tiles = tiles;
             Columns = columns;
             Rows = rows;
-            Origin = newOrigin;
+            Origin = newOrigin.Value;
             OnPropertyChanged(nameof(Columns));
             OnPropertyChanged(nameof(Rows));
             OnPropertyChanged(nameof(Tiles));

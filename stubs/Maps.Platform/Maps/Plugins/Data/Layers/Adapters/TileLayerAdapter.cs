@@ -2,7 +2,9 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Data.Layers.Adapters
@@ -29,6 +31,10 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public int FirstPlaneIndex => TileLayer.FirstPlaneIndex;
 
         public int Planes => TileLayer.Planes;
+
+        public void Reset() => TileLayer.Reset(MapsServices.GetService<IProjectService>()?.CurrentProject?.FileSystemLocation);
+
+        public void TryRefreshGridMask() => TileLayer.VerifyMaskNeeded();
 
         private class TileGrid : ITileLayer.ITileGrid
         {

@@ -51,6 +51,8 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Length operator /(Length a, double b) => FromMeters(a.Meters / b);
 
+        public static double operator /(Length a, Length b) => a.Meters / b.Meters;
+
         public static bool operator ==(Length a, Length b) => a.Meters == b.Meters;
 
         public static bool operator !=(Length a, Length b) => a.Meters != b.Meters;
@@ -58,6 +60,10 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static bool operator <(Length a, Length b) => a.Meters < b.Meters;
 
         public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
+
+        public static bool operator <=(Length a, Length b) => a.Meters <= b.Meters;
+
+        public static bool operator >=(Length a, Length b) => a.Meters >= b.Meters;
 
         public override bool Equals(object obj) => obj is Length other && other.Meters == Meters;
 

@@ -7,6 +7,11 @@ namespace Rendario.Applications.Perseus.Base.Types
         {
         }
 
+        public Position(double xMeters, double yMeters)
+            : this(Length.FromMeters(xMeters), Length.FromMeters(yMeters))
+        {
+        }
+
         public Position(Length x, Length y)
         {
             X = x;
@@ -39,6 +44,15 @@ namespace Rendario.Applications.Perseus.Base.Types
         public Angle? T { get; set; }
 
         public Angle? S { get; set; }
+
+        public Angle? AT { get; set; }
+
+        public Angle? BT { get; set; }
+
+        public Rendario.Types.PointLength ToPointLength()
+        {
+            return new Rendario.Types.PointLength((X ?? default(Length)).ToRendarioType(), (Y ?? default(Length)).ToRendarioType());
+        }
 
         public Rendario.Applications.SAL.Position ToSal()
         {

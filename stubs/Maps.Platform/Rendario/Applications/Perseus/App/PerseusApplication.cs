@@ -1,0 +1,228 @@
+// Stand-in for the application core: Initialize creates the core's services, its plug-ins (a simulated microscope,
+// connected unless the program runs as the offline viewer, and the offline plug-in) and its managers, and registers
+// them with the service locator; Quit stops the job queues and releases the open project.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Maps.Common.PerseusBase;
+using Maps.Common.PerseusBase.Settings;
+using Maps.Common.Services;
+using Maps.Common.Services.Metadata;
+using Maps.Common.Services.Metadata.Interfaces;
+using Maps.Common.Services.ServiceContainer;
+using Maps.Licensing.Interfaces;
+using Maps.Plugins.Data;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AutoUpdateService;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Services.NotificationPopupService;
+using Maps.Plugins.Interfaces.Services.NotificationsService;
+using Maps.Plugins.ViewModels.Messaging;
+using Maps.UsageTracking;
+using Rendario.Applications.Perseus.HolderManager;
+using Rendario.Applications.Perseus.ImagePyramidManager;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Services;
+using Rendario.Applications.Perseus.Project;
+using WpfTranslationLibrary;
+
+namespace Rendario.Applications.Perseus.App
+{
+    public class PerseusApplication : IPerseusApplication
+    {
+        private readonly bool startOfflineViewer;
+        private readonly bool isLaunchedByUIAutomation;
+        private MicroscopeManager microscopeManager;
+        private ProjectService projectService;
+        private ApplicationService applicationService;
+        private IStitchManager stitchManager;
+
+        public PerseusApplication(bool startOfflineViewer, bool isLaunchedByUIAutomation)
+        {
+            this.startOfflineViewer = startOfflineViewer;
+            this.isLaunchedByUIAutomation = isLaunchedByUIAutomation;
+        }
+
+        public event EventHandler<RestartRequestEventArgs> RestartRequested;
+
+        /// <summary>The folder of the user's settings, logs and projects.</summary>
+        public static string DataFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Maps");
+
+        public IServiceContainer ServiceContainer => MapsServices.Current;
+
+        public IPluginContainer PluginContainer { get; private set; }
+
+        public IPerseusApplicationInfo PerseusApplicationInfo { get; private set; }
+
+        public IProjectWatcher ProjectWatcher { get; private set; }
+
+        public IMicroscopeManager ActiveMicroscopeManager => microscopeManager;
+
+        public IAcquisitionJobDirector AcquisitionJobDirector { get; private set; }
+
+        public IProcessingJobDirector ProcessingJobDirector { get; private set; }
+
+        public IImagePyramidManager ImagePyramidManager { get; private set; }
+
+        public IImageAnalysisManager ImageAnalysisManager { get; private set; }
+
+        /// <summary>Made when first asked for: its members name WPF types.</summary>
+        public IStitchManager StitchManager => stitchManager ?? (stitchManager = new Rendario.Applications.Perseus.Project.StitchManager());
+
+        public bool IsOnline => microscopeManager.IsConnected;
+
+        public bool IsApplicationStarted { get; private set; }
+
+        public void Initialize()
+        {
+            Version version = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
+            Directory.CreateDirectory(DataFolder);
+            var container = MapsServices.Current;
+
+            container.RegisterService<IPerseusApplication>(this);
+            container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService());
+            container.RegisterService<IDispatcherService>(new DispatcherService());
+            container.RegisterService<IEventAggregator>(new EventAggregator());
+            container.RegisterService<ITranslationService>(new TranslationViewModel());
+
+            var configuration = new ConfigurationService(Path.Combine(DataFolder, "Settings.xml"), version);
+            configuration.AddSettings(new HistogramSettings());
+            container.RegisterService<IConfigurationService>(configuration);
+            container.RegisterService<ILicenseService>(new LicenseService());
+            container.RegisterService<IRevulyticsService>(new RevulyticsService());
+            container.RegisterService<IDialogService>(new DialogService());
+            container.RegisterService<IDialogFactoryService>(new DialogFactory());
+            container.RegisterService<IJobQueueIsBusyService>(new JobQueueIsBusyService());
+            container.RegisterService<IGridDetectionService>(new GridDetectionService());
+
+            var holderManager = new HolderManager.HolderManager(new HolderDefinition[0]);
+            container.RegisterService<IHolderManagerService>(holderManager);
+            container.RegisterService<IHolderManager>(holderManager);
+            container.RegisterService<IHolderDefinitonManager>(holderManager);
+
+            // The simulated microscope is the current plug-in; the offline plug-in serves layers of plug-ins not loaded.
+            microscopeManager = new MicroscopeManager(startOfflineViewer);
+            var liveImagingSource = new LiveImagingSource(microscopeManager);
+            var offlinePluginGuid = Guid.Parse(ConfigurationManager.AppSettings["OfflinePluginGuid"]);
+            var pluginContainer = new PluginContainer { CurrentPlugin = startOfflineViewer ? offlinePluginGuid : microscopeManager.PluginGuid };
+            pluginContainer.AddPlugin(new Plugin(microscopeManager.PluginGuid, microscopeManager.MicroscopeModel, version,
+                microscopeManager, liveImagingSource, new TileLayerManager(microscopeManager.PluginGuid), new TileSetTemplateManager()));
+            pluginContainer.AddPlugin(new Plugin(offlinePluginGuid, "Offline", version, new TileLayerManager(offlinePluginGuid)));
+            PluginContainer = pluginContainer;
+            container.RegisterService<IMicroscopeManager>(microscopeManager);
+            container.RegisterService<IMicroscopeFocus>(microscopeManager);
+            container.RegisterService<IScanRotation>(microscopeManager);
+            container.RegisterService<ILiveImagingSource>(liveImagingSource);
+            foreach (var tileLayerManager in pluginContainer.GetServices<ITileLayerManager>())
+            {
+                container.RegisterService(tileLayerManager);
+            }
+            PerseusApplicationInfo = new PerseusApplicationInfo(startOfflineViewer, startOfflineViewer ? "Offline" : microscopeManager.MicroscopeModel, version);
+
+            projectService = new ProjectService(configuration, holderManager, () => pluginContainer.CurrentPlugin);
+            container.RegisterService<IProjectService>(projectService);
+            ProjectWatcher = new ProjectWatcher(projectService);
+            container.RegisterService<IProjectManagerService>(new ProjectManagerService(projectService));
+            container.RegisterService<ILayoutService>(new LayoutService());
+            applicationService = new ApplicationService(version, startOfflineViewer, DataFolder);
+            projectService.CurrentProjectChanging += (s, e) => applicationService.OnCurrentProjectChanging();
+            container.RegisterService<IApplicationService>(applicationService);
+
+            AcquisitionJobDirector = new AcquisitionJobDirector();
+            ProcessingJobDirector = new ProcessingJobDirector();
+            var imagePyramidManager = new PerseusImagePyramidManager(() => projectService.CurrentProject);
+            ImagePyramidManager = imagePyramidManager;
+            ImageAnalysisManager = new ImageAnalysisManager();
+            container.RegisterService<IImagePyramidManager>(imagePyramidManager);
+            container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
+            container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager());
+            container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode));
+
+            container.RegisterService<ISelectionService>(new SelectionService(guid => projectService.CurrentProject?.FindLayer(guid), Adapters.CreateAdapter));
+            var selectionService = container.GetService<ISelectionService>();
+            container.RegisterService((ISelectionServiceHandler)selectionService);
+            container.RegisterService((ISelectionModeToggle)selectionService);
+            container.RegisterService<ILayersManagerService>(new LayersManagerService(
+                () => projectService.CurrentProject?.LayerGroups ?? Enumerable.Empty<ILayerGroup>(),
+                Adapters.CreateAdapter,
+                (name, parent) => AddLayerGroup(name, parent),
+                (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
+            container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
+            container.RegisterService<IWorkflowService>(new WorkflowService());
+            var uiPluginContainer = new UIPluginContainer();
+            container.RegisterService<IUIPluginContainer>(uiPluginContainer);
+            container.RegisterService<IUIPopulationService>(uiPluginContainer);
+            container.RegisterService<ILayerLockService>(new LayerLockService());
+            container.RegisterService<ISystemLockService>(new SystemLockService());
+            container.RegisterService<IFocalReferencePlaneService>(new FocalReferencePlaneService());
+            container.RegisterService<IViewerService>(new ViewerService());
+            container.RegisterService<IViewerInteractionService>(new ViewerInteractionService());
+            container.RegisterService<IViewerObjectsService>(new ViewerObjectsService());
+            container.RegisterService<IViewerSuspendService>(new ViewerSuspendService());
+            container.RegisterService<IZStackBrowserService>(new ZStackBrowserService());
+            container.RegisterService<ILayerActionPanelService>(new LayerActionPanelService());
+            container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
+            container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
+            container.RegisterService<IJobControlTimeEstimationContainerService>(new JobControlTimeEstimationContainerService());
+            container.RegisterService<IAutoUpdateService>(new AutoUpdater());
+            container.RegisterService<INotificationsService>(new NotificationList());
+            container.RegisterService<INotificationPopupService>(new NotificationPopupList());
+            container.RegisterService<ILookupTableService>(new LookupTableService());
+            container.RegisterService<IBugReportService>(new BugReportService(Path.Combine(DataFolder, "Logs"), Path.Combine(DataFolder, "BugReports")));
+            container.RegisterService<IFeatureFlagsService>(new FeatureFlagsService(new FeatureFlag[0]));
+            // Channel images are not analysed: a channel's histogram starts empty, 8 bits wide.
+            container.RegisterService<IHistogramService>(new HistogramService(guid => new Histogram(new long[256], 0, 255, 0, 255)));
+            container.RegisterService<IMetadataService>(new MetadataService(guid => LayerFolder(guid)));
+        }
+
+        public void SetApplicationStarted()
+        {
+            IsApplicationStarted = true;
+        }
+
+        public void Quit()
+        {
+            AcquisitionJobDirector?.Stop();
+            ProcessingJobDirector?.Stop();
+            applicationService?.OnClosing();
+            projectService?.Dispose();
+        }
+
+        private ILayerGroup AddLayerGroup(string name, ILayerGroup parent)
+        {
+            var project = projectService.CurrentProject;
+            var group = new LayerGroup { DisplayName = project.GetUniqueLayerName(parent, name) };
+            if (parent == null)
+            {
+                project.LayerGroups.Add(group);
+            }
+            else
+            {
+                parent.Layers.Add(group);
+            }
+            return group;
+        }
+
+        private void RemoveChannel(Guid layerGuid, Guid channelGuid)
+        {
+            var channels = (projectService.CurrentProject?.FindLayer(layerGuid) as IMultiChannelVisibleLayer)?.ChannelDefinitions;
+            var channel = channels?.FirstOrDefault(c => c.Guid == channelGuid);
+            if (channel != null)
+            {
+                channels.Remove(channel);
+            }
+        }
+
+        private string LayerFolder(Guid layerGuid)
+        {
+            var project = projectService.CurrentProject;
+            var layer = project?.FindLayer(layerGuid);
+            return layer == null ? null : Path.Combine(project.FileSystemLocation, layer.ProjectFileSystemPath);
+        }
+    }
+}
