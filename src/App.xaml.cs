@@ -13,6 +13,9 @@ namespace Maps.UI
         {
             base.OnStartup(e);
 
+            // The views take their shared resources (sizes, brushes, styles) from the theme.
+            Resources.MergedDictionaries.Add(UnifiedUI.Theme.UnifiedUIStyle.GetStyle());
+
             bool startOfflineViewer = e.Args.Contains("-offlineviewer", StringComparer.OrdinalIgnoreCase);
             bool isLaunchedByUIAutomation = e.Args.Contains("-uiautomation", StringComparer.OrdinalIgnoreCase);
             int projectIndex = Array.FindIndex(e.Args, a => string.Equals(a, "-project", StringComparison.OrdinalIgnoreCase));

@@ -11,7 +11,7 @@ namespace Rendario.Applications.Perseus.Interfaces
 {
     public class LayoutService : ILayoutService
     {
-        private readonly Dictionary<string, Visibility> visibilities = new Dictionary<string, Visibility>();
+        private readonly Dictionary<string, bool> shown = new Dictionary<string, bool>();
         private readonly Stack<Layout> previousLayouts = new Stack<Layout>();
         private Layout actualLayout;
         private bool mainControlsIsExpanded = true;
@@ -22,11 +22,11 @@ namespace Rendario.Applications.Perseus.Interfaces
         public LayoutService()
         {
             DefaultLayout = new Layout(true);
-            LiveImagingLayout = new Layout(false, (nameof(LiveImagingVisibility), Visibility.Visible));
-            HolderAlignmentLayout = new Layout(false, (nameof(LiveImagingVisibility), Visibility.Visible), (nameof(JobControlVisibility), Visibility.Collapsed));
-            ZStackViewerLayout = new Layout(false, (nameof(ZStackViewerVisibility), Visibility.Visible), (nameof(MiniViewerVisibility), Visibility.Collapsed));
-            ManualStitchAlignmentLayout = new Layout(false, (nameof(ManualStitchAlignmentVisibility), Visibility.Visible), (nameof(MainViewerVisibility), Visibility.Collapsed));
-            VolumeScopeLayout = new Layout(false, (nameof(RangeEditPanelVisibility), Visibility.Visible));
+            LiveImagingLayout = new Layout(false, (nameof(LiveImagingVisibility), true));
+            HolderAlignmentLayout = new Layout(false, (nameof(LiveImagingVisibility), true), (nameof(JobControlVisibility), false));
+            ZStackViewerLayout = new Layout(false, (nameof(ZStackViewerVisibility), true), (nameof(MiniViewerVisibility), false));
+            ManualStitchAlignmentLayout = new Layout(false, (nameof(ManualStitchAlignmentVisibility), true), (nameof(MainViewerVisibility), false));
+            VolumeScopeLayout = new Layout(false, (nameof(RangeEditPanelVisibility), true));
             Apply((Layout)DefaultLayout);
         }
 
@@ -166,22 +166,28 @@ namespace Rendario.Applications.Perseus.Interfaces
             actualLayout = layout;
             foreach (var panel in Layout.Panels)
             {
-                Set(layout.Visibilities.TryGetValue(panel, out Visibility visibility) ? visibility : Layout.DefaultVisibility(panel), panel);
+                Set(layout.Shown.TryGetValue(panel, out bool isShown) ? isShown : Layout.ShownByDefault(panel), panel);
             }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActualLayout)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanChangeProject)));
         }
 
+        // The panels are kept as shown or not, and given to the window as visibilities.
         private Visibility Get([CallerMemberName] string panel = null)
         {
-            return visibilities[panel];
+            return shown[panel] ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void Set(Visibility value, [CallerMemberName] string panel = null)
         {
-            if (!visibilities.TryGetValue(panel, out Visibility old) || old != value)
+            Set(value == Visibility.Visible, panel);
+        }
+
+        private void Set(bool isShown, string panel)
+        {
+            if (!shown.TryGetValue(panel, out bool old) || old != isShown)
             {
-                visibilities[panel] = value;
+                shown[panel] = isShown;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(panel));
             }
         }
@@ -205,21 +211,21 @@ namespace Rendario.Applications.Perseus.Interfaces
                 nameof(ZStackViewerVisibility), nameof(PluginPanelVisibility), nameof(WorkflowPanelVisibility), nameof(RightPanelVisibility)
             };
 
-            public Layout(bool canChangeProject, params (string Panel, Visibility Visibility)[] visibilities)
+            public Layout(bool canChangeProject, params (string Panel, bool Shown)[] panels)
             {
                 CanChangeProject = canChangeProject;
-                foreach (var (panel, visibility) in visibilities)
+                foreach (var (panel, isShown) in panels)
                 {
-                    Visibilities[panel] = visibility;
+                    Shown[panel] = isShown;
                 }
             }
 
             public bool CanChangeProject { get; }
 
-            public Dictionary<string, Visibility> Visibilities { get; } = new Dictionary<string, Visibility>();
+            public Dictionary<string, bool> Shown { get; } = new Dictionary<string, bool>();
 
             /// <summary>In the default layout the viewers and panels show; the special views do not.</summary>
-            public static Visibility DefaultVisibility(string panel)
+            public static bool ShownByDefault(string panel)
             {
                 switch (panel)
                 {
@@ -227,9 +233,9 @@ namespace Rendario.Applications.Perseus.Interfaces
                     case nameof(LiveImagingVisibility):
                     case nameof(ManualStitchAlignmentVisibility):
                     case nameof(ZStackViewerVisibility):
-                        return Visibility.Collapsed;
+                        return false;
                     default:
-                        return Visibility.Visible;
+                        return true;
                 }
             }
         }
