@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows;
 
@@ -20,6 +21,11 @@ namespace Maps.UI
             bool isLaunchedByUIAutomation = e.Args.Contains("-uiautomation", StringComparer.OrdinalIgnoreCase);
             int projectIndex = Array.FindIndex(e.Args, a => string.Equals(a, "-project", StringComparison.OrdinalIgnoreCase));
             string projectFolderPath = projectIndex >= 0 && projectIndex + 1 < e.Args.Length ? e.Args[projectIndex + 1] : null;
+            if (File.Exists(projectFolderPath))
+            {
+                // The offline viewer is started with the project's launch file; the project is its folder.
+                projectFolderPath = Path.GetDirectoryName(projectFolderPath);
+            }
 
             MainWindow = new MainWindow(startOfflineViewer, isLaunchedByUIAutomation, projectFolderPath);
             MainWindow.Show();

@@ -1,5 +1,6 @@
 // Stand-in for the plug-in framework's dialog answer. Cancel comes first, so a dialog closed without an
-// answer reports Cancel; the differently spelled OK names are one value.
+// answer reports Cancel; the positive answer has one value under its names (OK, Ok, Okay, Yes): callers test
+// Result.Ok after a Yes button and Result.Yes after an OK button.
 namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog
 {
     public enum Result
@@ -8,7 +9,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         OK,
         Ok = OK,
         Okay = OK,
-        Yes,
+        Yes = OK,
         No,
         OpenInOfflineViewer,
         Button1
