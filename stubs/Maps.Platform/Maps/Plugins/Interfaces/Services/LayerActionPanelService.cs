@@ -59,25 +59,5 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<EventArgs<ILayerActionList>> SelectedListChanged;
 
         public event EventHandler<bool> PanelOpenRequestedChanged;
-
-        /// <summary>Adds a plug-in's action list and opens the panel on it.</summary>
-        public void OpenList(ILayerActionList list)
-        {
-            if (!Lists.Contains(list))
-            {
-                Lists.Add(list);
-            }
-            SelectedList = list;
-            PanelOpenRequested = true;
-        }
-
-        public void RemoveList(ILayerActionList list)
-        {
-            Lists.Remove(list);
-            if (ReferenceEquals(SelectedList, list))
-            {
-                SelectedList = null;
-            }
-        }
     }
 }

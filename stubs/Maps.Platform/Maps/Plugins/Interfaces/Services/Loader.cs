@@ -26,17 +26,6 @@ namespace Maps.Plugins.Interfaces.Services
 
         public event EventHandler<LoaderResultAvailableEventArgs<TRequest, TResult>> ResultAvailable;
 
-        public int PendingRequests
-        {
-            get
-            {
-                lock (requests)
-                {
-                    return requests.Count;
-                }
-            }
-        }
-
         public void AddRequest(TRequest request)
         {
             lock (requests)

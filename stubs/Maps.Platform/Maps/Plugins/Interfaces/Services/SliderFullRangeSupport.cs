@@ -1,5 +1,5 @@
 // Stand-in for the plug-in framework's helper that keeps sliders on the full range of their view model: it
-// records which slider is forced for which view model until that is stopped.
+// records which slider is forced for which view model.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
@@ -14,12 +14,5 @@ namespace Maps.Plugins.Interfaces.Services
         {
             forced[slider] = viewModel;
         }
-
-        public void StopForcingFullRange(FrameworkElement slider)
-        {
-            forced.Remove(slider);
-        }
-
-        public bool IsForcingFullRange(FrameworkElement slider) => forced.ContainsKey(slider);
     }
 }

@@ -87,11 +87,5 @@ namespace Maps.Plugins.Interfaces.Services
         {
             PolygonPointsUpdateRequested?.Invoke(this, graphic);
         }
-
-        /// <summary>Passes on an area the user selected in the viewer.</summary>
-        public void OnAreaSelectionMade(AreaSelectionMadeEventArgs e)
-        {
-            AreaSelectionMade?.Invoke(this, e);
-        }
     }
 }

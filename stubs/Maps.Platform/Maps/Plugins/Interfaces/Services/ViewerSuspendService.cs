@@ -9,8 +9,6 @@ namespace Maps.Plugins.Interfaces.Services
     {
         private int holds;
 
-        public bool IsDrawingSuspended => Volatile.Read(ref holds) > 0;
-
         public event EventHandler IsDrawingSuspendedChanged;
 
         public IDisposable SuspendDrawing(string reason)

@@ -124,12 +124,6 @@ namespace Maps.Plugins.Interfaces.Services
             }
         }
 
-        /// <summary>Asks the browser to open.</summary>
-        public void RequestOpenZStack()
-        {
-            OpenZStackRequested?.Invoke(this, EventArgs.Empty);
-        }
-
         public void OnPlanesResetFinished(ITileLayer tileLayer)
         {
             PlanesResetFinished?.Invoke(this, new EventArgs<ITileLayer>(tileLayer));
