@@ -112,7 +112,8 @@ namespace Rendario.Applications.Perseus.App
             var pluginContainer = new PluginContainer { CurrentPlugin = startOfflineViewer ? offlinePluginGuid : microscopeManager.PluginGuid };
             pluginContainer.AddPlugin(new Plugin(microscopeManager.PluginGuid, microscopeManager.MicroscopeModel, version,
                 microscopeManager, liveImagingSource, new TileLayerManager(microscopeManager.PluginGuid), new TileSetTemplateManager()));
-            pluginContainer.AddPlugin(new Plugin(offlinePluginGuid, "Offline", version, new TileLayerManager(offlinePluginGuid)));
+            // The offline viewer's current plug-in offers the microscope, not connected: the viewer reads it from there.
+            pluginContainer.AddPlugin(new Plugin(offlinePluginGuid, "Offline", version, new TileLayerManager(offlinePluginGuid), startOfflineViewer ? microscopeManager : null));
             PluginContainer = pluginContainer;
             container.RegisterService<IMicroscopeManager>(microscopeManager);
             container.RegisterService<IMicroscopeFocus>(microscopeManager);
@@ -135,6 +136,7 @@ namespace Rendario.Applications.Perseus.App
 
             AcquisitionJobDirector = new AcquisitionJobDirector();
             ProcessingJobDirector = new ProcessingJobDirector();
+            container.RegisterService<IStitchingService>(new StitchingService(projectService, configuration, ProcessingJobDirector));
             var imagePyramidManager = new PerseusImagePyramidManager(() => projectService.CurrentProject);
             ImagePyramidManager = imagePyramidManager;
             ImageAnalysisManager = new ImageAnalysisManager();
