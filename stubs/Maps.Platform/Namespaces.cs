@@ -69,6 +69,4 @@ namespace Rendario.Applications.Perseus.UI.Substates { internal static class Nam
 namespace Rendario.Applications.Stitching { internal static class NamespaceMarker { } }
 namespace Rendario.Base { internal static class NamespaceMarker { } }
 namespace Rendario.GraphicsInterface.WPF { internal static class NamespaceMarker { } }
-namespace Rendario.Imaging.RawImage.Base { internal static class NamespaceMarker { } }
-namespace Rendario.Imaging.Wpf { internal static class NamespaceMarker { } }
 namespace UnifiedUI.Utils.IconControl { internal static class NamespaceMarker { } }

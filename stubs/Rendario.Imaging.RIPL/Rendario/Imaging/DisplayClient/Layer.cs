@@ -6,7 +6,7 @@ namespace Rendario.Imaging.DisplayClient
     public abstract class Layer : IDisposable
     {
         /// <summary>The display control that holds this layer, null while it is not added.</summary>
-        internal ILayerMgrInternal Owner { get; set; }
+        protected internal ILayerMgrInternal Owner { get; set; }
 
         public void Dispose()
         {
