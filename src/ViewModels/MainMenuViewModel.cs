@@ -819,9 +819,9 @@ namespace Maps.UI.ViewModels
         {
             if (workflowService.WorkflowInProgress)
             {
-                // The returned dialog result decides the path. Only Cancel ends the workflow and
+                // The returned dialog result decides the path. Only OK ends the workflow and
                 // lets the caller continue; any other result aborts the caller.
-                if (dialogService.ShowMessage("Workflow in progress...", "A workflow is in progress. Switching projects will cancel out of the workflow.\nDo you want to continue?", MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Question) == MessageDialog.Result.Cancel)
+                if (dialogService.ShowMessage("Workflow in progress...", "A workflow is in progress. Switching projects will cancel out of the workflow.\nDo you want to continue?", MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Question) == MessageDialog.Result.Ok)
                 {
                     workflowService.EndWorkflow(true);
                 }
@@ -837,9 +837,9 @@ namespace Maps.UI.ViewModels
         {
             if (mainWindowViewModel.ImageImportViewModel.IsImportInProgress)
             {
-                // As with the workflow check, only a Cancel result cancels the import and returns
+                // As with the workflow check, only an OK result cancels the import and returns
                 // true.
-                if (DialogService.ShowMessage("Image import in progress...", "An image import is in progress. This will cancel the import.\nDo you want to continue?", MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Warning) == MessageDialog.Result.Cancel)
+                if (DialogService.ShowMessage("Image import in progress...", "An image import is in progress. This will cancel the import.\nDo you want to continue?", MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Warning) == MessageDialog.Result.Ok)
                 {
                     mainWindowViewModel.ImageImportViewModel.Cancel();
                 }

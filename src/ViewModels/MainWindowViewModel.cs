@@ -544,9 +544,11 @@ namespace Maps.UI.ViewModels
 
           // The trial takes effect only after a restart, so the app quits and relaunches with
           // "-waitforotherprocess". If StartTrial fails, it has already published a close request.
-          StartTrial();
-          PerseusApplication.Quit();
-          OnRequestRestart(new RestartEventArgs("-waitforotherprocess"));
+          if (StartTrial())
+          {
+            PerseusApplication.Quit();
+            OnRequestRestart(new RestartEventArgs("-waitforotherprocess"));
+          }
         }
         else
         {
@@ -692,10 +694,8 @@ namespace Maps.UI.ViewModels
       DialogService.ShowCustomDialog(dlg);
       var result = dlg.Result;
 
-      if (result == Result.Yes)
+      if (result == Result.Yes && StartTrial())
       {
-        StartTrial();
-
         DialogService.ShowMessage("Trial license activated", "The trial license has been activated. The application must be restarted to enable the full features.", ButtonPreset.Ok, DialogIcon.Information);
 
         return true;
@@ -798,21 +798,22 @@ namespace Maps.UI.ViewModels
 
     /// <summary>
     /// Clears TrialActivationPostponed only after the trial has started. On failure it shows the
-    /// error and publishes a close request, so callers that go on to restart may be acting after a
-    /// close has already been requested.
+    /// error, publishes a close request and returns false, so callers do not go on to restart.
     /// </summary>
-    private void StartTrial()
+    private bool StartTrial()
     {
       try
       {
         licenseService.StartTrialLicense();
         configurationService.GetSettings<ILicensingBehaviorSettings>().TrialActivationPostponed = false;
+        return true;
       }
       catch (Exception ex)
       {
         Log.Error("Error while activating trial license.", ex);
         DialogService.ShowUnexpectedError("Error while activating trial license.\n\nIf you have recently activated Maps license, please restart your computer, and then start Maps again.", ex, true);
         eventAggregator.PublishOnCurrentThread(new RequestCloseApp());
+        return false;
       }
     }
 
