@@ -1,6 +1,8 @@
-// Stand-in for the plug-in framework's dialog service: shows plain WinForms prompts and dialogs and returns
-// the user's answers. Modal dialogs wait on the caller's thread; progress dialogs and other view models get a
-// window on a thread of their own, which follows the view model until it closes.
+// Stand-in for the plug-in framework's dialog service: shows a view model that the application has a view for (a
+// DataTemplate of its type in the application's resources) in that WPF view, in a window on the application's
+// dispatcher that follows the view model until it closes; message boxes, progress, prompts and view models without
+// a view are plain WinForms dialogs. It returns the user's answers. Modal dialogs wait for the answer; WinForms
+// progress dialogs and other view models without a view get a window on a thread of their own.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -13,13 +15,17 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialo
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
 using Maps.Plugins.Services;
+using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.Buttons;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.ProgressDialog;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
+using Rendario.Applications.Perseus.Base.Interfaces;
 using DirectoryPromptResults = Rendario.Applications.Perseus.Project.DirectoryPromptResults;
 using MultipleFilesPromptResults = Rendario.Applications.Perseus.Project.MultipleFilesPromptResults;
+using Wpf = System.Windows;
+using WpfControls = System.Windows.Controls;
 
 namespace Maps.Plugins.Interfaces.Services.DialogService
 {
@@ -51,28 +57,42 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
                     RunOnOwnThread(() => new ProgressForm(progress));
                     break;
                 case IMessageBoxDialogViewModel<object> messageBox:
-                    using (var form = new MessageForm(messageBox))
+                    if (messageBox.Content is ISimpleMessageContentViewModel || !ShowInView(messageBox.Title, messageBox.Content, messageBox, true))
                     {
-                        form.ShowDialog();
+                        using (var form = new MessageForm(messageBox))
+                        {
+                            form.ShowDialog();
+                        }
                     }
                     break;
                 case IDialogViewModel dialog when dialog.IsModal:
-                    using (var form = new ViewModelForm(dialog.Title, dialog))
+                    if (!ShowInView(dialog.Title, dialog, null, true))
                     {
-                        form.ShowDialog();
+                        using (var form = new ViewModelForm(dialog.Title, dialog))
+                        {
+                            form.ShowDialog();
+                        }
                     }
                     break;
                 default:
-                    RunOnOwnThread(() => new ViewModelForm((viewModel as IDialogViewModel)?.Title ?? viewModel.GetType().Name, viewModel));
+                    string title = (viewModel as IDialogViewModel)?.Title ?? (viewModel as WindowViewModelBase)?.Title ?? viewModel.GetType().Name;
+                    if (!ShowInView(title, viewModel, null, (viewModel as WindowViewModelBase)?.IsModal ?? false))
+                    {
+                        RunOnOwnThread(() => new ViewModelForm(title, viewModel));
+                    }
                     break;
             }
         }
 
         public void ShowCustomContentDialog(string title, object viewModel, bool translate)
         {
-            using (var form = new ViewModelForm(translate ? Translate(title) : title, viewModel))
+            string text = translate ? Translate(title) : title;
+            if (!ShowInView(text, viewModel, null, true))
             {
-                form.ShowDialog();
+                using (var form = new ViewModelForm(text, viewModel))
+                {
+                    form.ShowDialog();
+                }
             }
         }
 
@@ -161,6 +181,138 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
             return MapsServices.GetService<ITranslationService>()?.Translate(key) ?? key;
         }
 
+        /// <summary>
+        /// Shows the view model in the view of the first DataTemplate in the application's resources for its type or a
+        /// base type, on the application's dispatcher. A view that is a window is shown with the view model as its
+        /// DataContext and follows it itself; any other view goes in a window of its own, above the buttons of the
+        /// message box dialog around it. False when there is no application or no template.
+        /// </summary>
+        private static bool ShowInView(string title, object viewModel, IMessageBoxDialogViewModel<object> messageBox, bool modal)
+        {
+            Wpf.Application application = Wpf.Application.Current;
+            return application != null && application.Dispatcher.Invoke(() => ShowInWindow(application, title, viewModel, messageBox, modal));
+        }
+
+        private static bool ShowInWindow(Wpf.Application application, string title, object viewModel, IMessageBoxDialogViewModel<object> messageBox, bool modal)
+        {
+            object view = null;
+            for (Type type = viewModel?.GetType(); type != null && view == null; type = type.BaseType)
+            {
+                view = (application.TryFindResource(new Wpf.DataTemplateKey(type)) as Wpf.DataTemplate)?.LoadContent();
+            }
+            if (!(view is Wpf.FrameworkElement element))
+            {
+                return false;
+            }
+            element.DataContext = viewModel;
+            if (!(view is Wpf.Window window))
+            {
+                var content = new WpfControls.DockPanel();
+                if (messageBox != null)
+                {
+                    var buttonRow = new WpfControls.StackPanel { Orientation = WpfControls.Orientation.Horizontal, HorizontalAlignment = Wpf.HorizontalAlignment.Right };
+                    foreach (ButtonViewModel buttonViewModel in messageBox.Buttons)
+                    {
+                        var button = new WpfControls.Button { Content = buttonViewModel.Text, Command = buttonViewModel.Command, IsDefault = buttonViewModel.IsDefault, IsCancel = buttonViewModel.IsCancel, ToolTip = buttonViewModel.ToolTip, MinWidth = 75, Margin = new Wpf.Thickness(5) };
+                        button.SetBinding(Wpf.UIElement.IsEnabledProperty, new Wpf.Data.Binding(nameof(ButtonViewModel.IsEnabled)) { Source = buttonViewModel });
+                        buttonRow.Children.Add(button);
+                    }
+                    WpfControls.DockPanel.SetDock(buttonRow, WpfControls.Dock.Bottom);
+                    content.Children.Add(buttonRow);
+                }
+                content.Children.Add(element);
+                window = new Wpf.Window { Title = title, Content = content, SizeToContent = Wpf.SizeToContent.WidthAndHeight, WindowStartupLocation = Wpf.WindowStartupLocation.CenterScreen };
+                FollowViewModel(window, messageBox ?? viewModel);
+            }
+            if (application.MainWindow != null && application.MainWindow != window && application.MainWindow.IsVisible)
+            {
+                window.Owner = application.MainWindow;
+            }
+            if (viewModel is FullscreenWindowViewModel fullscreen && fullscreen.Screen != null)
+            {
+                window.WindowStyle = Wpf.WindowStyle.None;
+                window.WindowStartupLocation = Wpf.WindowStartupLocation.Manual;
+                window.Left = fullscreen.Screen.Bounds.Left;
+                window.Top = fullscreen.Screen.Bounds.Top;
+                window.WindowState = Wpf.WindowState.Maximized;
+            }
+            if (modal)
+            {
+                window.ShowDialog();
+            }
+            else
+            {
+                window.Show();
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The window closes when its view model closes (a dialog's Closed, a window view model's or another
+        /// IClosing's Closing). Closing the window closes the view model: a dialog answers Cancel, a window view model
+        /// closes unless it does not allow it, and is told it is closed once the window is.
+        /// </summary>
+        private static void FollowViewModel(Wpf.Window window, object viewModel)
+        {
+            var dialog = viewModel as IDialogViewModel;
+            var windowViewModel = viewModel as WindowViewModelBase;
+            var closing = viewModel as IClosing;
+            bool windowClosing = false;
+            EventHandler viewModelClosed = (s, e) => window.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!windowClosing)
+                {
+                    window.Close();
+                }
+            }));
+            if (dialog != null)
+            {
+                dialog.Closed += viewModelClosed;
+            }
+            else if (windowViewModel != null)
+            {
+                windowViewModel.Closing += viewModelClosed;
+            }
+            else if (closing != null)
+            {
+                closing.Closing += viewModelClosed;
+            }
+            window.Closing += (s, e) =>
+            {
+                if (dialog != null && !dialog.IsClosed)
+                {
+                    dialog.Result = Result.Cancel;
+                    dialog.Close();
+                    e.Cancel = !dialog.IsClosed;
+                }
+                else if (windowViewModel != null && !windowViewModel.IsClosing)
+                {
+                    e.Cancel = !windowViewModel.AllowClosing;
+                    if (!e.Cancel)
+                    {
+                        windowViewModel.Close();
+                    }
+                }
+                windowClosing = !e.Cancel;
+            };
+            window.Closed += (s, e) =>
+            {
+                if (dialog != null)
+                {
+                    dialog.Closed -= viewModelClosed;
+                }
+                else if (windowViewModel != null)
+                {
+                    windowViewModel.Closing -= viewModelClosed;
+                    windowViewModel.SetClosed();
+                }
+                else if (closing != null)
+                {
+                    closing.Closing -= viewModelClosed;
+                }
+            };
+        }
+
         private static void RunOnOwnThread(Func<Form> createForm)
         {
             var thread = new Thread(() => Application.Run(createForm())) { IsBackground = true };
@@ -180,7 +332,10 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
             }
         }
 
-        /// <summary>A message box or custom content dialog: its text (or content) above a row of its buttons.</summary>
+        /// <summary>
+        /// A message box, or a custom content dialog whose content has no view: its text (or content) above a row of
+        /// its buttons.
+        /// </summary>
         private class MessageForm : Form
         {
             private readonly IMessageBoxDialogViewModel<object> dialog;
@@ -321,8 +476,8 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
         }
 
         /// <summary>
-        /// Any other view model: its properties in a property grid and a button for each of its commands. It closes
-        /// with a dialog view model that closes.
+        /// Any other view model without a view: its properties in a property grid and a button for each of its
+        /// commands. It closes with a dialog view model that closes.
         /// </summary>
         private class ViewModelForm : Form
         {
