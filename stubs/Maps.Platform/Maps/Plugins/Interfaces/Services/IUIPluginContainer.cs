@@ -6,6 +6,8 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public interface IUIPluginContainer
     {
+        void AddControl(IPluginDescriptor control);
+
         /// <summary>The registered objects that implement T.</summary>
         IList<T> GetControlInterfaces<T>() where T : class;
 

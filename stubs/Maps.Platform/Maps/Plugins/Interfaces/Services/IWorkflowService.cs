@@ -22,6 +22,8 @@ namespace Maps.Plugins.Interfaces.Services
 
         event EventHandler<ChangePanelVisibilityEventArgs> ChangePanelVisibilityRequested;
 
+        void AddWorkflowCreator(IWorkflowCreator creator);
+
         IEnumerable<IWorkflow> GetWorkflows();
 
         bool DetermineCanStartWorkflow<T>(Guid pluginGuid, out string reason) where T : class, IWorkflow;
