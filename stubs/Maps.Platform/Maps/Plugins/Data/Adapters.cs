@@ -21,6 +21,8 @@ namespace Maps.Plugins.Data
                     return null;
                 case LayerAdapter adapter:
                     return adapter;
+                case TileLayer tileLayer:
+                    return CreateAdapter(tileLayer);
                 case ILayerGroup group:
                     return CreateAdapter(group);
                 case IVisibleLayer visibleLayer:
@@ -54,7 +56,7 @@ namespace Maps.Plugins.Data
 
         public static ITileLayer CreateAdapter(this TileLayer tileLayer)
         {
-            return (ITileLayer)adapters.GetValue(tileLayer, l => new TileLayerAdapter((TileLayer)l));
+            return tileLayer == null ? null : (ITileLayer)adapters.GetValue(tileLayer, l => new TileLayerAdapter((TileLayer)l));
         }
 
         public static ITileSetTemplate CreateAdapter(this TileSetTemplate template)
