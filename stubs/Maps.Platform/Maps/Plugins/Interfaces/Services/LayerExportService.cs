@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Maps.Plugins.Data.Layers.Adapters;
 using Maps.Plugins.Data.Projects.Adapters;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
@@ -36,12 +37,13 @@ namespace Maps.Plugins.Interfaces.Services
                         return new ExportLayersResult(ExportLayersResult.ExportState.Cancelled, target);
                     }
                     activityChanged?.Invoke("Exporting " + toExport[i].DisplayName);
-                    ILayer copy = PerseusProject.CopyLayer(toExport[i]);
-                    if (copy != null)
+                    ILayer layer = (toExport[i] as LayerAdapter)?.Layer ?? toExport[i];
+                    ILayer copy = PerseusProject.CopyLayer(layer, source.FileSystemLocation, target.FileSystemLocation);
+                    foreach (var pair in PerseusProject.Flatten(layer).Zip(PerseusProject.Flatten(copy), (original, copied) => new { original, copied }))
                     {
-                        CopyFolder(Path.Combine(source.FileSystemLocation, toExport[i].ProjectFileSystemPath), Path.Combine(target.FileSystemLocation, copy.ProjectFileSystemPath));
-                        group.Layers.Add(copy);
+                        CopyFolder(Path.Combine(source.FileSystemLocation, pair.original.ProjectFileSystemPath), Path.Combine(target.FileSystemLocation, pair.copied.ProjectFileSystemPath));
                     }
+                    group.Layers.Add(copy);
                     progressChanged?.Invoke((i + 1) * 100.0 / toExport.Count);
                 }
                 target.LayerGroups.Add(group);

@@ -92,7 +92,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         public PerseusProject ReadProject(string projectFolder)
         {
             var element = ReadProjectFile(projectFolder);
-            var project = PerseusProject.FromXml(element);
+            var project = PerseusProject.FromXml(element, projectFolder, FindHolder);
             if (project.Version < PerseusProject.LastSupportedProjectVersion)
             {
                 throw new UnsupportedProjectException(project.Version);
@@ -201,7 +201,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         /// <summary>Whether the project holds tile layers of the first VolumeScope generation.</summary>
         public bool CheckIfContainsVS1TileLayers(string projectFolder)
         {
-            return ReadProjectFile(projectFolder).Descendants("Layer").Any(l => ((string)l.Attribute("Kind") ?? string.Empty).StartsWith("VS1", StringComparison.OrdinalIgnoreCase));
+            return ReadProjectFile(projectFolder).Descendants().Any(l => ((string)l.Attribute("Type") ?? string.Empty).Split(',')[0].Split('.', '+').Last().StartsWith("VS1", StringComparison.OrdinalIgnoreCase));
         }
 
         public bool IsProjectPathLengthInLimit(string name, string folder)

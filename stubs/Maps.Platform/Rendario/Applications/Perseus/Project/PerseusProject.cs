@@ -1,6 +1,6 @@
 // Stand-in for the application core's project: its name, description, GUID, versions, session history, holder and
 // layer groups, the current layer, and the lookups and unique names over its layer tree. It reads and writes its
-// project file as XML; of layers other than groups the file keeps only what ILayer shows (name, GUID, kind).
+// project file as XML, with all that its layers hold (ProjectFileSerializer).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -94,7 +94,7 @@ namespace Rendario.Applications.Perseus.Project
             set { Set(ref holderDefinition, value); }
         }
 
-        /// <summary>The viewer's field of view when the project was last saved (kept in memory only).</summary>
+        /// <summary>The viewer's field of view when the project was last saved.</summary>
         public FovRectangle LastFovRectangle { get; set; }
 
         /// <summary>The name of the computer the project was last aligned on.</summary>
@@ -199,6 +199,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public XElement ToXml()
         {
+            var file = new ProjectFileSerializer(FileSystemLocation, null);
             return new XElement("Project",
                 new XAttribute("Guid", Guid),
                 new XAttribute("Name", DisplayName ?? string.Empty),
@@ -209,11 +210,12 @@ namespace Rendario.Applications.Perseus.Project
                 new XAttribute("LastAlignedOn", LastAlignedOn ?? string.Empty),
                 new XAttribute("CurrentLayer", CurrentLayer?.Guid ?? Guid.Empty),
                 new XElement("History", History.Select(s => s.ToXml())),
-                LayerGroups.Select(LayerToXml));
+                file.Write("LastFovRectangle", LastFovRectangle, typeof(FovRectangle)),
+                LayerGroups.Select(group => file.Write("LayerGroup", group, typeof(LayerGroup))).ToList());
         }
 
-        /// <summary>Reads a project file's root element; the holder definition is left for the caller to look up.</summary>
-        public static PerseusProject FromXml(XElement element)
+        /// <summary>Reads a project file's root element, whose paths are relative to the project folder; the project's holder definition is left for the caller to look up.</summary>
+        public static PerseusProject FromXml(XElement element, string projectFolder, Func<Guid, HolderDefinition> findHolder)
         {
             var project = new PerseusProject((Guid)element.Attribute("Guid"), (string)element.Attribute("Name"), Version.Parse((string)element.Attribute("Version")))
             {
@@ -221,13 +223,21 @@ namespace Rendario.Applications.Perseus.Project
                 LatestVersionUsed = Version.Parse((string)element.Attribute("LatestVersionUsed")),
                 LastAlignedOn = (string)element.Attribute("LastAlignedOn")
             };
+            var file = new ProjectFileSerializer(projectFolder, findHolder);
             project.History.AddRange(element.Elements("History").Elements("Session").Select(Session.FromXml));
+            project.LastFovRectangle = element.Element("LastFovRectangle") != null ? (FovRectangle)file.Read(element.Element("LastFovRectangle"), typeof(FovRectangle), null) : null;
             foreach (var group in element.Elements("LayerGroup"))
             {
-                project.LayerGroups.Add(GroupFromXml(group));
+                project.LayerGroups.Add((LayerGroup)file.Read(group, typeof(LayerGroup), null));
             }
             project.CurrentLayer = project.FindLayer((Guid)element.Attribute("CurrentLayer"));
             return project;
+        }
+
+        /// <summary>The layer and the layers it holds, parents before children.</summary>
+        internal static IEnumerable<ILayer> Flatten(ILayer layer)
+        {
+            return Flatten(new[] { layer });
         }
 
         private static IEnumerable<ILayer> Flatten(IEnumerable<ILayer> layers)
@@ -245,75 +255,26 @@ namespace Rendario.Applications.Perseus.Project
             }
         }
 
-        private static XElement LayerToXml(ILayer layer)
+        /// <summary>
+        /// A copy of the layer and all it holds, as the project file would give it back, for another project folder:
+        /// it and each layer in it have a new guid and folder. Holder definitions are shared with the original.
+        /// </summary>
+        internal static ILayer CopyLayer(ILayer layer, string sourceFolder, string targetFolder)
         {
-            var element = new XElement(layer.GetType() == typeof(LayerGroup) ? "LayerGroup" : "Layer",
-                new XAttribute("Guid", layer.Guid),
-                new XAttribute("Name", layer.DisplayName ?? string.Empty),
-                new XAttribute("Kind", layer.GetType().Name),
-                new XAttribute("Opacity", layer.Opacity),
-                new XAttribute("Visible", layer.Visible),
-                new XAttribute("Expanded", layer.IsExpanded));
-            if (layer is VisibleLayerBase)
+            var file = new ProjectFileSerializer(sourceFolder, null);
+            XElement element = file.Write("Layer", layer, typeof(ILayer));
+            var guids = new Dictionary<string, string>();
+            foreach (ILayer old in Flatten(layer))
             {
-                element.Add(new XAttribute("Folder", layer.ProjectFileSystemPath));
+                Guid guid = Guid.NewGuid();
+                guids[old.Guid.ToString()] = guid.ToString();
+                guids[old.Guid.ToString("N")] = guid.ToString("N");
             }
-            if (layer is LayerGroup group)
+            foreach (XElement value in element.Descendants().Where(e => !e.HasElements && guids.ContainsKey(e.Value)))
             {
-                element.Add(new XAttribute("Permissions", (int)group.Permissions), new XAttribute("Hidden", group.HiddenInTreeview));
-                element.Add(group.Layers.Select(LayerToXml));
+                value.Value = guids[value.Value];
             }
-            return element;
-        }
-
-        private static LayerGroup GroupFromXml(XElement element)
-        {
-            var group = new LayerGroup((Guid)element.Attribute("Guid"))
-            {
-                DisplayName = (string)element.Attribute("Name"),
-                Opacity = (double)element.Attribute("Opacity"),
-                Visible = (bool)element.Attribute("Visible"),
-                IsExpanded = (bool)element.Attribute("Expanded"),
-                Permissions = (LayerPermission)(int)element.Attribute("Permissions"),
-                HiddenInTreeview = (bool)element.Attribute("Hidden")
-            };
-            foreach (var child in element.Elements())
-            {
-                ILayer layer = child.Name == "LayerGroup" ? GroupFromXml(child) : LayerFromXml(child);
-                if (layer != null)
-                {
-                    group.Layers.Add(layer);
-                }
-            }
-            return group;
-        }
-
-        /// <summary>A layer of a kind that can be made without arguments, with its name, guid and display state; null for other kinds.</summary>
-        private static ILayer LayerFromXml(XElement element)
-        {
-            Type type = typeof(PerseusProject).Assembly.GetType(typeof(PerseusProject).Namespace + "." + (string)element.Attribute("Kind"));
-            if (type == null || !typeof(VisibleLayerBase).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null)
-            {
-                return null;
-            }
-            var layer = (VisibleLayerBase)Activator.CreateInstance(type);
-            layer.Guid = (Guid)element.Attribute("Guid");
-            layer.ProjectFileSystemPath = (string)element.Attribute("Folder") ?? layer.ProjectFileSystemPath;
-            layer.DisplayName = (string)element.Attribute("Name");
-            layer.Opacity = (double)element.Attribute("Opacity");
-            layer.Visible = (bool)element.Attribute("Visible");
-            layer.IsExpanded = (bool)element.Attribute("Expanded");
-            return layer;
-        }
-
-        /// <summary>A copy of the layer with a new guid and folder, as the project file would give it back; null for kinds it can't rebuild.</summary>
-        internal static ILayer CopyLayer(ILayer layer)
-        {
-            XElement element = LayerToXml(layer);
-            Guid guid = Guid.NewGuid();
-            element.SetAttributeValue("Guid", guid);
-            element.SetAttributeValue("Folder", guid.ToString("N"));
-            return element.Name == "LayerGroup" ? null : LayerFromXml(element);
+            return (ILayer)new ProjectFileSerializer(targetFolder, file.FindWrittenHolder).Read(element, typeof(ILayer), null);
         }
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
