@@ -397,7 +397,7 @@ namespace Maps.UI.ViewModels
 
         /// <summary>
         /// Blocks a worker thread until the project service reports that the background load or
-        /// import has finished. If the finish event never fires, WaitOne never returns.
+        /// import has finished, then throws its failure if it failed.
         /// </summary>
         private async Task ProcessImport(bool duplicate, bool makeCopy, Guid projectGuid)
         {
@@ -405,18 +405,21 @@ namespace Maps.UI.ViewModels
             await Task.Run(() =>
             {
                 System.Threading.ManualResetEvent resetEvent = new System.Threading.ManualResetEvent(false);
+                ProjectHandleException importError = null;
 
                 EventHandler<ProjectLoadInBackgroundFinishedEventArgs> loadInBackgroundProcessFinished =
                 new EventHandler<ProjectLoadInBackgroundFinishedEventArgs>((o, e) =>
                 {
 
-                    // This throw happens inside the event handler, on whichever thread raises it,
-                    // so resetEvent is not set on this path.
+                    // A failure is kept and thrown after the wait, on this task's thread.
                     if (e.Exception != null)
-                        throw new ProjectHandleException(e.Exception);
-
-                    if (projectService?.CurrentProject != null)
+                        importError = new ProjectHandleException(e.Exception);
+                    else if (projectService?.CurrentProject != null)
+                    {
+                        // The service has written the project file and history entry already, so the project is saved again with its description.
                         projectService.CurrentProject.Description = ProjectDescription;
+                        projectService.SaveProject();
+                    }
                     resetEvent.Set();
                 });
 
@@ -425,14 +428,16 @@ namespace Maps.UI.ViewModels
                     projectService.ProjectLoadInBackgroundFinished += loadInBackgroundProcessFinished;
 
                     // A duplicate the user chose to load goes through LoadProjectInBackground.
-                    // Anything else is imported. Only a non-duplicate is passed true as the third
-                    // argument, and only a duplicate as the fourth.
+                    // Anything else is imported under the name given (a duplicate imported as new too),
+                    // and only a duplicate gets a new GUID.
                     if (duplicate && !makeCopy)
                         projectService.LoadProjectInBackground(ImportProjectFolder);
                     else
-                        projectService.ImportProjectInBackground(ProjectName, ImportProjectFolder, !duplicate, duplicate);
+                        projectService.ImportProjectInBackground(ProjectName, ImportProjectFolder, !duplicate || makeCopy, duplicate);
 
                     resetEvent.WaitOne();
+                    if (importError != null)
+                        throw importError;
                 }
                 finally
                 {

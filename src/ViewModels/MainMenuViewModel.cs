@@ -706,7 +706,7 @@ namespace Maps.UI.ViewModels
             var tmpNewFilename = switchFilename + "_" + count.ToString(string.Format("D{0}", digits));
             // The pattern matches any extension, so "test_001.png" also blocks "test_001" even
             // when a tif will be saved. The loop stops at the first name with no matching file.
-            while (Directory.GetFiles(defaultDirectoryName, tmpNewFilename + ".*",
+            while (Directory.GetFiles(directoryName, tmpNewFilename + ".*",
                                         SearchOption.TopDirectoryOnly).Length != 0)
             {
                 count++;

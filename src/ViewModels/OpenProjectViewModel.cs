@@ -381,10 +381,11 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        private void DeleteSelectedProjects()
+        private void DeleteSelectedProjects(params ProjectInfo[] entries)
         {
-            // The selection is copied first because it is cleared after the dialog.
-            var projectInfoToDelete = ProjectHistoryViewModel.SelectedProjects
+            // A delete from one entry passes that entry, else the selection is deleted. The
+            // selection is copied first because it is cleared after the dialog.
+            var projectInfoToDelete = entries.Length > 0 ? entries : ProjectHistoryViewModel.SelectedProjects
                 .Select(pivm => pivm.Data)
                 .ToArray();
 
@@ -477,7 +478,7 @@ namespace Maps.UI.ViewModels
 
         private void ProjectHistoryViewModel_OnProjectDelete(object sender, EventArgs<ProjectInfo> e)
         {
-            DeleteSelectedProjects();
+            DeleteSelectedProjects(e.Data);
         }
 
         private bool IsSelectedProjectLoadable(bool checkJobRunning = false)

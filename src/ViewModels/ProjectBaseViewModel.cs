@@ -227,14 +227,14 @@ namespace Maps.UI.ViewModels
             await Task.Run((Action)delegate
             {
                 var resetEvent = new ManualResetEvent(false);
+                ProjectHandleException loadError = null;
 
-                // If the load failed, this throws inside the event handler, so the reset event is
-                // never set from this path.
+                // A failed load is kept here and thrown after the wait, on this thread.
                 EventHandler<ProjectLoadInBackgroundFinishedEventArgs> onFinished = (o, e) =>
                 {
                     if (e.Exception != null)
                     {
-                        throw new ProjectHandleException(e.Exception);
+                        loadError = new ProjectHandleException(e.Exception);
                     }
 
                     resetEvent.Set();
@@ -252,6 +252,10 @@ namespace Maps.UI.ViewModels
                     ProjectName = string.Empty;
 
                     resetEvent.WaitOne();
+                    if (loadError != null)
+                    {
+                        throw loadError;
+                    }
                 }
                 finally
                 {

@@ -283,13 +283,14 @@ namespace Maps.UI.ViewModels
                 foreach (var projectInfo in projects)
                 {
                     // Existing view models are reused by Guid so their state and DeleteProject
-                    // subscriptions survive; history order is kept.
+                    // subscriptions survive, with the entry's current data; history order is kept.
                     var vm = ProjectInfoViewModels.FirstOrDefault(piv => piv.Data.Guid == projectInfo.Guid);
                     if (vm == null)
                     {
                         vm = new ProjectInfoViewModel(projectInfo);
                         vm.DeleteProject += ProjectInfoViewModel_DeleteProject;
                     }
+                    vm.Data = projectInfo;
                     vms.Add(vm);
                 }
 
