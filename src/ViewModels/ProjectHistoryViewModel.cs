@@ -223,6 +223,12 @@ namespace Maps.UI.ViewModels
                 if (selectedProject != value)
                 {
                     selectedProject = value;
+                    // The lists select one project at a time, which is then the selection.
+                    SelectedProjects.Clear();
+                    if (value != null)
+                    {
+                        SelectedProjects.Add(value);
+                    }
                     OnPropertyChanged(nameof(SelectedProject));
                 }
             }
