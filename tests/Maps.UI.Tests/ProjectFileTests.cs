@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Media;
+using Maps.Common.Services;
+using Maps.Plugins.Data;
+using Maps.Plugins.Data.Projects.Adapters;
+using Maps.Plugins.Interfaces.Services;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
@@ -52,6 +57,31 @@ namespace Maps.UI.Tests
             Assert.Same(reopenedHolder, reopenedHolder.HolderOutline.Holder);
             Assert.Equal(0.002, reopenedHolder.HolderOutline.StagePosition.Y.Value);
             Assert.Equal(4, reopened.LastFovRectangle.Height.Meters);
+        }
+
+        [Fact]
+        public void LayersExportedToAnotherProjectAreInItWithTheirFilesWhenItIsReadBack()
+        {
+            var source = Core.NewProject("Source " + Guid.NewGuid().ToString("N"));
+            var tiles = new TileLayer(2, 3) { DisplayName = "Tiles" };
+            source.LayerGroups[0].Layers.Add(tiles);
+            Directory.CreateDirectory(Path.Combine(source.FileSystemLocation, tiles.ProjectFileSystemPath));
+            File.WriteAllText(Path.Combine(source.FileSystemLocation, tiles.ProjectFileSystemPath, "tile.tif"), "tile");
+            Core.Projects.SaveProject(source, true);
+            var loaded = new ManualResetEventSlim();
+            Core.Projects.ProjectLoadInBackgroundFinished += (s, e) => loaded.Set();
+            Core.Projects.LoadProjectInBackground(source.FileSystemLocation);
+            Assert.True(loaded.Wait(10000));
+            var target = Core.NewProject("Target " + Guid.NewGuid().ToString("N"));
+
+            var layer = Core.Projects.CurrentProject.FindLayer(tiles.Guid);
+            var result = MapsServices.GetService<ILayerExportService>().ExportLayersToProject(new ProjectAdapter(target), new[] { layer.CreateAdapter() }, null, null, CancellationToken.None);
+
+            var exported = Core.Projects.ReadProject(target.FileSystemLocation).AllLayers<TileLayer>().Single();
+            Assert.Equal(ExportLayersResult.ExportState.ExportSuccessful, result.Result);
+            Assert.Equal(new[] { 2u, 3u }, new[] { exported.Columns, exported.Rows });
+            Assert.NotEqual(tiles.Guid, exported.Guid);
+            Assert.True(File.Exists(Path.Combine(target.FileSystemLocation, exported.ProjectFileSystemPath, "tile.tif")));
         }
     }
 }
