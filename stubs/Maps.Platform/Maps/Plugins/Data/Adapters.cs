@@ -51,7 +51,25 @@ namespace Maps.Plugins.Data
             {
                 return CreateAdapter(tileLayer);
             }
-            return (IVisibleLayer)adapters.GetValue(layer, l => new VisibleLayerAdapter((IVisibleLayer)l));
+            return (IVisibleLayer)adapters.GetValue(layer, l => CreateVisibleLayerAdapter((IVisibleLayer)l));
+        }
+
+        /// <summary>An adapter that carries every interface of its layer.</summary>
+        private static VisibleLayerAdapter CreateVisibleLayerAdapter(IVisibleLayer layer)
+        {
+            switch (layer)
+            {
+                case ImageLayerBase imageLayer:
+                    return new ImageLayerAdapter(imageLayer);
+                case IMultiChannelVisibleLayer multiChannelLayer:
+                    return new MultiChannelVisibleLayerAdapter(multiChannelLayer);
+                case AnnotationLayer annotationLayer:
+                    return new AnnotationLayerAdapter(annotationLayer);
+                case IFontFormatLayer _:
+                    return new FontFormatLayerAdapter(layer);
+                default:
+                    return new VisibleLayerAdapter(layer);
+            }
         }
 
         public static ITileLayer CreateAdapter(this TileLayer tileLayer)

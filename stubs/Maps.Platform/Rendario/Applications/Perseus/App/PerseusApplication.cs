@@ -139,7 +139,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IStitchingService>(new StitchingService(projectService, configuration, ProcessingJobDirector));
             var imagePyramidManager = new PerseusImagePyramidManager(() => projectService.CurrentProject);
             ImagePyramidManager = imagePyramidManager;
-            ImageAnalysisManager = new ImageAnalysisManager();
+            ImageAnalysisManager = new ImageAnalysisManager(guid => projectService.CurrentProject?.FindVisibleLayerByChannel(guid) == null ? null : container.GetService<IHistogramService>().GetOrCreateHistogram(guid) as Histogram);
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
             container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
             container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager());
@@ -177,8 +177,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<ILookupTableService>(new LookupTableService());
             container.RegisterService<IBugReportService>(new BugReportService(Path.Combine(DataFolder, "Logs"), Path.Combine(DataFolder, "BugReports")));
             container.RegisterService<IFeatureFlagsService>(new FeatureFlagsService(new FeatureFlag[0]));
-            // Channel images are not analysed: a channel's histogram starts empty, 8 bits wide.
-            container.RegisterService<IHistogramService>(new HistogramService(guid => new Histogram(new long[256], 0, 255, 0, 255)));
+            container.RegisterService<IHistogramService>(new HistogramService(guid => ChannelHistogram(imagePyramidManager, guid)));
+            container.RegisterService<IImageDataService>(new ImageDataService(projectService, imagePyramidManager));
             container.RegisterService<IMetadataService>(new MetadataService(guid => LayerFolder(guid)));
         }
 
@@ -218,6 +218,22 @@ namespace Rendario.Applications.Perseus.App
             {
                 channels.Remove(channel);
             }
+        }
+
+        /// <summary>The histogram of a channel, counted from the colour component of its layer's image that it shows.</summary>
+        private Histogram ChannelHistogram(PerseusImagePyramidManager imagePyramidManager, Guid channelGuid)
+        {
+            var calculator = new ImageHistogramCalculator();
+            var layer = projectService.CurrentProject?.FindVisibleLayerByChannel(channelGuid) as IMultiChannelVisibleLayer;
+            using (var image = layer == null ? null : imagePyramidManager.ReadImage(layer.Guid))
+            {
+                if (image != null)
+                {
+                    layer.ChannelDefinitions.First(c => c.Guid == channelGuid).Metadata.TryGetValue(ImageHistogramCalculator.ComponentKey, out string component);
+                    calculator.AddBitmap(image, component);
+                }
+            }
+            return calculator.Histogram;
         }
 
         private string LayerFolder(Guid layerGuid)

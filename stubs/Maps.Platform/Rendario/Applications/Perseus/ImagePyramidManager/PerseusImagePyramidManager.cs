@@ -17,6 +17,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
     {
         private const string ParametersFileName = "pyramid.xml";
         private const long TileCacheBytes = 64L * 1024 * 1024;
+        private const int ReadSize = 512;
         private readonly Func<PerseusProject> currentProject;
         private readonly Dictionary<Guid, ImagePyramid> pyramids = new Dictionary<Guid, ImagePyramid>();
         private readonly Dictionary<Guid, ImagePyramid.PyramidParameters> parameters = new Dictionary<Guid, ImagePyramid.PyramidParameters>();
@@ -115,9 +116,49 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             }
         }
 
+        /// <summary>
+        /// Describes a layer made of channels; a layer that holds an image and has no channels yet gets them from
+        /// its pixels: one grey channel, or red, green and blue ones for a colour image.
+        /// </summary>
         public IImagePyramidAttributes GetPyramidAttributes(Guid layerGuid)
         {
-            return Get(layerGuid) == null ? null : new PyramidAttributes();
+            if (!(currentProject()?.FindLayer(layerGuid) is IMultiChannelVisibleLayer layer))
+            {
+                return null;
+            }
+            if (layer.ChannelDefinitions.Count == 0)
+            {
+                using (Bitmap image = ReadImage(layerGuid))
+                {
+                    if (image != null)
+                    {
+                        ChannelDefinition.AddComponentChannels(layer, IsGrey(image));
+                    }
+                }
+            }
+            return new PyramidAttributes(layer);
+        }
+
+        /// <summary>The image of a layer (its file or its pyramid), at most ReadSize pixels wide and high; null without one.</summary>
+        public Bitmap ReadImage(Guid layerGuid)
+        {
+            ILayer layer = currentProject()?.FindLayer(layerGuid);
+            if (layer is ImageLayer imageLayer)
+            {
+                return imageLayer.Image == null ? null : new Bitmap(imageLayer.Image, Reduced(imageLayer.Image.Size));
+            }
+            ImagePyramid pyramid = layer == null ? null : Get(layerGuid);
+            if (pyramid == null)
+            {
+                return null;
+            }
+            Size size = Reduced(pyramid.ImageSize);
+            Bitmap reduced = new Bitmap(size.Width, size.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using (Graphics graphics = Graphics.FromImage(reduced))
+            {
+                pyramid.Paint(new Rectangle(Point.Empty, pyramid.ImageSize), new[] { new PointF(0, 0), new PointF(size.Width, 0), new PointF(0, size.Height) }, graphics, null, true, false);
+            }
+            return reduced;
         }
 
         public string GetPyramidLocation(ImagePyramidLayer layer)
@@ -139,6 +180,28 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 pyramids.Clear();
                 parameters.Clear();
             }
+        }
+
+        private static Size Reduced(Size size)
+        {
+            double scale = Math.Min(1.0, (double)ReadSize / Math.Max(size.Width, size.Height));
+            return new Size(Math.Max(1, (int)(size.Width * scale)), Math.Max(1, (int)(size.Height * scale)));
+        }
+
+        private static bool IsGrey(Bitmap image)
+        {
+            for (int y = 0; y < image.Height; y++)
+            {
+                for (int x = 0; x < image.Width; x++)
+                {
+                    Color pixel = image.GetPixel(x, y);
+                    if (pixel.R != pixel.G || pixel.G != pixel.B)
+                    {
+                        return false;
+                    }
+                }
+            }
+            return true;
         }
 
         private static string Location(string projectFolder, string layerFolder, int channelIndex)

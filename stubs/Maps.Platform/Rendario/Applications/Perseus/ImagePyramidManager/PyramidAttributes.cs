@@ -1,4 +1,5 @@
-// Stand-in for the application core's description of a stored pyramid: the stand-in stores 32 bit colour tiles, which take no grey levels or colour maps.
+// Stand-in for the application core's description of a layer's image: the stand-in keeps 32 bit colour tiles and
+// shows each colour component as a channel of 8 bit grey levels, whose range and colour map can be changed.
 using System;
 using Rendario.Applications.Perseus.Project;
 
@@ -6,6 +7,13 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 {
     public class PyramidAttributes : IImagePyramidAttributes
     {
+        private readonly IMultiChannelVisibleLayer layer;
+
+        public PyramidAttributes(IMultiChannelVisibleLayer layer)
+        {
+            this.layer = layer;
+        }
+
         /// <summary>Raised by no stand-in pyramid: stored pyramids do not change.</summary>
         public event EventHandler Changed
         {
@@ -15,9 +23,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
         public System.Windows.Media.PixelFormat DiskPixelFormat => System.Windows.Media.PixelFormats.Bgra32;
 
-        public bool CanChangeMinMax => false;
+        public bool CanChangeMinMax => layer.ChannelDefinitions.Count > 0;
 
-        public bool CanApplyColorMaps => false;
+        public bool CanApplyColorMaps => layer.ChannelDefinitions.Count > 0;
 
         public void Dispose()
         {

@@ -149,6 +149,19 @@ namespace Rendario.Applications.Perseus.Project
             }
         }
 
+        /// <summary>Gives a layer that holds an 8 bit image its channels: one grey channel, or one per colour component.</summary>
+        internal static void AddComponentChannels(IMultiChannelVisibleLayer layer, bool grey)
+        {
+            string[] components = grey ? new[] { "Grey" } : new[] { "Red", "Green", "Blue" };
+            uint[] colors = grey ? new[] { 0xFFFFFFFFu } : new[] { 0xFFFF0000u, 0xFF00FF00u, 0xFF0000FFu };
+            for (int i = 0; i < components.Length; i++)
+            {
+                var channel = new ChannelDefinition { DisplayName = components[i], UserMaxPixelIntensity = 255, intensityArgb = colors[i], appliedIntensityArgb = colors[i] };
+                channel.SetMetadata(ImageHistogramCalculator.ComponentKey, components[i]);
+                layer.ChannelDefinitions.Add(channel);
+            }
+        }
+
         /// <summary>A new channel (new Guid) with the same settings, color maps and metadata.</summary>
         public ChannelDefinition Copy()
         {

@@ -1,13 +1,23 @@
-// Stand-in for the application core's image analysis manager: image analysis is the core's heavy work, which the stand-in does not do, so it keeps no analysers.
+// Stand-in for the application core's image analysis manager: heavy image analysis is the core's work, which the
+// stand-in does not do; it keeps one analyser a channel of the open project, the histogram calculator of its pixels.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Maps.Common.ImageAnalysis;
 using Rendario.Applications.Perseus.Interfaces;
 
 namespace Rendario.Applications.Perseus.Project
 {
     public class ImageAnalysisManager : IImageAnalysisManager
     {
+        private readonly Func<Guid, Histogram> channelHistogram;
+
+        /// <param name="channelHistogram">The histogram of a channel of the open project, null for another Guid.</param>
+        public ImageAnalysisManager(Func<Guid, Histogram> channelHistogram)
+        {
+            this.channelHistogram = channelHistogram;
+        }
+
         public event EventHandler<AnalyzersChangedEventArgs> AnalyzersChanged
         {
             add { }
@@ -16,7 +26,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public IEnumerable<object> GetAnalyzers(Guid guid, Type analyzerType)
         {
-            return Enumerable.Empty<object>();
+            Histogram histogram = analyzerType == typeof(TileSetHistogramCalculator) ? channelHistogram(guid) : null;
+            return histogram == null ? Enumerable.Empty<object>() : new object[] { new TileSetHistogramCalculator(histogram) };
         }
     }
 }

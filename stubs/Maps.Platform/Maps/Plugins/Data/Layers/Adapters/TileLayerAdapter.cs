@@ -9,7 +9,7 @@ using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Data.Layers.Adapters
 {
-    public class TileLayerAdapter : VisibleLayerAdapter, ITileLayer
+    public class TileLayerAdapter : MultiChannelVisibleLayerAdapter, ITileLayer
     {
         public TileLayerAdapter(TileLayer tileLayer)
             : base(tileLayer)
