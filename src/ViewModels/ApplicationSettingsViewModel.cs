@@ -315,6 +315,7 @@ namespace Maps.UI.ViewModels
             set
             {
                 trackUsage = value;
+                IsDirty = true;
                 OnPropertyChanged(nameof(TrackUsage));
                 if (!value)
                 {
@@ -563,9 +564,7 @@ namespace Maps.UI.ViewModels
             get { return histogramBlackTail; }
             set
             {
-                // Compares against the saved setting rather than the field, so re-entering the
-                // stored value after another edit is ignored.
-                if (new Percentage(configService.GetSettings<IHistogramSettings>().BlackTailPercent) != value)                
+                if (histogramBlackTail != value)
                 {
                     if (value > histogramTailMax || value < histogramTailMin)
                     {

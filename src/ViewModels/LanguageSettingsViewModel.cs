@@ -53,13 +53,14 @@ namespace Maps.UI.ViewModels
         {
             // Written to the fields directly, so importing does not call back into the translation
             // model or the configuration.
-            currentLanguage = tvm.Language;
+            var languageSettings = configService.GetSettings<ILanguageSettings>();
+            currentLanguage = languageSettings.Language;
             OnPropertyChanged(nameof(CurrentLanguage));
             OnPropertyChanged(nameof(LargeNumberExample));
             OnPropertyChanged(nameof(DateTimeExample));
-            editTranslationsEnabled = tvm.EditTranslationsEnabled;
+            editTranslationsEnabled = languageSettings.EditTranslationsEnabled;
             OnPropertyChanged(nameof(EditTranslationsEnabled));
-            hotKeysEnabled = tvm.HotKeysEnabled;
+            hotKeysEnabled = languageSettings.HotKeysEnabled;
             OnPropertyChanged(nameof(HotKeysEnabled));
 
             // The list is replaced only when the instance differs, so handing back the same list

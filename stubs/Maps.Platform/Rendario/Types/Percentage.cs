@@ -1,6 +1,7 @@
 // Stand-in for the application core's percentage.
 namespace Rendario.Types
 {
+    [System.ComponentModel.TypeConverter(typeof(PercentageConverter))]
     public struct Percentage
     {
         public Percentage(double rawValue)
@@ -22,5 +23,7 @@ namespace Rendario.Types
         public override bool Equals(object obj) => obj is Percentage other && other.RawValue == RawValue;
 
         public override int GetHashCode() => RawValue.GetHashCode();
+
+        public override string ToString() => RawValue.ToString(System.Globalization.CultureInfo.CurrentCulture);
     }
 }

@@ -1,9 +1,11 @@
 // Stand-in for the plug-in framework's internal licence option file: Write keeps the chosen option names in a
-// file in the application data folder; Read reports no option as licensed, since no licence option can be
-// turned on.
+// file in the application data folder and Read gives them back, none of them activated (the licence service
+// never reads this file, so no option written here can be turned on).
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Maps.Licensing;
 using Maps.Licensing.Interfaces;
 
 namespace Maps.Plugins.Interfaces.Services
@@ -25,7 +27,14 @@ namespace Maps.Plugins.Interfaces.Services
 
         public IEnumerable<ILicenseOption> Read()
         {
-            return Enumerable.Empty<ILicenseOption>();
+            if (!File.Exists(filePath))
+            {
+                return Enumerable.Empty<ILicenseOption>();
+            }
+            return File.ReadAllLines(filePath)
+                .Select(line => Enum.TryParse(line, out LicenseOptionName option) ? new LicenseOption(option, false, null) : null)
+                .Where(option => option != null)
+                .ToList();
         }
     }
 }

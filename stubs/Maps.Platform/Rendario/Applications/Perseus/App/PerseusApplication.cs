@@ -88,10 +88,13 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService());
             container.RegisterService<IDispatcherService>(new DispatcherService());
             container.RegisterService<IEventAggregator>(new EventAggregator());
-            container.RegisterService<ITranslationService>(new TranslationViewModel());
-
             var configuration = new ConfigurationService(Path.Combine(DataFolder, "Settings.xml"), version);
-            configuration.AddSettings(new HistogramSettings());
+            // The stored language applies from the start.
+            var translation = new TranslationViewModel { EditTranslationsEnabled = configuration.Settings.EditTranslationsEnabled, HotKeysEnabled = configuration.Settings.HotKeysEnabled };
+            translation.SetLanguage(configuration.Settings.Language);
+            container.RegisterService<ITranslationService>(translation);
+
+            configuration.AddSettings(new HistogramSettings(configuration.Settings));
             container.RegisterService<IConfigurationService>(configuration);
             container.RegisterService<ILicenseService>(new LicenseService());
             container.RegisterService<IRevulyticsService>(new RevulyticsService());

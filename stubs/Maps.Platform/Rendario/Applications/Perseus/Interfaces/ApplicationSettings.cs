@@ -23,6 +23,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         private readonly string filePath;
         private readonly Dictionary<string, string> values = new Dictionary<string, string>();
         private readonly object sync = new object();
+        private List<StitchingProfile> stitchingProfiles;
 
         /// <param name="filePath">The settings file; read when it exists, made at the first change.</param>
         public ApplicationSettings(string filePath)
@@ -171,11 +172,19 @@ namespace Rendario.Applications.Perseus.Interfaces
             set { SetBool(value); }
         }
 
-        /// <summary>The stitching profiles to choose from (kept in memory only, filled by the stitching part of the core).</summary>
-        public List<StitchingProfile> StitchingProfiles { get; } = new List<StitchingProfile>();
+        /// <summary>The stitching profiles to choose from, by name ('|' between them); the stand-in stitcher knows one.</summary>
+        public List<StitchingProfile> StitchingProfiles => stitchingProfiles ?? (stitchingProfiles = GetText("Default").Split('|').Select(name => new StitchingProfile(name)).ToList());
 
-        /// <summary>Kept in memory only.</summary>
-        public StitchingProfile StitchingPreset { get; set; }
+        /// <summary>The chosen profile, kept by name; the first profile until one is chosen.</summary>
+        public StitchingProfile StitchingPreset
+        {
+            get
+            {
+                string name = GetText(StitchingProfiles[0].Name);
+                return StitchingProfiles.FirstOrDefault(p => p.Name == name);
+            }
+            set { SetText(value?.Name ?? string.Empty); }
+        }
 
         public bool CropStitchedImage
         {
