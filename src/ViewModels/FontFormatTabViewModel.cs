@@ -13,8 +13,10 @@ namespace Maps.UI.ViewModels
     /// Makes a font editor for the selected layer each time the selection changes to a layer that
     /// supports font formatting.
     /// </summary>
-    public class FontFormatTabViewModel
+    public class FontFormatTabViewModel : System.ComponentModel.INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
         public FontFormatViewModel FontFormatViewModel { get; private set; }
 
         public FontFormatTabViewModel()
@@ -38,9 +40,8 @@ namespace Maps.UI.ViewModels
                         var fontSettings = MapsServices.GetService<IConfigurationService>().GetSettings<IViewerFontSettings>();
                         layer.FontFormat = new FontFormat(fontSettings.FontFamily, fontSettings.FontSize, fontSettings.BoldText, fontSettings.ItalicText);
                     }
-                    // This property has no change notification, so bindings do not see the new
-                    // instance on their own.
                     FontFormatViewModel = new FontFormatViewModel(layer.FontFormat);
+                    PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(FontFormatViewModel)));
                 }
             }
         }

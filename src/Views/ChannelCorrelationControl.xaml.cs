@@ -15,13 +15,9 @@ namespace Maps.UI.Views
     /// </summary>
     public partial class ChannelCorrelationControl : UserControl
     {
-        /// <summary>
-        /// IndentThickness is a value type, so a null default does not match its type; registration
-        /// rejects it when the type initializer runs.
-        /// </summary>
         public static readonly DependencyProperty IndentThicknessProperty =
             DependencyProperty.Register("IndentThickness", typeof(Thickness), typeof(ChannelCorrelationControl),
-                new UIPropertyMetadata(null));
+                new UIPropertyMetadata(default(Thickness)));
 
         /// <summary>
         /// Two-way by default with PropertyChanged updates, so dragging a slider writes to the view
