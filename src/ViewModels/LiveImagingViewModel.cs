@@ -184,8 +184,20 @@ namespace Maps.UI.ViewModels
         }
 
         /// <summary>
-        /// Mirrors StopLiveImaging. It reuses the same signal and the same handler, which fires
-        /// only on a change to false.
+        /// Signals only when the running state becomes true.
+        /// </summary>
+        private readonly EventHandler<EventArgs<bool>> lockAcquired =
+            (o, e) =>
+            {
+                if (e.Data)
+                {
+                    LockReleasedSignal.Set();
+                }
+            };
+
+        /// <summary>
+        /// Mirrors StopLiveImaging. It reuses the same signal, with a handler that fires only on a
+        /// change to true.
         /// </summary>
         private void StartLiveImaging(bool wait)
         {
@@ -194,7 +206,7 @@ namespace Maps.UI.ViewModels
                 if (wait)
                 {
                     LockReleasedSignal.Reset();
-                    source.IsRunningChanged += lockReleased;
+                    source.IsRunningChanged += lockAcquired;
                 }
 
                 source.Start();
@@ -202,7 +214,7 @@ namespace Maps.UI.ViewModels
                 if (wait)
                 {
                     LockReleasedSignal.WaitOne(TimeSpan.FromSeconds(10d));
-                    source.IsRunningChanged -= lockReleased;
+                    source.IsRunningChanged -= lockAcquired;
                 }
             }
         }

@@ -97,7 +97,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IRevulyticsService>(new RevulyticsService());
             container.RegisterService<IDialogService>(new DialogService());
             container.RegisterService<IDialogFactoryService>(new DialogFactory());
-            container.RegisterService<IJobQueueIsBusyService>(new JobQueueIsBusyService());
+            var jobQueueIsBusyService = new JobQueueIsBusyService();
+            container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
             container.RegisterService<IGridDetectionService>(new GridDetectionService());
 
             var holderManager = new HolderManager.HolderManager(new HolderDefinition[0]);
@@ -136,6 +137,11 @@ namespace Rendario.Applications.Perseus.App
 
             AcquisitionJobDirector = new AcquisitionJobDirector();
             ProcessingJobDirector = new ProcessingJobDirector();
+            // The queue is busy while either director runs or stops a job.
+            EventHandler jobDirectorStateChanged = (s, e) =>
+                jobQueueIsBusyService.JobQueueIsBusy = AcquisitionJobDirector.State != JobState.Idle || ProcessingJobDirector.State != JobState.Idle;
+            AcquisitionJobDirector.StateChanged += jobDirectorStateChanged;
+            ProcessingJobDirector.StateChanged += jobDirectorStateChanged;
             container.RegisterService<IStitchingService>(new StitchingService(projectService, configuration, ProcessingJobDirector));
             var imagePyramidManager = new PerseusImagePyramidManager(() => projectService.CurrentProject);
             ImagePyramidManager = imagePyramidManager;
