@@ -148,7 +148,7 @@ namespace Rendario.Applications.Perseus.App
             ImageAnalysisManager = new ImageAnalysisManager();
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
             container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
-            container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager());
+            container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager(ProcessingJobDirector, () => projectService.CurrentProject));
             container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode));
 
             container.RegisterService<ISelectionService>(new SelectionService(guid => projectService.CurrentProject?.FindLayer(guid), Adapters.CreateAdapter));
