@@ -178,7 +178,15 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
             container.RegisterService<IJobControlTimeEstimationContainerService>(new JobControlTimeEstimationContainerService());
             container.RegisterService<IAutoUpdateService>(new AutoUpdater());
-            container.RegisterService<INotificationsService>(new NotificationList());
+            var notifications = new NotificationList();
+            container.RegisterService<INotificationsService>(notifications);
+            // Each job queue notes its finished, failed and warning jobs.
+            foreach (var (jobDirector, pipeline) in new[] { ((IJobDirector)AcquisitionJobDirector, new NotificationPipeline("Acquisition")), (ProcessingJobDirector, new NotificationPipeline("Processing")) })
+            {
+                jobDirector.JobCompleted += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Message, e.Job.DisplayName + " completed", pipeline));
+                jobDirector.Error += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Error, e.GetException().Message, pipeline));
+                jobDirector.Warning += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Warning, e.Warning, pipeline));
+            }
             container.RegisterService<INotificationPopupService>(new NotificationPopupList());
             container.RegisterService<ILookupTableService>(new LookupTableService());
             container.RegisterService<IBugReportService>(new BugReportService(Path.Combine(DataFolder, "Logs"), Path.Combine(DataFolder, "BugReports")));
