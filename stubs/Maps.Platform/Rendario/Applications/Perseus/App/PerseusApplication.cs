@@ -85,7 +85,7 @@ namespace Rendario.Applications.Perseus.App
             var container = MapsServices.Current;
 
             container.RegisterService<IPerseusApplication>(this);
-            container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService());
+            container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService(Path.Combine(DataFolder, "Logs")));
             container.RegisterService<IDispatcherService>(new DispatcherService());
             container.RegisterService<IEventAggregator>(new EventAggregator());
             container.RegisterService<ITranslationService>(new TranslationViewModel());
@@ -177,7 +177,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
             container.RegisterService<IJobControlTimeEstimationContainerService>(new JobControlTimeEstimationContainerService());
-            container.RegisterService<IAutoUpdateService>(new AutoUpdater());
+            container.RegisterService<IAutoUpdateService>(new AutoUpdater(ConfigurationManager.AppSettings["AutoUpdateFolder"], version));
             var notifications = new NotificationList();
             container.RegisterService<INotificationsService>(notifications);
             // Each job queue notes its finished, failed and warning jobs.
