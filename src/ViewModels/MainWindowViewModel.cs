@@ -1069,6 +1069,13 @@ namespace Maps.UI.ViewModels
 
     private void ProjectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
     {
+      // A project opened in the background is announced on the loading thread; the viewer, the holder views and the
+      // prompts below need the UI thread.
+      Synchronize(new Action(() => OnCurrentProjectChanged(e)));
+    }
+
+    private void OnCurrentProjectChanged(CurrentProjectChangedEventArgs e)
+    {
       UpdateProjectName();
 
       // Restores the saved field of view if there is one, otherwise shows all data. It is saved by

@@ -1,10 +1,11 @@
 // Stand-in for the plug-in framework's live image source of the simulated microscope: while running it sends
 // a blank 8-bit frame ten times a second; focus steps and auto focus set the microscope's focus, and a click in
-// the image moves the stage by the offset from the image centre.
+// the image moves the stage by the offset from the image centre. While it runs, the microscope's status says so.
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Rendario.Applications.Perseus.Base.Types;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
 using Position = Rendario.Applications.Perseus.Base.Types.Position;
@@ -17,6 +18,7 @@ namespace Maps.Plugins.Interfaces.Services
 
         private readonly MicroscopeManager microscope;
         private readonly IntPtr frame;
+        private readonly MicroscopeMessage runningStatus = new MicroscopeMessage("Live imaging", DialogIcon.Information);
         private Timer timer;
         private double minPixelFloat;
         private double maxPixelFloat = 1;
@@ -81,6 +83,7 @@ namespace Maps.Plugins.Interfaces.Services
             if (timer == null && microscope.IsConnected)
             {
                 timer = new Timer(_ => SendFrame(), null, 0, 100);
+                microscope.StatusList.Add(runningStatus);
                 IsRunningChanged?.Invoke(this, new EventArgs<bool>(true));
             }
         }
@@ -91,6 +94,7 @@ namespace Maps.Plugins.Interfaces.Services
             {
                 timer.Dispose();
                 timer = null;
+                microscope.StatusList.Remove(runningStatus);
                 IsRunningChanged?.Invoke(this, new EventArgs<bool>(false));
             }
         }
