@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Maps.Common.PerseusBase;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.NotificationsService;
+using Maps.UI.ViewModels.JobControlViewModels;
+using Rendario.Applications.Perseus.Project;
+using Xunit;
+
+namespace Maps.UI.Tests
+{
+    public class JobQueueTests
+    {
+        [Fact]
+        public void AcquisitionTabFollowsTheDirectorThroughBringToFrontAndDequeue()
+        {
+            var director = new AcquisitionJobDirector();
+            var tab = new JobQueueTabViewModel(Core.Application, director);
+            var first = new DeepFocusJob(null) { IsScheduled = false };
+            var second = new DeepFocusJob(null) { IsScheduled = false };
+            director.QueueJob(first);
+            director.QueueJob(second);
+
+            tab.JobsQueued[1].BringToFrontCommand.Execute(null);
+            Assert.Equal(new IJob[] { second, first }, tab.JobsQueued.Select(vm => vm.QueuedJob));
+
+            tab.SelectedQueueItem = tab.JobsQueued[0];
+            Assert.False(tab.BringForwardEnabled);
+            Assert.True(tab.SendBackEnabled);
+
+            tab.JobsQueued[0].DequeueCommand.Execute(null);
+            Assert.Equal(new IJob[] { first }, tab.JobsQueued.Select(vm => vm.QueuedJob));
+        }
+
+        [Fact]
+        public void ProcessingJobStartedFromItsTabRunsToCompletedAndIsNoted()
+        {
+            var processing = Core.Application.ProcessingJobDirector;
+            var tab = new JobQueueTabViewModel(Core.Application, processing);
+            var job = new GridDetectionJob(null, 0);
+            processing.QueueJob(job);
+            var group = MapsServices.GetService<IProcessingManagerService>() is Rendario.Applications.Perseus.Plugin.Services.ProcessingManager manager
+                ? manager.TaskGroups.Single(g => g.GroupTag == job.Guid.ToString()) : null;
+
+            tab.StartCommand.Execute(null);
+            SpinWait.SpinUntil(() => job.JobState == JobState.Completed && processing.State == JobState.Idle, TimeSpan.FromSeconds(10));
+
+            Assert.Equal(JobState.Completed, job.JobState);
+            Assert.Equal(1, group.Progress);
+            Assert.Contains(MapsServices.GetService<INotificationsService>().Entries, e => e.Message == job.DisplayName + " completed");
+        }
+
+        [Fact]
+        public void JobStatusShowsAFailedJobsErrorFirst()
+        {
+            var director = new AcquisitionJobDirector();
+            var status = new JobControlStatusViewModel(director, new ProcessingJobDirector());
+            director.QueueJob(new FailingJob());
+            director.Start();
+            SpinWait.SpinUntil(() => status.MostImportantStatus?.Message != null, TimeSpan.FromSeconds(10));
+
+            Assert.Equal("Out of tiles", status.MostImportantStatus.Message);
+        }
+
+        private class FailingJob : JobBase
+        {
+            public FailingJob()
+                : base("Failing")
+            {
+            }
+
+            public override void Run(JobContext context)
+            {
+                throw new InvalidOperationException("Out of tiles");
+            }
+        }
+    }
+}
