@@ -1,4 +1,4 @@
-// Stand-in for the plug-in framework's service container: keeps every service registered under a type,
+// Stand-in for the plug-in framework's service container (also its service factory): keeps every service registered under a type,
 // returns the latest one for GetService and all of them for GetServices.
 using System;
 using System.Collections.Generic;
@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Maps.Common.Services.ServiceContainer
 {
-    public class ServiceContainer : IServiceContainer, Rendario.Applications.Perseus.Interfaces.IServiceLocator
+    public class ServiceContainer : IServiceContainer, Rendario.Applications.Perseus.Interfaces.IServiceLocator, Maps.Plugins.Interfaces.Services.IServiceFactory
     {
         private readonly Dictionary<Type, List<object>> services = new Dictionary<Type, List<object>>();
 
