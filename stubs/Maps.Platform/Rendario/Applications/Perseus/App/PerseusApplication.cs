@@ -85,7 +85,7 @@ namespace Rendario.Applications.Perseus.App
             var container = MapsServices.Current;
 
             container.RegisterService<IPerseusApplication>(this);
-            container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService());
+            container.RegisterService<ILoggingService>(new Maps.LoggingService.LoggingService(Path.Combine(DataFolder, "Logs")));
             container.RegisterService<IDispatcherService>(new DispatcherService());
             container.RegisterService<IEventAggregator>(new EventAggregator());
             var configuration = new ConfigurationService(Path.Combine(DataFolder, "Settings.xml"), version);
@@ -100,7 +100,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IRevulyticsService>(new RevulyticsService());
             container.RegisterService<IDialogService>(new DialogService());
             container.RegisterService<IDialogFactoryService>(new DialogFactory());
-            container.RegisterService<IJobQueueIsBusyService>(new JobQueueIsBusyService());
+            var jobQueueIsBusyService = new JobQueueIsBusyService();
+            container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
             container.RegisterService<IGridDetectionService>(new GridDetectionService());
 
             var holderManager = new HolderManager.HolderManager(new HolderDefinition[0]);
@@ -139,13 +140,18 @@ namespace Rendario.Applications.Perseus.App
 
             AcquisitionJobDirector = new AcquisitionJobDirector();
             ProcessingJobDirector = new ProcessingJobDirector();
+            // The queue is busy while either director runs or stops a job.
+            EventHandler jobDirectorStateChanged = (s, e) =>
+                jobQueueIsBusyService.JobQueueIsBusy = AcquisitionJobDirector.State != JobState.Idle || ProcessingJobDirector.State != JobState.Idle;
+            AcquisitionJobDirector.StateChanged += jobDirectorStateChanged;
+            ProcessingJobDirector.StateChanged += jobDirectorStateChanged;
             container.RegisterService<IStitchingService>(new StitchingService(projectService, configuration, ProcessingJobDirector));
             var imagePyramidManager = new PerseusImagePyramidManager(() => projectService.CurrentProject);
             ImagePyramidManager = imagePyramidManager;
             ImageAnalysisManager = new ImageAnalysisManager(guid => projectService.CurrentProject?.FindVisibleLayerByChannel(guid) == null ? null : container.GetService<IHistogramService>().GetOrCreateHistogram(guid) as Histogram);
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
             container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
-            container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager());
+            container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager(ProcessingJobDirector, () => projectService.CurrentProject));
             container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode));
 
             container.RegisterService<ISelectionService>(new SelectionService(guid => projectService.CurrentProject?.FindLayer(guid), Adapters.CreateAdapter));
@@ -174,8 +180,16 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
             container.RegisterService<IJobControlTimeEstimationContainerService>(new JobControlTimeEstimationContainerService());
-            container.RegisterService<IAutoUpdateService>(new AutoUpdater());
-            container.RegisterService<INotificationsService>(new NotificationList());
+            container.RegisterService<IAutoUpdateService>(new AutoUpdater(ConfigurationManager.AppSettings["AutoUpdateFolder"], version));
+            var notifications = new NotificationList();
+            container.RegisterService<INotificationsService>(notifications);
+            // Each job queue notes its finished, failed and warning jobs.
+            foreach (var (jobDirector, pipeline) in new[] { ((IJobDirector)AcquisitionJobDirector, new NotificationPipeline("Acquisition")), (ProcessingJobDirector, new NotificationPipeline("Processing")) })
+            {
+                jobDirector.JobCompleted += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Message, e.Job.DisplayName + " completed", pipeline));
+                jobDirector.Error += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Error, e.GetException().Message, pipeline));
+                jobDirector.Warning += (s, e) => notifications.Add(new NotificationEntry(NotificationEntryType.Warning, e.Warning, pipeline));
+            }
             container.RegisterService<INotificationPopupService>(new NotificationPopupList());
             container.RegisterService<ILookupTableService>(new LookupTableService());
             container.RegisterService<IBugReportService>(new BugReportService(Path.Combine(DataFolder, "Logs"), Path.Combine(DataFolder, "BugReports")));
