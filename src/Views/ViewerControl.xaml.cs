@@ -104,6 +104,7 @@ namespace Maps.UI.Views
             if (!DesignerProperties.GetIsInDesignMode(this))
             {
                 InitializeDisplayClient();
+                SetViewModelBindings();
                 Dispatcher.ShutdownStarted += this.Dispatcher_ShutdownStarted;
             }
             else
@@ -113,6 +114,67 @@ namespace Maps.UI.Views
                 label.Foreground = new SolidColorBrush(System.Windows.Media.Colors.White);
 
                 Content = label;
+            }
+        }
+
+        /// <summary>
+        /// Binds the viewer's properties to its view model (the DataContext a host gives it). The ones the control
+        /// writes itself are TwoWay, so its writes reach the view model and the binding stays.
+        /// </summary>
+        private void SetViewModelBindings()
+        {
+            var paths = new Dictionary<DependencyProperty, string>
+            {
+                { PluginContainerProperty, "PluginContainer" },
+                { DeleteCommandProperty, "DeleteCommand" },
+                { DoubleClickCommandProperty, "DoubleClickCommand" },
+                { NewTileSetCommandProperty, "NewTileSetCommand" },
+                { ResizeTileSetCommandProperty, "ResizeTileSetCommand" },
+                { NewAnnotationCommandProperty, "NewAnnotationCommand" },
+                { NewMeasurementCommandProperty, "NewMeasurementCommand" },
+                { ZoomToSelectionCommandProperty, "ZoomToSelectionCommand" },
+                { SaveImageCommandProperty, "SaveSelectedImageRawCommand" },
+                { GetImageCommandProperty, "GetSelectedImageAreaCommand" },
+                { AreaSelectionDoneCommandProperty, "AreaSelectionDoneCommand" },
+                { StitchSelectionCommandProperty, "StitchSelectionCommand" },
+                { StageDiameterProperty, "StageDiameter" },
+                { StageLimitsProperty, "StageLimits" },
+                { CurrentStagePositionProperty, "CurrentStagePosition" },
+                { MicroscopeFieldOfViewProperty, "MicroscopeFieldOfView" },
+                { CurrentFieldOfViewProperty, "CurrentFieldOfView" },
+                { MinRotationLimitProperty, "MinViewerRotation" },
+                { MaxRotationLimitProperty, "MaxViewerRotation" },
+                { ProjectDataProperty, "DataProject" },
+                { DataProperty, "Data" },
+                { LayerIgnoreListProperty, "LayerIgnoreList" },
+                { ActiveLayerProperty, "CurrentLayer" },
+                { ImagePyramidProviderProperty, "ImagePyramidProvider" },
+                { DataIsDirtyProperty, "DataIsDirty" },
+                { DirtyDataCounterProperty, "DirtyDataCounter" },
+                { RulerClearCounterProperty, "RulerClearCounter" },
+                { AngleMeasurementClearCounterProperty, "AngleMeasurementClearCounter" },
+                { AlignmentModeProperty, "AlignmentMode" },
+                { AlignmentPoint1EnabledProperty, "AlignmentPoint1Enabled" },
+                { AlignmentPoint2EnabledProperty, "AlignmentPoint2Enabled" },
+                { AlignmentPoint3EnabledProperty, "AlignmentPoint3Enabled" },
+                { AlignmentPoint1Property, "AlignmentPoint1" },
+                { AlignmentPoint2Property, "AlignmentPoint2" },
+                { AlignmentPoint3Property, "AlignmentPoint3" },
+                { CursorColorProperty, "CursorColor" },
+                { MapsFontSizeProperty, "FontSize" },
+                { MapsFontFamilyProperty, "FontFamily" },
+                { MapsBoldTextProperty, "BoldText" },
+                { MapsItalicTextProperty, "ItalicText" },
+                { CurrentInputProfilProperty, "CurrentInputProfil" },
+            };
+            foreach (var path in paths)
+            {
+                SetBinding(path.Key, path.Value);
+            }
+
+            foreach (var property in new[] { ActualFieldOfViewProperty, DerotatedActualFieldOfViewProperty, ViewerRotationProperty, CurrentToolProperty, AnimationEnabledProperty, AreaSelectionProperty, HitLayersProperty })
+            {
+                SetBinding(property, new System.Windows.Data.Binding(property.Name) { Mode = System.Windows.Data.BindingMode.TwoWay });
             }
         }
 
@@ -1720,6 +1782,12 @@ namespace Maps.UI.Views
             }
             else if (e.Property.Equals(PluginContainerProperty))
             {
+                // The drawing layer hooks the viewer services when the first plug-in container arrives.
+                if (e.OldValue == null)
+                {
+                    this.Initialize();
+                }
+
                 this.drawingLayer.PluginContainer = PluginContainer;
             }
             else if (e.Property.Equals(MinRotationLimitProperty))
@@ -2909,6 +2977,9 @@ namespace Maps.UI.Views
                 case ViewerTool.AlignWorkflowLayer:
                     draggingAlignLayer.Deactivate();
                     break;
+                case ViewerTool.None:
+                case ViewerTool.FocalReferencePlane:
+                    break;
                 // Every ViewerTool value must have a case both here and in SetControlBindings. A
                 // tool missing from either switch throws when it is installed or left.
                 default:
@@ -2994,6 +3065,10 @@ namespace Maps.UI.Views
                     break;
                 case ViewerTool.AlignWorkflowLayer:
                     draggingAlignLayer.Activate(this.DataContext as ViewerControlViewModelBase); //when binding to the materialId we can remove this cast to the base type.
+                    break;
+                // No tool: only panning, zooming and selection stay bound.
+                case ViewerTool.None:
+                case ViewerTool.FocalReferencePlane:
                     break;
                 default:
                     throw new NotSupportedException("Given ViewerTool not supported: " + lastInstalledTool.ToString());
