@@ -81,8 +81,9 @@ namespace Maps.UI.Views.ViewerControlComponents
             LineSelect = 14,
             DrawingCreateTiles = 15,
             DrawingCreateEllipseTiles = 16,
-            AreaSelect = 17,
-            MoveImage = 18
+            // Area selection and moving an image are the region and move/resize functions.
+            AreaSelect = SelectRegion,
+            MoveImage = MoveResize
         }
 
         /// <summary>

@@ -206,7 +206,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     Invalidate();
                     return true;
                 }
-                else if (index == (int)Functions.FreeHandDraw || index == 10)
+                else if (index == (int)Functions.FreeHandDraw || index == (int)Functions.FreeHandAreaDraw)
                 {
                     // Freehand points use ViewToStage without rotation, unlike the ruler and line
                     // modes above. Both drag points are added, so the list starts with two
@@ -247,7 +247,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     Invalidate();
                     return true;
                 }
-                else if (index == (int)Functions.MoveImage || index == (int)Functions.FreeHandAreaDraw)
+                else if (index == (int)Functions.MoveImage || index == (int)Functions.MoveResize_SelectRegion)
                 {
                     // A layer can be dragged only if it is visible, its parent is visible, it is
                     // not fully transparent, it is not in the ignore list, and neither the pyramid
@@ -288,10 +288,10 @@ namespace Maps.UI.Views.ViewerControlComponents
                     }
                 }
 
-                // Also reached when MoveImage or FreeHandAreaDraw found no drag handler.
-                // FreeHandAreaDraw then falls back to a rectangular area selection, while
+                // Also reached when MoveImage or MoveResize_SelectRegion found no drag handler.
+                // MoveResize_SelectRegion then falls back to a rectangular area selection, while
                 // MoveImage gets none and returns false.
-                if (index == (int)Functions.AreaSelect || index == (int)Functions.FreeHandAreaDraw)
+                if (index == (int)Functions.AreaSelect || index == (int)Functions.MoveResize_SelectRegion)
                 {
                     areaSelection = new AreaSelection();
 
@@ -393,7 +393,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 Invalidate();
             }
 
-            if (index == (int)Functions.AreaSelect || index == (int)Functions.FreeHandAreaDraw || index == (int)Functions.MoveImage)
+            if (index == (int)Functions.AreaSelect || index == (int)Functions.MoveResize_SelectRegion || index == (int)Functions.MoveImage)
             {
                 if(areaSelection != null)
                 {
@@ -441,7 +441,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
 
             // Unlike FreeHandDraw, this mode only appends points and never re-closes the path.
-            if (index == 10)
+            if (index == (int)Functions.FreeHandAreaDraw)
             {
                 PointD nextStagePoint = viewportTransform.ViewToStage(point);
 

@@ -124,9 +124,18 @@ namespace Rendario.Imaging.DisplayClient
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            foreach (var layer in layers.OfType<InputOutputLayer>().ToList())
+            // Each layer gets a Graphics of its own (layers may dispose the one they are given), all on one frame.
+            using (var frame = new Bitmap(Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height)))
             {
-                layer.Draw(this, e.Graphics, ClientRectangle, e.ClipRectangle);
+                foreach (var layer in layers.OfType<InputOutputLayer>().ToList())
+                {
+                    using (var graphics = Graphics.FromImage(frame))
+                    {
+                        layer.Draw(this, graphics, ClientRectangle, e.ClipRectangle);
+                    }
+                }
+
+                e.Graphics.DrawImageUnscaled(frame, 0, 0);
             }
         }
 

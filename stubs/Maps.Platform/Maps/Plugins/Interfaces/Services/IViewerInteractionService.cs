@@ -19,6 +19,14 @@ namespace Maps.Plugins.Interfaces.Services
 
         event EventHandler ResetToDefaultControlRequested;
 
+        void RequestAreaSelection();
+
+        void RequestLineSelect();
+
+        void RequestFreeHandLine();
+
+        void RequestStagePoint(StagePointGraphic graphic);
+
         void NotifyAreaSelectionComplete(AreaSelectionDetails details);
 
         void NotifyLineSelectComplete(LineSelectEventArgs line);

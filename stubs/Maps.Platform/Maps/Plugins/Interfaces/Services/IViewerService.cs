@@ -6,6 +6,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Configuration.InputsProfiles;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
+using Rendario.Applications.Perseus.Views.Interfaces;
 using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
 
 namespace Maps.Plugins.Interfaces.Services
@@ -38,5 +39,8 @@ namespace Maps.Plugins.Interfaces.Services
         bool ContainsFully(FovRectangle fov);
 
         void UpdatePolygonPointsOnCurrentLocation(StagePointGraphic graphic);
+
+        /// <summary>The main viewer: its area selections are reported, and it draws the polygon at the mouse.</summary>
+        void SetViewer(IViewer viewer);
     }
 }

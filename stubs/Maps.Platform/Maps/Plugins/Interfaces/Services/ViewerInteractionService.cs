@@ -1,6 +1,6 @@
-// Stand-in for the plug-in framework's viewer interactions: no plug-in here requests an area, line, free-hand line
-// or stage point; what the user draws in the viewer is passed back to the requester, after which the viewer is
-// asked to return to its default tool. A cancelled interaction is reported too.
+// Stand-in for the plug-in framework's viewer interactions: a plug-in requests an area, line, free-hand line or
+// stage point (the viewer switches to the matching tool); what the user draws in the viewer is passed back to the
+// requester, after which the viewer is asked to return to its default tool. A cancelled interaction is reported too.
 using System;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging.DisplayClient;
@@ -29,6 +29,26 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<ViewerStagePositionEventArgs> StagePointSelectionCompleted;
 
         public event EventHandler InteractionCancelled;
+
+        public void RequestAreaSelection()
+        {
+            AreaSelectionRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void RequestLineSelect()
+        {
+            LineSelectRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void RequestFreeHandLine()
+        {
+            FreeHandLineRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void RequestStagePoint(StagePointGraphic graphic)
+        {
+            StagePointRequested?.Invoke(this, graphic);
+        }
 
         public void NotifyAreaSelectionComplete(AreaSelectionDetails details)
         {

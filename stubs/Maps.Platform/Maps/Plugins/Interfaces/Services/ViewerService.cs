@@ -1,6 +1,6 @@
 // Stand-in for the plug-in framework's viewer service. It keeps the field of view and rotation asked for and
 // reports them (the viewer view model follows the reports), takes a layer's field of view from its visible
-// bounds, and passes polygon and area-selection notices between viewer and callers.
+// bounds, and passes polygon and area-selection notices between the main viewer and callers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,6 +8,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Configuration.InputsProfiles;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
+using Rendario.Applications.Perseus.Views.Interfaces;
 using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
@@ -15,6 +16,8 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public class ViewerService : IViewerService
     {
+        private IViewer viewer;
+
         public FovRectangle CurrentFov { get; private set; }
 
         public Angle ViewerRotation { get; private set; }
@@ -24,9 +27,6 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<EventArgs<Angle>> ViewerRotationChanged;
 
         public event EventHandler<AreaSelectionMadeEventArgs> AreaSelectionMade;
-
-        /// <summary>Asks the viewer to draw the polygon at the mouse.</summary>
-        public event EventHandler<StagePointGraphic> PolygonPointsUpdateRequested;
 
         public void CenterAndZoomOn(FovRectangle fov, bool animate = false)
         {
@@ -85,7 +85,13 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void UpdatePolygonPointsOnCurrentLocation(StagePointGraphic graphic)
         {
-            PolygonPointsUpdateRequested?.Invoke(this, graphic);
+            viewer?.UpdatePolygonPointsOnCurrentLocation(graphic);
+        }
+
+        public void SetViewer(IViewer viewer)
+        {
+            this.viewer = viewer;
+            viewer.AreaSelectionMade += (sender, e) => AreaSelectionMade?.Invoke(this, e);
         }
     }
 }

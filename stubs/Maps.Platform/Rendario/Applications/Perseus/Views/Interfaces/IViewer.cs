@@ -1,5 +1,8 @@
-// Stand-in for the application core's viewer as the core sees it: what it shows and how it is turned.
+// Stand-in for the application core's viewer as the core sees it: what it shows and how it is turned; it reports
+// the areas selected in it and draws the polygon at the mouse.
+using System;
 using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Configuration.InputsProfiles;
 
 namespace Rendario.Applications.Perseus.Views.Interfaces
 {
@@ -8,5 +11,9 @@ namespace Rendario.Applications.Perseus.Views.Interfaces
         FovRectangle ActualFieldOfView { get; }
 
         Angle ViewerRotation { get; }
+
+        event EventHandler<AreaSelectionMadeEventArgs> AreaSelectionMade;
+
+        void UpdatePolygonPointsOnCurrentLocation(Rendario.Types.StagePointGraphic graphic);
     }
 }
