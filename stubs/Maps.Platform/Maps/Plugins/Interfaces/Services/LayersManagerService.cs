@@ -90,6 +90,12 @@ namespace Maps.Plugins.Interfaces.Services
 
         public bool IsLayerInHiddenGroupLayer(ILayer layer)
         {
+            // No layer is in no group.
+            if (layer == null)
+            {
+                return false;
+            }
+
             foreach (ILayerGroup root in rootGroups())
             {
                 if (root.Guid == layer.Guid)

@@ -41,7 +41,15 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void CenterOn(FovRectangle fov, bool animate = false)
         {
-            CenterAndZoomOn(fov, animate);
+            // The main viewer centres on the rectangle's centre and keeps its zoom.
+            if (viewer != null)
+            {
+                viewer.CenterOn(fov, animate);
+            }
+            else
+            {
+                CenterAndZoomOn(fov, animate);
+            }
         }
 
         public void RotateTo(IVisibleLayer layer, bool animate = false)

@@ -112,8 +112,9 @@ namespace Rendario.Applications.Perseus.App
             var pluginContainer = new PluginContainer { CurrentPlugin = startOfflineViewer ? offlinePluginGuid : microscopeManager.PluginGuid };
             pluginContainer.AddPlugin(new Plugin(microscopeManager.PluginGuid, microscopeManager.MicroscopeModel, version,
                 microscopeManager, liveImagingSource, new TileLayerManager(microscopeManager.PluginGuid), new TileSetTemplateManager()));
-            // The offline viewer's current plug-in offers the microscope, not connected: the viewer reads it from there.
-            pluginContainer.AddPlugin(new Plugin(offlinePluginGuid, "Offline", version, new TileLayerManager(offlinePluginGuid), startOfflineViewer ? microscopeManager : null));
+            // The offline viewer's current plug-in offers the microscope, not connected, and sizes templates: the viewer reads
+            // them from there.
+            pluginContainer.AddPlugin(new Plugin(offlinePluginGuid, "Offline", version, new TileLayerManager(offlinePluginGuid), new TileSetTemplateManager(), startOfflineViewer ? microscopeManager : null));
             PluginContainer = pluginContainer;
             container.RegisterService<IMicroscopeManager>(microscopeManager);
             container.RegisterService<IMicroscopeFocus>(microscopeManager);

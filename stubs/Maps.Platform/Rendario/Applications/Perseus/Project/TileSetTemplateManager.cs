@@ -1,4 +1,5 @@
-// Stand-in for the simulated microscope's template manager: the plug-in side's view of a template carries no geometry, so it can't size a tile set.
+// Stand-in for a microscope plug-in's template manager: sizes a tile set made from a template by the template's grid.
+using Maps.Plugins.Data.Layers.Adapters;
 using Rendario.Applications.Common.Utils;
 
 namespace Rendario.Applications.Perseus.Project
@@ -7,7 +8,14 @@ namespace Rendario.Applications.Perseus.Project
     {
         public System.Windows.Size? CalculateTileLayerTemplateSize(ITileSetTemplate template)
         {
-            return null;
+            var tileLayer = (template as TileSetTemplateAdapter)?.Template.TileLayer;
+            if (tileLayer == null)
+            {
+                return null;
+            }
+
+            // The grid's columns and rows of tiles, overlapping as the template says, in meters.
+            return new System.Windows.Size(tileLayer.TotalHfw.Meters, tileLayer.TotalVfw.Meters);
         }
     }
 }
