@@ -421,17 +421,18 @@ namespace Maps.UI.ViewModels
 
     /// <summary>
     /// Rebuilt on every start and end, so the panel always matches the service's current workflow.
-    /// Alignment workflows in progress select the focal reference plane tool. Any other state
+    /// Alignment workflows in progress select the workflow layer alignment tool. Any other state
     /// clears the tool.
     /// </summary>
     private void UpdateCurrentWorkflow()
     {
       var controls =  PerseusApplication.ServiceContainer.GetService<IUIPluginContainer>().GetStepControls(this.workflowService.CurrentWorkflow);
       CurrentWorkflow = new WorkflowArrowedViewModel(this.workflowService.CurrentWorkflow, controls);
+      WorkflowsAvailable = workflowService.CanStartWorkflow && workflowService.GetWorkflows().Any();
 
-      // Layer and global alignment workflows both need the focal reference plane tool while they
-      // are in progress.
-      ViewerControlViewModel.CurrentTool = workflowService.WorkflowInProgress && (workflowService.CurrentWorkflow is ILayerAlignmentWorkflow || workflowService.CurrentWorkflow is IGlobalAlignmentWorkflow) ? ViewerTool.FocalReferencePlane : ViewerTool.None;
+      // Layer and global alignment workflows both need the workflow layer alignment tool (dragging
+      // in their fine step) while they are in progress.
+      ViewerControlViewModel.CurrentTool = workflowService.WorkflowInProgress && (workflowService.CurrentWorkflow is ILayerAlignmentWorkflow || workflowService.CurrentWorkflow is IGlobalAlignmentWorkflow) ? ViewerTool.AlignWorkflowLayer : ViewerTool.None;
     }
     #endregion
 

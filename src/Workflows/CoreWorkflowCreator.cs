@@ -60,6 +60,7 @@ namespace Maps.UI.Workflows
             CreateTileSelectionWorkflow();
             CreateHolderAlignmentWorkflow();
             CreateHolderInitialiationWorkflow();
+            CreateDebugTestWorkflow();
         }
 
         #endregion
@@ -67,8 +68,8 @@ namespace Maps.UI.Workflows
         #region Debug only workflows
 
         /// <summary>
-        /// The Conditional attribute removes calls to this method outside DEBUG builds; note the
-        /// constructor does not call it.
+        /// The Conditional attribute removes the constructor's call to this method outside DEBUG
+        /// builds.
         /// </summary>
         [System.Diagnostics.Conditional("DEBUG")]
         private void CreateDebugTestWorkflow()

@@ -112,8 +112,6 @@ namespace Maps.UI.Workflows.ViewModels
 					}
 				}
 			}
-			// Events are suppressed here, so the selected tile list is not rewritten from this
-			// call.
 			selectionService.SelectTiles(selectedTiles, suppressEvents: true);
 		}
 

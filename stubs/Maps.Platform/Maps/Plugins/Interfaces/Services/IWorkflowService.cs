@@ -16,11 +16,15 @@ namespace Maps.Plugins.Interfaces.Services
 
         bool CanStartWorkflow { get; }
 
+        RequestedWorkflowPanelSize PanelSize { get; }
+
         event EventHandler WorkflowStarted;
 
         event EventHandler WorkflowEnded;
 
         event EventHandler<ChangePanelVisibilityEventArgs> ChangePanelVisibilityRequested;
+
+        event EventHandler ExpandSteppersRequested;
 
         void AddWorkflowCreator(IWorkflowCreator creator);
 
@@ -36,6 +40,8 @@ namespace Maps.Plugins.Interfaces.Services
         void StartGlobalAlignment();
 
         void StartHolderAlignment();
+
+        void StartTileSelection(ITileLayer tileLayer, string autofunctionName, ISelectedTileList selectedTileList, Func<string, bool> validateName);
 
         void EndWorkflow(bool interrupt);
 

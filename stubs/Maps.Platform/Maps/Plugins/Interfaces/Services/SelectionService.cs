@@ -87,14 +87,12 @@ namespace Maps.Plugins.Interfaces.Services
             Select(layer == null ? null : findLayer(layer.Guid) ?? layer);
         }
 
+        /// <param name="suppressEvents">Spares the core's own tile notices; the selected tiles' subscribers are always told.</param>
         public void SelectTiles(IEnumerable<ITile> tiles, bool suppressEvents)
         {
             selectedTiles.Clear();
             selectedTiles.AddRange(tiles);
-            if (!suppressEvents)
-            {
-                SelectedTilesChanged?.Invoke(this, EventArgs.Empty);
-            }
+            SelectedTilesChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public void ClearSelectedTiles()

@@ -1,5 +1,5 @@
-// Stand-in for the plug-in framework's workflow service: gathers the workflows of the creators it is given,
-// runs one workflow at a time (start, finish or interrupt, raising its events), and keeps the panel size the
+// Stand-in for the plug-in framework's workflow service: gathers the workflows of the creators it is given and of
+// the plug-ins (offering private ones, started by code, to no one else), runs one workflow at a time (start, finish or interrupt, raising its events), and keeps the panel size the
 // current step asks for.
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,13 @@ namespace Maps.Plugins.Interfaces.Services
         public static readonly Guid HolderAlignmentWorkflowId = new Guid("98659522-2a21-4c30-ab50-454f9e6f640d");
 
         private readonly List<IWorkflowCreator> creators = new List<IWorkflowCreator>();
+        private readonly Func<IEnumerable<IWorkflow>> pluginWorkflows;
+
+        /// <param name="pluginWorkflows">The workflows the plug-ins made.</param>
+        public WorkflowService(Func<IEnumerable<IWorkflow>> pluginWorkflows)
+        {
+            this.pluginWorkflows = pluginWorkflows;
+        }
 
         public IWorkflow CurrentWorkflow { get; private set; }
 
@@ -43,12 +50,12 @@ namespace Maps.Plugins.Interfaces.Services
 
         public IEnumerable<IWorkflow> GetWorkflows()
         {
-            return creators.SelectMany(c => c.GetWorkflows()).ToList();
+            return AllWorkflows().Where(w => !(w is IWorkflowPrivate)).ToList();
         }
 
         public bool DetermineCanStartWorkflow<T>(Guid pluginGuid, out string reason) where T : class, IWorkflow
         {
-            T workflow = GetWorkflows().OfType<T>().FirstOrDefault(w => w.PluginGuid == pluginGuid);
+            T workflow = AllWorkflows().OfType<T>().FirstOrDefault(w => w.PluginGuid == pluginGuid);
             reason = workflow == null ? "The workflow is not available."
                 : WorkflowInProgress ? "Another workflow is in progress."
                 : workflow.CanStartWorkflow ? string.Empty : workflow.CantStartWorkflowReason;
@@ -77,6 +84,12 @@ namespace Maps.Plugins.Interfaces.Services
         {
             IWorkflow workflow = Find<IWorkflow>(w => w.Id == HolderAlignmentWorkflowId);
             Begin(workflow, workflow.StartWorkflow);
+        }
+
+        public void StartTileSelection(ITileLayer tileLayer, string autofunctionName, ISelectedTileList selectedTileList, Func<string, bool> validateName)
+        {
+            ITileSelectionWorkflow workflow = Find<ITileSelectionWorkflow>(w => true);
+            Begin(workflow, () => workflow.StartTileSelection(tileLayer, autofunctionName, selectedTileList, validateName));
         }
 
         public void EndWorkflow(bool interrupt)
@@ -116,8 +129,13 @@ namespace Maps.Plugins.Interfaces.Services
 
         private T Find<T>(Func<T, bool> match) where T : class, IWorkflow
         {
-            return GetWorkflows().OfType<T>().FirstOrDefault(match)
+            return AllWorkflows().OfType<T>().FirstOrDefault(match)
                 ?? throw new InvalidOperationException($"No {typeof(T).Name} workflow is available.");
+        }
+
+        private IEnumerable<IWorkflow> AllWorkflows()
+        {
+            return creators.SelectMany(c => c.GetWorkflows()).Concat(pluginWorkflows()).ToList();
         }
 
         private void Begin(IWorkflow workflow, Action start)

@@ -155,7 +155,7 @@ namespace Rendario.Applications.Perseus.App
                 (name, parent) => AddLayerGroup(name, parent),
                 (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
-            container.RegisterService<IWorkflowService>(new WorkflowService());
+            container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>()));
             var uiPluginContainer = new UIPluginContainer();
             container.RegisterService<IUIPluginContainer>(uiPluginContainer);
             container.RegisterService<IUIPopulationService>(uiPluginContainer);
