@@ -286,7 +286,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         }
 
         /// <summary>Kept in memory only.</summary>
-        public List<TransformData> NavigationImageAlignment { get; set; }
+        public IList<TransformData> NavigationImageAlignment { get; set; }
 
         /// <summary>The stored text of a setting, or the default when it was never set.</summary>
         public string GetText(string defaultValue, [CallerMemberName] string name = null)

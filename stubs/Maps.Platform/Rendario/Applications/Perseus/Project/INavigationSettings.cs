@@ -5,6 +5,6 @@ namespace Rendario.Applications.Perseus.Project
 {
     public interface INavigationSettings
     {
-        List<TransformData> NavigationImageAlignment { get; set; }
+        IList<TransformData> NavigationImageAlignment { get; set; }
     }
 }

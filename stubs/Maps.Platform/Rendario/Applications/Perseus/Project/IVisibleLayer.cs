@@ -1,6 +1,7 @@
 // Stand-in for the application core's layer that is drawn on the stage.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Project
@@ -13,7 +14,7 @@ namespace Rendario.Applications.Perseus.Project
 
         Rendario.Types.Angle LayerRotation { get; set; }
 
-        List<TransformData> TransformHistory { get; }
+        ObservableCollection<TransformData> TransformHistory { get; }
 
         double? AdditiveOpacity { get; set; }
 

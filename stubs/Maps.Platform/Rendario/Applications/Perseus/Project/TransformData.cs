@@ -1,4 +1,6 @@
-// Stand-in for the application core's entry of a layer's transform history: a matrix, its description and the point pairs it came from.
+// Stand-in for the application core's entry of a layer's transform history: a matrix, its description and the point pairs it came from;
+// an update is told to its layer.
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
@@ -26,15 +28,19 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>The point pairs of an alignment, null for other transforms.</summary>
         public IList<PointMapping> Points { get; private set; }
 
+        public event EventHandler Changed;
+
         public void Update(Matrix transform, IList<PointMapping> points)
         {
             Transform = transform;
             Points = points;
+            Changed?.Invoke(this, EventArgs.Empty);
         }
 
         public void UpdateTransform(Matrix transform)
         {
             Transform = transform;
+            Changed?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

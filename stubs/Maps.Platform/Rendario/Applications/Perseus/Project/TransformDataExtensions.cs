@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         /// <summary>Adds copies of all entries of the history to <paramref name="target"/>.</summary>
-        public static void CopyTo(this IEnumerable<TransformData> history, List<TransformData> target)
+        public static void CopyTo(this IEnumerable<TransformData> history, ICollection<TransformData> target)
         {
             foreach (TransformData transform in history)
             {

@@ -1,4 +1,5 @@
-// Stand-in for the application core's base of layers drawn on the stage: keeps its values, raises their changes, computes its bounds.
+// Stand-in for the application core's base of layers drawn on the stage: keeps its values, raises their changes (a change of its
+// transform history or of one of its transforms too), computes its bounds.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -34,6 +35,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             Guid = Guid.NewGuid();
             ProjectFileSystemPath = Guid.ToString("N");
+            TransformHistory.CollectionChanged += TransformHistory_CollectionChanged;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -108,7 +110,7 @@ namespace Rendario.Applications.Perseus.Project
             set => Set(ref layerRotation, value);
         }
 
-        public List<TransformData> TransformHistory { get; } = new List<TransformData>();
+        public ObservableCollection<TransformData> TransformHistory { get; } = new ObservableCollection<TransformData>();
 
         public double? AdditiveOpacity
         {
@@ -196,6 +198,25 @@ namespace Rendario.Applications.Perseus.Project
             {
                 copy.TransformHistory.Add(new TransformData(transform.Transform, transform.Description, transform.Points));
             }
+        }
+
+        private void TransformHistory_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            foreach (TransformData transform in e.OldItems ?? new TransformData[0])
+            {
+                transform.Changed -= Transform_Changed;
+            }
+            foreach (TransformData transform in TransformHistory)
+            {
+                transform.Changed -= Transform_Changed;
+                transform.Changed += Transform_Changed;
+            }
+            OnPropertyChanged(nameof(TransformHistory));
+        }
+
+        private void Transform_Changed(object sender, EventArgs e)
+        {
+            OnPropertyChanged(nameof(TransformHistory));
         }
 
         protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

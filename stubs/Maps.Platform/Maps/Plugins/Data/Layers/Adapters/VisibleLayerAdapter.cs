@@ -31,7 +31,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
             set => VisibleLayer.LayerRotation = value;
         }
 
-        public List<TransformData> TransformHistory => VisibleLayer.TransformHistory;
+        public System.Collections.ObjectModel.ObservableCollection<TransformData> TransformHistory => VisibleLayer.TransformHistory;
 
         public double? AdditiveOpacity
         {
