@@ -756,6 +756,10 @@ namespace Maps.UI.ViewModels
                         CurrentFocusPlane = MinFocusPlane + (double)(zIndex - TileLayer.FirstPlaneIndex) * focusStep;
                     }
 
+                    // The selected tile comes before the channel, so the stacks the channel loads are
+                    // on the plane asked for rather than reset to the first.
+                    UpdateSelectedTile();
+
                     // Works on a read-only copy of the channel list, so changes to the layer's
                     // collection come in only through ChannelDefinitions_CollectionChanged.
                     AvailableChannels = new List<ChannelDefinition>(tileLayer.ChannelDefinitions).AsReadOnly();
@@ -1101,7 +1105,7 @@ namespace Maps.UI.ViewModels
             // within the shared double tolerance returns at once. Otherwise the last of the
             // equally close planes wins, because of the <= comparison.
             int closestIndex = ZIndexMin;
-            double closestDistance = TileLayer.GetPlaneInfo(ZIndexMin - 1).PlaneDepth.Meters;
+            double closestDistance = Math.Abs(TileLayer.GetPlaneInfo(ZIndexMin - 1).PlaneDepth.Meters - depth.GetValue(LinearUnit.Meters));
 
             for (int i = ZIndexMin; i <= ZIndexMax; i++)
             {
@@ -1109,7 +1113,7 @@ namespace Maps.UI.ViewModels
 
                 if (Maps.Common.Types.Decimal.DoubleEqualsWithDelta(depth.GetValue(LinearUnit.Meters), planeInfo.PlaneDepth.Meters, null))
                 {
-                    zIndex = i;
+                    ZIndex = i;
                     return;
                 }
 
@@ -1122,7 +1126,7 @@ namespace Maps.UI.ViewModels
                 }
             }
 
-            zIndex = closestIndex;
+            ZIndex = closestIndex;
         }
 
         public event EventHandler ImageStacksRefreshed;

@@ -166,7 +166,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IViewerInteractionService>(new ViewerInteractionService());
             container.RegisterService<IViewerObjectsService>(new ViewerObjectsService());
             container.RegisterService<IViewerSuspendService>(new ViewerSuspendService());
-            container.RegisterService<IZStackBrowserService>(new ZStackBrowserService());
+            // The simulated microscope's plug-in lets the planes of its z-stacks be cleared.
+            container.RegisterService<IZStackBrowserService>(new ZStackBrowserService { ResetPlaneActivated = true });
             container.RegisterService<ILayerActionPanelService>(new LayerActionPanelService());
             container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
