@@ -165,7 +165,7 @@ namespace Rendario.Applications.Perseus.App
                 (name, parent) => AddLayerGroup(name, parent),
                 (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
-            container.RegisterService<IWorkflowService>(new WorkflowService());
+            container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>()));
             var uiPluginContainer = new UIPluginContainer();
             container.RegisterService<IUIPluginContainer>(uiPluginContainer);
             container.RegisterService<IUIPopulationService>(uiPluginContainer);
@@ -176,7 +176,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IViewerInteractionService>(new ViewerInteractionService());
             container.RegisterService<IViewerObjectsService>(new ViewerObjectsService());
             container.RegisterService<IViewerSuspendService>(new ViewerSuspendService());
-            container.RegisterService<IZStackBrowserService>(new ZStackBrowserService());
+            // The simulated microscope's plug-in lets the planes of its z-stacks be cleared.
+            container.RegisterService<IZStackBrowserService>(new ZStackBrowserService { ResetPlaneActivated = true });
             container.RegisterService<ILayerActionPanelService>(new LayerActionPanelService());
             container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
