@@ -1,5 +1,5 @@
 // Stand-in for the plug-in framework's layer management over the layer tree of the current project: finds
-// layers by Guid (handing out their plug-in adapters), moves and deletes them within their groups, checks names
+// layers by Guid (handing out their plug-in adapters), moves and deletes them within their groups and the project's top groups, checks names
 // and hidden parents, and reports each change. Making a group and deleting a channel are the core's work and
 // are given to it.
 using System;
@@ -62,11 +62,11 @@ namespace Maps.Plugins.Interfaces.Services
         public void DeleteLayer(ILayer layer)
         {
             ILayer found = Find(layer.Guid, out ILayerGroup parent);
-            if (found == null || parent == null)
+            if (found == null)
             {
                 return;
             }
-            parent.Layers.Remove(found);
+            Siblings(parent).Remove(found);
             LayerRemoved?.Invoke(this, new LayerEventArgs(createAdapter(found)));
         }
 
@@ -78,13 +78,14 @@ namespace Maps.Plugins.Interfaces.Services
         public void MoveLayer(ILayer layer, ILayerGroup newParent, int? index)
         {
             ILayer found = Find(layer.Guid, out ILayerGroup oldParent);
-            var target = Find(newParent.Guid, out _) as ILayerGroup;
-            if (found == null || oldParent == null || target == null)
+            var target = newParent == null ? null : Find(newParent.Guid, out _) as ILayerGroup;
+            if (found == null || (newParent != null && target == null))
             {
                 return;
             }
-            oldParent.Layers.Remove(found);
-            target.Layers.Insert(Math.Max(0, Math.Min(index ?? target.Layers.Count, target.Layers.Count)), found);
+            Siblings(oldParent).Remove(found);
+            System.Collections.IList siblings = Siblings(target);
+            siblings.Insert(Math.Max(0, Math.Min(index ?? siblings.Count, siblings.Count)), found);
             LayerMoved?.Invoke(this, new LayerEventArgs(createAdapter(found)));
         }
 
@@ -115,6 +116,12 @@ namespace Maps.Plugins.Interfaces.Services
             {
                 throw new ValidationException("Name must be unique");
             }
+        }
+
+        /// <summary>The layers of the group, or the project's top groups for none.</summary>
+        private System.Collections.IList Siblings(ILayerGroup parent)
+        {
+            return parent == null ? (System.Collections.IList)rootGroups() : (System.Collections.IList)parent.Layers;
         }
 
         private ILayer Find(Guid guid, out ILayerGroup parent)

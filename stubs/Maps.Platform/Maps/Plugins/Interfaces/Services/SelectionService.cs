@@ -1,5 +1,5 @@
 // Stand-in for the plug-in framework's selection: keeps the selected layers (the last one picked is the current
-// layer), marks them IsSelected, the selected tiles and the selection mode, and raises a change event for each.
+// layer, also the project's), marks them IsSelected, the selected tiles and the selection mode, and raises a change event for each.
 // The core works with its own layers; plug-ins (ISelectionService) see them as adapters.
 using System;
 using System.Collections.Generic;
@@ -13,16 +13,19 @@ namespace Maps.Plugins.Interfaces.Services
     {
         private readonly Func<Guid, ILayer> findLayer;
         private readonly Func<ILayer, ILayer> createAdapter;
+        private readonly Action<ILayer> setProjectCurrentLayer;
         private readonly List<ILayer> selected = new List<ILayer>();
         private readonly List<ITile> selectedTiles = new List<ITile>();
         private SelectionMode selectionMode;
 
         /// <param name="findLayer">Finds a layer of the current project by Guid.</param>
         /// <param name="createAdapter">Makes the plug-in view (adapter) of a layer.</param>
-        public SelectionService(Func<Guid, ILayer> findLayer, Func<ILayer, ILayer> createAdapter)
+        /// <param name="setProjectCurrentLayer">Makes a layer the current layer of the current project.</param>
+        public SelectionService(Func<Guid, ILayer> findLayer, Func<ILayer, ILayer> createAdapter, Action<ILayer> setProjectCurrentLayer)
         {
             this.findLayer = findLayer;
             this.createAdapter = createAdapter;
+            this.setProjectCurrentLayer = setProjectCurrentLayer;
         }
 
         public ILayer CurrentLayer { get; private set; }
@@ -118,6 +121,7 @@ namespace Maps.Plugins.Interfaces.Services
             selected.AddRange(layers);
             bool currentChanged = !ReferenceEquals(current, CurrentLayer);
             CurrentLayer = current;
+            setProjectCurrentLayer(current);
             if (layersChanged)
             {
                 SelectedLayersChanged?.Invoke(this, EventArgs.Empty);

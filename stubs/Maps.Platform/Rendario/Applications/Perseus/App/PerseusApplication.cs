@@ -17,6 +17,7 @@ using Maps.Plugins.Data;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
+using Maps.Plugins.Interfaces.Services.DataImportService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
@@ -98,7 +99,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IDialogService>(new DialogService());
             container.RegisterService<IDialogFactoryService>(new DialogFactory());
             container.RegisterService<IJobQueueIsBusyService>(new JobQueueIsBusyService());
-            container.RegisterService<IGridDetectionService>(new GridDetectionService());
+            container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid)));
 
             var holderManager = new HolderManager.HolderManager(new HolderDefinition[0]);
             container.RegisterService<IHolderManagerService>(holderManager);
@@ -143,9 +144,15 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
             container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
             container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager());
-            container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode));
+            container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode, () => projectService.CurrentProject));
+            container.RegisterService<ICoreLayersManagerService>(new CoreLayersManagerService(() => projectService.CurrentProject, container.GetService<ITileLayerService>(),
+                () => pluginContainer.CurrentPlugin, microscopeManager, AcquisitionJobDirector));
+            container.RegisterService<IDataImportService>(new DataImportService(() => projectService.CurrentProject));
+            container.RegisterService<ILayerMergingService>(new LayerMergingService(() => projectService.CurrentProject));
+            container.RegisterService<IRegistrationService>(new RegistrationService());
 
-            container.RegisterService<ISelectionService>(new SelectionService(guid => projectService.CurrentProject?.FindLayer(guid), Adapters.CreateAdapter));
+            container.RegisterService<ISelectionService>(new SelectionService(guid => projectService.CurrentProject?.FindLayer(guid), Adapters.CreateAdapter,
+                layer => SetCurrentLayer(layer)));
             var selectionService = container.GetService<ISelectionService>();
             container.RegisterService((ISelectionServiceHandler)selectionService);
             container.RegisterService((ISelectionModeToggle)selectionService);
@@ -208,6 +215,14 @@ namespace Rendario.Applications.Perseus.App
                 parent.Layers.Add(group);
             }
             return group;
+        }
+
+        private void SetCurrentLayer(ILayer layer)
+        {
+            if (projectService.CurrentProject != null)
+            {
+                projectService.CurrentProject.CurrentLayer = layer;
+            }
         }
 
         private void RemoveChannel(Guid layerGuid, Guid channelGuid)

@@ -1,4 +1,7 @@
-// Stand-in for the application core's stitch job of a tile layer into one image: reports its steps and finishes; the image itself is not made.
+// Stand-in for the application core's stitch job of a tile layer into one image: places the tiles' images (reference
+// channel) at their grid positions in a file, added to the project as an image layer when it is stitched into it.
+using System.Drawing;
+using System.IO;
 using Maps.Common.PerseusBase;
 
 namespace Rendario.Applications.Perseus.Project
@@ -58,6 +61,18 @@ namespace Rendario.Applications.Perseus.Project
         {
             string[] steps = { "Registering tiles", "Stitching tiles", "Writing image" };
             RunSteps(context, steps.Length, i => steps[i]);
+            int plane = PlaneIndex < 0 ? TileLayer.ReferencePlane : PlaneIndex;
+            bool tiff = ImageFormat == ImageFormat.Tiff;
+            string file = ImportPyramidToProject || !Path.HasExtension(TargetFilename) ? TargetFilename + (tiff ? ".tif" : ".png") : TargetFilename;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            using (Bitmap image = TileComposer.Compose(TileLayer, ProjectLocation, TileLayer.ReferenceChannelIndex, plane, TimeFrame))
+            {
+                image.Save(file, tiff ? System.Drawing.Imaging.ImageFormat.Tiff : System.Drawing.Imaging.ImageFormat.Png);
+            }
+            if (ImportPyramidToProject)
+            {
+                TileComposer.AddImageLayer(TileLayer, ProjectLocation, file, Path.GetFileName(TargetFilename));
+            }
         }
     }
 }

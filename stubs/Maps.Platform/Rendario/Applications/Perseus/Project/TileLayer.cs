@@ -43,6 +43,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public TileLayer(uint columns, uint rows)
         {
+            Layers.CollectionChanged += (sender, e) => OnPropertyChanged(nameof(HasDetectedGrid));
             Columns = columns;
             Rows = rows;
             Tiles = new TileData[columns, rows];
@@ -237,6 +238,9 @@ namespace Rendario.Applications.Perseus.Project
         public int LollipopRadius { get; set; }
 
         public override bool HasAcquiredTiles => AllTiles.Any(tile => tile.Acquired);
+
+        /// <summary>A grid squares detection has given the layer its grid squares layer.</summary>
+        public bool HasDetectedGrid => Layers.OfType<GridSquaresLayer>().Any();
 
         public bool AllTilesAreAcquired => AllTiles.All(tile => tile.Acquired);
 

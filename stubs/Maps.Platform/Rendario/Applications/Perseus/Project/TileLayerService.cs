@@ -11,13 +11,15 @@ namespace Rendario.Applications.Perseus.Project
     public class TileLayerService : ITileLayerService
     {
         private readonly Func<string> currentMode;
+        private readonly Func<PerseusProject> currentProject;
         private readonly Dictionary<Guid, Guid> holderDefaults = new Dictionary<Guid, Guid>();
         private TileSetTemplate activeTemplate;
 
-        /// <summary>currentMode gives the connected microscope's mode, which new templates are for.</summary>
-        public TileLayerService(Func<string> currentMode)
+        /// <summary>currentMode gives the connected microscope's mode, which new templates are for; currentProject the open project.</summary>
+        public TileLayerService(Func<string> currentMode, Func<PerseusProject> currentProject)
         {
             this.currentMode = currentMode;
+            this.currentProject = currentProject;
         }
 
         public event EventHandler<Rendario.EventArgs<TileSetTemplate>> ActiveTemplateChanged;
@@ -122,6 +124,9 @@ namespace Rendario.Applications.Perseus.Project
         public TileLayer ImportGrid(ILayerGroup targetGroup, string filename)
         {
             TileLayer tileLayer = GridFromXml(XElement.Load(filename));
+            PerseusProject project = currentProject();
+            targetGroup = targetGroup ?? project.GetCurrentLayerGroup();
+            tileLayer.DisplayName = project.GetUniqueLayerName(targetGroup, tileLayer.DisplayName);
             targetGroup.Layers.Add(tileLayer);
             return tileLayer;
         }
@@ -176,19 +181,37 @@ namespace Rendario.Applications.Perseus.Project
                 new XAttribute("ScanWidth", tileLayer.ScanResolution.Width),
                 new XAttribute("ScanHeight", tileLayer.ScanResolution.Height),
                 new XAttribute("OverlapHorizontal", tileLayer.OverlapHorizontal.RawValue),
-                new XAttribute("OverlapVertical", tileLayer.OverlapVertical.RawValue));
+                new XAttribute("OverlapVertical", tileLayer.OverlapVertical.RawValue),
+                new XAttribute("X", tileLayer.Origin.X?.Value ?? 0),
+                new XAttribute("Y", tileLayer.Origin.Y?.Value ?? 0),
+                new XAttribute("Rotation", tileLayer.LayerRotation.Radians),
+                new XAttribute("Planes", tileLayer.Planes),
+                new XAttribute("TimeFrames", tileLayer.TimeFrames),
+                tileLayer.ChannelDefinitions.Select(channel => new XElement("Channel",
+                    new XAttribute("Name", channel.DisplayName ?? string.Empty),
+                    new XAttribute("IsAdditive", channel.IsAdditive))));
         }
 
         private static TileLayer GridFromXml(XElement element)
         {
-            return new TileLayer((uint)element.Attribute("Columns"), (uint)element.Attribute("Rows"))
+            var tileLayer = new TileLayer((uint)element.Attribute("Columns"), (uint)element.Attribute("Rows"))
             {
                 DisplayName = (string)element.Attribute("Name"),
                 TileHfw = new Length((double)element.Attribute("TileHfw")),
                 ScanResolution = new System.Drawing.Size((int)element.Attribute("ScanWidth"), (int)element.Attribute("ScanHeight")),
                 OverlapHorizontal = new Percentage((double)element.Attribute("OverlapHorizontal")),
                 OverlapVertical = new Percentage((double)element.Attribute("OverlapVertical")),
+                Origin = new SAL.Position(new Rendario.Common.Quantities.Length((double?)element.Attribute("X") ?? 0),
+                    new Rendario.Common.Quantities.Length((double?)element.Attribute("Y") ?? 0), null, new Rendario.Common.Quantities.Angle((double?)element.Attribute("Rotation") ?? 0), null),
+                LayerRotation = new Angle((double?)element.Attribute("Rotation") ?? 0),
+                Planes = (int?)element.Attribute("Planes") ?? 1,
+                TimeFrames = (int?)element.Attribute("TimeFrames") ?? 1,
             };
+            foreach (XElement channel in element.Elements("Channel"))
+            {
+                tileLayer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = (string)channel.Attribute("Name"), IsAdditive = (bool)channel.Attribute("IsAdditive") });
+            }
+            return tileLayer;
         }
     }
 }

@@ -1,0 +1,84 @@
+// Stand-in for the plug-in framework's import of image files: each file GDI+ reads is copied into the target group's
+// folder in the project and becomes an image layer of the group, sized from the file's resolution.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Maps.Common.EventAggregatorTypes;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
+using Rendario.Applications.Perseus.Project;
+using Maps.Common.Services;
+using Length = Rendario.Types.Length;
+
+namespace Maps.Plugins.Interfaces.Services.DataImportService
+{
+    public class DataImportService : IDataImportService
+    {
+        private const string ImageFilter = "Image files (*.tif;*.tiff;*.png;*.jpg;*.jpeg;*.bmp)|*.tif;*.tiff;*.png;*.jpg;*.jpeg;*.bmp";
+        private readonly Func<PerseusProject> currentProject;
+        private bool importInProgress;
+
+        public DataImportService(Func<PerseusProject> currentProject)
+        {
+            this.currentProject = currentProject;
+        }
+
+        public event EventHandler<bool> ImportInProgressChanged;
+
+        public bool ImportInProgress => importInProgress;
+
+        /// <summary>One importer reads every image file, whichever is asked for first.</summary>
+        public string GetImportFilters(ImporterType priorityImporter)
+        {
+            return ImageFilter + "|All files (*.*)|*.*";
+        }
+
+        public Task<IList<Guid>> ImportData(IList<string> files, ILayerGroup targetGroup, IProgressTracker progressTracker,
+            CancellationToken cancellationToken, ImporterType importerType)
+        {
+            PerseusProject project = currentProject();
+            var group = (ILayerGroup)project.FindLayer(targetGroup.Guid);
+            SetInProgress(true);
+            return Task.Run<IList<Guid>>(() =>
+            {
+                try
+                {
+                    var imported = new List<Guid>();
+                    for (int i = 0; i < files.Count; i++)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        progressTracker?.UpdateMessage("Importing " + Path.GetFileName(files[i]));
+                        progressTracker?.UpdateProgress(100.0 * i / files.Count);
+                        string name = project.GetUniqueLayerName(group, Path.GetFileNameWithoutExtension(files[i]));
+                        string relative = Path.Combine("Layers", "Images", Guid.NewGuid().ToString("N") + Path.GetExtension(files[i]));
+                        string target = Path.Combine(project.FileSystemLocation, relative);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.Copy(files[i], target);
+                        var layer = new ImageLayer(project.FileSystemLocation, relative) { DisplayName = name };
+                        using (Image image = Image.FromFile(target))
+                        {
+                            layer.HorizontalFieldWidth = Length.FromMeters(image.Width / image.HorizontalResolution * 0.0254);
+                        }
+                        layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = name });
+                        MapsServices.GetService<IDispatcherService>().Invoke(() => group.Layers.Add(layer));
+                        imported.Add(layer.Guid);
+                    }
+                    progressTracker?.UpdateProgress(100);
+                    return imported;
+                }
+                finally
+                {
+                    SetInProgress(false);
+                }
+            });
+        }
+
+        private void SetInProgress(bool value)
+        {
+            importInProgress = value;
+            ImportInProgressChanged?.Invoke(this, value);
+        }
+    }
+}

@@ -1,0 +1,62 @@
+// Stand-in for the application core's stitching of tile images: places each acquired tile's image at its nominal
+// grid position in one image (scaled to at most 2048 pixels wide), and adds a made image to the project as a layer.
+using System;
+using System.Drawing;
+using System.IO;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus.Interfaces;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    public static class TileComposer
+    {
+        private const int MaxWidth = 2048;
+
+        /// <summary>The tiles' images of a channel, plane and time frame in one image; tiles without one stay black.</summary>
+        public static Bitmap Compose(TileLayer tileLayer, string projectFolder, int channel, int plane, int timeFrame)
+        {
+            Size tile = tileLayer.ScanResolution;
+            double stepX = tile.Width * (1 - tileLayer.OverlapHorizontal.RawValue / 100);
+            double stepY = tile.Height * (1 - tileLayer.OverlapVertical.RawValue / 100);
+            double scale = Math.Min(1, MaxWidth / (tile.Width + (tileLayer.Columns - 1) * stepX));
+            var result = new Bitmap(Math.Max(1, (int)((tile.Width + (tileLayer.Columns - 1) * stepX) * scale)),
+                Math.Max(1, (int)((tile.Height + (tileLayer.Rows - 1) * stepY) * scale)));
+            using (Graphics graphics = Graphics.FromImage(result))
+            {
+                graphics.Clear(Color.Black);
+                foreach (TileData data in tileLayer.Tiles)
+                {
+                    string filename = data.GetImageFilename(channel, plane, timeFrame);
+                    string path = filename == null ? null : tileLayer.GetFullTileName(projectFolder, filename);
+                    if (path != null && File.Exists(path))
+                    {
+                        using (Image image = Image.FromFile(path))
+                        {
+                            graphics.DrawImage(image, (float)(data.Column * stepX * scale), (float)(data.Row * stepY * scale),
+                                (float)(tile.Width * scale), (float)(tile.Height * scale));
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>Adds an image layer of a file in the project folder next to the source layer, covering the same area.</summary>
+        public static ImageLayer AddImageLayer(VisibleLayerBase source, string projectFolder, string imageFile, string name)
+        {
+            PerseusProject project = MapsServices.GetService<IProjectService>().CurrentProject;
+            string relative = imageFile.Substring(projectFolder.Length).TrimStart('\\', '/');
+            var layer = new ImageLayer(projectFolder, relative) { HorizontalFieldWidth = source.TotalHfw, LayerRotation = source.LayerRotation, PluginGuid = source.PluginGuid };
+            layer.StagePosition = source.StagePosition;
+            layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = name });
+            MapsServices.GetService<IDispatcherService>().Invoke(() =>
+            {
+                ILayerGroup owner = (ILayerGroup)project.FindOwnerGroup(source, false) ?? project.GetCurrentLayerGroup();
+                layer.DisplayName = project.GetUniqueLayerName(owner, name);
+                owner.Layers.Add(layer);
+            });
+            return layer;
+        }
+    }
+}
