@@ -33,14 +33,12 @@ namespace Maps.UI.ApplicationStates
 
             // The field is set before the dialog is shown so OnFinish and the progress handler can
             // reach it.
+            // It stays open until OnFinish closes and disposes it.
             IProgressDialogViewModel<IProgressContentViewModel> dialog = this.registeringTilesDialog = this.dialogFactoryService.CreateProgressDialog("Registering tiles...", "Waiting for registration to finish");
-            using (dialog)
-            {
-                // Cancelling the dialog cancels the watcher; the null check covers the window
-                // before the watcher exists.
-                dialog.CancellationToken.Register(() => this.watcher?.Cancel());
-                dialog.ShowDialog();
-            }
+            // Cancelling the dialog cancels the watcher; the null check covers the window
+            // before the watcher exists.
+            dialog.CancellationToken.Register(() => this.watcher?.Cancel());
+            dialog.ShowDialog();
 
             // Throws if data is not ManualStitchAlignmentData, since the as-cast yields null.
             this.watcher = this.Application.StitchManager.CreateRegistrationWatcher((data as ManualStitchAlignmentData).TileLayer);

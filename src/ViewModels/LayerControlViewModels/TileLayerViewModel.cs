@@ -427,9 +427,9 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
 			SquareUpVisible = LayerControlViewModel.IsStageRotationSupported();
 
 			var canEditLayer = TileLayer.Permissions.HasFlag(LayerPermission.Edit);
-			// A layer counts as offline when no manager owns it or its guid equals the configured
-			// offline plugin guid.
-			var isOfflineLayer = IsLayerAsOffline(TileLayer.Guid);
+			// A layer counts as offline when no manager owns it or its plug-in guid equals the
+			// configured offline plugin guid.
+			var isOfflineLayer = IsLayerAsOffline(TileLayer.PluginGuid);
 
 			// Saving a template needs a connected manager that can serve this layer.
 			SaveTemplateEnabled = !isOfflineLayer && activeTileLayerManager != null && activeTileLayerManager.CanServe(tileLayer);
