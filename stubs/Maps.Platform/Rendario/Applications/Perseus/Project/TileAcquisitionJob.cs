@@ -1,9 +1,10 @@
 // Stand-in for the simulated microscope's acquisition job of a tile set: drives the stage to each queued tile, saves a
-// blank frame per channel, plane and time frame into the layer's tile folder, and registers the tile with its neighbours.
+// blank frame per channel, plane and time frame into the layer's tile folder, then registers the acquired tiles.
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using Maps.Common.PerseusBase;
+using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Position = Rendario.Applications.SAL.Position;
 
@@ -52,16 +53,8 @@ namespace Rendario.Applications.Perseus.Project
                     }
                 }
                 tile.Queued = false;
-                tile.RegistrationDetails = new TileRegistrationDetails
-                {
-                    IsRegistered = true,
-                    IsValid = true,
-                    TopRegistrationIsValid = true,
-                    RightRegistrationIsValid = true,
-                    BottomRegistrationIsValid = true,
-                    LeftRegistrationIsValid = true
-                };
             });
+            MapsServices.GetService<IRegistrationService>().Register(TileLayer, TileLayer.ReferenceChannelIndex, null);
         }
     }
 }
