@@ -1070,6 +1070,7 @@ namespace Maps.UI.ViewModels
     private void ProjectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
     {
       UpdateProjectName();
+      LayerGroupsViewModel.Refresh();
 
       // Restores the saved field of view if there is one, otherwise shows all data. It is saved by
       // ProjectManager_CurrentProjectWillBeSaved.
