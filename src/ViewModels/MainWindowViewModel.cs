@@ -1078,6 +1078,7 @@ namespace Maps.UI.ViewModels
     private void OnCurrentProjectChanged(CurrentProjectChangedEventArgs e)
     {
       UpdateProjectName();
+      LayerGroupsViewModel.Refresh();
 
       // Restores the saved field of view if there is one, otherwise shows all data. It is saved by
       // ProjectManager_CurrentProjectWillBeSaved.
