@@ -40,7 +40,7 @@ namespace Maps.UI.Tests
         {
             var processing = Core.Application.ProcessingJobDirector;
             var tab = new JobQueueTabViewModel(Core.Application, processing);
-            var job = new GridDetectionJob(null, 0);
+            var job = new FinishingJob();
             processing.QueueJob(job);
             var group = MapsServices.GetService<IProcessingManagerService>() is Rendario.Applications.Perseus.Plugin.Services.ProcessingManager manager
                 ? manager.TaskGroups.Single(g => g.GroupTag == job.Guid.ToString()) : null;
@@ -63,6 +63,18 @@ namespace Maps.UI.Tests
             SpinWait.SpinUntil(() => status.MostImportantStatus?.Message != null, TimeSpan.FromSeconds(10));
 
             Assert.Equal("Out of tiles", status.MostImportantStatus.Message);
+        }
+
+        private class FinishingJob : JobBase
+        {
+            public FinishingJob()
+                : base("Finishing")
+            {
+            }
+
+            public override void Run(JobContext context)
+            {
+            }
         }
 
         private class FailingJob : JobBase
