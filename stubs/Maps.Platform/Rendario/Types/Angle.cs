@@ -4,6 +4,7 @@ using System.Globalization;
 
 namespace Rendario.Types
 {
+    [System.ComponentModel.TypeConverter(typeof(AngleConverter))]
     public class Angle : UnitBase<AngleUnit, Angle>
     {
         public static readonly Angle Empty = new Angle(0);
