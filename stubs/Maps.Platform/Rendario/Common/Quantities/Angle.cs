@@ -3,6 +3,7 @@ using System;
 
 namespace Rendario.Common.Quantities
 {
+    [System.ComponentModel.TypeConverter(typeof(Rendario.Types.AngleConverter))]
     public class Angle : Quantity
     {
         public Angle(double radians)
