@@ -84,7 +84,7 @@ namespace Rendario.Applications.Perseus.Interfaces
             }
             if (makeCurrent)
             {
-                SetCurrentProject(project);
+                CurrentProjectChanged?.Invoke(this, SetCurrentProject(project));
             }
             return project;
         }
@@ -229,6 +229,7 @@ namespace Rendario.Applications.Perseus.Interfaces
             Task.Run(() =>
             {
                 Exception error = null;
+                CurrentProjectChangedEventArgs changed = null;
                 ProjectLoadBegin?.Invoke(this, new ProjectLoadBeginEventArgs((s, e) => cancellation.Cancel()));
                 try
                 {
@@ -245,7 +246,7 @@ namespace Rendario.Applications.Perseus.Interfaces
                     project.History.Add(NewSession());
                     WriteProjectFile(project);
                     AddToHistory(project);
-                    SetCurrentProject(project);
+                    changed = SetCurrentProject(project);
                     Report(100, "Project opened");
                 }
                 catch (Exception ex)
@@ -256,11 +257,23 @@ namespace Rendario.Applications.Perseus.Interfaces
                 {
                     ProjectLoadEnd?.Invoke(this, new ProjectLoadEndEventArgs());
                 }
-                ProjectLoadInBackgroundFinished?.Invoke(this, new ProjectLoadInBackgroundFinishedEventArgs(error));
+                // Raised outside the error try: a subscriber's failure is its own, not the load's; the waiter still hears.
+                try
+                {
+                    if (changed != null)
+                    {
+                        CurrentProjectChanged?.Invoke(this, changed);
+                    }
+                }
+                finally
+                {
+                    ProjectLoadInBackgroundFinished?.Invoke(this, new ProjectLoadInBackgroundFinishedEventArgs(error));
+                }
             });
         }
 
-        private void SetCurrentProject(PerseusProject project)
+        /// <summary>Makes the project current and locks it; the caller raises CurrentProjectChanged with the answer.</summary>
+        private CurrentProjectChangedEventArgs SetCurrentProject(PerseusProject project)
         {
             var args = new CurrentProjectChangedEventArgs(project, CurrentProject);
             CurrentProjectChanging?.Invoke(this, args);
@@ -268,7 +281,7 @@ namespace Rendario.Applications.Perseus.Interfaces
             CurrentProject = project;
             lockFile = ProjectFile(project.FileSystemLocation) + ".lock";
             File.WriteAllText(lockFile, Environment.MachineName);
-            CurrentProjectChanged?.Invoke(this, args);
+            return args;
         }
 
         private void ReleaseLock()
