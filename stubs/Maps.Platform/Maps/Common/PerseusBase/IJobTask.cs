@@ -1,4 +1,4 @@
-// Stand-in for the application core's background task of a layer (work the core does on its own, outside the job queues).
+// Stand-in for the application core's background task of a layer (work the core does on the layer while the user goes on).
 using System;
 
 namespace Maps.Common.PerseusBase

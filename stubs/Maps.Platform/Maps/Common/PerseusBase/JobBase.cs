@@ -54,6 +54,9 @@ namespace Maps.Common.PerseusBase
             protected set => Set(ref warningMessage, value);
         }
 
+        /// <summary>The bytes the job's files will take on disk; a job that writes no files needs none.</summary>
+        public virtual long RequiredSpace => 0;
+
         public bool UsesLayer(Guid layerGuid)
         {
             return Layers.OfType<ILayer>().Any(layer => layer.Guid == layerGuid);

@@ -1,7 +1,7 @@
-// Stand-in for the plug-in framework's microscope: a simulated device. It is connected unless the program runs
-// as the offline viewer, starts with the stage at the origin, moves the axes it is told to (raising its position
-// event), keeps a focus and a scan rotation within limits, and has two modes. Its connection, field of view and
-// limits never change, so their events never fire.
+// Stand-in for the plug-in framework's microscope: a simulated device. It connects when the core starts (unless the
+// program runs as the offline viewer), raising its connection events, and nothing disconnects it; it starts with the
+// stage at the origin, moves the axes it is told to (raising its position event), keeps a focus and a scan rotation
+// within limits, and has two modes. Its field of view and limits never change, so their events never fire.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -30,10 +30,9 @@ namespace Maps.Plugins.Interfaces
         private Length focus = Length.FromMicrometers(0);
         private Angle scanRotation;
 
-        public MicroscopeManager(bool offlineViewer)
+        public MicroscopeManager()
         {
-            IsConnected = !offlineViewer;
-            ConnectionState = offlineViewer ? MicroscopeConnectionState.Disconnected : MicroscopeConnectionState.Connected;
+            ConnectionState = MicroscopeConnectionState.Disconnected;
             position = new Position(Length.FromMeters(0), Length.FromMeters(0), Length.FromMeters(0), Angle.FromDegrees(0), Angle.FromDegrees(0), null);
             CurrentFov = new FovRectangle();
         }
@@ -107,17 +106,9 @@ namespace Maps.Plugins.Interfaces
         /// <summary>The focus distance the focus steps move by.</summary>
         public Length FocusStep { get; set; } = Length.FromMicrometers(1);
 
-        public event EventHandler IsConnectedChanged
-        {
-            add { }
-            remove { }
-        }
+        public event EventHandler IsConnectedChanged;
 
-        public event EventHandler ConnectionStateChanged
-        {
-            add { }
-            remove { }
-        }
+        public event EventHandler ConnectionStateChanged;
 
         public event EventHandler CurrentModeChanged;
 
@@ -157,6 +148,17 @@ namespace Maps.Plugins.Interfaces
 
         /// <summary>Raised when the focus changes.</summary>
         public event EventHandler<EventArgs<Length>> FocusChanged;
+
+        /// <summary>Goes through connecting to connected.</summary>
+        public void Connect()
+        {
+            ConnectionState = MicroscopeConnectionState.Connecting;
+            ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+            IsConnected = true;
+            IsConnectedChanged?.Invoke(this, EventArgs.Empty);
+            ConnectionState = MicroscopeConnectionState.Connected;
+            ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+        }
 
         public IList<string> GetAvailableModes() => new List<string>(Modes);
 

@@ -111,7 +111,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IHolderDefinitonManager>(holderManager);
 
             // The simulated microscope is the current plug-in; the offline plug-in serves layers of plug-ins not loaded.
-            microscopeManager = new MicroscopeManager(startOfflineViewer);
+            microscopeManager = new MicroscopeManager();
             var liveImagingSource = new LiveImagingSource(microscopeManager);
             var offlinePluginGuid = Guid.Parse(ConfigurationManager.AppSettings["OfflinePluginGuid"]);
             var pluginContainer = new PluginContainer { CurrentPlugin = startOfflineViewer ? offlinePluginGuid : microscopeManager.PluginGuid };
@@ -128,6 +128,11 @@ namespace Rendario.Applications.Perseus.App
             foreach (var tileLayerManager in pluginContainer.GetServices<ITileLayerManager>())
             {
                 container.RegisterService(tileLayerManager);
+            }
+            // Once the plug-ins are loaded the simulated microscope connects, unless this is the offline viewer.
+            if (!startOfflineViewer)
+            {
+                microscopeManager.Connect();
             }
             PerseusApplicationInfo = new PerseusApplicationInfo(startOfflineViewer, startOfflineViewer ? "Offline" : microscopeManager.MicroscopeModel, version);
 
@@ -152,7 +157,7 @@ namespace Rendario.Applications.Perseus.App
             ImagePyramidManager = imagePyramidManager;
             ImageAnalysisManager = new ImageAnalysisManager(guid => projectService.CurrentProject?.FindVisibleLayerByChannel(guid) == null ? null : container.GetService<IHistogramService>().GetOrCreateHistogram(guid) as Histogram);
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
-            container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler());
+            container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler(ProcessingJobDirector));
             container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager(ProcessingJobDirector, () => projectService.CurrentProject));
             container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode, () => projectService.CurrentProject));
             container.RegisterService<ICoreLayersManagerService>(new CoreLayersManagerService(() => projectService.CurrentProject, container.GetService<ITileLayerService>(),

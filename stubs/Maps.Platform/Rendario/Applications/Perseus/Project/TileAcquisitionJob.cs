@@ -25,6 +25,11 @@ namespace Rendario.Applications.Perseus.Project
 
         public TileLayer TileLayer { get; }
 
+        /// <summary>A 32-bit frame, uncompressed, per channel, plane and time frame of each tile still to acquire.</summary>
+        public override long RequiredSpace => TileLayer.Tiles.Cast<TileData>().Count(tile => tile.Queued && !tile.Acquired)
+            * (long)System.Math.Max(1, TileLayer.ChannelDefinitions.Count) * TileLayer.Planes * TileLayer.TimeFrames
+            * TileLayer.ScanResolution.Width * TileLayer.ScanResolution.Height * 4;
+
         public override void Run(JobContext context)
         {
             TileData[] tiles = TileLayer.Tiles.Cast<TileData>().Where(tile => tile.Queued && !tile.Acquired).ToArray();
