@@ -1,4 +1,5 @@
-// Stand-in for the plug-in framework's command: runs its delegate when its condition allows it.
+// Stand-in for the plug-in framework's command: runs its delegate when its condition allows it; a condition that asks
+// for its own re-evaluation while it is being re-evaluated is not asked again.
 using System;
 using Maps.Plugins.Interfaces;
 
@@ -8,6 +9,7 @@ namespace Maps.Plugins.ViewModels
     {
         private readonly Action<object> execute;
         private readonly Func<object, bool> canExecute;
+        private bool raisingCanExecuteChanged;
 
         public MapsCommand(Action<object> execute, string name = null, bool isLayerManipulationCommand = true)
             : this(execute, (Func<object, bool>)null, name, isLayerManipulationCommand)
@@ -45,7 +47,19 @@ namespace Maps.Plugins.ViewModels
 
         public void RaiseCanExecuteChanged()
         {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            if (raisingCanExecuteChanged)
+            {
+                return;
+            }
+            raisingCanExecuteChanged = true;
+            try
+            {
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+            finally
+            {
+                raisingCanExecuteChanged = false;
+            }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the stitcher's tile of a tile set: its place in the grid and its image file.
+// Stand-in for the stitcher's tile of a tile set: its place in the grid, its image file and its place in the stitched image.
 namespace Rendario.Stitching.Types
 {
     public class Tile
@@ -15,5 +15,8 @@ namespace Rendario.Stitching.Types
 
         /// <summary>The tile's image file, relative to the tile set's image folder.</summary>
         public string ImageFileName { get; set; }
+
+        /// <summary>The tile's place in pixels of the stitched image, from its registrations; null until the tiles are placed.</summary>
+        public System.Drawing.PointF? Position { get; set; }
     }
 }

@@ -185,7 +185,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IViewerSuspendService>(new ViewerSuspendService());
             // The simulated microscope's plug-in lets the planes of its z-stacks be cleared.
             container.RegisterService<IZStackBrowserService>(new ZStackBrowserService { ResetPlaneActivated = true });
-            container.RegisterService<ILayerActionPanelService>(new LayerActionPanelService());
+            container.RegisterService<ILayerActionPanelService>(new LayerActionPanelService(projectService, container.GetService<ILayersManagerService>()));
             container.RegisterService<IAnalyticsService>(new UsageAnalyticsService());
             container.RegisterService<IJobControlPostAcquisitionContainerService>(new JobControlPostAcquisitionContainerService());
             container.RegisterService<IJobControlTimeEstimationContainerService>(new JobControlTimeEstimationContainerService());

@@ -1,4 +1,4 @@
-// Stand-in for the application core's watch over a tile layer's registration: the stand-in registers no tiles (the core's image work), so there is nothing to wait for and it finishes at once.
+// Stand-in for the application core's watch over a tile layer's registration: the stand-in registers the tiles as they are acquired, so there is nothing to wait for and it finishes at once.
 using Maps.Common.Various;
 
 namespace Rendario.Applications.Perseus.Project

@@ -1,4 +1,5 @@
-// Stand-in for the application core's store of a tile layer's stitching data: an XML file (stitching.xml) in the layer's tile folder with the tile set's image folder and its tiles.
+// Stand-in for the application core's store of a tile layer's stitching data: an XML file (stitching.xml) in the layer's tile folder with the tile set's image folder, its tiles and their places, and the tiles' registrations.
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -17,14 +18,26 @@ namespace Rendario.Applications.Perseus.Project
             string file = Path.Combine(tileLayer.GetTilesLocation(projectFolder), FileName);
             if (File.Exists(file))
             {
-                XElement tileSet = XElement.Load(file).Element("TileSet");
+                XElement root = XElement.Load(file);
+                XElement tileSet = root.Element("TileSet");
                 if (tileSet != null)
                 {
                     data.TileSet = new TileSet((string)tileSet.Attribute("ImageFolder"));
                     foreach (XElement tile in tileSet.Elements("Tile"))
                     {
-                        data.TileSet.Tiles[(int)tile.Attribute("Row"), (int)tile.Attribute("Column")].ImageFileName = (string)tile.Attribute("Image");
+                        Tile stitchingTile = data.TileSet.Tiles[(int)tile.Attribute("Row"), (int)tile.Attribute("Column")];
+                        stitchingTile.ImageFileName = (string)tile.Attribute("Image");
+                        if (tile.Attribute("X") != null)
+                        {
+                            stitchingTile.Position = new PointF((float)tile.Attribute("X"), (float)tile.Attribute("Y"));
+                        }
                     }
+                }
+                foreach (XElement registration in root.Elements("Registration"))
+                {
+                    data.Registrations.Add((int)registration.Attribute("Row"), (int)registration.Attribute("Column"), (AdjacentPosition)System.Enum.Parse(typeof(AdjacentPosition), (string)registration.Attribute("Position")),
+                        new TileRegistration(new PointF((float)registration.Attribute("X"), (float)registration.Attribute("Y")), (double)registration.Attribute("Score"),
+                            (TileRegistrationMethod)System.Enum.Parse(typeof(TileRegistrationMethod), (string)registration.Attribute("Method"))) { IsValid = (bool)registration.Attribute("IsValid") });
                 }
             }
             return data;
@@ -43,8 +56,18 @@ namespace Rendario.Applications.Perseus.Project
                         data.TileSet.Tiles.All.Select(tile => new XElement("Tile",
                             new XAttribute("Row", tile.Row),
                             new XAttribute("Column", tile.Column),
-                            new XAttribute("Image", tile.ImageFileName ?? string.Empty)))));
+                            new XAttribute("Image", tile.ImageFileName ?? string.Empty),
+                            tile.Position == null ? null : new[] { new XAttribute("X", tile.Position.Value.X), new XAttribute("Y", tile.Position.Value.Y) }))));
                 }
+                root.Add(data.Registrations.All.Select(pair => new XElement("Registration",
+                    new XAttribute("Row", pair.Key.Row),
+                    new XAttribute("Column", pair.Key.Column),
+                    new XAttribute("Position", pair.Key.Position),
+                    new XAttribute("X", pair.Value.RelativePosition.X),
+                    new XAttribute("Y", pair.Value.RelativePosition.Y),
+                    new XAttribute("Score", pair.Value.Score),
+                    new XAttribute("Method", pair.Value.RegistrationMethod),
+                    new XAttribute("IsValid", pair.Value.IsValid))));
             }
             Directory.CreateDirectory(folder);
             root.Save(Path.Combine(folder, FileName));

@@ -1,5 +1,5 @@
-// Stand-in for the application core's stitching of tile images: places each acquired tile's image at its nominal
-// grid position in one image (scaled to at most 2048 pixels wide), and adds a made image to the project as a layer.
+// Stand-in for the application core's stitching of tile images: places each acquired tile's image at its place from
+// the registrations (once the tiles were placed again from them) or else its nominal grid position in one image (scaled to at most 2048 pixels wide), and adds a made image to the project as a layer.
 using System;
 using System.Drawing;
 using System.IO;
@@ -22,6 +22,7 @@ namespace Rendario.Applications.Perseus.Project
             double scale = Math.Min(1, MaxWidth / (tile.Width + (tileLayer.Columns - 1) * stepX));
             var result = new Bitmap(Math.Max(1, (int)((tile.Width + (tileLayer.Columns - 1) * stepX) * scale)),
                 Math.Max(1, (int)((tile.Height + (tileLayer.Rows - 1) * stepY) * scale)));
+            Rendario.Stitching.Types.TileSet placed = StitchingDataStoreManager.LoadTileLayerStitchData(tileLayer, projectFolder).TileSet;
             using (Graphics graphics = Graphics.FromImage(result))
             {
                 graphics.Clear(Color.Black);
@@ -31,9 +32,11 @@ namespace Rendario.Applications.Perseus.Project
                     string path = filename == null ? null : tileLayer.GetFullTileName(projectFolder, filename);
                     if (path != null && File.Exists(path))
                     {
+                        PointF place = (placed != null && placed.HasTile(data.Row, data.Column) ? placed.Tiles[data.Row, data.Column].Position : null)
+                            ?? new PointF((float)(data.Column * stepX), (float)(data.Row * stepY));
                         using (Image image = Image.FromFile(path))
                         {
-                            graphics.DrawImage(image, (float)(data.Column * stepX * scale), (float)(data.Row * stepY * scale),
+                            graphics.DrawImage(image, (float)(place.X * scale), (float)(place.Y * scale),
                                 (float)(tile.Width * scale), (float)(tile.Height * scale));
                         }
                     }
