@@ -4,6 +4,10 @@ using Maps.Common.Services;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using Xunit;
+
+// The tests share one core (its open project and selection), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Maps.UI.Tests
 {

@@ -6,10 +6,13 @@ using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Controls;
+using Maps.Plugins.Interfaces.Services;
 using Maps.UI.ViewModels;
 using Maps.UI.Views;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Xunit;
 
 namespace Maps.UI.Tests
@@ -17,6 +20,89 @@ namespace Maps.UI.Tests
     public class PropertiesAndSettingsTests
     {
         private static IConfigurationService Configuration => Core.Application.ServiceContainer.GetService<IConfigurationService>();
+
+        private static PerseusProject OpenProject(string name)
+        {
+            return Core.Projects.NewProject(name + " " + Guid.NewGuid().ToString("N"), null,
+                Path.Combine(PerseusApplication.DataFolder, "Projects"), Guid.Empty, true, true);
+        }
+
+        [Fact]
+        public void ClearingTheFocalPlaneClearsItInTheService()
+        {
+            var service = MapsServices.GetService<IFocalReferencePlaneService>();
+            var status = new GlobalFocalReferencePlaneStatusViewModel(service);
+            status.ClearFocalPlaneCommand.Execute(null);
+            service.SetReferencePlane(null, null, null);
+            Assert.True(status.IsFocalPlaneSet);
+
+            status.ClearFocalPlaneCommand.Execute(null);
+
+            Assert.False(service.IsReferencePlaneSet);
+            Assert.False(status.IsFocalPlaneSet);
+        }
+
+        [Fact]
+        public void GroupEditsRenameAndOpacityReachTheLayer()
+        {
+            var group = new LayerGroup { DisplayName = "Group" };
+            OpenProject("Group").LayerGroups.Add(group);
+            var edit = new GroupEditControlViewModel(Core.Application) { CurrentLayer = group };
+
+            edit.DisplayName = "Renamed ";
+            edit.Opacity = 0.4;
+
+            Assert.True(edit.Visible);
+            Assert.Equal("Renamed", group.DisplayName);
+            Assert.Equal(0.4, group.Opacity);
+        }
+
+        [Fact]
+        public void MeasurementNotesOpacityAndColourReachTheLayer()
+        {
+            var layer = new MeasurementLayer(MeasurementType.Ruler, new[] { new PointLength(0, 0, LinearUnit.Meters), new PointLength(1, 1, LinearUnit.Meters) });
+            OpenProject("Measurement").LayerGroups[0].Layers.Add(layer);
+            var measurement = new MeasurementViewModel { CurrentLayer = layer };
+
+            measurement.DisplayName = "Ruler";
+            measurement.Notes = "notes";
+            measurement.FillOpacity = 0.3;
+            measurement.Color = System.Drawing.Color.Red;
+
+            Assert.Equal(new object[] { "Ruler", "notes", 0.3, System.Drawing.Color.Red }, new object[] { layer.DisplayName, layer.Notes, layer.Opacity, layer.Color });
+        }
+
+        [Fact]
+        public void MetadataButtonIsEnabledForAPyramidWithAnXmlFileAndTheViewerShowsOneTabPerFile()
+        {
+            PerseusProject project = OpenProject("Metadata");
+            var layer = new ImagePyramidLayer { DisplayName = "Image" };
+            project.LayerGroups[0].Layers.Add(layer);
+            string folder = Path.Combine(project.FileSystemLocation, layer.ProjectFileSystemPath);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "image.xml"), "<Metadata><Voltage>5</Voltage></Metadata>");
+            File.WriteAllText(Path.Combine(folder, "image.ini"), "[Beam]\nHV=5");
+            MapsServices.GetService<ISelectionServiceHandler>().Select(layer, false);
+
+            Assert.True(new ShowMetadataButtonViewModel().ShowMetadataCommand.CanExecute(null));
+            var viewer = new MetadataViewerWindowViewModel(layer);
+            Assert.Equal(new[] { "image.ini", "image.xml" }, viewer.MetadataViewModelList.Select(tab => tab.Header));
+        }
+
+        [Fact]
+        public void DeleteChannelIsEnabledForATwoChannelPyramid()
+        {
+            var layer = new ImagePyramidLayer { DisplayName = "Channels" };
+            layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = "Red" });
+            layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = "Green" });
+            OpenProject("Channels").LayerGroups[0].Layers.Add(layer);
+            var delete = new DeleteChannelDefinitionViewModel(layer.ChannelDefinitions[1], layer.Guid);
+
+            Assert.True(delete.DeleteChannelCommand.CanExecute(null));
+            Assert.True(delete.IsDeleteChannelVisible);
+            layer.ChannelDefinitions.RemoveAt(0);
+            Assert.False(delete.DeleteChannelCommand.CanExecute(null));
+        }
 
         [Fact]
         public void OkOnTheSettingsDialogAppliesTheStitchingTabAndClosesAndANewConfigurationReadsItBack()

@@ -1,5 +1,5 @@
-// Stand-in for the plug-in framework's import of image files: each file GDI+ reads is copied into the target group's
-// folder in the project and becomes an image layer of the group, sized from the file's resolution.
+// Stand-in for the plug-in framework's import of image files: each file GDI+ reads is drawn into an image pyramid in
+// the folder of a new image pyramid layer of the target group, sized from the file's resolution.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -10,12 +10,16 @@ using Maps.Common.EventAggregatorTypes;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
+using Maps.Common.Pyramid;
+using Rendario.Applications.Perseus.ImagePyramidManager;
+using Rendario.Types;
 using Length = Rendario.Types.Length;
 
 namespace Maps.Plugins.Interfaces.Services.DataImportService
 {
     public class DataImportService : IDataImportService
     {
+        private static readonly Size TileSize = new Size(1024, 1024);
         private const string ImageFilter = "Image files (*.tif;*.tiff;*.png;*.jpg;*.jpeg;*.bmp)|*.tif;*.tiff;*.png;*.jpg;*.jpeg;*.bmp";
         private readonly Func<PerseusProject> currentProject;
         private bool importInProgress;
@@ -52,14 +56,16 @@ namespace Maps.Plugins.Interfaces.Services.DataImportService
                         progressTracker?.UpdateMessage("Importing " + Path.GetFileName(files[i]));
                         progressTracker?.UpdateProgress(100.0 * i / files.Count);
                         string name = project.GetUniqueLayerName(group, Path.GetFileNameWithoutExtension(files[i]));
-                        string relative = Path.Combine("Layers", "Images", Guid.NewGuid().ToString("N") + Path.GetExtension(files[i]));
-                        string target = Path.Combine(project.FileSystemLocation, relative);
-                        Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        File.Copy(files[i], target);
-                        var layer = new ImageLayer(project.FileSystemLocation, relative) { DisplayName = name };
-                        using (Image image = Image.FromFile(target))
+                        var layer = new ImagePyramidLayer { DisplayName = name };
+                        string location = PerseusImagePyramidManager.GetPyramidLocation(project, layer, -1);
+                        using (Image image = Image.FromFile(files[i]))
+                        using (var provider = new PerseusTileImageProvider(Path.Combine(location, "data"), TileSize, ImagePyramid.DefaultTilePathTemplate, 0, false))
                         {
                             layer.HorizontalFieldWidth = Length.FromMeters(image.Width / image.HorizontalResolution * 0.0254);
+                            layer.VerticalFieldWidth = Length.FromMeters(image.Height / image.VerticalResolution * 0.0254);
+                            var pyramid = new ImagePyramid(TileSize, Point.Empty, image.Size, provider) { PhysicalSize = new SizeLength(layer.HorizontalFieldWidth, layer.VerticalFieldWidth) };
+                            pyramid.DrawImage(image, new Rectangle(Point.Empty, image.Size));
+                            PerseusImagePyramidManager.WritePyramidParameters(location, pyramid);
                         }
                         layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = name });
                         MapsServices.GetService<IDispatcherService>().Invoke(() => group.Layers.Add(layer));
