@@ -258,7 +258,8 @@ namespace Maps.UI.ViewModels
             // mode starts. A null guid is passed through when there is none.
             this.Holder?.SetActivePlugin(holderService.CurrentHolderAcquisition?.PluginGuid);
 
-            this.BeginAlignMode();
+            // The holder alignment state begins the align mode with its layouts.
+            this.OnShowHolderAlignment();
         }
 
         /// <summary>
@@ -1243,11 +1244,11 @@ namespace Maps.UI.ViewModels
 
             var updatedFiducialRequests = new List<FiducialRequest>();
 
-            // With failedOnly false no request is added, so the job receives an empty list. With
-            // failedOnly true only fiducials not yet located are requested.
+            // With failedOnly false every fiducial is requested. With failedOnly true only
+            // fiducials not yet located are requested.
             for (int i = 0; i < this.fiducialRequests.Count; i++)
             {
-                if (failedOnly && !this.fiducialRequests[i].Fiducial.Located)
+                if (!failedOnly || !this.fiducialRequests[i].Fiducial.Located)
                 {
                     updatedFiducialRequests.Add(this.fiducialRequests[i]);
                 }

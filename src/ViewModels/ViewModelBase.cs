@@ -560,6 +560,10 @@ namespace Maps.UI.ViewModels
         #region ShowHolderAlignment
 
         public static event EventHandler ShowHolderAlignment;
+        protected void OnShowHolderAlignment()
+        {
+            ShowHolderAlignment?.Invoke(this, EventArgs.Empty);
+        }
 
         #endregion
 

@@ -18,7 +18,7 @@ using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
 namespace Maps.Plugins.Interfaces
 {
-    public class MicroscopeManager : IMicroscopeManager, IMicroscopeFocus, IScanRotation
+    public class MicroscopeManager : IMicroscopeManager, IMicroscopeFocus, IScanRotation, IPluginDescriptor
     {
         public static readonly Guid SimulatorPluginGuid = new Guid("5d0f3c1e-7a52-4c8e-9b61-3f2a8d4e6c10");
 

@@ -105,7 +105,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
             container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid)));
 
-            var holderManager = new HolderManager.HolderManager(new HolderDefinition[0]);
+            var holderManager = new HolderManager.HolderManager(HolderManager.HolderManager.ReadDefinitions(Path.Combine(Path.GetDirectoryName(typeof(PerseusApplication).Assembly.Location), "Holders.xml")));
             container.RegisterService<IHolderManagerService>(holderManager);
             container.RegisterService<IHolderManager>(holderManager);
             container.RegisterService<IHolderDefinitonManager>(holderManager);
@@ -136,6 +136,9 @@ namespace Rendario.Applications.Perseus.App
             ProjectWatcher = new ProjectWatcher(projectService);
             container.RegisterService<IProjectManagerService>(new ProjectManagerService(projectService));
             container.RegisterService<ILayoutService>(new LayoutService());
+            var holderService = new HolderService(projectService, ProjectWatcher, microscopeManager);
+            container.RegisterService<IHolderService>(holderService);
+            container.RegisterService<IHolderServiceInternal>(holderService);
             applicationService = new ApplicationService(version, startOfflineViewer, DataFolder);
             projectService.CurrentProjectChanging += (s, e) => applicationService.OnCurrentProjectChanging();
             container.RegisterService<IApplicationService>(applicationService);

@@ -1,8 +1,18 @@
 // Stand-in for the application core's holder manager: keeps the holder definitions it is given, always including
-// the empty "no holder" definition, and offers each plug-in the ones that fit it.
+// the empty "no holder" definition, and offers each plug-in the ones that fit it. The definitions are read from the
+// stand-in's own data file (Holders.xml).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Windows;
+using System.Xml.Linq;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.SAL;
+using Rendario.Common.Quantities;
+using Rendario.Imaging.DisplayClient;
+using Rendario.Types;
+using Length = Rendario.Types.Length;
 
 namespace Rendario.Applications.Perseus.HolderManager
 {
@@ -29,6 +39,57 @@ namespace Rendario.Applications.Perseus.HolderManager
         public HolderDefinition GetHolderTypeByGuid(Guid guid)
         {
             return holders.FirstOrDefault(h => h.Guid == guid);
+        }
+
+        /// <summary>The holder definitions of a data file (lengths in millimetres); none when the file is missing.</summary>
+        public static IEnumerable<HolderDefinition> ReadDefinitions(string file)
+        {
+            if (!System.IO.File.Exists(file))
+            {
+                yield break;
+            }
+            foreach (XElement element in XDocument.Load(file).Root.Elements("Holder"))
+            {
+                var holder = new HolderDefinition
+                {
+                    Guid = (Guid)element.Attribute("Guid"),
+                    Name = (string)element.Attribute("Name"),
+                    Manufacturer = (string)element.Attribute("Manufacturer"),
+                    MfrPartNumber = (string)element.Attribute("MfrPartNumber"),
+                    VersionNumber = (string)element.Attribute("VersionNumber"),
+                    Bounds = new RectangleLength(Millimetres(element, "Left"), Millimetres(element, "Top"), Millimetres(element, "Width"), Millimetres(element, "Height"))
+                };
+                RectangleLength bounds = holder.Bounds;
+                // The outline is the bounds' rectangle.
+                holder.VectorGraphics = new List<object> { new PolyLine(new[] { bounds.Location, new PointLength(bounds.Right, bounds.Top),
+                    new PointLength(bounds.Right, bounds.Bottom), new PointLength(bounds.Left, bounds.Bottom), bounds.Location }, true) };
+                foreach (XElement area in element.Elements("SampleArea"))
+                {
+                    Length width = Millimetres(area, "Width");
+                    Length height = Millimetres(area, "Height");
+                    var shape = (ShapeTypeEnum)Enum.Parse(typeof(ShapeTypeEnum), (string)area.Attribute("Shape"));
+                    holder.SampleAreaDefinitons.Add(new SampleAreaDefinition((string)area.Attribute("Name"), new PointLength(Millimetres(area, "X"), Millimetres(area, "Y")),
+                        shape == ShapeTypeEnum.Rectangle ? SampleAreaDefinition.ShapeDefinition.Rectangle(width, height)
+                            : shape == ShapeTypeEnum.Ellipse ? SampleAreaDefinition.ShapeDefinition.Ellipse(width, height)
+                            : SampleAreaDefinition.ShapeDefinition.Circle(width / 2),
+                        (SampleAreaDefinition.LabelPositioning)Enum.Parse(typeof(SampleAreaDefinition.LabelPositioning), (string)area.Attribute("Label"))));
+                }
+                foreach (XElement fiducial in element.Elements("Fiducial"))
+                {
+                    var reference = new FiducialInfo.PluginFiducialDefinition.ReferenceImage((string)fiducial.Attribute("Reference"),
+                        Rendario.Applications.Perseus.Base.Types.Length.FromMicrometers((double)fiducial.Attribute("PixelSize")));
+                    holder.FiducialDefinitions.Add(new FiducialDefinition((string)fiducial.Attribute("Name"), new PointLength(Millimetres(fiducial, "X"), Millimetres(fiducial, "Y")))
+                    {
+                        PluginDefinition = new FiducialInfo.PluginFiducialDefinition(reference, (string)fiducial.Attribute("Guidance"), new Point())
+                    });
+                }
+                yield return holder;
+            }
+        }
+
+        private static Length Millimetres(XElement element, string attribute)
+        {
+            return new Length(double.Parse((string)element.Attribute(attribute), CultureInfo.InvariantCulture), LinearUnit.Millimeters);
         }
     }
 }

@@ -25,6 +25,19 @@ namespace Rendario.Applications.Perseus.Project
             Layers.Add(new HolderFiducialLayer(this));
         }
 
+        /// <summary>Places the holder of a definition on the stage, with a fiducial for each of the definition's marks.</summary>
+        public HolderLayer(HolderDefinition definition)
+            : this()
+        {
+            HolderDefinition = definition;
+            DisplayName = definition.Name;
+            HolderOutline.Size = definition.Size;
+            foreach (FiducialDefinition fiducial in definition.FiducialDefinitions)
+            {
+                AddFiducial(new FiducialInfo(fiducial.Name, definition, HolderDataDirectory) { PluginDefinition = fiducial.PluginDefinition });
+            }
+        }
+
         public event EventHandler CalibratedChanged;
 
         public event EventHandler LocalOffsetChanged;
@@ -78,7 +91,17 @@ namespace Rendario.Applications.Perseus.Project
         public void AddFiducial(FiducialInfo fiducial)
         {
             fiducials.Add(fiducial);
-            fiducial.FiducialChanged += (sender, e) => FiducialChanged?.Invoke(this, EventArgs.Empty);
+            fiducial.FiducialChanged += Fiducial_FiducialChanged;
+        }
+
+        /// <summary>Follows the fiducials again once the holder was read from a project file, which keeps no subscriptions.</summary>
+        public void OnLoaded()
+        {
+            foreach (FiducialInfo fiducial in fiducials)
+            {
+                fiducial.FiducialChanged -= Fiducial_FiducialChanged;
+                fiducial.FiducialChanged += Fiducial_FiducialChanged;
+            }
         }
 
         public void Initialize()
@@ -146,6 +169,11 @@ namespace Rendario.Applications.Perseus.Project
             double y = holderPoint.X.Meters * Math.Sin(angle) + holderPoint.Y.Meters * Math.Cos(angle) + (HolderOutline.StagePosition.Y?.Value ?? 0);
             Point stage = (localOffset ?? Matrix.Identity).Transform(new Point(x, y));
             return new PointLength(stage.X, stage.Y, LinearUnit.Meters);
+        }
+
+        private void Fiducial_FiducialChanged(object sender, FiducialChangedEventArgs e)
+        {
+            FiducialChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the application core's holder helpers. Finding a fiducial in its target image is image analysis
-// that the stand-in does not do: the fiducial is found where it is expected, at offset zero.
+// that the stand-in does not do: a fiducial with a target image and a reference image to look for is found where it
+// was expected, in the middle of its target image (0.5, 0.5); without either it is not found.
 using System.Windows;
 using Rendario.Common.Quantities;
 
@@ -9,7 +10,7 @@ namespace Rendario.Applications.Perseus.Project
     {
         public static Point? FindFiducialLocation(FiducialInfo fiducial)
         {
-            return new Point(0, 0);
+            return fiducial.TargetImage != null && fiducial.GetReferenceImage() != null ? new Point(0.5, 0.5) : (Point?)null;
         }
     }
 }

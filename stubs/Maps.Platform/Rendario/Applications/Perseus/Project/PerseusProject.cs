@@ -91,7 +91,15 @@ namespace Rendario.Applications.Perseus.Project
         public HolderDefinition HolderDefinition
         {
             get { return holderDefinition; }
-            set { Set(ref holderDefinition, value); }
+            set
+            {
+                Set(ref holderDefinition, value);
+                // The holder layer follows the definition: another definition places its holder, the empty one removes it.
+                if (Holder?.HolderDefinition?.Guid != value?.Guid)
+                {
+                    Holder = value == null || value.IsEmpty ? null : new HolderLayer(value);
+                }
+            }
         }
 
         /// <summary>The viewer's field of view when the project was last saved.</summary>
@@ -230,6 +238,7 @@ namespace Rendario.Applications.Perseus.Project
             {
                 project.LayerGroups.Add((LayerGroup)file.Read(group, typeof(LayerGroup), null));
             }
+            project.Holder?.OnLoaded();
             project.CurrentLayer = project.FindLayer((Guid)element.Attribute("CurrentLayer"));
             return project;
         }
