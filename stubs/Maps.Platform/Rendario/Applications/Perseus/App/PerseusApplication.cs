@@ -105,7 +105,7 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
             container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid)));
 
-            var holderManager = new HolderManager.HolderManager(HolderManager.HolderManager.ReadDefinitions(Path.Combine(Path.GetDirectoryName(typeof(PerseusApplication).Assembly.Location), "Holders.xml")));
+            var holderManager = new HolderManager.HolderManager(HolderManager.HolderManager.ReadDefinitions(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Holders.xml")));
             container.RegisterService<IHolderManagerService>(holderManager);
             container.RegisterService<IHolderManager>(holderManager);
             container.RegisterService<IHolderDefinitonManager>(holderManager);

@@ -93,9 +93,10 @@ namespace Rendario.Applications.Perseus.Project
             get { return holderDefinition; }
             set
             {
+                Guid previous = holderDefinition?.Guid ?? Guid.Empty;
                 Set(ref holderDefinition, value);
-                // The holder layer follows the definition: another definition places its holder, the empty one removes it.
-                if (Holder?.HolderDefinition?.Guid != value?.Guid)
+                // The holder layer follows a change of definition: another definition places its holder, the empty one removes it.
+                if (previous != (value?.Guid ?? Guid.Empty) && Holder?.HolderDefinition?.Guid != value?.Guid)
                 {
                     Holder = value == null || value.IsEmpty ? null : new HolderLayer(value);
                 }
