@@ -18,11 +18,14 @@ namespace Maps.Plugins.Interfaces.Services
 
         private readonly List<IWorkflowCreator> creators = new List<IWorkflowCreator>();
         private readonly Func<IEnumerable<IWorkflow>> pluginWorkflows;
+        private readonly Func<Guid> currentPlugin;
 
         /// <param name="pluginWorkflows">The workflows the plug-ins made.</param>
-        public WorkflowService(Func<IEnumerable<IWorkflow>> pluginWorkflows)
+        /// <param name="currentPlugin">The plug-in of the microscope in use.</param>
+        public WorkflowService(Func<IEnumerable<IWorkflow>> pluginWorkflows, Func<Guid> currentPlugin)
         {
             this.pluginWorkflows = pluginWorkflows;
+            this.currentPlugin = currentPlugin;
         }
 
         public IWorkflow CurrentWorkflow { get; private set; }
@@ -64,7 +67,11 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void StartWorkflow(IWorkflow workflow)
         {
-            Begin(workflow, workflow.StartWorkflow);
+            // A holder initialisation chosen by the user opens for the current plug-in, where the user finds the
+            // fiducials; a plug-in that has images of them starts it through the workflow itself.
+            var initialization = workflow as IHolderInitializationWorkflow;
+            Begin(workflow, initialization == null ? (Action)workflow.StartWorkflow
+                : () => initialization.OpenInitialization(currentPlugin(), new List<IFiducialSourceInfo>()));
         }
 
         public void StartLayerAlignment(IList<Guid> layerGuids, List<KeyValuePair<Point, Point>> alignmentPoints, int numAlignmentPoints, Guid pluginGuid,

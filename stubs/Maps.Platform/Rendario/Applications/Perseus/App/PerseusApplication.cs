@@ -180,7 +180,8 @@ namespace Rendario.Applications.Perseus.App
                 (name, parent) => AddLayerGroup(name, parent),
                 (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
-            container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>()));
+            container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>(),
+                () => pluginContainer.CurrentPlugin));
             var uiPluginContainer = new UIPluginContainer();
             container.RegisterService<IUIPluginContainer>(uiPluginContainer);
             container.RegisterService<IUIPopulationService>(uiPluginContainer);
