@@ -112,7 +112,7 @@ namespace Maps.UI.Workflows.ViewModels
 					}
 				}
 			}
-			selectionService.SelectTiles(selectedTiles, suppressEvents: true);
+			selectionService.SelectTiles(selectedTiles, suppressEvents: false);
 		}
 
 		public void StartSelection(string autofunctionName, ITileLayer tileLayer,

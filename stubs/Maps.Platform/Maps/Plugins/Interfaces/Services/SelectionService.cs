@@ -90,12 +90,14 @@ namespace Maps.Plugins.Interfaces.Services
             Select(layer == null ? null : findLayer(layer.Guid) ?? layer);
         }
 
-        /// <param name="suppressEvents">Spares the core's own tile notices; the selected tiles' subscribers are always told.</param>
         public void SelectTiles(IEnumerable<ITile> tiles, bool suppressEvents)
         {
             selectedTiles.Clear();
             selectedTiles.AddRange(tiles);
-            SelectedTilesChanged?.Invoke(this, EventArgs.Empty);
+            if (!suppressEvents)
+            {
+                SelectedTilesChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         public void ClearSelectedTiles()
