@@ -36,19 +36,22 @@ namespace Maps.UI.Tests
         }
 
         [Fact]
-        public void ProcessingJobStartedFromItsTabRunsToCompletedAndIsNoted()
+        public void ProcessingJobStartedFromItsTabRunsToCompletedAsItsLayersTaskAndIsNoted()
         {
             var processing = Core.Application.ProcessingJobDirector;
             var tab = new JobQueueTabViewModel(Core.Application, processing);
-            var job = new FinishingJob();
+            var layer = new LayerGroup(Guid.NewGuid());
+            var tasks = new JobTasksViewModel(layer);
+            var job = new FinishingJob(layer);
             processing.QueueJob(job);
             var group = MapsServices.GetService<IProcessingManagerService>() is Rendario.Applications.Perseus.Plugin.Services.ProcessingManager manager
                 ? manager.TaskGroups.Single(g => g.GroupTag == job.Guid.ToString()) : null;
 
             tab.StartCommand.Execute(null);
-            SpinWait.SpinUntil(() => job.JobState == JobState.Completed && processing.State == JobState.Idle, TimeSpan.FromSeconds(10));
+            SpinWait.SpinUntil(() => job.JobState == JobState.Completed && processing.State == JobState.Idle && tasks.TasksCompleted, TimeSpan.FromSeconds(10));
 
             Assert.Equal(JobState.Completed, job.JobState);
+            Assert.Equal(1, tasks.JobTaskViewModels.Single().Progress);
             Assert.Equal(1, group.Progress);
             Assert.Contains(MapsServices.GetService<INotificationsService>().Entries, e => e.Message == job.DisplayName + " completed");
         }
@@ -67,8 +70,8 @@ namespace Maps.UI.Tests
 
         private class FinishingJob : JobBase
         {
-            public FinishingJob()
-                : base("Finishing")
+            public FinishingJob(object layer)
+                : base("Finishing", layer)
             {
             }
 
