@@ -1,4 +1,4 @@
-// Stand-in for the application core's deep focus job of a tile layer: goes through the layer's planes and finishes.
+// Stand-in for the application core's deep focus job of a tile layer: steps through and finishes without a new image.
 using Maps.Common.PerseusBase;
 
 namespace Rendario.Applications.Perseus.Project
