@@ -1,5 +1,6 @@
 // Stand-in for the plug-in framework's selection: keeps the selected layers (the last one picked is the current
-// layer, also the project's), marks them IsSelected, the selected tiles and the selection mode, and raises a change event for each.
+// layer, also the project's), marks them IsSelected, the selected tiles and the selection mode, and raises a change event for each
+// (for tiles, unless the caller suppresses events).
 // The core works with its own layers; plug-ins (ISelectionService) see them as adapters.
 using System;
 using System.Collections.Generic;
