@@ -678,8 +678,9 @@ namespace Maps.UI.ViewModels
         /// </summary>
         public virtual void DoubleClick(PointD stagePosition)
         {
-            // Only the move/resize and workflow-align tools move the stage on double-click.
-            if (CurrentTool == ViewerTool.MoveResize ||
+            // Only the move/resize tool (also while no tool is chosen) and the workflow-align tool
+            // move the stage on double-click.
+            if (CurrentTool == ViewerTool.MoveResize || CurrentTool == ViewerTool.None ||
                 CurrentTool == ViewerTool.AlignWorkflowLayer)
             {
                 if (PerseusApplication.ActiveMicroscopeManager != null

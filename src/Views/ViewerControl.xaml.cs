@@ -960,11 +960,12 @@ namespace Maps.UI.Views
                     e.Size
                     ));
 
-            // Every tool except MoveResize clears the selection immediately. Tools not listed here
+            // Every tool except MoveResize (or none) clears the selection immediately. Tools not listed here
             // leave the selection in place.
             switch (CurrentTool)
             {
                 case ViewerTool.MoveResize:
+                case ViewerTool.None:
                     var menu = this.Resources["selectionContextMenu"] as System.Windows.Controls.ContextMenu;
                     menu.DataContext = this.DataContext;
                     menu.IsOpen = true;
@@ -2927,6 +2928,8 @@ namespace Maps.UI.Views
             switch (lastInstalledTool)
             {
                 case ViewerTool.MoveResize:
+                case ViewerTool.None:
+                case ViewerTool.FocalReferencePlane:
                     if (MoveResizeEnabled)
                     {
                         displayClientControl.UnbindMouse(drawingLayer, (int)ObjectHandlingMouseFunctions.MoveResize_SelectRegion);
@@ -2977,9 +2980,6 @@ namespace Maps.UI.Views
                 case ViewerTool.AlignWorkflowLayer:
                     draggingAlignLayer.Deactivate();
                     break;
-                case ViewerTool.None:
-                case ViewerTool.FocalReferencePlane:
-                    break;
                 // Every ViewerTool value must have a case both here and in SetControlBindings. A
                 // tool missing from either switch throws when it is installed or left.
                 default:
@@ -3016,6 +3016,8 @@ namespace Maps.UI.Views
             switch (lastInstalledTool)
             {
                 case ViewerTool.MoveResize:
+                case ViewerTool.None:
+                case ViewerTool.FocalReferencePlane:
                     if (CurrentInputProfil?.ObjectHandling != null && MoveResizeEnabled)
                     {
                         InputsHelper.BindInputViewerFunction(displayClientControl, drawingLayer, (int)ObjectHandlingMouseFunctions.MoveResize_SelectRegion, CurrentInputProfil.ObjectHandling.MoveResize_SelectRegion);
@@ -3065,10 +3067,6 @@ namespace Maps.UI.Views
                     break;
                 case ViewerTool.AlignWorkflowLayer:
                     draggingAlignLayer.Activate(this.DataContext as ViewerControlViewModelBase); //when binding to the materialId we can remove this cast to the base type.
-                    break;
-                // No tool: only panning, zooming and selection stay bound.
-                case ViewerTool.None:
-                case ViewerTool.FocalReferencePlane:
                     break;
                 default:
                     throw new NotSupportedException("Given ViewerTool not supported: " + lastInstalledTool.ToString());

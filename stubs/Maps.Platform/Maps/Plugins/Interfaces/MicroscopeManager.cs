@@ -1,7 +1,9 @@
 // Stand-in for the plug-in framework's microscope: a simulated device. It connects when the core starts (unless the
 // program runs as the offline viewer), raising its connection events, and nothing disconnects it; it starts with the
 // stage at the origin, moves the axes it is told to (raising its position event), keeps a focus and a scan rotation
-// within limits, and has two modes. Its field of view and limits never change, so their events never fire.
+// within limits, and has two modes. Its field of view is its square frame (as wide as the live image: 512 pixels of
+// 1 µm) centred on the stage position, so it moves with the stage; the frame's size and the limits never change, so
+// their events never fire.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -29,12 +31,12 @@ namespace Maps.Plugins.Interfaces
         private string currentMode = Modes[0];
         private Length focus = Length.FromMicrometers(0);
         private Angle scanRotation;
+        private readonly Length frameWidth = Length.FromMicrometers(512);
 
         public MicroscopeManager()
         {
             ConnectionState = MicroscopeConnectionState.Disconnected;
             position = new Position(Length.FromMeters(0), Length.FromMeters(0), Length.FromMeters(0), Angle.FromDegrees(0), Angle.FromDegrees(0), null);
-            CurrentFov = new FovRectangle();
         }
 
         public Guid PluginGuid => SimulatorPluginGuid;
@@ -71,7 +73,15 @@ namespace Maps.Plugins.Interfaces
             }
         }
 
-        public FovRectangle CurrentFov { get; }
+        /// <summary>A new rectangle of the frame at the stage position and rotation.</summary>
+        public FovRectangle CurrentFov
+        {
+            get
+            {
+                Position stage = CurrentStagePosition;
+                return new FovRectangle(stage.X ?? Length.FromMeters(0), stage.Y ?? Length.FromMeters(0), frameWidth, frameWidth, stage.R ?? Angle.FromDegrees(0));
+            }
+        }
 
         public bool IsStageRotationSupported => true;
 

@@ -17,8 +17,10 @@ namespace Rendario.Imaging.DisplayClient
         private Rectangle imageBounds;
         private Cursor ownCursor;
 
-        // The gesture of the pressed button: the bindings it matched, the point of the press and
-        // the binding that took it (by MouseDown or DragStarted), if any.
+        // The gesture of the pressed button: the bindings it matched (the layer added last first), the point of the
+        // press and the binding that took it, if any: the one whose MouseDown took the press, until a drag starts;
+        // then the one whose DragStarted takes the drag (a layer that took only the press gets no more of it), else
+        // still the one that took the press.
         private List<Binding> pressed;
         private Point pressPoint;
         private bool dragging;
@@ -160,10 +162,9 @@ namespace Rendario.Imaging.DisplayClient
             foreach (var binding in TopFirst(b => b.Buttons == buttons && b.Modifiers == modifiers))
             {
                 pressed.Add(binding);
-                if (binding.Layer.MouseDown(this, ClientRectangle, e.Location, binding.Index))
+                if (owner == null && binding.Layer.MouseDown(this, ClientRectangle, e.Location, binding.Index))
                 {
                     owner = binding;
-                    break;
                 }
             }
         }
@@ -185,7 +186,7 @@ namespace Rendario.Imaging.DisplayClient
                     return;
                 }
                 dragging = true;
-                foreach (var binding in Receivers().ToList())
+                foreach (var binding in pressed.ToList())
                 {
                     if (binding.Layer.DragStarted(this, ClientRectangle, pressPoint, e.Location, binding.Index))
                     {

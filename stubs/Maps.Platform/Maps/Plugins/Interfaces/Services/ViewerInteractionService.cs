@@ -1,6 +1,8 @@
 // Stand-in for the plug-in framework's viewer interactions: a plug-in requests an area, line, free-hand line or
 // stage point (the viewer switches to the matching tool); what the user draws in the viewer is passed back to the
-// requester, after which the viewer is asked to return to its default tool. A cancelled interaction is reported too.
+// requester. Once the area, line or free-hand line that a request started is drawn, the viewer is asked to return to
+// its default tool; what the user draws with the viewer's own tools leaves the tool alone. A cancelled interaction is
+// reported too, and ends the request.
 using System;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging.DisplayClient;
@@ -10,6 +12,9 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public class ViewerInteractionService : IViewerInteractionService
     {
+        // The completion event of the interaction a request started and that is not yet drawn or cancelled.
+        private string requested;
+
         public event EventHandler AreaSelectionRequested;
 
         public event EventHandler LineSelectRequested;
@@ -33,16 +38,19 @@ namespace Maps.Plugins.Interfaces.Services
         public void RequestAreaSelection()
         {
             AreaSelectionRequested?.Invoke(this, EventArgs.Empty);
+            requested = nameof(AreaSelectionCompleted);
         }
 
         public void RequestLineSelect()
         {
             LineSelectRequested?.Invoke(this, EventArgs.Empty);
+            requested = nameof(LineSelectCompleted);
         }
 
         public void RequestFreeHandLine()
         {
             FreeHandLineRequested?.Invoke(this, EventArgs.Empty);
+            requested = nameof(FreeHandLineCompleted);
         }
 
         public void RequestStagePoint(StagePointGraphic graphic)
@@ -53,19 +61,19 @@ namespace Maps.Plugins.Interfaces.Services
         public void NotifyAreaSelectionComplete(AreaSelectionDetails details)
         {
             AreaSelectionCompleted?.Invoke(this, details);
-            ResetToDefaultControl();
+            ResetToDefaultControl(nameof(AreaSelectionCompleted));
         }
 
         public void NotifyLineSelectComplete(LineSelectEventArgs line)
         {
             LineSelectCompleted?.Invoke(this, line);
-            ResetToDefaultControl();
+            ResetToDefaultControl(nameof(LineSelectCompleted));
         }
 
         public void NotifyFreeHandLineComplete(FreeHandStageCoordinates coordinates)
         {
             FreeHandLineCompleted?.Invoke(this, coordinates);
-            ResetToDefaultControl();
+            ResetToDefaultControl(nameof(FreeHandLineCompleted));
         }
 
         public void NotifyStagePointSelectionComplete(ViewerStagePositionEventArgs stagePoint)
@@ -75,12 +83,17 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void NotifyCurrentViewerInteractionCancelled()
         {
+            requested = null;
             InteractionCancelled?.Invoke(this, EventArgs.Empty);
         }
 
-        private void ResetToDefaultControl()
+        private void ResetToDefaultControl(string completed)
         {
-            ResetToDefaultControlRequested?.Invoke(this, EventArgs.Empty);
+            if (requested == completed)
+            {
+                requested = null;
+                ResetToDefaultControlRequested?.Invoke(this, EventArgs.Empty);
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for the plug-in framework's viewer service. It keeps the field of view and rotation asked for and
-// reports them (the viewer view model follows the reports), takes a layer's field of view from its visible
-// bounds, and passes polygon and area-selection notices between the main viewer and callers.
+// Stand-in for the plug-in framework's viewer service. It reports the field of view and rotation asked for (the
+// viewer view model follows the reports) and keeps the rotation; its current field of view is the one the main
+// viewer shows. It takes a layer's field of view from its visible bounds, and passes polygon and area-selection
+// notices between the main viewer and callers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,8 @@ namespace Maps.Plugins.Interfaces.Services
     {
         private IViewer viewer;
 
-        public FovRectangle CurrentFov { get; private set; }
+        /// <summary>The field of view the main viewer shows; null while there is no main viewer.</summary>
+        public FovRectangle CurrentFov => viewer?.ActualFieldOfView;
 
         public Angle ViewerRotation { get; private set; }
 
@@ -30,7 +32,6 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void CenterAndZoomOn(FovRectangle fov, bool animate = false)
         {
-            CurrentFov = fov;
             CurrentFovChanged?.Invoke(this, new EventArgs<FovRectangle>(fov));
         }
 
