@@ -202,9 +202,21 @@ namespace Rendario.Imaging.DisplayClient
             }
         }
 
+        /// <summary>The layers get the release before the control reports the click (which WinForms raises before MouseUp).</summary>
+        protected override void OnMouseClick(MouseEventArgs e)
+        {
+            Release(e.Location);
+            base.OnMouseClick(e);
+        }
+
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
+            Release(e.Location);
+        }
+
+        private void Release(Point location)
+        {
             if (pressed == null)
             {
                 return;
@@ -215,9 +227,9 @@ namespace Rendario.Imaging.DisplayClient
             dragging = false;
             foreach (var layer in receivers)
             {
-                layer.MouseUp(this, ClientRectangle, e.Location);
+                layer.MouseUp(this, ClientRectangle, location);
             }
-            UpdateCursor(e.Location);
+            UpdateCursor(location);
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)

@@ -12,8 +12,8 @@ namespace Rendario.Imaging.DisplayClient
         /// <summary>Returns true to take the drag that started at start and is now at point.</summary>
         public virtual bool DragStarted(ILayerMgrInternal mgr, Rectangle client, Point start, Point point, int index) => false;
 
-        /// <summary>Returns true to take the press, so that no other layer gets it.</summary>
-        public virtual bool MouseDown(ILayerMgrInternal mgr, Rectangle client, Point point, int index) => false;
+        /// <summary>Returns true (as a layer does unless it declines) to take the press, so that no other layer gets it.</summary>
+        public virtual bool MouseDown(ILayerMgrInternal mgr, Rectangle client, Point point, int index) => true;
 
         public virtual void MouseMoved(ILayerMgrInternal mgr, Rectangle client, Point point, int index)
         {
