@@ -1,9 +1,10 @@
 // Stand-in for the plug-in framework's viewer interactions: a plug-in requests an area, line, free-hand line or
 // stage point (the viewer switches to the matching tool); what the user draws in the viewer is passed back to the
-// requester. Once the area, line or free-hand line that a request started is drawn, the viewer is asked to return to
-// its default tool; what the user draws with the viewer's own tools leaves the tool alone. A cancelled interaction is
-// reported too, and ends the request.
+// requester. Once the area, line or free-hand line that a request started is drawn, the viewer is asked (after it has
+// finished with the drawing) to return to its default tool; what the user draws with the viewer's own tools leaves
+// the tool alone. A cancelled interaction is reported too, and ends the request.
 using System;
+using Maps.Common.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging.DisplayClient;
 using Rendario.Types;
@@ -92,7 +93,7 @@ namespace Maps.Plugins.Interfaces.Services
             if (requested == completed)
             {
                 requested = null;
-                ResetToDefaultControlRequested?.Invoke(this, EventArgs.Empty);
+                MapsServices.GetService<IDispatcherService>().BeginInvoke(() => ResetToDefaultControlRequested?.Invoke(this, EventArgs.Empty));
             }
         }
     }
