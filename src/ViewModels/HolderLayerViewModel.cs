@@ -439,9 +439,7 @@ namespace Maps.UI.ViewModels
             dialog.Buttons.Single(button => button.IsCancel).Text = "Cancel";
             dialog.ShowDialog();
 
-            // The dialog was built with OKCancel, but the relabelled confirm button is checked
-            // here as Result.Yes.
-            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Yes)
+            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Ok)
             {
                 holderLayer?.DeleteLocalCalibration();
             }
@@ -458,7 +456,7 @@ namespace Maps.UI.ViewModels
             dialog.Buttons.Single(button => button.IsCancel).Text = "Cancel";
             dialog.ShowDialog();
 
-            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Yes)
+            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Ok)
             {
                 holderLayer?.SaveLocalOffset();
             }
@@ -473,7 +471,7 @@ namespace Maps.UI.ViewModels
             dialog.Buttons.Single(button => button.IsCancel).Text = "Cancel";
             dialog.ShowDialog();
 
-            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Yes)
+            if (dialog.Result == Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.Ok)
             {
                 holderLayer?.DeleteLocalOffset();
             }
