@@ -25,7 +25,7 @@ namespace Maps.UI.ViewModels
         public IMapsCommand ShowMetadataCommand { get; }
 
         /// <summary>
-        /// The selection service is resolved on first use instead of in the constructor.
+        /// The selection service is resolved on first use.
         /// </summary>
         private ISelectionService SelectionService => selectionService ?? (selectionService = MapsServices.GetService<ISelectionService>());
 
@@ -33,6 +33,7 @@ namespace Maps.UI.ViewModels
         {
             metadataService = MapsServices.GetService<IMetadataService>();
             ShowMetadataCommand = new MapsCommand(_ => ShowMetadata(), CanShowMetadata, "ShowMetadataCommand");
+            SelectionService.CurrentLayerChanged += (s, e) => ShowMetadataCommand.RaiseCanExecuteChanged();
         }
 
         private void ShowMetadata()

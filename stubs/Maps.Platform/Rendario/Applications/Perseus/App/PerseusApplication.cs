@@ -3,6 +3,7 @@
 // them with the service locator; Quit stops the job queues and releases the open project.
 using System;
 using System.Configuration;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -263,11 +264,34 @@ namespace Rendario.Applications.Perseus.App
             }
         }
 
-        /// <summary>The histogram of a channel, counted from the colour component of its layer's image that it shows.</summary>
+        /// <summary>
+        /// The histogram of a channel, counted from the colour component of its layer's image that it shows, or for a
+        /// tile set from the channel's acquired tile frames (each read at most ReadSize pixels wide and high).
+        /// </summary>
         private Histogram ChannelHistogram(PerseusImagePyramidManager imagePyramidManager, Guid channelGuid)
         {
             var calculator = new ImageHistogramCalculator();
             var layer = projectService.CurrentProject?.FindVisibleLayerByChannel(channelGuid) as IMultiChannelVisibleLayer;
+            if (layer is TileLayer tileLayer)
+            {
+                int channel = tileLayer.ChannelDefinitions.IndexOf(tileLayer.ChannelDefinitions.First(c => c.Guid == channelGuid));
+                foreach (TileData tile in tileLayer.Tiles)
+                {
+                    foreach (var frame in tile.ImageFilenames.Where(f => f.Key.Channel == channel).ToList())
+                    {
+                        string path = tileLayer.GetFullTileName(projectService.CurrentProject.FileSystemLocation, frame.Value);
+                        if (File.Exists(path))
+                        {
+                            using (var image = Image.FromFile(path))
+                            using (var pixels = new Bitmap(image, PerseusImagePyramidManager.Reduced(image.Size)))
+                            {
+                                calculator.AddBitmap(pixels, null);
+                            }
+                        }
+                    }
+                }
+                return calculator.Histogram;
+            }
             using (var image = layer == null ? null : imagePyramidManager.ReadImage(layer.Guid))
             {
                 if (image != null)

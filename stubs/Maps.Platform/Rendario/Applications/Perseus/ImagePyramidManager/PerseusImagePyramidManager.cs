@@ -182,13 +182,13 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             }
         }
 
-        private static Size Reduced(Size size)
+        internal static Size Reduced(Size size)
         {
             double scale = Math.Min(1.0, (double)ReadSize / Math.Max(size.Width, size.Height));
             return new Size(Math.Max(1, (int)(size.Width * scale)), Math.Max(1, (int)(size.Height * scale)));
         }
 
-        private static bool IsGrey(Bitmap image)
+        internal static bool IsGrey(Bitmap image)
         {
             for (int y = 0; y < image.Height; y++)
             {

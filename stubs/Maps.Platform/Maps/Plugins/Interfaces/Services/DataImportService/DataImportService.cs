@@ -1,5 +1,7 @@
 // Stand-in for the plug-in framework's import of image files: each file GDI+ reads is drawn into an image pyramid in
-// the folder of a new image pyramid layer of the target group, sized from the file's resolution.
+// the folder of a new image pyramid layer of the target group, sized from the file's resolution, with one grey channel
+// or, for a colour image, a red, a green and a blue one. The .xml and .ini files named as the image beside it are
+// copied into the layer's folder, where its metadata is read.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -66,8 +68,19 @@ namespace Maps.Plugins.Interfaces.Services.DataImportService
                             var pyramid = new ImagePyramid(TileSize, Point.Empty, image.Size, provider) { PhysicalSize = new SizeLength(layer.HorizontalFieldWidth, layer.VerticalFieldWidth) };
                             pyramid.DrawImage(image, new Rectangle(Point.Empty, image.Size));
                             PerseusImagePyramidManager.WritePyramidParameters(location, pyramid);
+                            using (var pixels = new Bitmap(image, PerseusImagePyramidManager.Reduced(image.Size)))
+                            {
+                                ChannelDefinition.AddComponentChannels(layer, PerseusImagePyramidManager.IsGrey(pixels));
+                            }
                         }
-                        layer.ChannelDefinitions.Add(new ChannelDefinition { DisplayName = name });
+                        foreach (string extension in new[] { ".xml", ".ini" })
+                        {
+                            string metadata = Path.ChangeExtension(files[i], extension);
+                            if (File.Exists(metadata))
+                            {
+                                File.Copy(metadata, Path.Combine(project.FileSystemLocation, layer.ProjectFileSystemPath, Path.GetFileName(metadata)), true);
+                            }
+                        }
                         MapsServices.GetService<IDispatcherService>().Invoke(() => group.Layers.Add(layer));
                         imported.Add(layer.Guid);
                     }
