@@ -22,7 +22,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         public LayoutService()
         {
             DefaultLayout = new Layout(true);
-            LiveImagingLayout = new Layout(false, (nameof(LiveImagingVisibility), true));
+            LiveImagingLayout = new Layout(false, (nameof(LiveImagingVisibility), true), (nameof(MainViewerVisibility), false));
             HolderAlignmentLayout = new Layout(false, (nameof(LiveImagingVisibility), true), (nameof(JobControlVisibility), false));
             ZStackViewerLayout = new Layout(false, (nameof(ZStackViewerVisibility), true), (nameof(MiniViewerVisibility), false));
             ManualStitchAlignmentLayout = new Layout(false, (nameof(ManualStitchAlignmentVisibility), true), (nameof(MainViewerVisibility), false));
