@@ -5,9 +5,18 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.IO;
 using System.Windows;
+using Maps.Common.Pyramid;
+using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Workflow;
+using Rendario.Applications.Perseus.ImagePyramidManager;
+using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Common.Quantities;
+using Rendario.Types;
+using Angle = Rendario.Common.Quantities.Angle;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Maps.Plugins.Interfaces.Services
 {
@@ -67,11 +76,51 @@ namespace Maps.Plugins.Interfaces.Services
 
         public void StartWorkflow(IWorkflow workflow)
         {
-            // A holder initialisation chosen by the user opens for the current plug-in, where the user finds the
-            // fiducials; a plug-in that has images of them starts it through the workflow itself.
+            // A holder initialisation chosen by the user opens for the current plug-in with the current holder's
+            // fiducials, each shown by the image the simulated device gives for it.
             var initialization = workflow as IHolderInitializationWorkflow;
             Begin(workflow, initialization == null ? (Action)workflow.StartWorkflow
-                : () => initialization.OpenInitialization(currentPlugin(), new List<IFiducialSourceInfo>()));
+                : () => initialization.OpenInitialization(currentPlugin(), FiducialSources()));
+        }
+
+        /// <summary>
+        /// Drives the simulated microscope to each fiducial of the current holder (its place in the holder definition)
+        /// and adds the blank frame it gives there as an image pyramid layer of the current project's current group.
+        /// </summary>
+        private static IList<IFiducialSourceInfo> FiducialSources()
+        {
+            const int frameSize = 512;
+            var sources = new List<IFiducialSourceInfo>();
+            HolderLayer holder = MapsServices.GetService<IHolderServiceInternal>()?.CurrentHolderLayer;
+            PerseusProject project = MapsServices.GetService<IProjectService>()?.CurrentProject;
+            var microscope = MapsServices.GetService<IMicroscopeManager>();
+            if (holder == null || project == null || microscope == null)
+            {
+                return sources;
+            }
+            LayerGroup group = project.GetCurrentLayerGroup();
+            foreach (FiducialInfo fiducial in holder.Fiducials)
+            {
+                var rotation = new Angle(microscope.CurrentStagePosition.R.GetValueOrDefault().Radians);
+                PointLength place = holder.HolderToStageCurrent(fiducial.Definition.FiducialDefinitions.First(d => d.Name == fiducial.Name).Location, rotation);
+                var stage = new Position(new Rendario.Common.Quantities.Length(place.X.Meters), new Rendario.Common.Quantities.Length(place.Y.Meters), null, rotation, null);
+                microscope.MoveTo(holder, stage.ToBaseType());
+                var reference = fiducial.GetReferenceImage();
+                var width = reference == null ? null : new Rendario.Types.Length(reference.PixelSizeWidth.Meters * frameSize);
+                var layer = new ImagePyramidLayer { DisplayName = project.GetUniqueLayerName(group, fiducial.Name), HorizontalFieldWidth = width, VerticalFieldWidth = width, StagePosition = stage };
+                string location = PerseusImagePyramidManager.GetPyramidLocation(project, layer, -1);
+                var size = new System.Drawing.Size(frameSize, frameSize);
+                using (var frame = new System.Drawing.Bitmap(frameSize, frameSize))
+                using (var provider = new PerseusTileImageProvider(Path.Combine(location, "data"), size, ImagePyramid.DefaultTilePathTemplate, 0, false))
+                {
+                    var pyramid = new ImagePyramid(size, System.Drawing.Point.Empty, size, provider);
+                    pyramid.DrawImage(frame, new System.Drawing.Rectangle(System.Drawing.Point.Empty, size));
+                    PerseusImagePyramidManager.WritePyramidParameters(location, pyramid);
+                }
+                group.Layers.Add(layer);
+                sources.Add(new FiducialSourceInfo(fiducial, layer.Guid));
+            }
+            return sources;
         }
 
         public void StartLayerAlignment(IList<Guid> layerGuids, List<KeyValuePair<Point, Point>> alignmentPoints, int numAlignmentPoints, Guid pluginGuid,
