@@ -1,5 +1,5 @@
 // Stand-in for the unified UI pop-up button: a toggle button whose content (from XAML) opens below it in a popup
-// while it is checked; its face shows the control template set as Image.
+// while it is checked; its face shows the control template set as Image, until then the theme's closed chevron.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -19,6 +19,7 @@ namespace UnifiedUI.Controls
             Popup = new Popup { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false };
             Popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(IsChecked)) { Source = this, Mode = BindingMode.TwoWay });
             Popup.SetBinding(DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
+            SetResourceReference(ImageProperty, "chevron.up");
         }
 
         public Popup Popup { get; }
