@@ -1,6 +1,7 @@
 // Stand-in for the plug-in framework's automatic update. In place of an update server it watches a folder on this
 // machine (named by a setting): an installer there (.exe) whose file version is newer than the program's is the
-// new version, and Update runs it.
+// new version, and Update runs it and then closes the program as closing its main window does (the program quits
+// through its close request), so that the installer can replace its files.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -44,6 +45,13 @@ namespace Maps.Plugins.Interfaces.Services.AutoUpdateService
                 throw new InvalidOperationException("No update is available.");
             }
             Process.Start(installer);
+            CloseProgram();
+        }
+
+        private static void CloseProgram()
+        {
+            System.Windows.Application application = System.Windows.Application.Current;
+            application?.Dispatcher.BeginInvoke(new Action(() => application.MainWindow?.Close()));
         }
 
         private void Check()
