@@ -1,5 +1,5 @@
 // Stand-in for the unified UI accurate slider: a slider with a fine slider beside it (template part PART_FineSlider)
-// that moves the same value; it reports the value as text when it changes.
+// that moves the same value; it reports the value as text when it changes. Its parts are made when first asked for.
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,7 +23,17 @@ namespace UnifiedUI.Controls
             remove { RemoveHandler(FineSliderValueTextChangedEvent, value); }
         }
 
-        public FineSlider InternalFineSlider { get; private set; }
+        /// <summary>The fine slider part, there even before the slider is first measured (while it is collapsed).</summary>
+        public FineSlider InternalFineSlider
+        {
+            get
+            {
+                ApplyTemplate();
+                var fineSlider = GetTemplateChild("PART_FineSlider") as FineSlider;
+                fineSlider?.ApplyTemplate();
+                return fineSlider;
+            }
+        }
 
         public double RangeTickBarFrequency
         {
@@ -34,12 +44,6 @@ namespace UnifiedUI.Controls
         public double FineDownTickBarFrequency { get; set; }
 
         public double FineUpTickBarFrequency { get; set; }
-
-        public override void OnApplyTemplate()
-        {
-            base.OnApplyTemplate();
-            InternalFineSlider = GetTemplateChild("PART_FineSlider") as FineSlider;
-        }
 
         protected override void OnValueChanged(double oldValue, double newValue)
         {
