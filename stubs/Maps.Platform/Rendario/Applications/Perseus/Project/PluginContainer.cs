@@ -53,7 +53,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public ITileLayerManager GetTileLayerManager(ITileLayer layer)
         {
-            return PluginServices<ITileLayerManager>(layer.PluginGuid).FirstOrDefault();
+            // No layer (the current layer is none or not a tile set) has no tile layer manager.
+            return layer == null ? null : PluginServices<ITileLayerManager>(layer.PluginGuid).FirstOrDefault();
         }
 
         private IEnumerable<T> PluginServices<T>(Guid pluginGuid) where T : class
