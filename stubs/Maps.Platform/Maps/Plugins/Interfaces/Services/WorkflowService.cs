@@ -6,6 +6,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Workflow;
 using Rendario.Applications.Perseus.Project;
 
@@ -147,13 +150,12 @@ namespace Maps.Plugins.Interfaces.Services
 
         private void Begin(IWorkflow workflow, Action start)
         {
-            if (WorkflowInProgress)
+            // A workflow that can't start is not started: the user is told why, in DetermineCanStartWorkflow's words.
+            if (WorkflowInProgress || !workflow.CanStartWorkflow)
             {
-                throw new InvalidOperationException("Another workflow is in progress.");
-            }
-            if (!workflow.CanStartWorkflow)
-            {
-                throw new InvalidOperationException(workflow.CantStartWorkflowReason);
+                MapsServices.GetService<IDialogService>().ShowMessage("Workflow",
+                    WorkflowInProgress ? "Another workflow is in progress." : workflow.CantStartWorkflowReason, ButtonPreset.OK, DialogIcon.Warning);
+                return;
             }
             CurrentWorkflow = workflow;
             workflow.WorkflowFinished += Workflow_WorkflowFinished;
