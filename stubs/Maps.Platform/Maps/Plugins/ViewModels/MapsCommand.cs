@@ -1,7 +1,10 @@
 // Stand-in for the plug-in framework's command: runs its delegate when its condition allows it; a condition that asks
-// for its own re-evaluation while it is being re-evaluated is not asked again.
+// for its own re-evaluation while it is being re-evaluated is not asked again. CanExecuteChanged is raised on the
+// application's dispatcher.
 using System;
+using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
 
 namespace Maps.Plugins.ViewModels
 {
@@ -46,6 +49,18 @@ namespace Maps.Plugins.ViewModels
         }
 
         public void RaiseCanExecuteChanged()
+        {
+            // A button reads CanExecute on the UI thread: a raise from another thread goes to the application's dispatcher.
+            IDispatcherService dispatcher = MapsServices.GetService<IDispatcherService>();
+            if (dispatcher != null)
+            {
+                dispatcher.Invoke(new Action(RaiseCanExecuteChangedHere));
+                return;
+            }
+            RaiseCanExecuteChangedHere();
+        }
+
+        private void RaiseCanExecuteChangedHere()
         {
             if (raisingCanExecuteChanged)
             {

@@ -1,6 +1,7 @@
 // Stand-in for the application core's project service: keeps the current project in memory and every project in its
 // folder on disk (one XML project file), keeps the project history in the settings, and locks the open project's
-// file. Loads, imports and deletions run in the background and raise their events there.
+// file. Loads, imports and deletions run in the background and raise their events there, except CurrentProjectChanged,
+// which is raised on the application's dispatcher.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,6 +9,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels.Interfaces;
 using Rendario.Applications.Perseus.HolderManager;
@@ -262,7 +265,8 @@ namespace Rendario.Applications.Perseus.Interfaces
                 {
                     if (changed != null)
                     {
-                        CurrentProjectChanged?.Invoke(this, changed);
+                        // Its handlers rebuild what the window binds (the layer tree), so it is raised on the UI thread.
+                        MapsServices.GetService<IDispatcherService>().Invoke(() => CurrentProjectChanged?.Invoke(this, changed));
                     }
                 }
                 finally
