@@ -1,4 +1,4 @@
-// Stand-in for the application core's image pyramid manager: a layer's pyramid lies in the Pyramid folder of the layer's folder in the project (parameters in pyramid.xml, tiles in data); it opens them read-only and describes them. It builds no pyramids itself.
+// Stand-in for the application core's image pyramid manager: a layer's pyramid lies in the Pyramid folder of the layer's folder in the project (parameters in pyramid.xml, tiles in data); it opens them read-only and describes them. It builds a tile set's pyramid of each channel (in Pyramid_<channel>) from its tiles' images once they are acquired.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -52,6 +52,23 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         public static string GetPyramidLocation(PerseusProject project, ILayer layer, int channelIndex)
         {
             return Location(project.FileSystemLocation, layer.ProjectFileSystemPath, channelIndex);
+        }
+
+        /// <summary>Writes a tile set's pyramid of each channel: its tiles' images of the display plane, placed as the stitching places them.</summary>
+        public static void WriteTileLayerPyramids(TileLayer tileLayer, string projectFolder)
+        {
+            Size tileSize = new Size(1024, 1024);
+            for (int channel = 0; channel < Math.Max(1, tileLayer.ChannelDefinitions.Count); channel++)
+            {
+                string location = Location(projectFolder, tileLayer.ProjectFileSystemPath, channel);
+                using (Bitmap image = TileComposer.Compose(tileLayer, projectFolder, channel, tileLayer.DisplayPlane, 0))
+                using (var provider = new PerseusTileImageProvider(Path.Combine(location, "data"), tileSize, ImagePyramid.DefaultTilePathTemplate, 0, false))
+                {
+                    var pyramid = new ImagePyramid(tileSize, Point.Empty, image.Size, provider) { PhysicalSize = new SizeLength(tileLayer.TotalHfw, tileLayer.TotalVfw) };
+                    pyramid.DrawImage(image, new Rectangle(Point.Empty, image.Size));
+                    WritePyramidParameters(location, pyramid);
+                }
+            }
         }
 
         public static void WritePyramidParameters(string location, ImagePyramid pyramid)

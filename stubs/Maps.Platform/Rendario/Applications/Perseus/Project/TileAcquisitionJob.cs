@@ -1,5 +1,6 @@
 // Stand-in for the simulated microscope's acquisition job of a tile set: drives the stage to each queued tile, saves a
-// blank frame per channel, plane and time frame into the layer's tile folder, then registers the acquired tiles.
+// blank frame per channel, plane and time frame into the layer's tile folder, then registers the acquired tiles and
+// writes the layer's pyramid of each channel.
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -60,6 +61,7 @@ namespace Rendario.Applications.Perseus.Project
                 tile.Queued = false;
             });
             MapsServices.GetService<IRegistrationService>().Register(TileLayer, TileLayer.ReferenceChannelIndex, null);
+            Rendario.Applications.Perseus.ImagePyramidManager.PerseusImagePyramidManager.WriteTileLayerPyramids(TileLayer, projectFolder);
         }
     }
 }
