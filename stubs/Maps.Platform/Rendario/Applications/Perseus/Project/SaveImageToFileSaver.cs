@@ -1,6 +1,10 @@
-// Stand-in for the application core's saver of an image pyramid layer to an image file: paints the pyramid at the wanted size strip by strip, adds the scale bar if asked and saves the file in the format its extension names.
+// Stand-in for the application core's saver of an image pyramid layer to an image file: paints the pyramid at the wanted size strip by strip, adds the scale bar if asked and saves the file (a tiled TIFF for .tif) on the caller's thread; the image it hands out saves in the format the file name says.
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using BitMiracle.LibTiff.Classic;
 using Maps.Common.Pyramid;
 using Maps.Common.Services;
 using Maps.Common.Utils;
@@ -20,7 +24,7 @@ namespace Rendario.Applications.Perseus.Project
         private readonly double metersPerPixel;
 
         public SaveImageToFileSaver(Guid pyramidLayerGuid, string filename, Size imageSize, bool addScaleBar, double metersPerPixel)
-            : base(true)
+            : base(false)
         {
             this.pyramidLayerGuid = pyramidLayerGuid;
             this.filename = filename;
@@ -29,10 +33,84 @@ namespace Rendario.Applications.Perseus.Project
             this.metersPerPixel = metersPerPixel;
         }
 
-        /// <summary>The layer's whole pyramid painted at the given size; blank when the layer has no pyramid.</summary>
+        /// <summary>
+        /// The layer's whole pyramid painted at the given size (blank when the layer has no pyramid), in the format of
+        /// the saver's file name, so that saving it under that name writes that format.
+        /// </summary>
         public Image GetPyramidImage(Guid layerGuid, Size size)
         {
-            return Paint(layerGuid, size, null);
+            using (Image image = Paint(layerGuid, size, null))
+            {
+                var stream = new MemoryStream();
+                image.Save(stream, FormatOf(filename));
+                return Image.FromStream(stream);
+            }
+        }
+
+        /// <summary>Saves the image in the format its file name says: a TIFF (tiled if asked) of 8-bit RGB, else what GDI+ writes for the extension.</summary>
+        public static void Save(Image image, string filename, bool tiled)
+        {
+            if (FormatOf(filename) != System.Drawing.Imaging.ImageFormat.Tiff)
+            {
+                image.Save(filename, FormatOf(filename));
+                return;
+            }
+            const int TileSize = 256;
+            using (Bitmap rgb = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb))
+            using (Tiff tiff = Tiff.Open(filename, "w"))
+            {
+                using (Graphics graphics = Graphics.FromImage(rgb))
+                {
+                    graphics.DrawImage(image, 0, 0, image.Width, image.Height);
+                }
+                tiff.SetField(TiffTag.IMAGEWIDTH, rgb.Width);
+                tiff.SetField(TiffTag.IMAGELENGTH, rgb.Height);
+                tiff.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+                tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
+                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
+                tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
+                tiff.SetField(tiled ? TiffTag.TILEWIDTH : TiffTag.ROWSPERSTRIP, tiled ? TileSize : rgb.Height);
+                if (tiled)
+                {
+                    tiff.SetField(TiffTag.TILELENGTH, TileSize);
+                }
+                BitmapData data = rgb.LockBits(new Rectangle(0, 0, rgb.Width, rgb.Height), ImageLockMode.ReadOnly, rgb.PixelFormat);
+                try
+                {
+                    byte[] row = new byte[rgb.Width * 3];
+                    byte[][] tiles = new byte[(rgb.Width + TileSize - 1) / TileSize][];
+                    for (int y = 0; y < rgb.Height; y++)
+                    {
+                        Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                        for (int x = 0; x < row.Length; x += 3)
+                        {
+                            // GDI+ keeps B G R; the TIFF holds R G B.
+                            byte blue = row[x];
+                            row[x] = row[x + 2];
+                            row[x + 2] = blue;
+                        }
+                        if (!tiled)
+                        {
+                            tiff.WriteScanline(row, y);
+                            continue;
+                        }
+                        for (int column = 0; column < tiles.Length; column++)
+                        {
+                            tiles[column] = y % TileSize == 0 ? new byte[TileSize * TileSize * 3] : tiles[column];
+                            Array.Copy(row, column * TileSize * 3, tiles[column], (y % TileSize) * TileSize * 3, Math.Min(TileSize, rgb.Width - column * TileSize) * 3);
+                            if (y % TileSize == TileSize - 1 || y == rgb.Height - 1)
+                            {
+                                tiff.WriteTile(tiles[column], column * TileSize, y, 0, 0);
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    rgb.UnlockBits(data);
+                }
+            }
         }
 
         protected override void RunInternal()
@@ -48,8 +126,25 @@ namespace Rendario.Applications.Perseus.Project
                     var properties = ScalebarHelper.CalculateScalebarProperties(image.Size, metersPerPixel, true);
                     ScalebarHelper.DrawScalebar(image, properties, properties.GetScalebarBRRectangleInImage(image.Size).Location);
                 }
-                image.Save(filename);
+                Save(image, filename, true);
                 OnProgressChanged(100);
+            }
+        }
+
+        private static System.Drawing.Imaging.ImageFormat FormatOf(string filename)
+        {
+            switch (Path.GetExtension(filename).ToLowerInvariant())
+            {
+                case ".tif":
+                case ".tiff":
+                    return System.Drawing.Imaging.ImageFormat.Tiff;
+                case ".jpg":
+                case ".jpeg":
+                    return System.Drawing.Imaging.ImageFormat.Jpeg;
+                case ".bmp":
+                    return System.Drawing.Imaging.ImageFormat.Bmp;
+                default:
+                    return System.Drawing.Imaging.ImageFormat.Png;
             }
         }
 
