@@ -1,8 +1,13 @@
 // Stand-in for the application core's stitch job of a tile layer into one image: places the tiles' images (reference
-// channel) at their grid positions in a file, added to the project as an image layer when it is stitched into it.
+// channel) that the selection covers at their places (see TileComposer), at the target width, in a file of each plane
+// asked for (all planes: one file a plane, "-000" on), with the scale bar if asked; a .tif holds a TIFF, a .raw the
+// 16-bit grey pixels row by row, else a PNG. Each file is added to the project as an image layer when it is stitched
+// into it, covering the selection's part of the tile set.
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using Maps.Common.PerseusBase;
+using Maps.Common.Utils;
 
 namespace Rendario.Applications.Perseus.Project
 {
@@ -59,19 +64,61 @@ namespace Rendario.Applications.Perseus.Project
 
         public override void Run(JobContext context)
         {
-            string[] steps = { "Registering tiles", "Stitching tiles", "Writing image" };
-            RunSteps(context, steps.Length, i => steps[i]);
-            int plane = PlaneIndex < 0 ? TileLayer.ReferencePlane : PlaneIndex;
-            bool tiff = ImageFormat == ImageFormat.Tiff;
-            string file = ImportPyramidToProject || !Path.HasExtension(TargetFilename) ? TargetFilename + (tiff ? ".tif" : ".png") : TargetFilename;
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            using (Bitmap image = TileComposer.Compose(TileLayer, ProjectLocation, TileLayer.ReferenceChannelIndex, plane, TimeFrame))
+            int[] planes = PlaneIndex < 0 ? Enumerable.Range(TileLayer.FirstPlaneIndex, TileLayer.Planes).ToArray() : new[] { PlaneIndex };
+            string extension = ImageFormat == ImageFormat.Tiff ? ".tif" : ImageFormat == ImageFormat.Raw ? ".raw" : ".png";
+            int columns = Selection == null ? (int)TileLayer.Columns : Selection.MaxColumn - Selection.MinColumn + 1;
+            double share = (1 + (columns - 1) * (1 - TileLayer.OverlapHorizontal.RawValue / 100)) / (1 + (TileLayer.Columns - 1) * (1 - TileLayer.OverlapHorizontal.RawValue / 100));
+            RunSteps(context, planes.Length, i => "Stitching plane " + (planes[i] + 1), i =>
             {
-                image.Save(file, tiff ? System.Drawing.Imaging.ImageFormat.Tiff : System.Drawing.Imaging.ImageFormat.Png);
-            }
-            if (ImportPyramidToProject)
+                string name = planes.Length > 1 ? $"{TargetFilename}-{planes[i]:D3}" : TargetFilename;
+                string file = ImportPyramidToProject || !Path.HasExtension(TargetFilename) ? name + extension : name;
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                using (Bitmap image = TileComposer.Compose(TileLayer, ProjectLocation, TileLayer.ReferenceChannelIndex, planes[i], TimeFrame, Selection, TargetImagePixelWidth))
+                {
+                    if (DrawScaleBar && ImageFormat != ImageFormat.Raw)
+                    {
+                        var properties = ScalebarHelper.CalculateScalebarProperties(image.Size, TileLayer.TotalHfw.Meters * share / image.Width, true);
+                        ScalebarHelper.DrawScalebar(image, properties, properties.GetScalebarBRRectangleInImage(image.Size).Location);
+                    }
+                    if (Path.GetExtension(file).ToLowerInvariant() == ".raw")
+                    {
+                        SaveRaw(image, file);
+                    }
+                    else
+                    {
+                        SaveImageToFileSaver.Save(image, file, false);
+                    }
+                }
+                if (ImportPyramidToProject)
+                {
+                    ImageLayer layer = TileComposer.AddImageLayer(TileLayer, ProjectLocation, file, Path.GetFileName(name));
+                    if (Selection != null)
+                    {
+                        double stepX = TileLayer.TileHfw.Meters * (1 - TileLayer.OverlapHorizontal.RawValue / 100);
+                        double stepY = TileLayer.TileVfw.Meters * (1 - TileLayer.OverlapVertical.RawValue / 100);
+                        Rendario.Applications.SAL.Position origin = TileLayer.Origin;
+                        layer.HorizontalFieldWidth = TileLayer.TotalHfw * share;
+                        layer.StagePosition = new Rendario.Applications.SAL.Position(
+                            new Rendario.Common.Quantities.Length((origin.X?.Value ?? 0) + ((Selection.MinColumn + Selection.MaxColumn) / 2.0 - (TileLayer.Columns - 1) / 2.0) * stepX),
+                            new Rendario.Common.Quantities.Length((origin.Y?.Value ?? 0) - ((Selection.MinRow + Selection.MaxRow) / 2.0 - (TileLayer.Rows - 1) / 2.0) * stepY), origin.Z, origin.R, origin.T);
+                    }
+                }
+            });
+        }
+
+        /// <summary>The image's pixels as 16-bit grey (little-endian), row by row, with no header.</summary>
+        private static void SaveRaw(Bitmap image, string file)
+        {
+            using (var writer = new BinaryWriter(File.Create(file)))
             {
-                TileComposer.AddImageLayer(TileLayer, ProjectLocation, file, Path.GetFileName(TargetFilename));
+                for (int y = 0; y < image.Height; y++)
+                {
+                    for (int x = 0; x < image.Width; x++)
+                    {
+                        Color pixel = image.GetPixel(x, y);
+                        writer.Write((ushort)((pixel.R * 299 + pixel.G * 587 + pixel.B * 114) / 1000 * 257));
+                    }
+                }
             }
         }
     }

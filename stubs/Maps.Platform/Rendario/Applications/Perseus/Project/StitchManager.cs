@@ -152,12 +152,14 @@ namespace Rendario.Applications.Perseus.Project
             return new RegistrationWatcher(tileLayer);
         }
 
-        /// <summary>The pixel size of the whole tile grid at the nominal tile positions (the stand-in stitches the whole layer, so selection and cropping change nothing).</summary>
+        /// <summary>The pixel size of the tiles the selection (or else the whole grid) covers at the nominal tile positions; cropping changes nothing.</summary>
         public Size GetStitchedSize(TileLayer tileLayer, TileLayerSelection selection, bool cropImage)
         {
             Size tile = tileLayer.ScanResolution;
-            double width = tile.Width * (1 + (tileLayer.Columns - 1) * (1 - tileLayer.OverlapHorizontal.RawValue / 100));
-            double height = tile.Height * (1 + (tileLayer.Rows - 1) * (1 - tileLayer.OverlapVertical.RawValue / 100));
+            int columns = selection == null ? (int)tileLayer.Columns : selection.MaxColumn - selection.MinColumn + 1;
+            int rows = selection == null ? (int)tileLayer.Rows : selection.MaxRow - selection.MinRow + 1;
+            double width = tile.Width * (1 + (columns - 1) * (1 - tileLayer.OverlapHorizontal.RawValue / 100));
+            double height = tile.Height * (1 + (rows - 1) * (1 - tileLayer.OverlapVertical.RawValue / 100));
             return new Size((int)Math.Round(width), (int)Math.Round(height));
         }
 
