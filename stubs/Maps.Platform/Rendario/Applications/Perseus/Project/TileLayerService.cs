@@ -1,4 +1,4 @@
-// Stand-in for the application core's tile layer service: keeps the tile set templates in memory with the active one and the defaults per holder, copies tile sets, and writes and reads tile grids (.gridx) and templates as XML.
+// Stand-in for the application core's tile layer service: keeps the tile set templates in memory with the active one and the defaults per holder, copies tile sets with their tiles' files, and writes and reads tile grids (.gridx) and templates as XML with their plug-in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -112,6 +112,19 @@ namespace Rendario.Applications.Perseus.Project
         {
             TileLayer copy = (TileLayer)tileLayer.Copy();
             copy.DisplayName = name;
+            string projectFolder = currentProject().FileSystemLocation;
+            Directory.CreateDirectory(copy.GetTilesLocation(projectFolder));
+            foreach (TileData tile in tileLayer.Tiles)
+            {
+                foreach (var image in tile.ImageFilenames)
+                {
+                    string file = tileLayer.GetFullTileName(projectFolder, image.Value);
+                    if (File.Exists(file))
+                    {
+                        File.Copy(file, copy.GetFullTileName(projectFolder, image.Value), true);
+                    }
+                }
+            }
             targetGroup.Layers.Add(copy);
             return copy;
         }
@@ -175,6 +188,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             return new XElement("Grid",
                 new XAttribute("Name", tileLayer.DisplayName ?? string.Empty),
+                new XAttribute("PluginGuid", tileLayer.PluginGuid),
                 new XAttribute("Columns", tileLayer.Columns),
                 new XAttribute("Rows", tileLayer.Rows),
                 new XAttribute("TileHfw", tileLayer.TileHfw.RawValue),
@@ -197,6 +211,7 @@ namespace Rendario.Applications.Perseus.Project
             var tileLayer = new TileLayer((uint)element.Attribute("Columns"), (uint)element.Attribute("Rows"))
             {
                 DisplayName = (string)element.Attribute("Name"),
+                PluginGuid = (Guid?)element.Attribute("PluginGuid") ?? Guid.Empty,
                 TileHfw = new Length((double)element.Attribute("TileHfw")),
                 ScanResolution = new System.Drawing.Size((int)element.Attribute("ScanWidth"), (int)element.Attribute("ScanHeight")),
                 OverlapHorizontal = new Percentage((double)element.Attribute("OverlapHorizontal")),
