@@ -1,5 +1,7 @@
 // Stand-in for the plug-in framework's UI plug-in container: keeps the controls registered with it (through
-// AddControl) and returns those that implement what is asked for, and the step controls of a workflow.
+// AddControl; a plug-in's control of a kind is made when that kind is first asked for, on the asking UI thread) and
+// returns those that implement what is asked for, and the step controls of a workflow.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
@@ -10,6 +12,7 @@ namespace Maps.Plugins.Interfaces.Services
     public class UIPluginContainer : IUIPluginContainer, IUIPopulationService
     {
         private readonly List<object> controls = new List<object>();
+        private readonly List<KeyValuePair<Type, Func<IPluginDescriptor>>> pluginControls = new List<KeyValuePair<Type, Func<IPluginDescriptor>>>();
 
         public void AddControl(IPluginDescriptor control)
         {
@@ -19,10 +22,24 @@ namespace Maps.Plugins.Interfaces.Services
             }
         }
 
+        /// <summary>Registers a plug-in's control of the given kind, made when that kind is first asked for.</summary>
+        public void AddControl(Type kind, Func<IPluginDescriptor> create)
+        {
+            lock (controls)
+            {
+                pluginControls.Add(new KeyValuePair<Type, Func<IPluginDescriptor>>(kind, create));
+            }
+        }
+
         public IList<T> GetControlInterfaces<T>() where T : class
         {
             lock (controls)
             {
+                foreach (var pluginControl in pluginControls.Where(pair => typeof(T).IsAssignableFrom(pair.Key)).ToList())
+                {
+                    pluginControls.Remove(pluginControl);
+                    controls.Add(pluginControl.Value());
+                }
                 return controls.OfType<T>().ToList();
             }
         }

@@ -185,6 +185,8 @@ namespace Rendario.Applications.Perseus.App
             var uiPluginContainer = new UIPluginContainer();
             container.RegisterService<IUIPluginContainer>(uiPluginContainer);
             container.RegisterService<IUIPopulationService>(uiPluginContainer);
+            // The simulated microscope's plug-in offers a control for the layer action toolbar.
+            uiPluginContainer.AddControl(typeof(ILayerActionToolbarControl), () => new LayerActionToolbarControl(microscopeManager.PluginGuid, microscopeManager.MicroscopeModel));
             container.RegisterService<ILayerLockService>(new LayerLockService());
             container.RegisterService<ISystemLockService>(new SystemLockService());
             container.RegisterService<IFocalReferencePlaneService>(new FocalReferencePlaneService());
