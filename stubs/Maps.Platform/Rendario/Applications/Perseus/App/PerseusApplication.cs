@@ -162,7 +162,16 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IImagePyramidManager>(imagePyramidManager);
             container.RegisterService<IJobTaskServiceHandler>(new JobTaskServiceHandler(ProcessingJobDirector));
             container.RegisterService<IProcessingManagerService>(new Rendario.Applications.Perseus.Plugin.Services.ProcessingManager(ProcessingJobDirector, () => projectService.CurrentProject));
-            container.RegisterService<ITileLayerService>(new TileLayerService(() => microscopeManager.CurrentMode, () => projectService.CurrentProject));
+            var tileLayerService = new TileLayerService(() => microscopeManager.CurrentMode, () => projectService.CurrentProject);
+            // The simulated microscope's plug-in offers for each of its modes a single-plane template, the default, and a
+            // z-stack template of five planes 1 µm apart.
+            foreach (string mode in microscopeManager.GetAvailableModes())
+            {
+                tileLayerService.AddTemplate(new TileSetTemplate(new TileLayer { DisplayName = "Single plane", PluginGuid = microscopeManager.PluginGuid }, mode) { IsFactory = true, IsDefault = true });
+                tileLayerService.AddTemplate(new TileSetTemplate(new TileLayer { DisplayName = "Z-stack", PluginGuid = microscopeManager.PluginGuid, Planes = 5,
+                    FirstPlaneDistance = Rendario.Types.Length.FromMicrometers(-2), PlaneSpacing = Rendario.Types.Length.FromMicrometers(1) }, mode) { IsFactory = true });
+            }
+            container.RegisterService<ITileLayerService>(tileLayerService);
             container.RegisterService<ICoreLayersManagerService>(new CoreLayersManagerService(() => projectService.CurrentProject, container.GetService<ITileLayerService>(),
                 () => pluginContainer.CurrentPlugin, microscopeManager, AcquisitionJobDirector));
             container.RegisterService<IDataImportService>(new DataImportService(() => projectService.CurrentProject));
