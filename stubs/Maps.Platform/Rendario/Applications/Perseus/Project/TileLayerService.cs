@@ -1,4 +1,4 @@
-// Stand-in for the application core's tile layer service: keeps the tile set templates in memory with the active one and the defaults per holder, copies tile sets with their tiles' files, and writes and reads tile grids (.gridx) and templates as XML with their plug-in.
+// Stand-in for the application core's tile layer service: keeps the tile set templates in memory with the active one and the defaults per holder, copies tile sets with their tiles' files (and pyramids), and writes and reads tile grids (.gridx) and templates as XML with their plug-in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -124,6 +124,10 @@ namespace Rendario.Applications.Perseus.Project
                         File.Copy(file, copy.GetFullTileName(projectFolder, image.Value), true);
                     }
                 }
+            }
+            if (copy.HasAcquiredTiles)
+            {
+                ImagePyramidManager.PerseusImagePyramidManager.WriteTileLayerPyramids(copy, projectFolder);
             }
             targetGroup.Layers.Add(copy);
             return copy;
