@@ -982,8 +982,8 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
 				var selectedTileLayers = new List<ITileLayer>();
 				// The trailing spaces in the header are part of the message text.
 				stringBuilder.Append("The following tile sets will be stitched using the default stitching options:              ");
-				// The cast assumes every selected layer is a TileLayer; any other layer type
-				// throws here.
+				// The menu item is enabled by StitchEnabled only while every selected layer is a
+				// TileLayer, so the cast holds.
 				foreach (TileLayer layer in selectionServiceHandler.SelectedLayers)
 				{
 					stringBuilder.Append("\r\n - " + layer.DisplayName);
