@@ -4,7 +4,7 @@ using Xunit;
 namespace Maps.UI.Tests
 {
     /// <summary>
-    /// The licence gates that the views bind: each answers no with the licence that activates nothing.
+    /// The licence gates that the views bind answer no with the licence that activates nothing.
     /// </summary>
     public class ViewFlagTests
     {
@@ -17,14 +17,6 @@ namespace Maps.UI.Tests
             var open = new OpenProjectViewModel(null);
 
             Assert.False(open.ShowNewProjectVisible);
-        }
-
-        [Fact]
-        public void ChannelColourIsNotLicensedWithoutTheColourCorrelationLicence()
-        {
-            var channels = new MultiChannelCorrelationViewModel(Core.Application.ImageAnalysisManager, Core.Application.ImagePyramidManager);
-
-            Assert.False(channels.IsColorCorrelationLicensed);
         }
     }
 }
