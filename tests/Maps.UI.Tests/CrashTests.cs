@@ -12,7 +12,6 @@ using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.UI.ViewModels;
 using Maps.UI.ViewModels.JobControlViewModels;
 using Maps.UI.Workflows.Workflows;
-using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
 
@@ -46,7 +45,7 @@ namespace Maps.UI.Tests
         [Fact]
         public void AHolderInitialisationWithoutAHolderIsRefusedWithItsReason()
         {
-            Core.Projects.NewProject("No holder " + Guid.NewGuid().ToString("N"), null, Path.Combine(PerseusApplication.DataFolder, "Projects"), Guid.Empty, true, true);
+            Core.Projects.NewProject("No holder " + Guid.NewGuid().ToString("N"), null, Path.Combine(Core.DataFolder, "Projects"), Guid.Empty, true, true);
             var initialization = new HolderInitializationWorkflow(new HolderInitializationViewModel(Core.Application, null), null);
             var workflows = MapsServices.GetService<IWorkflowService>();
             using (var answers = new Answers())
@@ -110,7 +109,7 @@ namespace Maps.UI.Tests
         }
 
         /// <summary>The user, answering Yes to each message, which it keeps.</summary>
-        private sealed class Answers : IDialogService, IDisposable
+        private sealed class Answers : DialogService, IDialogService, IDisposable
         {
             private readonly IDialogService previous = MapsServices.GetService<IDialogService>();
 
@@ -118,31 +117,11 @@ namespace Maps.UI.Tests
 
             public List<string> Messages { get; } = new List<string>();
 
-            public Result ShowMessage(string caption, string message, ButtonPreset buttons, DialogIcon icon)
+            public new Result ShowMessage(string caption, string message, ButtonPreset buttons, DialogIcon icon)
             {
                 Messages.Add(message);
                 return Result.Yes;
             }
-
-            public void ShowUnexpectedError(string message, Exception exception, bool eventLog) => Messages.Add(message + ": " + exception?.Message);
-
-            public void ShowCustomDialog(object viewModel) => throw new NotSupportedException();
-
-            public void ShowCustomContentDialog(string title, object viewModel, bool translate) => throw new NotSupportedException();
-
-            public IWaitingDialog ShowWaitingDialog(string title, string message) => throw new NotSupportedException();
-
-            public StringPromptResults PromptForString(string title, string prompt, string defaultValue, bool translate) => throw new NotSupportedException();
-
-            public ColorPromptResults PromptForColor(object initialColor) => throw new NotSupportedException();
-
-            public DirectoryPromptResults PromptForDirectory(string initialPath, string description, bool showNewFolderButton, Environment.SpecialFolder rootFolder) => throw new NotSupportedException();
-
-            public FilePromptResults PromptForOpenFile(string title, string initialDirectory, string defaultFileName, string filter, string defaultExtension) => throw new NotSupportedException();
-
-            public MultipleFilesPromptResults PromptForOpenMultipleFiles(string title, string initialDirectory, string defaultFileName, string filter, string defaultExtension) => throw new NotSupportedException();
-
-            public FilePromptResults PromptForSaveFile(string title, string initialDirectory, string defaultFileName, string filter, string defaultExtension, bool overwritePromt, int? filterIndex) => throw new NotSupportedException();
 
             public void Dispose() => MapsServices.Current.RegisterService(previous);
         }

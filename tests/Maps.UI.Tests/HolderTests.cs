@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Maps.UI.ViewModels;
-using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
@@ -16,7 +15,7 @@ namespace Maps.UI.Tests
         {
             HolderDefinition definition = Core.Application.ServiceContainer.GetService<IHolderManagerService>().GetHolderManager()
                 .GetHoldersAvailableToPlugin(Core.Application.ActiveMicroscopeManager.PluginGuid).Values.First(h => !h.IsEmpty);
-            return Core.Projects.NewProject(name, null, Path.Combine(PerseusApplication.DataFolder, "Projects"), definition.Guid, false, true);
+            return Core.Projects.NewProject(name, null, Path.Combine(Core.DataFolder, "Projects"), definition.Guid, false, true);
         }
 
         [Fact]

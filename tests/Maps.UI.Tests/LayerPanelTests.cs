@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Maps.UI.ViewModels;
-using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
 
@@ -13,7 +12,7 @@ namespace Maps.UI.Tests
         private static PerseusProject OpenProject(string name)
         {
             return Core.Projects.NewProject(name + " " + Guid.NewGuid().ToString("N"), null,
-                Path.Combine(PerseusApplication.DataFolder, "Projects"), Guid.Empty, true, true);
+                Path.Combine(Core.DataFolder, "Projects"), Guid.Empty, true, true);
         }
 
         [Fact]

@@ -9,7 +9,6 @@ using Maps.Plugins.Interfaces.Controls;
 using Maps.Plugins.Interfaces.Services;
 using Maps.UI.ViewModels;
 using Maps.UI.Views;
-using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
@@ -24,7 +23,7 @@ namespace Maps.UI.Tests
         private static PerseusProject OpenProject(string name)
         {
             return Core.Projects.NewProject(name + " " + Guid.NewGuid().ToString("N"), null,
-                Path.Combine(PerseusApplication.DataFolder, "Projects"), Guid.Empty, true, true);
+                Path.Combine(Core.DataFolder, "Projects"), Guid.Empty, true, true);
         }
 
         [Fact]
@@ -119,7 +118,7 @@ namespace Maps.UI.Tests
             settings.OkCommand.Execute(null);
 
             Assert.True(closed);
-            var reread = new ConfigurationService(Path.Combine(PerseusApplication.DataFolder, "Settings.xml"), new Version(1, 0)).GetSettings<IStitchingSettings>();
+            var reread = new ConfigurationService(Path.Combine(Core.DataFolder, "Settings.xml"), new Version(1, 0)).GetSettings<IStitchingSettings>();
             Assert.Equal(autoalign, reread.Autoalign);
             Assert.Equal(stitching.CurrentProfile.Name, reread.StitchingPreset.Name);
         }
@@ -127,7 +126,7 @@ namespace Maps.UI.Tests
         [Fact]
         public void InternalOptionsAppliedAreReadBackWhileTheLicenceStaysRefused()
         {
-            var folder = Path.Combine(PerseusApplication.DataFolder, "Internal" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Core.DataFolder, "Internal" + Guid.NewGuid().ToString("N"));
             var internalSettings = new InternalSettingsViewModel(folder, Configuration);
             internalSettings.ImportSettings();
             internalSettings.Options.Single(o => o.LicenseOptionName == LicenseOptionName.OfflineAnalysis).IsEnabled = true;

@@ -9,7 +9,6 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Contents;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.UI.ViewModels;
-using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
@@ -52,7 +51,7 @@ namespace Maps.UI.Tests
         /// <summary>Imports, in a new current project, a one-colour image (with an .xml beside it) as the main window's import does.</summary>
         private static ImagePyramidLayer Import(string name, Color colour)
         {
-            string folder = Path.Combine(PerseusApplication.DataFolder, "Projects");
+            string folder = Path.Combine(Core.DataFolder, "Projects");
             Core.Projects.NewProject(name, null, folder, Guid.Empty, true, true);
             string file = Path.Combine(folder, name + ".png");
             using (var image = new Bitmap(8, 4))
@@ -73,7 +72,7 @@ namespace Maps.UI.Tests
         {
             HolderDefinition definition = Core.Application.ServiceContainer.GetService<IHolderManagerService>().GetHolderManager()
                 .GetHoldersAvailableToPlugin(Core.Application.ActiveMicroscopeManager.PluginGuid).Values.First(h => !h.IsEmpty);
-            HolderLayer holder = Core.Projects.NewProject("Holder offset", null, Path.Combine(PerseusApplication.DataFolder, "Projects"), definition.Guid, false, true).Holder;
+            HolderLayer holder = Core.Projects.NewProject("Holder offset", null, Path.Combine(Core.DataFolder, "Projects"), definition.Guid, false, true).Holder;
             // The holder tab only listens to the main window's view model, which can't be made without WPF.
             var tab = new HolderLayerViewModel(Core.Application, (MainWindowViewModel)FormatterServices.GetUninitializedObject(typeof(MainWindowViewModel)));
             tab.SetHolder(holder);
