@@ -79,9 +79,9 @@ namespace Maps.UI.Views
                 return;
             }
 
-            // Focus steps only when the view is visible and the wheel is over its screen
+            // Focus steps only when the view is shown and the wheel is over its screen
             // rectangle, so scrolling elsewhere on the desktop leaves focus alone.
-            if (this.Visibility == Visibility.Visible)
+            if (this.IsVisible)
             {
                 // Screen coordinates of both corners are compared with the hook point, which is
                 // also in screen coordinates.

@@ -1,6 +1,6 @@
 // Stand-in for the plug-in framework's workflow service: gathers the workflows of the creators it is given and of
-// the plug-ins (offering private ones, started by code, to no one else), runs one workflow at a time (start, finish or interrupt, raising its events), and keeps the panel size the
-// current step asks for.
+// the plug-ins (offering private ones, started by code, to no one else), runs one workflow at a time on the open
+// project (start, finish or interrupt, raising its events), and keeps the panel size the current step asks for.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -30,20 +30,28 @@ namespace Maps.Plugins.Interfaces.Services
         private readonly List<IWorkflowCreator> creators = new List<IWorkflowCreator>();
         private readonly Func<IEnumerable<IWorkflow>> pluginWorkflows;
         private readonly Func<Guid> currentPlugin;
+        private readonly IProjectService projectService;
 
         /// <param name="pluginWorkflows">The workflows the plug-ins made.</param>
         /// <param name="currentPlugin">The plug-in of the microscope in use.</param>
-        public WorkflowService(Func<IEnumerable<IWorkflow>> pluginWorkflows, Func<Guid> currentPlugin)
+        /// <param name="projectService">Gives the open project, which every workflow works on.</param>
+        public WorkflowService(Func<IEnumerable<IWorkflow>> pluginWorkflows, Func<Guid> currentPlugin, IProjectService projectService)
         {
             this.pluginWorkflows = pluginWorkflows;
             this.currentPlugin = currentPlugin;
+            this.projectService = projectService;
+            projectService.CurrentProjectChanged += (s, e) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanStartWorkflow)));
         }
 
         public IWorkflow CurrentWorkflow { get; private set; }
 
         public bool WorkflowInProgress => CurrentWorkflow != null;
 
-        public bool CanStartWorkflow => !WorkflowInProgress;
+        public bool CanStartWorkflow => Refusal == null;
+
+        /// <summary>Why no workflow can start now; null if one can.</summary>
+        private string Refusal => WorkflowInProgress ? "Another workflow is in progress."
+            : projectService.CurrentProject == null ? "No project is open." : null;
 
         public RequestedWorkflowPanelSize PanelSize { get; private set; }
 
@@ -71,8 +79,7 @@ namespace Maps.Plugins.Interfaces.Services
         {
             T workflow = AllWorkflows().OfType<T>().FirstOrDefault(w => w.PluginGuid == pluginGuid);
             reason = workflow == null ? "The workflow is not available."
-                : WorkflowInProgress ? "Another workflow is in progress."
-                : workflow.CanStartWorkflow ? string.Empty : workflow.CantStartWorkflowReason;
+                : Refusal ?? (workflow.CanStartWorkflow ? string.Empty : workflow.CantStartWorkflowReason);
             return reason.Length == 0;
         }
 
@@ -199,10 +206,10 @@ namespace Maps.Plugins.Interfaces.Services
         private void Begin(IWorkflow workflow, Action start)
         {
             // A workflow that can't start is not started: the user is told why, in DetermineCanStartWorkflow's words.
-            if (WorkflowInProgress || !workflow.CanStartWorkflow)
+            if (!CanStartWorkflow || !workflow.CanStartWorkflow)
             {
                 MapsServices.GetService<IDialogService>().ShowMessage("Workflow",
-                    WorkflowInProgress ? "Another workflow is in progress." : workflow.CantStartWorkflowReason, ButtonPreset.OK, DialogIcon.Warning);
+                    Refusal ?? workflow.CantStartWorkflowReason, ButtonPreset.OK, DialogIcon.Warning);
                 return;
             }
             CurrentWorkflow = workflow;

@@ -191,7 +191,7 @@ namespace Rendario.Applications.Perseus.App
                 (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
             container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>(),
-                () => pluginContainer.CurrentPlugin));
+                () => pluginContainer.CurrentPlugin, projectService));
             var uiPluginContainer = new UIPluginContainer();
             container.RegisterService<IUIPluginContainer>(uiPluginContainer);
             container.RegisterService<IUIPopulationService>(uiPluginContainer);

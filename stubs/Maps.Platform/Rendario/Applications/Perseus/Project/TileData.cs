@@ -93,7 +93,8 @@ namespace Rendario.Applications.Perseus.Project
 
         internal TileData CopyFor(TileLayer tileLayer)
         {
-            var copy = new TileData(tileLayer, Column, Row) { acquired = acquired, queued = queued };
+            // Registration details are replaced whole, never changed in place, so the copy shares them.
+            var copy = new TileData(tileLayer, Column, Row) { acquired = acquired, queued = queued, registrationDetails = registrationDetails };
             foreach (var pair in imageFilenames)
             {
                 copy.imageFilenames[pair.Key] = pair.Value;

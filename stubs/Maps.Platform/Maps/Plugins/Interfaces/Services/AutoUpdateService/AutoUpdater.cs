@@ -1,7 +1,7 @@
 // Stand-in for the plug-in framework's automatic update. In place of an update server it watches a folder on this
 // machine (named by a setting): an installer there (.exe) whose file version is newer than the program's is the
-// new version, and Update runs it and then closes the program as closing its main window does (the program quits
-// through its close request), so that the installer can replace its files.
+// new version, and Update closes the program as closing its main window does (the program quits through its close
+// request) and runs the installer once the program has exited, so that it can replace its files.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -44,14 +44,23 @@ namespace Maps.Plugins.Interfaces.Services.AutoUpdateService
             {
                 throw new InvalidOperationException("No update is available.");
             }
-            Process.Start(installer);
-            CloseProgram();
-        }
-
-        private static void CloseProgram()
-        {
+            string file = installer;
             System.Windows.Application application = System.Windows.Application.Current;
-            application?.Dispatcher.BeginInvoke(new Action(() => application.MainWindow?.Close()));
+            System.Windows.ExitEventHandler start = (s, e) => Process.Start(file);
+            application.Exit += start;
+            application.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                application.MainWindow?.Close();
+                // An accepted quit closes the window through the close it has posted by now, so before this check; a
+                // refused one (a job runs, an import is kept) leaves it shown, and then no later quit starts the installer.
+                application.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (application.MainWindow?.IsVisible == true)
+                    {
+                        application.Exit -= start;
+                    }
+                }));
+            }));
         }
 
         private void Check()
