@@ -34,6 +34,8 @@ namespace Maps.UI.Tests
         static WorkflowTests()
         {
             var application = Core.Application;
+            // Workflows start only on an open project.
+            Core.Projects.NewProject("Workflows " + Guid.NewGuid().ToString("N"), null, System.IO.Path.Combine(Core.DataFolder, "Projects"), Guid.Empty, true, true);
             Workflows = MapsServices.GetService<IWorkflowService>();
             FocalStep = new FocalPlaneDefinitionStep(MapsServices.GetService<IFocalReferencePlaneService>(), application.ActiveMicroscopeManager,
                 MapsServices.GetService<IMicroscopeFocus>(), false);
