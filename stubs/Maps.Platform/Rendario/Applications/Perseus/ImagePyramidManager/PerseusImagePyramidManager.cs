@@ -35,7 +35,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             remove { }
         }
 
-        /// <summary>Raised by no stand-in: it builds no pyramids.</summary>
+        /// <summary>
+        /// Raised by no stand-in: it builds a tile set's pyramids (WriteTileLayerPyramids) in the acquisition or copy that
+        /// makes them and reads a pyramid from the layer's folder when first asked; GetPyramidAttributes answers for a layer
+        /// of channels before its pyramid exists, so no caller waits for this event.
+        /// </summary>
         public event EventHandler<PyramidChangedEventArgs> ImagePyramidAdded
         {
             add { }
