@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using Maps.Common.PerseusBase;
@@ -36,24 +37,34 @@ namespace Maps.UI.Tests
         }
 
         [Fact]
-        public void ProcessingJobStartedFromItsTabRunsToCompletedAsItsLayersTaskAndIsNoted()
+        public void ProcessingJobStartedFromItsTabRunsToCompletedAsItsLayersTaskAndIsNotedOnTheUiThread()
         {
             var processing = Core.Application.ProcessingJobDirector;
-            var tab = new JobQueueTabViewModel(Core.Application, processing);
-            var layer = new LayerGroup(Guid.NewGuid());
-            var tasks = new JobTasksViewModel(layer);
-            var job = new FinishingJob(layer);
-            processing.QueueJob(job);
-            var group = MapsServices.GetService<IProcessingManagerService>() is Rendario.Applications.Perseus.Plugin.Services.ProcessingManager manager
-                ? manager.TaskGroups.Single(g => g.GroupTag == job.Guid.ToString()) : null;
+            using (var ui = new UiThread())
+            using (var notifications = new NotificationsTabViewModel(MapsServices.GetService<INotificationsService>()))
+            {
+                var tab = new JobQueueTabViewModel(Core.Application, processing);
+                var layer = new LayerGroup(Guid.NewGuid());
+                var tasks = new JobTasksViewModel(layer);
+                var job = new FinishingJob(layer);
+                processing.QueueJob(job);
+                var group = MapsServices.GetService<IProcessingManagerService>() is Rendario.Applications.Perseus.Plugin.Services.ProcessingManager manager
+                    ? manager.TaskGroups.Single(g => g.GroupTag == job.Guid.ToString()) : null;
+                // Cleared, the list opens the processing pipeline again with the job's note.
+                notifications.ClearAllCommand.Execute(null);
+                int? refreshedOn = null;
+                notifications.ClearAllCommand.CanExecuteChanged += (s, e) => refreshedOn = Thread.CurrentThread.ManagedThreadId;
 
-            tab.StartCommand.Execute(null);
-            SpinWait.SpinUntil(() => job.JobState == JobState.Completed && processing.State == JobState.Idle && tasks.TasksCompleted, TimeSpan.FromSeconds(10));
+                tab.StartCommand.Execute(null);
+                SpinWait.SpinUntil(() => job.JobState == JobState.Completed && processing.State == JobState.Idle && tasks.TasksCompleted, TimeSpan.FromSeconds(10));
 
-            Assert.Equal(JobState.Completed, job.JobState);
-            Assert.Equal(1, tasks.JobTaskViewModels.Single().Progress);
-            Assert.Equal(1, group.Progress);
-            Assert.Contains(MapsServices.GetService<INotificationsService>().Entries, e => e.Message == job.DisplayName + " completed");
+                Assert.Equal(JobState.Completed, job.JobState);
+                Assert.Equal(1, tasks.JobTaskViewModels.Single().Progress);
+                Assert.Equal(1, group.Progress);
+                Assert.Contains(MapsServices.GetService<INotificationsService>().Entries, e => e.Message == job.DisplayName + " completed");
+                Assert.Equal(ui.ThreadId, refreshedOn);
+                Assert.True(notifications.ClearAllCommand.CanExecute(null));
+            }
         }
 
         [Fact]
@@ -78,6 +89,45 @@ namespace Maps.UI.Tests
             public override void Run(JobContext context)
             {
             }
+        }
+
+        /// <summary>
+        /// The program's UI thread: the core's dispatcher service is made on it, as the program makes it, and runs
+        /// there what is sent to it; the previous one is back when disposed.
+        /// </summary>
+        private sealed class UiThread : SynchronizationContext, IDisposable
+        {
+            private readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+            private readonly IDispatcherService previous = MapsServices.GetService<IDispatcherService>();
+            private readonly Thread thread;
+
+            public UiThread()
+            {
+                thread = new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    MapsServices.Current.RegisterService<IDispatcherService>(new DispatcherService());
+                    foreach (Action action in work.GetConsumingEnumerable())
+                    {
+                        action();
+                    }
+                }) { IsBackground = true };
+                thread.Start();
+                Send(_ => { }, null);
+            }
+
+            public int ThreadId => thread.ManagedThreadId;
+
+            public override void Post(SendOrPostCallback d, object state) => work.Add(() => d(state));
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                var done = new ManualResetEventSlim();
+                work.Add(() => { d(state); done.Set(); });
+                done.Wait();
+            }
+
+            public void Dispose() => MapsServices.Current.RegisterService(previous);
         }
 
         private class FailingJob : JobBase

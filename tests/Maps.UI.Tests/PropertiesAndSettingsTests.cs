@@ -72,23 +72,6 @@ namespace Maps.UI.Tests
         }
 
         [Fact]
-        public void MetadataButtonIsEnabledForAPyramidWithAnXmlFileAndTheViewerShowsOneTabPerFile()
-        {
-            PerseusProject project = OpenProject("Metadata");
-            var layer = new ImagePyramidLayer { DisplayName = "Image" };
-            project.LayerGroups[0].Layers.Add(layer);
-            string folder = Path.Combine(project.FileSystemLocation, layer.ProjectFileSystemPath);
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "image.xml"), "<Metadata><Voltage>5</Voltage></Metadata>");
-            File.WriteAllText(Path.Combine(folder, "image.ini"), "[Beam]\nHV=5");
-            MapsServices.GetService<ISelectionServiceHandler>().Select(layer, false);
-
-            Assert.True(new ShowMetadataButtonViewModel().ShowMetadataCommand.CanExecute(null));
-            var viewer = new MetadataViewerWindowViewModel(layer);
-            Assert.Equal(new[] { "image.ini", "image.xml" }, viewer.MetadataViewModelList.Select(tab => tab.Header));
-        }
-
-        [Fact]
         public void DeleteChannelIsEnabledForATwoChannelPyramid()
         {
             var layer = new ImagePyramidLayer { DisplayName = "Channels" };

@@ -48,7 +48,7 @@ namespace Maps.UI.Tests
             }
         }
 
-        /// <summary>Imports, in a new current project, a one-colour image (with an .xml beside it) as the main window's import does.</summary>
+        /// <summary>Imports, in a new current project, a one-colour image (with an .xml and an .ini beside it) as the main window's import does.</summary>
         private static ImagePyramidLayer Import(string name, Color colour)
         {
             string folder = Path.Combine(Core.DataFolder, "Projects");
@@ -63,6 +63,7 @@ namespace Maps.UI.Tests
                 image.Save(file);
             }
             File.WriteAllText(Path.ChangeExtension(file, ".xml"), "<Metadata />");
+            File.WriteAllText(Path.ChangeExtension(file, ".ini"), "[Beam]\nHV=5");
             IList<Guid> imported = Answering(new User { File = file }, () => new ImageImportViewModel(MapsServices.GetService<IApplicationService>()).ImportImage().Result);
             return (ImagePyramidLayer)Core.Projects.CurrentProject.FindLayer(imported.Single());
         }
@@ -94,7 +95,7 @@ namespace Maps.UI.Tests
         }
 
         [Fact]
-        public void TheMetadataButtonEnablesForAnImportedImageWithAnXmlBesideIt()
+        public void TheMetadataButtonEnablesForAnImportedImageWithMetadataBesideItAndTheViewerShowsOneTabPerFile()
         {
             var button = new ShowMetadataButtonViewModel();
             bool asked = false;
@@ -105,6 +106,7 @@ namespace Maps.UI.Tests
 
             Assert.True(asked);
             Assert.True(button.ShowMetadataCommand.CanExecute(null));
+            Assert.Equal(new[] { "Metadata import.ini", "Metadata import.xml" }, new MetadataViewerWindowViewModel(layer).MetadataViewModelList.Select(tab => tab.Header));
         }
     }
 }

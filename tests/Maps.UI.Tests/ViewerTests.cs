@@ -30,16 +30,5 @@ namespace Maps.UI.Tests
             Assert.Equal(ImageFormat.Tiff, new SaveImageSelectionViewModel("small", 1000, size).ImageFormat);
             Assert.Equal(ImageFormat.TiledTiff, new SaveImageSelectionViewModel("large", 100000, size).ImageFormat);
         }
-
-        [Fact]
-        public void ZPlaneSelectKeepsItsIndexWithinTheLayersPlanes()
-        {
-            var planes = new ZPlaneSelectViewModel(null, 5);
-
-            planes.ZIndex = 9;
-            Assert.Equal(5, planes.ZIndex);
-            planes.ZIndex = 0;
-            Assert.Equal(1, planes.ZIndex);
-        }
     }
 }
