@@ -97,10 +97,10 @@ namespace Maps.UI.Tests
         [Fact]
         public void TheMetadataButtonEnablesForAnImportedImageWithMetadataBesideItAndTheViewerShowsOneTabPerFile()
         {
+            ImagePyramidLayer layer = Import("Metadata import", Color.Gray);
             var button = new ShowMetadataButtonViewModel();
             bool asked = false;
             button.ShowMetadataCommand.CanExecuteChanged += (s, e) => asked = true;
-            ImagePyramidLayer layer = Import("Metadata import", Color.Gray);
 
             MapsServices.GetService<ISelectionServiceHandler>().Select(layer);
 
