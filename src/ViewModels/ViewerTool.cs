@@ -46,7 +46,5 @@ namespace Maps.UI.ViewModels
         Line,
 
         None,
-
-        FocalReferencePlane,
     }
 }

@@ -2929,7 +2929,6 @@ namespace Maps.UI.Views
             {
                 case ViewerTool.MoveResize:
                 case ViewerTool.None:
-                case ViewerTool.FocalReferencePlane:
                     if (MoveResizeEnabled)
                     {
                         displayClientControl.UnbindMouse(drawingLayer, (int)ObjectHandlingMouseFunctions.MoveResize_SelectRegion);
@@ -3017,7 +3016,6 @@ namespace Maps.UI.Views
             {
                 case ViewerTool.MoveResize:
                 case ViewerTool.None:
-                case ViewerTool.FocalReferencePlane:
                     if (CurrentInputProfil?.ObjectHandling != null && MoveResizeEnabled)
                     {
                         InputsHelper.BindInputViewerFunction(displayClientControl, drawingLayer, (int)ObjectHandlingMouseFunctions.MoveResize_SelectRegion, CurrentInputProfil.ObjectHandling.MoveResize_SelectRegion);

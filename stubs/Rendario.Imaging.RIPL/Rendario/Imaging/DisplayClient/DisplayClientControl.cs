@@ -221,7 +221,10 @@ namespace Rendario.Imaging.DisplayClient
             {
                 return;
             }
-            var receivers = Receivers().Select(b => b.Layer).Distinct().ToList();
+            // A click's release goes to each layer the press went through, top first, up to the one that took it (a layer
+            // that declined the press still learns of the click); a drag's only to the layer that took the drag.
+            var through = dragging || owner == null ? Receivers() : pressed.Take(pressed.IndexOf(owner) + 1);
+            var receivers = through.Select(b => b.Layer).Distinct().ToList();
             pressed = null;
             owner = null;
             dragging = false;
@@ -262,7 +265,7 @@ namespace Rendario.Imaging.DisplayClient
             }
         }
 
-        /// <summary>The bindings that get the moves and the release: the one that took the gesture, else all that matched the press.</summary>
+        /// <summary>The bindings that get the moves and a drag's release: the one that took the gesture, else all that matched the press.</summary>
         private IEnumerable<Binding> Receivers()
         {
             return owner != null ? new[] { owner } : (IEnumerable<Binding>)pressed;

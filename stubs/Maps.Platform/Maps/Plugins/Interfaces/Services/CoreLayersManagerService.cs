@@ -1,11 +1,13 @@
 // Stand-in for the plug-in framework's creation of core layers: a new tile set like the given (else the active)
-// template, covering the asked size around the asked position, goes into the current group of the current project
-// with its tiles queued for acquisition on the microscope.
+// template, covering the asked size around the asked position (or, for an ellipse that the tiles follow, only the
+// tiles it covers), goes into the current group of the current project with its tiles queued for acquisition on the
+// microscope.
 using System;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data.Layers.Adapters;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Common.Quantities;
+using Rendario.Imaging.DisplayClient;
 using Position = Rendario.Applications.SAL.Position;
 
 namespace Maps.Plugins.Interfaces.Services
@@ -51,12 +53,19 @@ namespace Maps.Plugins.Interfaces.Services
             LayerGroup group = project.GetCurrentLayerGroup();
             tileLayer.DisplayName = project.GetUniqueLayerName(group, "Tile Set", true);
             group.Layers.Add(tileLayer);
-            if (microscope != null && microscope.IsConnected)
+            bool acquire = microscope != null && microscope.IsConnected;
+            foreach (TileData tile in tileLayer.Tiles)
             {
-                foreach (TileData tile in tileLayer.Tiles)
-                {
-                    tile.Queued = true;
-                }
+                tile.Queued = acquire;
+            }
+            // Tiles that follow an ellipse rather than cover its bounds are only those it covers: the mask takes the others
+            // off the queue before the acquisition is queued.
+            if (parameters.Shape == MaskShape.Ellipse && !parameters.CoverBounds)
+            {
+                tileLayer.ApplyEllipseMask();
+            }
+            if (acquire)
+            {
                 jobDirector.QueueJob(new TileAcquisitionJob(tileLayer, project.FileSystemLocation, microscope));
             }
             return tileLayer;

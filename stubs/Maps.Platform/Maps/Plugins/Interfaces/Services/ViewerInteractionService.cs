@@ -2,7 +2,8 @@
 // stage point (the viewer switches to the matching tool); what the user draws in the viewer is passed back to the
 // requester. Once the area, line or free-hand line that a request started is drawn, the viewer is asked (after it has
 // finished with the drawing) to return to its default tool; what the user draws with the viewer's own tools leaves
-// the tool alone. A cancelled interaction is reported too, and ends the request.
+// the tool alone. A request left unfinished (the tool changed before it was drawn; for stage points, before the tool was
+// left) is reported as cancelled, and ends the request.
 using System;
 using Maps.Common.Services;
 using Rendario.Applications.Perseus.Project;
@@ -13,7 +14,8 @@ namespace Maps.Plugins.Interfaces.Services
 {
     public class ViewerInteractionService : IViewerInteractionService
     {
-        // The completion event of the interaction a request started and that is not yet drawn or cancelled.
+        // The completion event of the interaction a request started and that is not yet drawn or cancelled (stage points
+        // stay requested until the tool is left).
         private string requested;
 
         public event EventHandler AreaSelectionRequested;
@@ -57,6 +59,7 @@ namespace Maps.Plugins.Interfaces.Services
         public void RequestStagePoint(StagePointGraphic graphic)
         {
             StagePointRequested?.Invoke(this, graphic);
+            requested = nameof(StagePointSelectionCompleted);
         }
 
         public void NotifyAreaSelectionComplete(AreaSelectionDetails details)
@@ -82,10 +85,14 @@ namespace Maps.Plugins.Interfaces.Services
             StagePointSelectionCompleted?.Invoke(this, stagePoint);
         }
 
+        /// <summary>Reports a cancel only for a pending request left unfinished: not for the tool change that a request itself causes, nor for the return to the default tool after it is drawn.</summary>
         public void NotifyCurrentViewerInteractionCancelled()
         {
-            requested = null;
-            InteractionCancelled?.Invoke(this, EventArgs.Empty);
+            if (requested != null)
+            {
+                requested = null;
+                InteractionCancelled?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         private void ResetToDefaultControl(string completed)

@@ -74,6 +74,16 @@ namespace Rendario.Applications.Perseus.HolderManager
                             : SampleAreaDefinition.ShapeDefinition.Circle(width / 2),
                         (SampleAreaDefinition.LabelPositioning)Enum.Parse(typeof(SampleAreaDefinition.LabelPositioning), (string)area.Attribute("Label"))));
                 }
+                // A holder with sample areas also gives its outline and each area, filled, as vector paths: the viewer draws
+                // those with the areas' opacity.
+                if (holder.SampleAreaDefinitons.Count > 0)
+                {
+                    holder.VectorGraphicsEnhanced = new List<object> { new VectorPath { VectorObjects = { (VectorObject)holder.VectorGraphics[0] } } };
+                    foreach (SampleAreaDefinition area in holder.SampleAreaDefinitons)
+                    {
+                        holder.VectorGraphicsEnhanced.Add(new VectorPath { FillColor = System.Drawing.Color.SteelBlue, VectorObjects = { AreaOutline(area) } });
+                    }
+                }
                 foreach (XElement fiducial in element.Elements("Fiducial"))
                 {
                     var reference = new FiducialInfo.PluginFiducialDefinition.ReferenceImage((string)fiducial.Attribute("Reference"),
@@ -85,6 +95,20 @@ namespace Rendario.Applications.Perseus.HolderManager
                 }
                 yield return holder;
             }
+        }
+
+        /// <summary>A rectangular area as a closed poly-line, a round one as the ellipse in its box.</summary>
+        private static VectorObject AreaOutline(SampleAreaDefinition area)
+        {
+            PointLength topLeft = area.Location;
+            SizeLength size = area.Shape.ToSizeLength();
+            if (area.ShapeType == ShapeTypeEnum.Rectangle)
+            {
+                return new PolyLine(new[] { topLeft, new PointLength(topLeft.X + size.Width, topLeft.Y), new PointLength(topLeft.X + size.Width, topLeft.Y - size.Height),
+                    new PointLength(topLeft.X, topLeft.Y - size.Height), topLeft }, true);
+            }
+            PointLength centre = area.GetCenter();
+            return new Project.Ellipse(new Base.Types.FovRectangle(centre.X.ToBaseType(), centre.Y.ToBaseType(), size.Width.ToBaseType(), size.Height.ToBaseType()));
         }
 
         private static Length Millimetres(XElement element, string attribute)

@@ -348,11 +348,12 @@ namespace Rendario.Applications.Perseus.Project
             return new StagePositioning(origin, Columns, Rows, TileHfw, TileVfw, OverlapHorizontal, OverlapVertical);
         }
 
-        /// <summary>Masks the tile set to the ellipse inside its outline.</summary>
+        /// <summary>Masks the tile set to the ellipse inside its outline, applied tile by tile.</summary>
         public Task ApplyEllipseMask()
         {
             maskPolygon = null;
             MaskShape = MaskShape.Ellipse;
+            KeepCoveredTiles();
             return Task.CompletedTask;
         }
 
@@ -361,7 +362,28 @@ namespace Rendario.Applications.Perseus.Project
         {
             maskPolygon = polygon;
             MaskShape = MaskShape.Grid;
+            KeepCoveredTiles();
             return Task.CompletedTask;
+        }
+
+        /// <summary>A tile that the mask doesn't cover at all and that is not acquired leaves the acquisition queue.</summary>
+        private void KeepCoveredTiles()
+        {
+            double stepX = TileHfw.Meters * (1 - OverlapHorizontal.RawValue / 100);
+            double stepY = TileVfw.Meters * (1 - OverlapVertical.RawValue / 100);
+            // The polygon in the layer's own frame: around its centre, turned back by its rotation (y up, row 0 on top).
+            double angle = -(LayerRotation?.Radians ?? 0);
+            Point[] polygon = maskPolygon?.Select(point => new Point(point.X - (Origin.X?.Value ?? 0), point.Y - (Origin.Y?.Value ?? 0)))
+                .Select(point => new Point(point.X * Math.Cos(angle) - point.Y * Math.Sin(angle), point.X * Math.Sin(angle) + point.Y * Math.Cos(angle))).ToArray();
+            foreach (TileData tile in AllTiles.Where(tile => !tile.Acquired))
+            {
+                var area = new Rect((tile.Column - (Columns - 1) / 2.0) * stepX - TileHfw.Meters / 2, ((Rows - 1) / 2.0 - tile.Row) * stepY - TileVfw.Meters / 2,
+                    TileHfw.Meters, TileVfw.Meters);
+                if (!(polygon == null ? EllipseMeets(TotalHfw.Meters / 2, TotalVfw.Meters / 2, area) : PolygonMeets(polygon, area)))
+                {
+                    tile.Queued = false;
+                }
+            }
         }
 
         /// <summary>Drops a polygon mask that is a plain rectangle, which the grid itself already is.</summary>
@@ -562,6 +584,63 @@ namespace Rendario.Applications.Perseus.Project
             Point middle2 = corners[1] + diagonal2 / 2;
             double tolerance = 1e-9 * Math.Max(diagonal1.Length, 1e-12);
             return (middle1 - middle2).Length <= tolerance && Math.Abs(diagonal1.Length - diagonal2.Length) <= tolerance;
+        }
+
+        /// <summary>Whether the ellipse of these half axes around the centre meets the area: the area's point nearest the centre lies in it.</summary>
+        private static bool EllipseMeets(double halfWidth, double halfHeight, Rect area)
+        {
+            double x = Math.Max(area.Left, Math.Min(0, area.Right)) / halfWidth;
+            double y = Math.Max(area.Top, Math.Min(0, area.Bottom)) / halfHeight;
+            return x * x + y * y <= 1;
+        }
+
+        /// <summary>Whether the polygon meets the area: one of its edges passes through the area, or the area lies inside it.</summary>
+        private static bool PolygonMeets(Point[] polygon, Rect area)
+        {
+            bool centreInside = false;
+            var centre = new Point(area.X + area.Width / 2, area.Y + area.Height / 2);
+            for (int i = 0, j = polygon.Length - 1; i < polygon.Length; j = i++)
+            {
+                if (SegmentMeets(polygon[j], polygon[i], area))
+                {
+                    return true;
+                }
+                if ((polygon[i].Y > centre.Y) != (polygon[j].Y > centre.Y)
+                    && centre.X < polygon[i].X + (centre.Y - polygon[i].Y) * (polygon[j].X - polygon[i].X) / (polygon[j].Y - polygon[i].Y))
+                {
+                    centreInside = !centreInside;
+                }
+            }
+            return centreInside;
+        }
+
+        /// <summary>Whether the segment from start to end meets the area (the segment clipped to the area is not empty).</summary>
+        private static bool SegmentMeets(Point start, Point end, Rect area)
+        {
+            Vector direction = end - start;
+            double[] toward = { -direction.X, direction.X, -direction.Y, direction.Y };
+            double[] room = { start.X - area.Left, area.Right - start.X, start.Y - area.Top, area.Bottom - start.Y };
+            double enter = 0;
+            double leave = 1;
+            for (int side = 0; side < 4; side++)
+            {
+                if (toward[side] == 0)
+                {
+                    if (room[side] < 0)
+                    {
+                        return false;
+                    }
+                }
+                else if (toward[side] < 0)
+                {
+                    enter = Math.Max(enter, room[side] / toward[side]);
+                }
+                else
+                {
+                    leave = Math.Min(leave, room[side] / toward[side]);
+                }
+            }
+            return enter <= leave;
         }
 
         private static void DeleteFile(string path)
