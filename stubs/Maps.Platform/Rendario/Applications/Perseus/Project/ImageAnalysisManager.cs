@@ -1,5 +1,6 @@
 // Stand-in for the application core's image analysis manager: heavy image analysis is the core's work, which the
-// stand-in does not do; it keeps one analyser a channel of the open project, the histogram calculator of its pixels.
+// stand-in does not do; it keeps one analyser a channel of the open project, the histogram calculator of its pixels,
+// and tells when a channel's analyser is made anew.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,10 +19,12 @@ namespace Rendario.Applications.Perseus.Project
             this.channelHistogram = channelHistogram;
         }
 
-        public event EventHandler<AnalyzersChangedEventArgs> AnalyzersChanged
+        public event EventHandler<AnalyzersChangedEventArgs> AnalyzersChanged;
+
+        /// <summary>Tells that the channel's analysers are made anew (its histogram was dropped to be counted again).</summary>
+        internal void OnAnalyzersChanged(Guid guid)
         {
-            add { }
-            remove { }
+            AnalyzersChanged?.Invoke(this, new AnalyzersChangedEventArgs(guid));
         }
 
         public IEnumerable<object> GetAnalyzers(Guid guid, Type analyzerType)

@@ -1,7 +1,7 @@
 // Stand-in for the simulated microscope's acquisition job of a tile set: drives the stage to each queued tile, saves a
 // blank frame per channel, plane and time frame into the layer's tile folder, then registers the acquired tiles and
 // writes the layer's pyramid of each channel. Its channels' histograms are dropped, so that they are counted again
-// from the new frames.
+// from the new frames, and the image analysis manager tells that their analysers changed.
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -66,6 +66,7 @@ namespace Rendario.Applications.Perseus.Project
             foreach (ChannelDefinition channel in TileLayer.ChannelDefinitions)
             {
                 MapsServices.GetService<IHistogramService>().UnregisterHistogram(channel.Guid);
+                (MapsServices.GetService<Rendario.Applications.Perseus.Interfaces.IPerseusApplication>().ImageAnalysisManager as ImageAnalysisManager)?.OnAnalyzersChanged(channel.Guid);
             }
         }
     }
