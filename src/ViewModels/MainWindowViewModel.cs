@@ -1260,6 +1260,9 @@ namespace Maps.UI.ViewModels
         this.saveWorkDialog?.Close();
       }
 
+      // A save can carry a new name (Project properties).
+      UpdateProjectName();
+
       // The history screenshot is taken after the save, quiet or not.
       if (e.ScreenshotToTake)
       {
