@@ -28,43 +28,40 @@ namespace Rendario.Types
 
         public override double GetValue(LinearUnit unit) => RawValue * Factor(unit);
 
-        /// <summary>Reads a text such as "12.5 um" or "3mm" (a number without unit is in meters); false if it is not a length.</summary>
+        /// <summary>
+        /// Reads a text such as "12.5 um" or "3mm"; false if it is not a length with a unit: a number alone gives its
+        /// value and no unit (null), any other text NaN.
+        /// </summary>
         public static bool ParseForValueAndUnit(string text, out double value, out LinearUnit unit)
         {
-            value = 0;
-            unit = LinearUnit.Meters;
+            value = double.NaN;
+            unit = null;
             Match match = Regex.Match(text ?? string.Empty, @"^\s*([-+]?[0-9]*\.?[0-9]+(?:[eE][-+]?[0-9]+)?)\s*([a-zA-Zµ]*)\s*$");
-            if (!match.Success || !TryUnitOf(match.Groups[2].Value, out unit))
+            unit = match.Success ? UnitOf(match.Groups[2].Value) : null;
+            if (!match.Success || (unit == null && match.Groups[2].Value.Length > 0))
             {
                 return false;
             }
             value = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-            return true;
+            return unit != null;
         }
 
-        private static bool TryUnitOf(string symbol, out LinearUnit unit)
+        private static LinearUnit UnitOf(string symbol)
         {
             switch (symbol)
             {
-                case "":
-                case "m": unit = LinearUnit.Meters; return true;
-                case "mm": unit = LinearUnit.Millimeters; return true;
+                case "m": return LinearUnit.Meters;
+                case "mm": return LinearUnit.Millimeters;
                 case "um":
-                case "µm": unit = LinearUnit.Micrometers; return true;
-                case "nm": unit = LinearUnit.Nanometers; return true;
-                default: unit = LinearUnit.Meters; return false;
+                case "µm": return LinearUnit.Micrometers;
+                case "nm": return LinearUnit.Nanometers;
+                default: return null;
             }
         }
 
         private static double Factor(LinearUnit unit)
         {
-            switch (unit)
-            {
-                case LinearUnit.Millimeters: return 1e3;
-                case LinearUnit.Micrometers: return 1e6;
-                case LinearUnit.Nanometers: return 1e9;
-                default: return 1;
-            }
+            return unit.PerMeter;
         }
 
         public static Length operator +(Length a, Length b) => new Length(a.RawValue + b.RawValue);

@@ -10,7 +10,7 @@ namespace Rendario.Applications.Perseus.Project
         /// The unit of the shape's coordinates, which are then offsets from the layer's stage position; null for shapes
         /// given in view pixels.
         /// </summary>
-        public LinearUnit? Unit { get; set; }
+        public LinearUnit Unit { get; set; }
 
         /// <summary>In which views (scalable, unscalable or both) the shape is drawn.</summary>
         public AllowedViewType AllowedViewType { get; set; }
