@@ -92,5 +92,20 @@ namespace Maps.UI.Tests
                 throw new InvalidOperationException("Out of tiles");
             }
         }
+
+        [Fact]
+        public void CompletedJobsLeaveTheTabsScheduledCount()
+        {
+            var director = new AcquisitionJobDirector();
+            var tab = new JobQueueTabViewModel(Core.Application, director);
+            director.QueueJob(new FinishingJob(null));
+            director.QueueJob(new FinishingJob(null));
+            Assert.Equal(2, tab.JobCount);
+
+            tab.StartCommand.Execute(null);
+            SpinWait.SpinUntil(() => director.QueuedJobs.All(job => job.JobState == JobState.Completed) && director.State == JobState.Idle, TimeSpan.FromSeconds(10));
+
+            Assert.Equal(0, tab.JobCount);
+        }
     }
 }
