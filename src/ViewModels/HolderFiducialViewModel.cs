@@ -70,6 +70,13 @@ namespace Maps.UI.ViewModels
 			SkipFiducialCommand = new MapsCommand(param => HolderAlignmentViewModel.SkipFiducialCommand.Execute(param), param => HolderAlignmentViewModel.SkipFiducialCommand.CanExecute(param), nameof(SkipFiducialCommand));
 			ContinueCommand = new MapsCommand(param => HolderAlignmentViewModel.ContinueCommand.Execute(param), param => HolderAlignmentViewModel.ContinueCommand.CanExecute(param), nameof(ContinueCommand));
 			AbortCommand = new MapsCommand(param => HolderAlignmentViewModel.AbortCommand.Execute(param), param => HolderAlignmentViewModel.AbortCommand.CanExecute(param), nameof(AbortCommand));
+			if (HolderAlignmentViewModel != null)
+			{
+				foreach (var command in HolderAlignmentCommands)
+				{
+					command.CanExecuteChanged += HolderAlignmentCommand_CanExecuteChanged;
+				}
+			}
 
 			this.Application = application;
 			this.fiducialInfo = fiducial;
@@ -91,6 +98,19 @@ namespace Maps.UI.ViewModels
 
 			CalculateZoomFactor();
 			CalculateInitialZoomFactor();
+		}
+
+		private IMapsCommand[] HolderAlignmentCommands => new[] { HolderAlignmentViewModel.ReacquireFiducialCommand, HolderAlignmentViewModel.SkipFiducialCommand, HolderAlignmentViewModel.ContinueCommand, HolderAlignmentViewModel.AbortCommand };
+
+		/// <summary>
+		/// The four forwarding commands ask again whether they can run whenever the alignment's commands do.
+		/// </summary>
+		private void HolderAlignmentCommand_CanExecuteChanged(object sender, System.EventArgs e)
+		{
+			ReacquireFiducialCommand.RaiseCanExecuteChanged();
+			SkipFiducialCommand.RaiseCanExecuteChanged();
+			ContinueCommand.RaiseCanExecuteChanged();
+			AbortCommand.RaiseCanExecuteChanged();
 		}
 
         private void ViewerControlViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -558,6 +578,13 @@ namespace Maps.UI.ViewModels
 				if (Application.ActiveMicroscopeManager != null)
 				{
 					Application.ActiveMicroscopeManager.CurrentStagePositionChanged -= ActiveMicroscopeManager_CurrentStagePositionChanged;
+				}
+				if (HolderAlignmentViewModel != null)
+				{
+					foreach (var command in HolderAlignmentCommands)
+					{
+						command.CanExecuteChanged -= HolderAlignmentCommand_CanExecuteChanged;
+					}
 				}
 			}
 			base.OnDispose(disposing);
