@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.Project
             FileName = fileName;
         }
 
-        public string FileName { get; }
+        public string FileName { get; internal set; }
 
         /// <summary>The image, read from its file on first use (null while the file is missing).</summary>
         public Image Image

@@ -7,7 +7,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Maps.Common.Services;
 using Maps.Plugins.DataTypes;
+using Rendario.Applications.Perseus.Interfaces;
 
 namespace Rendario.Applications.Perseus.Project
 {
@@ -93,8 +95,9 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         /// <summary>
-        /// Copies the group's settings and its nested groups into a new group. The stand-in cannot clone the other
-        /// kinds of layers, so it copies none of them, with or without tile layers; the caller copies tile layers.
+        /// Copies the group's settings and what it holds into a new group: its nested groups, images, annotations,
+        /// measurements and grid squares, and its tile sets when <paramref name="includeTileLayers"/> is set. Each
+        /// copied layer has a new Guid and a copy of the files in its folder (an image of its image file too).
         /// </summary>
         public LayerGroup Copy(bool includeTileLayers, bool newGuid)
         {
@@ -106,9 +109,42 @@ namespace Rendario.Applications.Perseus.Project
                 Permissions = Permissions,
                 HiddenInTreeview = HiddenInTreeview
             };
-            foreach (var group in Layers.Where(l => l.GetType() == typeof(LayerGroup)).Cast<LayerGroup>())
+            string projectFolder = MapsServices.GetService<IProjectService>()?.CurrentProject?.FileSystemLocation;
+            foreach (ILayer layer in Layers)
             {
-                copy.Layers.Add(group.Copy(includeTileLayers, newGuid));
+                if (layer.GetType() == typeof(LayerGroup))
+                {
+                    copy.Layers.Add(((LayerGroup)layer).Copy(includeTileLayers, newGuid));
+                }
+                else if (layer is ImageLayerBase || layer is AnnotationLayer || layer is MeasurementLayer || layer is GridSquaresLayer
+                    || (includeTileLayers && layer is TileLayer))
+                {
+                    copy.Layers.Add(CopyWithFiles((VisibleLayerBase)layer, projectFolder));
+                }
+            }
+            return copy;
+        }
+
+        private static VisibleLayerBase CopyWithFiles(VisibleLayerBase layer, string projectFolder)
+        {
+            var copy = (VisibleLayerBase)layer.Copy();
+            if (projectFolder == null)
+            {
+                return copy;
+            }
+            string folder = Path.Combine(projectFolder, layer.ProjectFileSystemPath);
+            string copyFolder = Path.Combine(projectFolder, copy.ProjectFileSystemPath);
+            foreach (string file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : new string[0])
+            {
+                string target = Path.Combine(copyFolder, file.Substring(folder.Length).TrimStart('\\', '/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+            if (layer is ImageLayer image && File.Exists(image.GetFullImagePath(projectFolder)))
+            {
+                ((ImageLayer)copy).FileName = Path.Combine(copy.ProjectFileSystemPath, Path.GetFileName(image.FileName));
+                Directory.CreateDirectory(copyFolder);
+                File.Copy(image.GetFullImagePath(projectFolder), Path.Combine(projectFolder, ((ImageLayer)copy).FileName), true);
             }
             return copy;
         }
