@@ -1,10 +1,12 @@
 // Stand-in for the plug-in framework's merging of layers: tile sets of the same grid become one tile set holding all
-// their channels (the tile images are copied into the first one's folder); the others leave the project.
+// their channels (the tile images are copied into the first one's folder, and its pyramid of each channel is written);
+// the others leave the project.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Maps.Plugins.Data;
+using Rendario.Applications.Perseus.ImagePyramidManager;
 using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Interfaces.Services
@@ -75,6 +77,10 @@ namespace Maps.Plugins.Interfaces.Services
                     }
                 }
                 project.FindParentLayer(source)?.Layers.Remove(source);
+            }
+            if (target.HasAcquiredTiles)
+            {
+                PerseusImagePyramidManager.WriteTileLayerPyramids(target, project.FileSystemLocation);
             }
         }
     }
