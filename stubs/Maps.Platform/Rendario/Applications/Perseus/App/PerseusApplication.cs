@@ -104,7 +104,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IDialogFactoryService>(new DialogFactory());
             var jobQueueIsBusyService = new JobQueueIsBusyService();
             container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
-            container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid)));
+            container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid),
+                pluginGuid => pluginGuid == microscopeManager?.PluginGuid));
 
             var holderManager = new HolderManager.HolderManager(HolderManager.HolderManager.ReadDefinitions(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Holders.xml")));
             container.RegisterService<IHolderManagerService>(holderManager);

@@ -1,7 +1,6 @@
-// Stand-in for the plug-in framework's grid squares detection service: keeps which layers a detection runs on and
-// clears the grid squares layers found in a layer.
+// Stand-in for the plug-in framework's grid squares detection service: tells which plug-ins have grid detection (the
+// simulated microscope's has) and clears the grid squares layers found in a layer.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Maps.Common.Services;
 using Rendario.Applications.Perseus.Project;
@@ -10,42 +9,24 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService
 {
     public class GridDetectionService : IGridDetectionService
     {
-        private readonly HashSet<Guid> activeLayers = new HashSet<Guid>();
         private readonly Func<Guid, ILayer> findLayer;
+        private readonly Func<Guid, bool> hasGridDetection;
 
         /// <param name="findLayer">Finds a layer of the current project by Guid.</param>
-        public GridDetectionService(Func<Guid, ILayer> findLayer)
+        /// <param name="hasGridDetection">Whether the plug-in of that Guid has grid detection.</param>
+        public GridDetectionService(Func<Guid, ILayer> findLayer, Func<Guid, bool> hasGridDetection)
         {
             this.findLayer = findLayer;
+            this.hasGridDetection = hasGridDetection;
         }
 
-        public bool IsActive(Guid layerGuid)
+        public bool IsActive(Guid pluginGuid)
         {
-            lock (activeLayers)
-            {
-                return activeLayers.Contains(layerGuid);
-            }
-        }
-
-        /// <summary>Called by the detection job when it starts (true) and ends (false) on a layer.</summary>
-        public void SetActive(Guid layerGuid, bool isActive)
-        {
-            lock (activeLayers)
-            {
-                if (isActive)
-                {
-                    activeLayers.Add(layerGuid);
-                }
-                else
-                {
-                    activeLayers.Remove(layerGuid);
-                }
-            }
+            return hasGridDetection(pluginGuid);
         }
 
         public void ClearSquaresDetected(Guid layerGroupGuid, Action<double, object> progressChanged, object userState)
         {
-            SetActive(layerGroupGuid, false);
             if (findLayer(layerGroupGuid) is ILayerGroup group)
             {
                 foreach (GridSquaresLayer squares in group.Layers.OfType<GridSquaresLayer>().ToList())
