@@ -1,8 +1,9 @@
 // Stand-in for the application core's stitch job of a tile layer into one image: places the tiles' images (reference
-// channel) that the selection covers at their places (see TileComposer), at the target width, in a file of each plane
-// asked for (all planes: one file a plane, "-000" on), with the scale bar if asked; a .tif holds a TIFF, a .raw the
-// 16-bit grey pixels row by row, else a PNG. Each file is added to the project as an image layer when it is stitched
-// into it, covering the selection's part of the tile set.
+// channel) that the selection covers at their places (the calculated ones when asked; see TileComposer), cropped when
+// asked, at the target width, in a file of each plane asked for (all planes: one file a plane, "-000" on), with the
+// scale bar if asked; a .tif holds a TIFF, a .raw the 16-bit grey pixels row by row, else a PNG. Each file is added to
+// the project as an image layer when it is stitched into it, covering the stitched part of the tile set. It neither
+// blends the tiles nor normalizes their brightness, and does not wait for registration, which each acquisition runs.
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -66,18 +67,19 @@ namespace Rendario.Applications.Perseus.Project
         {
             int[] planes = PlaneIndex < 0 ? Enumerable.Range(TileLayer.FirstPlaneIndex, TileLayer.Planes).ToArray() : new[] { PlaneIndex };
             string extension = ImageFormat == ImageFormat.Tiff ? ".tif" : ImageFormat == ImageFormat.Raw ? ".raw" : ".png";
-            int columns = Selection == null ? (int)TileLayer.Columns : Selection.MaxColumn - Selection.MinColumn + 1;
-            double share = (1 + (columns - 1) * (1 - TileLayer.OverlapHorizontal.RawValue / 100)) / (1 + (TileLayer.Columns - 1) * (1 - TileLayer.OverlapHorizontal.RawValue / 100));
+            RectangleF area = TileComposer.GetArea(TileLayer, TileComposer.GetPlaces(TileLayer, ProjectLocation, UseCalculatedPositions), Selection, CropImage);
+            double pixelSize = TileLayer.TileHfw.Meters / TileLayer.ScanResolution.Width;
             RunSteps(context, planes.Length, i => "Stitching plane " + (planes[i] + 1), i =>
             {
                 string name = planes.Length > 1 ? $"{TargetFilename}-{planes[i]:D3}" : TargetFilename;
                 string file = ImportPyramidToProject || !Path.HasExtension(TargetFilename) ? name + extension : name;
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                using (Bitmap image = TileComposer.Compose(TileLayer, ProjectLocation, TileLayer.ReferenceChannelIndex, planes[i], TimeFrame, Selection, TargetImagePixelWidth))
+                using (Bitmap image = TileComposer.Compose(TileLayer, ProjectLocation, TileLayer.ReferenceChannelIndex, planes[i], TimeFrame, Selection, TargetImagePixelWidth,
+                    UseCalculatedPositions, CropImage))
                 {
                     if (DrawScaleBar && ImageFormat != ImageFormat.Raw)
                     {
-                        var properties = ScalebarHelper.CalculateScalebarProperties(image.Size, TileLayer.TotalHfw.Meters * share / image.Width, true);
+                        var properties = ScalebarHelper.CalculateScalebarProperties(image.Size, pixelSize * area.Width / image.Width, true);
                         ScalebarHelper.DrawScalebar(image, properties, properties.GetScalebarBRRectangleInImage(image.Size).Location);
                     }
                     if (Path.GetExtension(file).ToLowerInvariant() == ".raw")
@@ -92,16 +94,13 @@ namespace Rendario.Applications.Perseus.Project
                 if (ImportPyramidToProject)
                 {
                     ImageLayer layer = TileComposer.AddImageLayer(TileLayer, ProjectLocation, file, Path.GetFileName(name));
-                    if (Selection != null)
-                    {
-                        double stepX = TileLayer.TileHfw.Meters * (1 - TileLayer.OverlapHorizontal.RawValue / 100);
-                        double stepY = TileLayer.TileVfw.Meters * (1 - TileLayer.OverlapVertical.RawValue / 100);
-                        Rendario.Applications.SAL.Position origin = TileLayer.Origin;
-                        layer.HorizontalFieldWidth = TileLayer.TotalHfw * share;
-                        layer.StagePosition = new Rendario.Applications.SAL.Position(
-                            new Rendario.Common.Quantities.Length((origin.X?.Value ?? 0) + ((Selection.MinColumn + Selection.MaxColumn) / 2.0 - (TileLayer.Columns - 1) / 2.0) * stepX),
-                            new Rendario.Common.Quantities.Length((origin.Y?.Value ?? 0) - ((Selection.MinRow + Selection.MaxRow) / 2.0 - (TileLayer.Rows - 1) / 2.0) * stepY), origin.Z, origin.R, origin.T);
-                    }
+                    double width = TileLayer.ScanResolution.Width * (1 + (TileLayer.Columns - 1) * (1 - TileLayer.OverlapHorizontal.RawValue / 100));
+                    double height = TileLayer.ScanResolution.Height * (1 + (TileLayer.Rows - 1) * (1 - TileLayer.OverlapVertical.RawValue / 100));
+                    Rendario.Applications.SAL.Position origin = TileLayer.Origin;
+                    layer.HorizontalFieldWidth = TileLayer.TileHfw * area.Width / TileLayer.ScanResolution.Width;
+                    layer.StagePosition = new Rendario.Applications.SAL.Position(
+                        new Rendario.Common.Quantities.Length((origin.X?.Value ?? 0) + (area.X + area.Width / 2 - width / 2) * pixelSize),
+                        new Rendario.Common.Quantities.Length((origin.Y?.Value ?? 0) - (area.Y + area.Height / 2 - height / 2) * pixelSize), origin.Z, origin.R, origin.T);
                 }
             });
         }

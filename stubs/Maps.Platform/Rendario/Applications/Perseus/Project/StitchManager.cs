@@ -1,4 +1,4 @@
-// Stand-in for the application core's stitch manager: keeps stitching data with the layer (one store a layer while the program runs, its registrations made from the tiles' registration details), places the tiles again from their registrations, sizes the stitched image from the tile grid and offers the output formats; registration runs with the acquisition, so there is nothing to stop.
+// Stand-in for the application core's stitch manager: keeps stitching data with the layer (one store a layer while the program runs, its registrations made from the tiles' registration details), places the tiles again from their registrations, sizes the stitched image from the tile grid (cropped as asked), recommends not to crop a tile set with missing tiles and offers the output formats; registration runs with the acquisition, so there is nothing to stop.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -152,15 +152,10 @@ namespace Rendario.Applications.Perseus.Project
             return new RegistrationWatcher(tileLayer);
         }
 
-        /// <summary>The pixel size of the tiles the selection (or else the whole grid) covers at the nominal tile positions; cropping changes nothing.</summary>
+        /// <summary>The pixel size of the tiles the selection (or else the whole grid) covers at their grid places, cropped as TileComposer crops.</summary>
         public Size GetStitchedSize(TileLayer tileLayer, TileLayerSelection selection, bool cropImage)
         {
-            Size tile = tileLayer.ScanResolution;
-            int columns = selection == null ? (int)tileLayer.Columns : selection.MaxColumn - selection.MinColumn + 1;
-            int rows = selection == null ? (int)tileLayer.Rows : selection.MaxRow - selection.MinRow + 1;
-            double width = tile.Width * (1 + (columns - 1) * (1 - tileLayer.OverlapHorizontal.RawValue / 100));
-            double height = tile.Height * (1 + (rows - 1) * (1 - tileLayer.OverlapVertical.RawValue / 100));
-            return new Size((int)Math.Round(width), (int)Math.Round(height));
+            return Size.Round(TileComposer.GetArea(tileLayer, null, selection, cropImage).Size);
         }
 
         public ImageFormat[] GetSupportedOutputImageFormats(Size stitchedSize, System.Windows.Media.PixelFormat pixelFormat)
@@ -173,10 +168,10 @@ namespace Rendario.Applications.Perseus.Project
             return (long)stitchedSize.Width * stitchedSize.Height * pixelFormat.BitsPerPixel / 8 < MaxTiffBytes;
         }
 
-        /// <summary>The stand-in has no reasons to recommend options.</summary>
+        /// <summary>Recommends not to crop a tile set with tiles not acquired, as cropping would cut acquired tiles off.</summary>
         public RecommendedStitchingOptions GetRecommendedStitchingOptions(TileLayer tileLayer, string projectFolder)
         {
-            return default;
+            return tileLayer.AllTilesAreAcquired ? RecommendedStitchingOptions.None : RecommendedStitchingOptions.NoCrop;
         }
     }
 }
