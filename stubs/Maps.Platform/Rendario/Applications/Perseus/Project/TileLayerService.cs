@@ -204,6 +204,8 @@ namespace Rendario.Applications.Perseus.Project
                 new XAttribute("Y", tileLayer.Origin.Y?.Value ?? 0),
                 new XAttribute("Rotation", tileLayer.LayerRotation.Radians),
                 new XAttribute("Planes", tileLayer.Planes),
+                new XAttribute("FirstPlaneDistance", tileLayer.FirstPlaneDistance?.RawValue ?? 0),
+                new XAttribute("PlaneSpacing", tileLayer.PlaneSpacing?.RawValue ?? 0),
                 new XAttribute("TimeFrames", tileLayer.TimeFrames),
                 tileLayer.ChannelDefinitions.Select(channel => new XElement("Channel",
                     new XAttribute("Name", channel.DisplayName ?? string.Empty),
@@ -224,6 +226,8 @@ namespace Rendario.Applications.Perseus.Project
                     new Rendario.Common.Quantities.Length((double?)element.Attribute("Y") ?? 0), null, new Rendario.Common.Quantities.Angle((double?)element.Attribute("Rotation") ?? 0), null),
                 LayerRotation = new Angle((double?)element.Attribute("Rotation") ?? 0),
                 Planes = (int?)element.Attribute("Planes") ?? 1,
+                FirstPlaneDistance = new Length((double?)element.Attribute("FirstPlaneDistance") ?? 0),
+                PlaneSpacing = new Length((double?)element.Attribute("PlaneSpacing") ?? 0),
                 TimeFrames = (int?)element.Attribute("TimeFrames") ?? 1,
             };
             foreach (XElement channel in element.Elements("Channel"))
