@@ -1,10 +1,11 @@
 // Stand-in for the plug-in framework's layer management over the layer tree of the current project: finds
 // layers by Guid (handing out their plug-in adapters), moves and deletes them within their groups and the project's top groups, checks names
-// and hidden parents, and reports each change. Making a group and deleting a channel are the core's work and
-// are given to it.
+// and hidden parents, and reports each change (a layer added to the open project, with what it holds, as the project
+// watcher sees it enter). Making a group and deleting a channel are the core's work and are given to it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Plugins.Interfaces.Services
@@ -20,13 +21,21 @@ namespace Maps.Plugins.Interfaces.Services
         /// <param name="createAdapter">Makes the plug-in view (adapter) of a layer.</param>
         /// <param name="createGroup">Makes a layer group of that name in the parent (null: at the top) of the project.</param>
         /// <param name="deleteChannel">Deletes a channel (second Guid) of a layer (first Guid).</param>
+        /// <param name="projectWatcher">Tells each layer that enters the open project.</param>
         public LayersManagerService(Func<IEnumerable<ILayerGroup>> rootGroups, Func<ILayer, ILayer> createAdapter,
-            Func<string, ILayerGroup, ILayerGroup> createGroup, Action<Guid, Guid> deleteChannel)
+            Func<string, ILayerGroup, ILayerGroup> createGroup, Action<Guid, Guid> deleteChannel, IProjectWatcher projectWatcher)
         {
             this.rootGroups = rootGroups;
             this.createAdapter = createAdapter;
             this.createGroup = createGroup;
             this.deleteChannel = deleteChannel;
+            projectWatcher.LayerAdded += (sender, e) =>
+            {
+                foreach (ILayer layer in PerseusProject.Flatten((ILayer)sender))
+                {
+                    LayerAdded?.Invoke(this, new LayerEventArgs(createAdapter(layer)));
+                }
+            };
         }
 
         public event EventHandler<LayerEventArgs> LayerAdded;
@@ -55,7 +64,6 @@ namespace Maps.Plugins.Interfaces.Services
                 name = unique;
             }
             ILayerGroup group = createGroup(name, parentGroup);
-            LayerAdded?.Invoke(this, new LayerEventArgs(createAdapter(group)));
             return createAdapter(group) as ILayerGroup ?? group;
         }
 

@@ -189,7 +189,7 @@ namespace Rendario.Applications.Perseus.App
                 () => projectService.CurrentProject?.LayerGroups ?? Enumerable.Empty<ILayerGroup>(),
                 Adapters.CreateAdapter,
                 (name, parent) => AddLayerGroup(name, parent),
-                (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
+                (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid), ProjectWatcher));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
             container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>(),
                 () => pluginContainer.CurrentPlugin));
