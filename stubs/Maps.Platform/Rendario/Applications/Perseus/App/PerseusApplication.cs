@@ -104,7 +104,8 @@ namespace Rendario.Applications.Perseus.App
             container.RegisterService<IDialogFactoryService>(new DialogFactory());
             var jobQueueIsBusyService = new JobQueueIsBusyService();
             container.RegisterService<IJobQueueIsBusyService>(jobQueueIsBusyService);
-            container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid)));
+            container.RegisterService<IGridDetectionService>(new GridDetectionService(guid => projectService.CurrentProject?.FindLayer(guid),
+                pluginGuid => pluginGuid == microscopeManager?.PluginGuid));
 
             var holderManager = new HolderManager.HolderManager(HolderManager.HolderManager.ReadDefinitions(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Holders.xml")));
             container.RegisterService<IHolderManagerService>(holderManager);
@@ -188,7 +189,7 @@ namespace Rendario.Applications.Perseus.App
                 () => projectService.CurrentProject?.LayerGroups ?? Enumerable.Empty<ILayerGroup>(),
                 Adapters.CreateAdapter,
                 (name, parent) => AddLayerGroup(name, parent),
-                (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid)));
+                (layerGuid, channelGuid) => RemoveChannel(layerGuid, channelGuid), ProjectWatcher));
             container.RegisterService<ILayerExportService>(new LayerExportService(projectService));
             container.RegisterService<IWorkflowService>(new WorkflowService(() => pluginContainer.GetServices<Maps.Plugins.Interfaces.Workflow.IWorkflow>(),
                 () => pluginContainer.CurrentPlugin, projectService));
