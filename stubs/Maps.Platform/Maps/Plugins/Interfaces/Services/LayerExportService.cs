@@ -1,5 +1,5 @@
-// Stand-in for the application core's export of layers: copies the layers, with the files in their folders, into a
-// new layer group of the target project and saves that project.
+// Stand-in for the application core's export of layers: copies the layers, with the files in their folders and their
+// images, into a new layer group of the target project and saves that project.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,6 +42,13 @@ namespace Maps.Plugins.Interfaces.Services
                     foreach (var pair in PerseusProject.Flatten(layer).Zip(PerseusProject.Flatten(copy), (original, copied) => new { original, copied }))
                     {
                         CopyFolder(Path.Combine(source.FileSystemLocation, pair.original.ProjectFileSystemPath), Path.Combine(target.FileSystemLocation, pair.copied.ProjectFileSystemPath));
+                        // An image layer's image may lie outside its folder (a stitched image lies in its group's).
+                        if (pair.original is ImageLayer image && File.Exists(image.GetFullImagePath(source.FileSystemLocation)))
+                        {
+                            string imageFile = ((ImageLayer)pair.copied).GetFullImagePath(target.FileSystemLocation);
+                            Directory.CreateDirectory(Path.GetDirectoryName(imageFile));
+                            File.Copy(image.GetFullImagePath(source.FileSystemLocation), imageFile, true);
+                        }
                     }
                     group.Layers.Add(copy);
                     progressChanged?.Invoke((i + 1) * 100.0 / toExport.Count);

@@ -1,7 +1,7 @@
 // Stand-in for the plug-in framework's layer management over the layer tree of the current project: finds
 // layers by Guid (handing out their plug-in adapters), moves and deletes them within their groups and the project's top groups, checks names
-// and hidden parents, and reports each change (a layer added to the open project, with what it holds, as the project
-// watcher sees it enter). Making a group and deleting a channel are the core's work and are given to it.
+// and hidden parents, and reports each change (a layer added to or removed from the open project, with what it holds, as
+// the project watcher sees it enter or leave). Making a group and deleting a channel are the core's work and are given to it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,7 @@ namespace Maps.Plugins.Interfaces.Services
         /// <param name="createAdapter">Makes the plug-in view (adapter) of a layer.</param>
         /// <param name="createGroup">Makes a layer group of that name in the parent (null: at the top) of the project.</param>
         /// <param name="deleteChannel">Deletes a channel (second Guid) of a layer (first Guid).</param>
-        /// <param name="projectWatcher">Tells each layer that enters the open project.</param>
+        /// <param name="projectWatcher">Tells each layer that enters or leaves the open project.</param>
         public LayersManagerService(Func<IEnumerable<ILayerGroup>> rootGroups, Func<ILayer, ILayer> createAdapter,
             Func<string, ILayerGroup, ILayerGroup> createGroup, Action<Guid, Guid> deleteChannel, IProjectWatcher projectWatcher)
         {
@@ -34,6 +34,14 @@ namespace Maps.Plugins.Interfaces.Services
                 foreach (ILayer layer in PerseusProject.Flatten((ILayer)sender))
                 {
                     LayerAdded?.Invoke(this, new LayerEventArgs(createAdapter(layer)));
+                }
+            };
+            // A cleared list (a reset) names no layer.
+            projectWatcher.LayerRemoved += (sender, e) =>
+            {
+                foreach (ILayer layer in sender is ILayer removed ? PerseusProject.Flatten(removed) : Enumerable.Empty<ILayer>())
+                {
+                    LayerRemoved?.Invoke(this, new LayerEventArgs(createAdapter(layer)));
                 }
             };
         }
@@ -75,7 +83,6 @@ namespace Maps.Plugins.Interfaces.Services
                 return;
             }
             Siblings(parent).Remove(found);
-            LayerRemoved?.Invoke(this, new LayerEventArgs(createAdapter(found)));
         }
 
         public void DeleteChannel(Guid layerGuid, Guid channelGuid)
