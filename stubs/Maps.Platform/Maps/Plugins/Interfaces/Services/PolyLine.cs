@@ -13,7 +13,5 @@ namespace Maps.Plugins.Interfaces.Services
         }
 
         public List<PointLength> Points { get; }
-
-        public bool CloseFigure { get; }
     }
 }
