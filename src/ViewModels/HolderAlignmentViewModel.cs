@@ -308,6 +308,8 @@ namespace Maps.UI.ViewModels
                     {
                         this.holder.LocalOffsetChanged += this.holder_LocalOffsetChanged;
                     }
+
+                    this.OnPropertyChanged("HolderMenuEnabled");
                 }
             }
         }

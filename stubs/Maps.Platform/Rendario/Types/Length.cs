@@ -35,7 +35,6 @@ namespace Rendario.Types
         public static bool ParseForValueAndUnit(string text, out double value, out LinearUnit unit)
         {
             value = double.NaN;
-            unit = null;
             Match match = Regex.Match(text ?? string.Empty, @"^\s*([-+]?[0-9]*\.?[0-9]+(?:[eE][-+]?[0-9]+)?)\s*([a-zA-Zµ]*)\s*$");
             unit = match.Success ? UnitOf(match.Groups[2].Value) : null;
             if (!match.Success || (unit == null && match.Groups[2].Value.Length > 0))
