@@ -785,9 +785,12 @@ namespace Maps.UI.Views.ViewerControlComponents
                     }
                     ClearFreeHand();
                 }
-                // The mode is reset after every release, so the next gesture must set it again
-                // through MouseDown or DragStarted.
-                CurrentInteractionFunction = null;
+                // The mode is reset after every release but a stamp's, so the next gesture must set
+                // it again through MouseDown or DragStarted; the stamp outline stays for the next stamp.
+                if (CurrentInteractionFunction != Functions.StampTiles)
+                {
+                    CurrentInteractionFunction = null;
+                }
             }
         }
 

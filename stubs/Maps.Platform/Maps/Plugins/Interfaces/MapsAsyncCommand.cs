@@ -1,6 +1,9 @@
 // Stand-in for the plug-in framework's asynchronous command: runs its task, and cannot run again until it ends.
+// CanExecuteChanged is raised on the application's dispatcher.
 using System;
 using System.Threading.Tasks;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
 
 namespace Maps.Plugins.Interfaces
 {
@@ -63,6 +66,13 @@ namespace Maps.Plugins.Interfaces
 
         public void RaiseCanExecuteChanged()
         {
+            // A button reads CanExecute on the UI thread: a raise from another thread goes to the application's dispatcher.
+            IDispatcherService dispatcher = MapsServices.GetService<IDispatcherService>();
+            if (dispatcher != null)
+            {
+                dispatcher.Invoke(new Action(() => CanExecuteChanged?.Invoke(this, EventArgs.Empty)));
+                return;
+            }
             CanExecuteChanged?.Invoke(this, EventArgs.Empty);
         }
     }
