@@ -347,8 +347,8 @@ namespace Maps.UI.ViewModels
         }
 
         /// <summary>
-        /// Yes means stage rotation and No means scan rotation; any other result leaves the points
-        /// in place.
+        /// With both supported, Yes means stage rotation and No means scan rotation; otherwise Yes
+        /// means the supported rotation. Any other result leaves the points in place.
         /// </summary>
         private void PromptToAlign()
         {
@@ -391,7 +391,7 @@ namespace Maps.UI.ViewModels
                     Text = "Cancel",
                     IsCancel = true,
                     IsDefault = false,
-                    IsEnabled = stageRotationAvailable,
+                    IsEnabled = true,
                     ToolTip = "Cancel the rotation"
                 });
                 DialogService.ShowCustomDialog(messageModel);
@@ -399,8 +399,8 @@ namespace Maps.UI.ViewModels
             }
             else
             {
-                // Only one rotation type is supported here, yet Yes always leads to Align, and so
-                // to the stage path.
+                // Only one rotation type is supported here, so Yes leads to that rotation and No
+                // leaves the points in place.
                 var dialogHeading = this.perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported
                     ? "Rotate stage and align points?"
                     : "Rotate scan and align points?";
@@ -421,9 +421,16 @@ namespace Maps.UI.ViewModels
 
             if (result == Result.Yes)
             {
-                this.Align();
+                if (this.perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported)
+                {
+                    this.Align();
+                }
+                else
+                {
+                    this.AlignUsingScanRotation();
+                }
             }
-            else if (result == Result.No)
+            else if (result == Result.No && this.perseusApplication.ActiveMicroscopeManager.IsStageRotationSupported && this.scanRotationViewModel.ScanRotationSupported)
             {
                 this.AlignUsingScanRotation();
             }
