@@ -78,7 +78,7 @@ namespace Maps.UI.ViewModels
 
 			// A channel group object allows us to set IsVisible for a group of channels,
 			// and show or hide them all in one click...
-			channelGroup = parent.ChannelGroups.FirstOrDefault(cg => cg.Guid == channelDefinition.GroupGuid);
+			channelGroup = parent.ChannelGroups.FirstOrDefault(cg => cg.Guid == channelDefinition?.GroupGuid);
 
 			this.dialogService = dialogService;
 
