@@ -74,6 +74,10 @@ namespace Maps.UI.ViewModels
                     OnPropertyChanged(args.PropertyName);
                     UpdateSegment();
                     break;
+                case "Histogram":
+                    OnPropertyChanged(args.PropertyName);
+                    UpdateHistogramPercentage();
+                    break;
 
                 default:
                     OnPropertyChanged(args.PropertyName);
@@ -139,16 +143,17 @@ namespace Maps.UI.ViewModels
             // percentage.
             long totalPixelsInRange = Histogram.NumValues;
             long currentColorMapPixels = 0;
-            // A histogram whose min and max intensity are equal gives a zero range, and the bin
-            // index divisions below then yield a non-finite value.
             double pixelIntensityRange = Histogram.MaxPixelIntensity - Histogram.MinPixelIntensity;
             // Maps intensity linearly onto bin indexes 0..NumBins-1, e.g. min 0, max 1000, 256
             // bins, user min 500 gives 500/1000*255 = 127.5, which Convert rounds to 128.
-            ushort minBinIndex = System.Convert.ToUInt16((colorMap.UserMinPixelIntensity - Histogram.MinPixelIntensity) / pixelIntensityRange * (Histogram.NumBins - 1));
-            ushort maxBinIndex = System.Convert.ToUInt16((colorMap.UserMaxPixelIntensity - Histogram.MinPixelIntensity) / pixelIntensityRange * (Histogram.NumBins - 1));
+            double minBin = (colorMap.UserMinPixelIntensity - Histogram.MinPixelIntensity) / pixelIntensityRange * (Histogram.NumBins - 1);
+            double maxBin = (colorMap.UserMaxPixelIntensity - Histogram.MinPixelIntensity) / pixelIntensityRange * (Histogram.NumBins - 1);
+            // Intensities outside the histogram range are clamped to the first or last bin, so the
+            // indexes stay within the bins. A zero range (min and max intensity equal) can give
+            // NaN, which starts at the first bin and ends at the last.
+            ushort minBinIndex = System.Convert.ToUInt16(minBin > 0 ? System.Math.Min(Histogram.NumBins - 1, minBin) : 0);
+            ushort maxBinIndex = System.Convert.ToUInt16(maxBin < Histogram.NumBins - 1 ? System.Math.Max(0, maxBin) : Histogram.NumBins - 1);
 
-            // Intensities outside the histogram range give indexes beyond the bins or below zero,
-            // and Convert.ToUInt16 throws on negative values.
             for (int i = minBinIndex; i <= maxBinIndex; i++)
             {
                 currentColorMapPixels += Histogram.Bins[i];
