@@ -168,19 +168,20 @@ namespace Maps.UI.ViewModels
                         defaultIndices.Add(i);
                     }
                 }
-                // Each default found at index i is moved to the front. For example, with defaults
-                // at indices 0 and 3 of four items, 0 is below the count of 2 and is skipped, and
-                // 3 moves to index 0. Indices are taken before any move, so with several defaults
-                // out of place a later index can refer to an item that has already shifted.
+                // Each default found at index i is moved to the next front position. For example,
+                // with defaults at indices 0 and 3 of four items, 0 is already in place and is
+                // skipped, and 3 moves to index 1. Indices are taken in ascending order, so a move
+                // only shifts items before the later indices and they stay valid.
+                var target = 0;
                 foreach (var index in defaultIndices)
                 {
-                    if (index < defaultIndices.Count) continue; // already correct order
+                    if (index == target) { ++target; continue; } // already correct order
                     var def = Templates[index];
                     // Remove and Insert can clear a bound selection, so the current template is
                     // set again after the move.
                     var isCurrent = CurrentTemplate == def;
                     Templates.Remove(def);
-                    Templates.Insert(0, def);
+                    Templates.Insert(target++, def);
                     if (isCurrent)
                     {
                         CurrentTemplate = def;
@@ -210,7 +211,7 @@ namespace Maps.UI.ViewModels
                 this.tileLayerService.TemplatesChanged -= tileLayerManager_TemplatesChanged;
                 this.tileLayerService.TemplateAdded -= TileLayerService_TemplateAdded;
                 this.tileLayerService.TemplateRemoved -= TileLayerService_TemplateRemoved;
-                foreach (var template in this.Templates)
+                foreach (var template in this.Templates.Union(this.tileLayerService.Templates))
                 {
                     template.PropertyChanged -= Template_PropertyChanged;
                 }
