@@ -168,6 +168,7 @@ namespace Maps.UI.ViewModels
         protected virtual void UpdateHistogram(IHistogram histogram)
         {
             Histogram = histogram;
+            UpdateHistogramPercentage();
 
             // An empty histogram (NumValues 0) is handled like a missing one, which avoids later
             // division by the pixel count.
@@ -370,7 +371,7 @@ namespace Maps.UI.ViewModels
                 // Find the minimum bin within the histogram window.
                 double minPercentage = (graySliderBeginning - Histogram.MinPixelIntensity) / intensityRange;
                 // A window start outside the histogram is clamped to the first bin.
-                if (minPercentage < 0 || minPercentage > 1)
+                if (!(minPercentage >= 0 && minPercentage <= 1))
                 {
                     minPercentage = 0;
                 }
@@ -381,7 +382,7 @@ namespace Maps.UI.ViewModels
                 // Find the max bin within the histogram window.
                 double maxPercentage = (graySliderEnd - Histogram.MinPixelIntensity) / intensityRange;
                 // A window end outside the histogram is clamped to the last bin.
-                if (maxPercentage < 0 || maxPercentage > 1)
+                if (!(maxPercentage >= 0 && maxPercentage <= 1))
                 {
                     maxPercentage = 1;
                 }
@@ -395,6 +396,10 @@ namespace Maps.UI.ViewModels
 
                 // Determine the percentage of pixels represented by the histogram's window (between minimum and maximum range).
                 HistogramPercentage = new Percentage(((double)counter / (double)numPixels) * 100);
+            }
+            else
+            {
+                HistogramPercentage = default(Percentage);
             }
         }
 
