@@ -134,10 +134,19 @@ namespace Maps.UI.ViewModels
 
             // Adds the project's current holder when no listed holder shares its name, so the
             // selection below can show it even if it is filtered out or not offered to the
-            // connected microscope plugin. The match is by name, not by reference.
-            if (currentProject.HolderDefinition != null && filteredHolderDefinitions.All(holder => holder.Name != currentProject.HolderDefinition.Name))
+            // connected microscope plugin. The match is by name, not by reference; a listed holder
+            // with the same name is replaced by the project's holder object.
+            if (currentProject.HolderDefinition != null)
             {
-                filteredHolderDefinitions.Add(currentProject.HolderDefinition);
+                var index = filteredHolderDefinitions.FindIndex(holder => holder.Name == currentProject.HolderDefinition.Name);
+                if (index < 0)
+                {
+                    filteredHolderDefinitions.Add(currentProject.HolderDefinition);
+                }
+                else
+                {
+                    filteredHolderDefinitions[index] = currentProject.HolderDefinition;
+                }
             }
 
             HolderOptions = filteredHolderDefinitions;
