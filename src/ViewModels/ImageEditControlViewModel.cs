@@ -413,9 +413,9 @@ namespace Maps.UI.ViewModels
         public override bool IsReadOnly => base.IsReadOnly || !licenseService.GetLicense(LicenseOptionName.OfflineAnalysis).IsActivated;
 
         /// <summary>
-        /// This reads the layer Guid directly, so it expects a pyramid layer to be selected.
+        /// This reads the layer Guid directly, and is null when no pyramid layer is selected.
         /// </summary>
-        public string ImagePath => imageDataService.GetImagePath(CurrentPyramidLayer.Guid);
+        public string ImagePath => CurrentPyramidLayer != null ? imageDataService.GetImagePath(CurrentPyramidLayer.Guid) : null;
 
         public List<PluginLayerEditControlViewModel> ListLayerControls
         {
