@@ -162,9 +162,8 @@ namespace Maps.UI.ViewModels.JobControlViewModels
 						sumProgress += task.Progress ?? 0;
 						runningTasks++;
 						tasksCompleted = false;
-						// Assigned on every unfinished task, so only the last one in list order
-						// decides TasksRunning.
-						tasksRunning = task.JobState == JobState.Running;
+						// Any running unfinished task sets TasksRunning.
+						tasksRunning |= task.JobState == JobState.Running;
 					}
 				}
 				TasksCompleted = tasksCompleted;
