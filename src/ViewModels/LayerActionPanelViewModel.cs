@@ -310,19 +310,22 @@ namespace Maps.UI.ViewModels
 
         private void ClearLayers()
         {
-            // Layer handlers are detached before the collection is emptied, since afterwards the
-            // layers can no longer be reached to unhook them.
-            foreach (INotifyPropertyChanged notifyingLayer in this.layers)
+            // The collection backs a WPF view, so it is only read and changed on the UI thread,
+            // even when called from a project switch on another thread.
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                if (notifyingLayer != null)
+                // Layer handlers are detached before the collection is emptied, since afterwards the
+                // layers can no longer be reached to unhook them.
+                foreach (INotifyPropertyChanged notifyingLayer in this.layers)
                 {
-                    notifyingLayer.PropertyChanged -= this.Layer_PropertyChanged;
+                    if (notifyingLayer != null)
+                    {
+                        notifyingLayer.PropertyChanged -= this.Layer_PropertyChanged;
+                    }
                 }
-            }
 
-            // The collection backs a WPF view, so it is only changed on the UI thread, even when
-            // called from a project switch on another thread.
-            Application.Current.Dispatcher.Invoke(new Action(() => this.layers.Clear()));
+                this.layers.Clear();
+            }));
         }
 
         private void AddLayer(ILayer layer)
