@@ -2491,8 +2491,8 @@ namespace Maps.UI.ViewModels
             }
             else
             {
-                index = projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
-                projectService.CurrentProject.LayerGroups.Move(index, index);
+                int currentIndex = projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
+                projectService.CurrentProject.LayerGroups.Move(currentIndex, index);
             }
 
             SelectionServiceHandler.Select(layer, false);
