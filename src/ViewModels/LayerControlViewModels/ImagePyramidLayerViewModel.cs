@@ -233,7 +233,7 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
 
         /// <summary>
         /// Renders the whole image in memory, adds the scale bar at the bottom right if chosen, and
-        /// saves with the format taken from the file name.
+        /// saves it as a TIFF, the only format the save dialog offers.
         /// </summary>
         void SavePlainTiff(SaveImageSelectionViewModel saveImageSelectionViewModel, SaveImageToFileSaver saverProcess)
         {
@@ -248,7 +248,7 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
 
                     ScalebarHelper.DrawScalebar(image, scaleBarProperties, scaleBarProperties.GetScalebarBRRectangleInImage(image.Size).Location);
                 }
-                image.Save(saveImageSelectionViewModel.Filename);
+                image.Save(saveImageSelectionViewModel.Filename, System.Drawing.Imaging.ImageFormat.Tiff);
                 OpenImagePopUp(saveImageSelectionViewModel.Filename);
             }
             finally 
