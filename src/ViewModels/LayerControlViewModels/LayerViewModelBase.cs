@@ -627,6 +627,33 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
 
         private void LayersCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
+            // A Reset (a cleared collection) carries no item lists, so the children are rebuilt
+            // as in the constructor.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                foreach (LayerViewModelBase viewModel in this.Layers.ToList().Where(vm => vm != null))
+                {
+                    viewModel.Dispose();
+                }
+
+                this.Layers.Clear();
+                var group = (ILayerGroup)this.Layer;
+                for (int i = group.Layers.Count - 1; i >= 0; i--)
+                {
+                    if (group.Layers[i].HiddenInTreeview)
+                    {
+                        continue;
+                    }
+                    var result = FromILayer(this.LayerControlViewModel, group.Layers[i]);
+                    if (result != null)
+                    {
+                        this.Layers.Add(result);
+                    }
+                }
+
+                return;
+            }
+
             // Removals are handled before additions so that a Replace or Move, which sets both
             // lists, leaves one view-model per layer.
             if (e.OldItems != null)
