@@ -165,9 +165,14 @@ namespace Maps.UI.ViewModels
         /// </summary>
         protected override void OpenSelectedProject()
         {
-            // The null-conditional gives null when no project is selected, and the same-project
-            // check is then skipped.
+            // A project click reaches this without the command's selection check, so nothing is
+            // exported when no project is selected.
             var projectToExportInto = ProjectHistoryViewModel.SelectedProject?.Data.Guid;
+            if (!projectToExportInto.HasValue)
+            {
+                return;
+            }
+
             var actualProject = this.projectService.CurrentProject.Guid;
             if (projectToExportInto.HasValue && projectToExportInto.Value == actualProject)
             {
