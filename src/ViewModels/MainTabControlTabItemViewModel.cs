@@ -33,12 +33,13 @@ namespace Maps.UI.ViewModels
                 if (mapsValidationBody != null)
                 {
                     mapsValidationBody.ErrorsChanged -= ValidationContentViewModel_ErrorsChanged;
+                    mapsValidationBody = null;
                 }
 
                 contentViewModel = value;
 
                 // Check for new validation interfaces
-                if (contentViewModel is PluginLayerEditControlViewModel viewModel && viewModel.Control.DataContext is INotifyDataErrorInfo)
+                if (contentViewModel is PluginLayerEditControlViewModel viewModel && viewModel.Control.DataContext is INotifyDataErrorInfo && viewModel.Control.DataContext is IMapsValidationBody)
                 {
                     // Subscribe
                     mapsValidationBody = viewModel.Control.DataContext as IMapsValidationBody;
