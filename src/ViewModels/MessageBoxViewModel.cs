@@ -138,9 +138,9 @@ namespace Maps.UI.ViewModels
                         break;
                     case MessageDialog.ButtonPreset.YesNoCancel:
                         this.ButtonsCollection.Add(new MessageBoxViewButton("Yes", MessageDialog.Result.Yes) { IsDefault = true });
-                        // In YesNoCancel, Escape maps to No rather than Cancel.
-                        this.ButtonsCollection.Add(new MessageBoxViewButton("No", MessageDialog.Result.No) { IsCancel = true });
-                        this.ButtonsCollection.Add(new MessageBoxViewButton("Cancel", MessageDialog.Result.Cancel));
+                        // In YesNoCancel, Escape maps to Cancel.
+                        this.ButtonsCollection.Add(new MessageBoxViewButton("No", MessageDialog.Result.No));
+                        this.ButtonsCollection.Add(new MessageBoxViewButton("Cancel", MessageDialog.Result.Cancel) { IsCancel = true });
                         break;
                     // Custom and NoButtons leave the list empty for AddCustomButton to fill.
                     case MessageDialog.ButtonPreset.Custom:
