@@ -71,7 +71,7 @@ namespace Maps.UI.ViewModels
 
       this.ApplyChangesCommand = new MapsCommand(x => this.ApplyChanges(), "ApplyChangesCommand");
       // Select all is offered only when there are at least two channels.
-      this.OnCheckedAllCommand = new MapsCommand(x => this.SelectAll(), x => this.Channels.Count > 1, "OnCheckedAllCommand");
+      this.OnCheckedAllCommand = new MapsCommand(x => this.SelectAll(), x => this.Channels?.Count > 1, "OnCheckedAllCommand");
 
       imageAnalysisManager.AnalyzersChanged += this.imageAnalysisManager_AnalyzersChanged;
       imagePyramidManager.ImagePyramidAdded += this.ImagePyramidManager_ImagePyramidAdded;
@@ -527,7 +527,8 @@ namespace Maps.UI.ViewModels
           {
             if (i < this.Channels.Count && layerCopy.ChannelDefinitions[i].Guid == e.Guid)
             {
-              var channel = this.Channels[i];
+              // Channels is built in reverse definition order (see RefreshMultiChannelContent).
+              var channel = this.Channels[this.Channels.Count - 1 - i];
 
               foreach (var analyzer in this.imageAnalysisManager.GetAnalyzers(e.Guid, typeof(TileSetHistogramCalculator)))
               {
@@ -809,11 +810,11 @@ namespace Maps.UI.ViewModels
 
     /// <summary>
     /// When the range panel is open and usable but no channel is selected, the first selectable
-    /// channel is picked. Channels is assumed to be non-null here.
+    /// channel is picked.
     /// </summary>
     private void SelectChannelIfNeeded()
     {
-      if (WantsExpanded && ExpanderIsEnabled && SelectedChannel == null && Channels.Count > 0)
+      if (WantsExpanded && ExpanderIsEnabled && SelectedChannel == null && Channels?.Count > 0)
       {
         foreach (var channel in Channels)
         {
