@@ -52,7 +52,7 @@ namespace Maps.UI.ViewModels
         {
             // With more than one visible layer the view fits all data; with one or none it falls
             // back to the full stage.
-            if (this.ProjectService.CurrentProject.AllLayers<IVisibleLayer>().Count() > 1)
+            if (this.ProjectService.CurrentProject != null && this.ProjectService.CurrentProject.AllLayers<IVisibleLayer>().Count() > 1)
             {
                 this.CenterOnAllData();
             }
