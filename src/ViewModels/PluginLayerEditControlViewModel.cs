@@ -68,8 +68,9 @@ namespace Maps.UI.ViewModels
                 {
                     // The binding is refreshed on the UI thread first so the value read next is
                     // current rather than stale.
-                    dispatcherService.Invoke(new Action(() => { uc.GetBindingExpression(UserControl.VisibilityProperty)?.UpdateTarget(); }));
-                    return uc.Visibility;
+                    Visibility visibility = Visibility.Visible;
+                    dispatcherService.Invoke(new Action(() => { uc.GetBindingExpression(UserControl.VisibilityProperty)?.UpdateTarget(); visibility = uc.Visibility; }));
+                    return visibility;
                 }
                 else
                     return Visibility.Visible;
