@@ -384,6 +384,7 @@ namespace Maps.UI.ViewModels
                 {
                     imageFormat = value;
                     UpdateState();
+                    OnPropertyChanged("ImageFormat");
                 }
             }
         }
@@ -540,7 +541,7 @@ namespace Maps.UI.ViewModels
         private void SetAsDefault()
         {
             var result = DialogService.ShowMessage("Confirmation", "This will apply the current settings as the default for future stitching jobs. Do you want to proceed?", MessageDialog.ButtonPreset.CancelAndOk, MessageDialog.DialogIcon.Warning);
-            if (result == MessageDialog.Result.Ok)
+            if (result == MessageDialog.Result.OK)
             {
                 var defaultStitchingSettings = MapsServices.GetService<IConfigurationService>().GetSettings<IStitchingSettings>();
                 defaultStitchingSettings.AddScaleBar = IsScaleBarChecked;
