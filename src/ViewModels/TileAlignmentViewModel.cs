@@ -670,10 +670,13 @@ namespace Maps.UI.ViewModels
 
             // Saved under the store's lock, which the position and validity accessors also take.
             // The data is saved on both Cancel and Done.
-            lock (stitchingData.SyncObject)
+            if (stitchingData != null)
             {
-                stitchManager.SaveStitchingDataStore(stitchingData, tileLayer, projectService.CurrentProject.FileSystemLocation);
-                
+                lock (stitchingData.SyncObject)
+                {
+                    stitchManager.SaveStitchingDataStore(stitchingData, tileLayer, projectService.CurrentProject.FileSystemLocation);
+                    
+                }
             }
             Aligning = false;
             stitchingData = null;
