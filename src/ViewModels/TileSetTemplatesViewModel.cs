@@ -132,11 +132,11 @@ namespace Maps.UI.ViewModels
         /// </summary>
         public void InitializeCurrentTemplate()
         {
-            // Selects the first template in the list, which may belong to another mode; otherwise
-            // only the settings view is rebuilt.
-            if (CurrentTemplate == null && Templates.Count > 0)
+            // Selects the first template of the current mode; otherwise only the settings view is
+            // rebuilt.
+            if (CurrentTemplate == null && Templates.Any(t => t.Mode == CurrentMode))
             {
-                CurrentTemplate = Templates[0];
+                CurrentTemplate = Templates.First(t => t.Mode == CurrentMode);
             }
             else
             {
