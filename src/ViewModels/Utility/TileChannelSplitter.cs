@@ -236,7 +236,7 @@ namespace Maps.UI.ViewModels.Utility
 
                     originalLayerDirectory = layer.ProjectFileSystemPath;
                     layer.DisplayName = originalName;
-                    this.RestoreData(originalName, layerToDelete, originalLayerDirectory);
+                    this.RestoreData(originalName, layer, originalLayerDirectory);
                 }));
 
                 // Rethrows so that RunInternal stops processing and reports the failure.
@@ -265,9 +265,11 @@ namespace Maps.UI.ViewModels.Utility
         private void RestoreData(string originalName, ILayer targetGroup, string sourceDirectory)
         {
             string sourceDirectoryFullName = Path.Combine(this.Project.FileSystemLocation, sourceDirectory);
-            if (Directory.Exists(sourceDirectoryFullName))
+            string targetDirectoryFullName = Path.Combine(this.Project.FileSystemLocation, targetGroup.ProjectFileSystemPath);
+            if (Directory.Exists(sourceDirectoryFullName)
+                && !string.Equals(sourceDirectoryFullName, targetDirectoryFullName, StringComparison.OrdinalIgnoreCase))
             {
-                Directory.Move(sourceDirectoryFullName, Path.Combine(this.Project.FileSystemLocation, targetGroup.ProjectFileSystemPath));
+                Directory.Move(sourceDirectoryFullName, targetDirectoryFullName);
             }
         }
 
