@@ -268,6 +268,7 @@ namespace Maps.UI.ViewModels
                 viewerInteractionService.StagePointRequested -= ViewerInteractionService_StagePointRequested;
 
                 ViewerService.CurrentFovChanged -= ViewerService_CurrentFovChanged;
+                ViewerService.AreaSelectionMade -= ViewerService_AreaSelectionMade;
                 if (tileLayerManager != null)
                 {
                     tileLayerManager.CanCreateTilesetChanged -= TileLayerManager_CanCreateTilesetChanged;
@@ -1102,6 +1103,10 @@ namespace Maps.UI.ViewModels
 
         private bool DetermindeStitchingSupported(TileLayer tileLayer)
         {
+            if (tileLayer == null)
+            {
+                return false;
+            }
             ITileLayer adapter = tileLayer.CreateAdapter();
             ITileLayerManager plugin = PerseusApplication.PluginContainer.GetTileLayerManager(adapter);
             // Stitching is offered only when the plugin for this tile layer says it is supported.
@@ -1853,7 +1858,7 @@ namespace Maps.UI.ViewModels
             double rightIntersect = Math.Min(tileLayer.Origin.X.Value + tileLayer.TotalHfw.RawValue / 2d, selection.Location.X + selection.Size.Width.RawValue / 2d);
 
             double bottomIntersect = Math.Max(tileLayer.Origin.Y.Value, selection.Location.Y);
-            double topIntersect = Math.Min(tileLayer.Origin.Y.Value - tileLayer.TotalHfw.RawValue / 2d, selection.Location.Y - selection.Size.Height.RawValue / 2d);
+            double topIntersect = Math.Min(tileLayer.Origin.Y.Value + tileLayer.TotalHfw.RawValue / 2d, selection.Location.Y + selection.Size.Height.RawValue / 2d);
 
 
             // Returns the overlap area in square metres, or null when the ranges do not meet.
