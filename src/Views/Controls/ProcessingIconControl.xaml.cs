@@ -86,23 +86,32 @@ namespace Maps.UI.Views.Controls
         public ProcessingIconControl()
         {
             this.InitializeComponent();
-            // The grid is built on Loaded, so Cells, AnimationStyle, CellShape, AnimationDuration,
-            // Width and Height are read then; later changes to them do not rebuild the cells. Each
-            // Loaded event adds one more grid to MainGrid.
-            Loaded += (sender, args) =>
-            {
-                // set up the animations
-                SetupAnimations();
-            };
-
             // when the brush changes we need to update the animations so that which use the
             // old brush get changed to the new brush
-            DependencyPropertyDescriptor.FromProperty(BrushProperty, typeof(ProcessingIconControl)).AddValueChanged(this, (sender, args) =>
+            var brushDescriptor = DependencyPropertyDescriptor.FromProperty(BrushProperty, typeof(ProcessingIconControl));
+            EventHandler brushChanged = (sender, args) =>
             {
                 // Only the Fill of cells already built is changed, so the running storyboards keep
                 // going without a restart.
                 UpdateAnimations();
-            });
+            };
+
+            // The grid is built on Loaded, so Cells, AnimationStyle, CellShape, AnimationDuration,
+            // Width and Height are read then; later changes to them do not rebuild the cells. Each
+            // Loaded event replaces the grid in MainGrid.
+            Loaded += (sender, args) =>
+            {
+                // set up the animations
+                MainGrid.Children.Clear();
+                SetupAnimations();
+                brushDescriptor.RemoveValueChanged(this, brushChanged);
+                brushDescriptor.AddValueChanged(this, brushChanged);
+            };
+
+            Unloaded += (sender, args) =>
+            {
+                brushDescriptor.RemoveValueChanged(this, brushChanged);
+            };
         }
 
         private void SetupAnimations()
