@@ -34,7 +34,7 @@ namespace Maps.UI.Views
         /// </summary>
         private double scaletext;
         private bool canGotoFiducialCommandExecute;
-        private bool canPlaceFiducialCommandExecute;
+        private bool canPlaceFiducialCommandExecute = true;
 
         /// <summary>
         /// Wires the load handler, resets the transforms and hides the image until a source is set.
@@ -205,7 +205,7 @@ namespace Maps.UI.Views
         {
             FiducialControl control = (FiducialControl)d;
             // A fixed view disables jumping to the mark.
-            control.UpdateGotoFiducialCommandCanExecute(!(bool)e.NewValue);
+            control.UpdateGotoFiducialCommandCanExecute(!(bool)e.NewValue && control.FiducialRelativePosition != null);
         }
 
         public Brush FiducialBrush
