@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
+using System.Runtime.InteropServices;
 using System.Windows.Controls;
 using System.Drawing;
 using Maps.UI.Views.ViewerControlComponents;
@@ -26,6 +27,10 @@ namespace Maps.UI.Views
 
             DataContextChanged += HolderDefinitionControl_DataContextChanged;
         }
+
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         /// <summary>
         /// Skipped before the first layout, because a zero-sized canvas cannot back a bitmap.
@@ -141,7 +146,15 @@ namespace Maps.UI.Views
 
                         //create an hbitmap for the bitmap image 
                         //and assign the bitmap graphics source to the image control
-                        HolderImage.Source = Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight((int)HolderOutlineCanvas.ActualWidth, (int)HolderOutlineCanvas.ActualHeight));
+                        var hBitmap = bitmap.GetHbitmap();
+                        try
+                        {
+                            HolderImage.Source = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight((int)HolderOutlineCanvas.ActualWidth, (int)HolderOutlineCanvas.ActualHeight));
+                        }
+                        finally
+                        {
+                            DeleteObject(hBitmap);
+                        }
                     }
                 }
             }
