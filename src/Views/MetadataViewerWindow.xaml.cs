@@ -48,7 +48,7 @@ namespace Maps.UI.Views
             }
             // If the view model had already started closing before being attached, the window
             // closes right away so the request is not lost.
-            if (metadataViewerWindowViewModel.IsClosing)
+            if (metadataViewerWindowViewModel?.IsClosing == true)
             {
                 MetadataViewerWindowViewModel_Closing(metadataViewerWindowViewModel, EventArgs.Empty);
             }
