@@ -36,6 +36,7 @@ namespace Maps.UI.Views.Utilities
         protected override void RunInternal()
         {
             ImagePyramid imagePyramid = null;
+            string createdFolder = null;
             try
             {
                 // Trim returns a new string and the result is discarded, so a whitespace-only
@@ -44,6 +45,8 @@ namespace Maps.UI.Views.Utilities
                 if (this.targetLocation.Length > 0)
                 {
                     Size defaultTileSize = new Size(1024, 1024);
+                    string dataFolder = Path.Combine(this.targetLocation, "data");
+                    createdFolder = !Directory.Exists(this.targetLocation) ? this.targetLocation : (!Directory.Exists(dataFolder) ? dataFolder : null);
                     using (PerseusTileImageProvider provider =
                         new PerseusTileImageProvider(Path.Combine(this.targetLocation, "data"), defaultTileSize, 
                         ImagePyramid.DefaultTilePathTemplate, 33554432L, false))
@@ -96,15 +99,14 @@ namespace Maps.UI.Views.Utilities
             {
                 Plugins.Services.Log.Error("Exception thrown during imagePyramid selection save to HDView", ex);
                 this.Exception = ex;
-                // The folder is deleted only once the pyramid object exists; earlier failures
-                // leave targetLocation untouched.
-                if ((imagePyramid != null))
+                // A folder created by this save is deleted only once the pyramid object exists;
+                // earlier failures leave targetLocation untouched.
+                if ((imagePyramid != null) && (createdFolder != null))
                 {
                     try
                     {
-                        // Deletes the whole target folder recursively, including any files that
-                        // were there before the save.
-                        Directory.Delete(this.targetLocation, true);
+                        // Deletes recursively only the folder that did not exist before the save.
+                        Directory.Delete(createdFolder, true);
                     }
                     catch (Exception ednx)
                     {
