@@ -531,7 +531,8 @@ namespace Maps.UI.Views.ViewerControlComponents
             // - 2) equal -1, so the result is Tangent.
             float div = (line.Y2 - line.Y1) / (line.X2 - line.X1);
             return (Decimal.FloatEqualsWithDelta(line.Y1 - point.Y, div * (line.X1 - point.X)) &&
-                yIntersection) ? Intersection.Tangent : Intersection.None;
+                yIntersection && point.X >= Math.Min(line.X1, line.X2) &&
+                point.X <= Math.Max(line.X1, line.X2)) ? Intersection.Tangent : Intersection.None;
         }
 
         /// <summary>
@@ -612,12 +613,12 @@ namespace Maps.UI.Views.ViewerControlComponents
         public static Intersection IntersectionOf(Polygon poly1, Polygon poly2)
         {
             Intersection result = Intersection.None;
-            // Edges run from each point to the next, and no last-to-first edge is formed. The loop
-            // ends at the first Intersection. Tangent results are ignored, but a Containment
-            // result is kept.
-            for (int i = 0; i < poly1.Length - 1 && result != Intersection.Intersection; ++i)
+            // Edges run from each point to the next, and the last point joins back to the first.
+            // The loop ends at the first Intersection. Tangent results are ignored, but a
+            // Containment result is kept.
+            for (int i = 0; i < poly1.Length && result != Intersection.Intersection; ++i)
             {
-                Intersection currentResult = IntersectionOf(new Line(poly1[i], poly1[i + 1]), poly2);
+                Intersection currentResult = IntersectionOf(new Line(poly1[i], poly1[(i + 1) % poly1.Length]), poly2);
                 if (currentResult != Intersection.None && currentResult != Intersection.Tangent)
                     result = currentResult;
             }
