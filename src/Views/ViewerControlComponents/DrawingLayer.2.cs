@@ -242,12 +242,12 @@ namespace Maps.UI.Views.ViewerControlComponents
                 //We use this viewerObjectService to draw objects in the viewer, we add the objects to the list, then draw them, and then clear the list.
                 try
                 {
-                    // These objects paint onto gfx rather than drawGfx, so they bypass the image
-                    // cache. The list is cleared in finally, so each object is painted for one
+                    // These objects paint onto drawGfx, so they land in the image cache when it is
+                    // enabled. The list is cleared in finally, so each object is painted for one
                     // frame only unless it is queued again.
                     foreach (Guid item in drawOnTopLayerObjectList)
                     {
-                        viewerObjectsService.PaintForLayer(gfx, viewportTransform, item);
+                        viewerObjectsService.PaintForLayer(drawGfx, viewportTransform, item);
                     }
                 }
                 catch (Exception ex)
