@@ -158,7 +158,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             // Without a minimum visible length, visibility is judged from the layer's actual
             // bounds.
             if (vectorGraphicsLayer.MinVisibleLength == null)
-                return IsLayerNonVisible(vectorGraphicsLayer, factor);
+                return !IsLayerNonVisible(vectorGraphicsLayer, factor);
             var layerCenter = vectorGraphicsLayer.StagePosition.ToBaseType().ToPointLength();
             var layerDiameter = vectorGraphicsLayer.MinVisibleLength.Value.ToRendarioType();
             // This builds a square whose side is the minimum visible length, centred on the layer.
