@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -6,9 +8,11 @@ using System.Threading;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.UI.ViewModels;
+using Maps.UI.Views.ViewerControlComponents;
 using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Imaging.DisplayClient;
+using Rendario.Types;
 using Xunit;
 
 namespace Maps.UI.Tests
@@ -71,6 +75,21 @@ namespace Maps.UI.Tests
             Assert.False(layer.Tiles[layer.Columns - 1, layer.Rows - 1].Queued);
             Assert.True(layer.Tiles[layer.Columns / 2, layer.Rows / 2].Queued);
             Assert.True(layer.Tiles[0, layer.Rows / 2].Queued);
+        }
+
+        [Fact]
+        public void AHoldersPictureLabelsAnAreaNamedJustSampleArea()
+        {
+            var definition = new HolderDefinition { Name = "Plate", VectorGraphicsEnhanced = new List<object>() };
+            var size = new Length(10, LinearUnit.Millimeters);
+            definition.SampleAreaDefinitons.Add(new SampleAreaDefinition("Sample Area", new PointLength(size, size),
+                SampleAreaDefinition.ShapeDefinition.Rectangle(size, size), SampleAreaDefinition.LabelPositioning.Top));
+
+            using (var bitmap = new Bitmap(64, 64))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                DrawingLayer.DrawHolderOutline(graphics, Pens.White, definition);
+            }
         }
     }
 }

@@ -205,11 +205,11 @@ namespace Maps.UI.Views.ViewerControlComponents
                     string labelText;
                     if (sampleArea.Name.ToLowerInvariant().Contains("sample area"))
                     {
-                        // Drops the first 12 characters, the length of "sample area " with its
-                        // trailing space. This assumes the phrase starts the name. For example,
-                        // "Sample Area 3" becomes "3". A name shorter than 12 characters makes
-                        // Remove throw.
-                        labelText = sampleArea.Name.Remove(0, 12);
+                        // Keeps the text after the phrase "sample area", trimmed. For example,
+                        // "Sample Area 3" becomes "3". A name that is just the phrase gives an
+                        // empty label.
+                        int phraseIndex = sampleArea.Name.ToLowerInvariant().IndexOf("sample area", StringComparison.Ordinal);
+                        labelText = sampleArea.Name.Substring(phraseIndex + "sample area".Length).Trim();
                     }
                     else if (sampleArea.Name.ToLowerInvariant().Contains("slide"))
                     {
