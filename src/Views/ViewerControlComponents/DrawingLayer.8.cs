@@ -380,7 +380,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 }
             }
 
-            if (index == (int)Functions.DrawingCreateTiles || index == (int)Functions.DrawingCreateEllipseTiles)
+            if ((index == (int)Functions.DrawingCreateTiles || index == (int)Functions.DrawingCreateEllipseTiles) && areaSelection != null)
             {
                 // This assumes DragStarted already created areaSelection for a tile mode. The size
                 // is measured from the fixed drag origin to the pointer.
@@ -424,7 +424,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 Invalidate();
             }
 
-            if (index == (int)Functions.FreeHandDraw)
+            if (index == (int)Functions.FreeHandDraw && freeHandDrawPoints.Count > 0)
             {
                 PointD nextStagePoint = viewportTransform.ViewToStage(point);
 
