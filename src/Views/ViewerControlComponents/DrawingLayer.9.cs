@@ -1338,20 +1338,21 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         void IDisposable.Dispose()
         {
-            // This goes straight to the base Dispose. The override below is skipped for this call,
-            // so event handlers are not unhooked by this path.
-            base.Dispose(true);
+            // This goes through the virtual Dispose, so the override below also unhooks event
+            // handlers on this path.
+            this.Dispose(true);
             GC.SuppressFinalize(this);
         }
 
         protected override void Dispose(bool disposing)
         {
-            // The override only unhooks events and never calls the base Dispose, so base resources
-            // are released only through the explicit interface path.
+            // The override unhooks events and then calls the base Dispose, so base resources are
+            // released on every dispose path.
             if (disposing)
             {
                 this.UnhookFromEvents();
             }
+            base.Dispose(disposing);
         }
     }
 }
