@@ -58,6 +58,8 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// <returns></returns>
         public override bool MouseDown(ILayerMgrInternal mgr, Rectangle client, Point point, int index)
         {
+            // A new press ends any double click, so its flag cannot cancel this click's pick.
+            doubleClicked = false;
             if(!LayerSelectionEnabled)
             {
                 return false;
@@ -137,7 +139,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             try
             {
                 // The 200 ms wait lets DoubleClicked set the flag in time to cancel this pick. The
-                // flag is cleared either way, so one cancelled pick does not suppress the next.
+                // flag stays set until the next press, so it cancels the picks of both releases.
                 Thread.Sleep(200);
 
                 if (!doubleClicked)
@@ -146,7 +148,6 @@ namespace Maps.UI.Views.ViewerControlComponents
                     // thread.
                     Application.Current.Dispatcher.Invoke(selectionAction);
                 }
-                doubleClicked = false;
             }
             catch (Exception ex)
             {
