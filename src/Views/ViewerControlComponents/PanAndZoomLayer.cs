@@ -997,6 +997,14 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     animationInstance.ValuesChanged -= Animation_ValuesChanged;
                     animationInstance.Finished -= Animation_Finished;
+                    animationInstance.Finished -= ZoomOutAnimationFinished;
+                    // A disposed animation never raises Finished, so a replaced zoom-out releases
+                    // its lock here.
+                    if (animationInstance == zoomOutAnimation)
+                    {
+                        zoomOutAnimation = null;
+                        lockZoomOutToCoordinates.Unlock();
+                    }
                     animationInstance.Dispose();
                 }
                 animationInstance = value;
@@ -1130,6 +1138,9 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         private readonly SimpleLock lockZoomOutToCoordinates = new SimpleLock();
 
+        // The zoom-out animation that holds lockZoomOutToCoordinates; null while the lock is free.
+        private AnimationBase zoomOutAnimation;
+
         public void ZoomOutToCoordinates(Rectangle rect, EventHandler onFinished)
         {
             var zoom = rect.Width / (double)displayClientControl.ImageBounds.Width;
@@ -1145,6 +1156,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     var animation = new SpringAnimation();
                     CurrentAnimation = animation;
+                    zoomOutAnimation = animation;
                     // Subscribed in addition to the handlers that the CurrentAnimation setter
                     // adds.
                     CurrentAnimation.Finished += ZoomOutAnimationFinished;
@@ -1154,6 +1166,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     // Undo the lock and subscription so a failed start does not block later calls.
                     CurrentAnimationSequence = 0;
+                    zoomOutAnimation = null;
                     lockZoomOutToCoordinates.Unlock();
                     CurrentAnimation.Finished -= ZoomOutAnimationFinished;
                     throw;
@@ -1178,9 +1191,12 @@ namespace Maps.UI.Views.ViewerControlComponents
             displayClientControl.Invoke((MethodInvoker)(() =>
                 {
                     // The lock is released and onFinished is called only if this animation was not
-                    // superseded.
-                    if (e.SequenceId == CurrentAnimationSequence)
+                    // superseded. Sequence ids restart at 1 in every new animation, so the sender is
+                    // compared too: the CurrentAnimation setter has already released the lock of a
+                    // replaced zoom-out.
+                    if (sender == zoomOutAnimation && e.SequenceId == CurrentAnimationSequence)
                     {
+                        zoomOutAnimation = null;
                         lockZoomOutToCoordinates.Unlock();
 
                         EventHandler onFinished = e.Context as EventHandler;
