@@ -141,6 +141,8 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         public override bool MouseDown(Rendario.Imaging.DisplayClient.ILayerMgrInternal mgr, Rectangle client, Point point, int index)
         {
+            // A new press ends any double click, so its flag cannot cancel this click's select.
+            this.doubleClicked = false;
             this.lastSelectClickPoint = point;
             this.lastSelectClickTime = DateTime.Now;
             this.OnMouseDown(point);
@@ -207,9 +209,6 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     Application.Current.Dispatcher.Invoke(selectionAction);
                 }
-                // The flag is cleared whether or not it was set, so one double click cancels only
-                // one pending select.
-                doubleClicked = false;
             }
             catch (Exception ex)
             {
@@ -282,7 +281,11 @@ namespace Maps.UI.Views.ViewerControlComponents
                 if (span.TotalSeconds < 0.5)
                 {
                     // Delay the select so that the DoubleClick handler has a chance to set doubleClicked
-                    System.Threading.Tasks.Task.Factory.StartNew(() => DelaySelect(() => Select(lastSelectClickPoint, (SelectionFunction)selFunction)));
+                    System.Threading.Tasks.Task.Factory.StartNew(() => DelaySelect(() =>
+                    {
+                        Select(lastSelectClickPoint, (SelectionFunction)selFunction);
+                        this.multiSelectDragEnabling = null;
+                    }));
                 }
                 this.singleSelectClickSet = false;
                 this.rangeSelectClickSet = false;
