@@ -404,9 +404,9 @@ namespace Maps.UI.Views.ViewerControlComponents
 
             var width = points[1].X - points[0].X;
             var height = points[1].Y - points[0].Y;
-            // Half the diagonal divided by sqrt(2) is the side of a square with the same diagonal
-            // only when the input is square; a 200 by 200 box gives 100, a half side.
-            var diagonalLength = (float)(Math.Sqrt(width * width + height * height) / 2 / Math.Sqrt(2));
+            // The diagonal divided by sqrt(2) is the side of a square with the same diagonal,
+            // which equals the input side only when the input is square; a 200 by 200 box gives 200.
+            var diagonalLength = (float)(Math.Sqrt(width * width + height * height) / Math.Sqrt(2));
 
             var center = new PointLength((points[0].X + points[1].X) / 2, -(points[0].Y + points[1].Y) / 2, ScaledUnit);
             var size = new SizeLength(diagonalLength, diagonalLength, ScaledUnit);
