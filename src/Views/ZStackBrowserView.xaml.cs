@@ -192,12 +192,20 @@ namespace Maps.UI.Views
         {
 
             floatingPanel = GetSliderStackPanel();
+            // Loaded comes again when the view is loaded anew: the border an earlier Loaded put in
+            // is taken out first, whether the resource gives the same border or a new one.
+            if (floatingTextBlock?.Parent is Border previousBorder && previousBorder.Parent is Panel previousPanel)
+            {
+                previousPanel.Children.Remove(previousBorder);
+            }
             Border floatingBorder = this.FindResource("FloatingBorder") as Border;
             floatingTextBlock = floatingBorder.Child as TextBlock;
             floatingTextBox = GetSliderTextBox();
             floatingPanel.Children.Add(floatingBorder);
             if (floatingTextBox != null)
             {
+                floatingTextBox.KeyUp -= TextBox_ValidateChanges;
+                floatingTextBox.LostFocus -= TextBox_ValidateChanges;
                 floatingTextBox.KeyUp += TextBox_ValidateChanges;
                 floatingTextBox.LostFocus += TextBox_ValidateChanges;
             }
@@ -453,8 +461,8 @@ namespace Maps.UI.Views
             // load.
             var viewModel = (ZStackBrowserViewModel)DataContext;
 
-            // Subscribed on each Loaded, so a tab control loaded more than once gets more than one
-            // handler.
+            // Removed first, so a tab control loaded more than once keeps one handler.
+            zStackService.TileLayerChanged -= ZStackService_TileLayerChanged;
             zStackService.TileLayerChanged += ZStackService_TileLayerChanged;
             UpdateControlsForLayer(viewModel.TileLayer.CreateAdapter());
 
@@ -529,6 +537,10 @@ namespace Maps.UI.Views
                     modifiedTabItems.Add(tabItem, new List<UIElement> { tabItem.Content as UIElement, tabContent.Control });
                 }
                 var m_panel = new StackPanel() { Orientation = Orientation.Vertical };
+                if (tabItem.Content is StackPanel oldPanel && !modifiedTabItems[tabItem].Contains(oldPanel))
+                {
+                    oldPanel.Children.Clear();
+                }
                 // Content is cleared first so the original control is detached from the tab before
                 // it is added to the new panel.
                 tabItem.Content = null;
