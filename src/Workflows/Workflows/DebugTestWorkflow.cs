@@ -44,9 +44,9 @@ namespace Maps.UI.Workflows.Workflows
 
         #region IWorkflow Members
         /// <summary>
-        /// Produces a new Guid on every read, so two reads never compare equal.
+        /// Assigned once per instance, so every read returns the same Guid.
         /// </summary>
-        public Guid Id => Guid.NewGuid();
+        public Guid Id { get; } = Guid.NewGuid();
         public Guid PluginGuid => Guid.Empty; //not a plugin, it's in the Core workflow
 
         public bool CanStartWorkflow { get; } = true;
