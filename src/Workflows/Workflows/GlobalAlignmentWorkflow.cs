@@ -433,7 +433,7 @@ namespace Maps.UI.Workflows.Workflows
                 this.dragAlignmentApplied = false;
             }
 
-            this.workflowService.ChangePanelSize(RequestedWorkflowPanelSize.Small);
+            this.workflowService.ChangePanelSize(CurrentStep == dragAlignmentStep ? RequestedWorkflowPanelSize.Large : RequestedWorkflowPanelSize.Small);
         }
 
         /// <summary>
