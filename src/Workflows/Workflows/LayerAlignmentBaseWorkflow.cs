@@ -118,9 +118,12 @@ namespace Maps.UI.Workflows.Workflows
 			get => currentStep;
 			set
 			{
+				// Reports Back when the new step comes before the current one, otherwise Forward.
+				var direction = Steps.ToList().IndexOf(value) < GetCurrentStepIndex()
+					? WorkflowStepDirection.Back
+					: WorkflowStepDirection.Forward;
 				currentStep = value;
-				// Every assignment reports Forward, including the ones made by MovePrevious.
-				OnCurrentStepChanged(WorkflowStepDirection.Forward);
+				OnCurrentStepChanged(direction);
 			}
 		}
 
@@ -411,6 +414,9 @@ namespace Maps.UI.Workflows.Workflows
 			// here; they are released in EndWorkflow.
 			layersToAlign.Clear();
 			pointAlignmentApplied = false;
+			// The step of the last run is forgotten, so the first step of this run is reported as
+			// Forward and not as Back.
+			currentStep = null;
 		}
 
 		/// <summary>
