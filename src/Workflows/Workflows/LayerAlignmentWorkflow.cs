@@ -175,8 +175,8 @@ namespace Maps.UI.Workflows.Workflows
 
                 if (justFineAlignment)
                 {
-                    // Layers are locked only when the workflow skips the selection steps. On the
-                    // normal path locking is left to the caller.
+                    // Layers are locked here because the workflow skips the selection steps. On
+                    // the normal path they are locked when leaving reference selection.
                     this.LockLayersToAlign();
                     this.CurrentStep = this.pointAlignmentStep;
 
@@ -315,6 +315,7 @@ namespace Maps.UI.Workflows.Workflows
                     // CurrentStep is set before BeginAlignment so that the panel is already large
                     // when the point view starts. An empty reference selection is passed on as it
                     // is.
+                    this.LockLayersToAlign();
                     this.CurrentStep = this.pointAlignmentStep;
                     this.LayersToAlignTo = this.selectLayersToAlignToViewModel.GetSelectedLayersForAlignment(AlignmentType.OnePoint);
                     this.selectLayersToAlignToViewModel.EndSelection();
@@ -382,7 +383,7 @@ namespace Maps.UI.Workflows.Workflows
                     this.CurrentStep = this.selectLayersToAlignToStep;
                     this.pointAlignmentViewModel.EndAlignment(true);
                     // Locks are released because going back reopens reference selection. Moving
-                    // forward from that step does not relock them.
+                    // forward from that step locks them again.
                     this.UnlockLockedLayers();
                     this.selectLayersToAlignToViewModel.RefreshLayers();
                     this.selectLayersToAlignToViewModel.SetPreviousSelectedLayers(this.LayersToAlignTo);
