@@ -89,6 +89,8 @@ namespace Maps.UI.Workflows.Workflows
             // Every layer that can be aligned replaces the current list, and the selection view is
             // set to show that full list.
             this.layersToAlign = this.alignableLayers.ToList();
+            // Locked on leaving layer selection; going back there releases them again.
+            this.LockLayersToAlign();
             this.selectLayersViewModel.SetPreviousSelectedLayers(this.layersToAlign);
             this.pointAlignmentViewModel.BeginAlignment(this.layersToAlign, 1, null, false, false, false, null);
             this.workflowService.ChangePanelSize(RequestedWorkflowPanelSize.Large);
