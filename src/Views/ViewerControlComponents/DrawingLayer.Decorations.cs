@@ -273,7 +273,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 // The line is clipped to the viewport so the title stays visible when the layer is
                 // partly off screen. When it does not give exactly two crossings, the unclipped
                 // ends are used instead.
-                System.Windows.Point[] points = Geometry1.IntersectionPointsOf(visibleTopLineTitlePixels[0], visibleTopLineTitlePixels[1], clientRectangle);
+                System.Windows.Point[] points = Geometry.IntersectionPointsOf(visibleTopLineTitlePixels[0], visibleTopLineTitlePixels[1], clientRectangle);
                 if (points.Length != 2)
                 {
                     points = new System.Windows.Point[] { new System.Windows.Point(visibleTopLineTitlePixels[0].X, visibleTopLineTitlePixels[0].Y), new System.Windows.Point( visibleTopLineTitlePixels[1].X, visibleTopLineTitlePixels[1].Y) };
@@ -620,7 +620,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             transform.Transform(vertices);
             var size = new Rectangle((int)Math.Round(clientRectangle.X), (int)Math.Round(clientRectangle.Y), (int)Math.Round(clientRectangle.Width), (int)Math.Round(clientRectangle.Height));
 
-            Point[] intersections = Geometry1.IntersectionPointsOf(vertices[0], vertices[1], size);
+            Point[] intersections = Geometry.IntersectionPointsOf(vertices[0], vertices[1], size);
             if (intersections.Length == 2)
             {
                 gfx.DrawLine(new Pen(color, 1f), new PointF((float)intersections[0].X, (float)intersections[0].Y), new PointF((float)intersections[1].X, (float)intersections[1].Y));

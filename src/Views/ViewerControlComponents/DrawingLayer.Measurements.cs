@@ -152,10 +152,10 @@ namespace Maps.UI.Views.ViewerControlComponents
         {
             var tile = new Polygon(points);
             var viewRect = Polygon.FromRectangle(client);
-            var tileIntersection = Geometry1.IntersectionOf(tile, viewRect);
+            var tileIntersection = Geometry.IntersectionOf(tile, viewRect);
             // Containment is checked in both directions, so the result is true when the tile
             // encloses the view or the view encloses the tile.
-            var viewInscribesTile = Geometry1.IntersectionOf(viewRect, tile) == Intersection.Containment;
+            var viewInscribesTile = Geometry.IntersectionOf(viewRect, tile) == Intersection.Containment;
             // if there's intersection and the tile contains the whole view, then the view is entirely within the tile
             return tileIntersection == Intersection.Containment || viewInscribesTile;
         }

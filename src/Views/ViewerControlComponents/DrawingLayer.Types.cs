@@ -293,7 +293,7 @@ namespace Maps.UI.Views.ViewerControlComponents
     /// <summary>
     /// Class containing geometry calculations.
     /// </summary>
-    public static class Geometry1
+    public static class Geometry
     {
         /// <summary>
         /// Get the intersection points (between 0 and 2) of the given sement and the rectangle.
@@ -785,11 +785,11 @@ namespace Maps.UI.Views.ViewerControlComponents
             {
                 // If the layer is really tiny, it isn't really counted as "contained", so we're manually adding in a generous tolerance for mouseover
                 Polygon mousePointPoly = Polygon.FromRectangle(new Rectangle(clickPoint.X - 5, clickPoint.Y - 5, 10, 10));
-                htr.InsideLayer = (Geometry1.IntersectionOf(new PointF(minX + (width / 2), minY + (height / 2)), mousePointPoly) == Intersection.Containment);
+                htr.InsideLayer = (Geometry.IntersectionOf(new PointF(minX + (width / 2), minY + (height / 2)), mousePointPoly) == Intersection.Containment);
             }
             else
             {
-                htr.InsideLayer = (Geometry1.IntersectionOf(new PointF(clickPoint.X, clickPoint.Y), layerPoly) == Intersection.Containment);
+                htr.InsideLayer = (Geometry.IntersectionOf(new PointF(clickPoint.X, clickPoint.Y), layerPoly) == Intersection.Containment);
             }
 
             return htr;
