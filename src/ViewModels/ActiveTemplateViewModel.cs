@@ -57,7 +57,7 @@ namespace Maps.UI.ViewModels
 
         public bool ActiveTemplateIsVisible
         {
-            // For MAPS-3281, always return true
+            // The active template is always shown.
             get => true;
             // The getter always returns true, so this setter only changes the field and raises the
             // notice.

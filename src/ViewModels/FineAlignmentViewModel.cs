@@ -288,7 +288,6 @@ namespace Maps.UI.ViewModels
             // The layer has changed, so the pivot for the next rotation or scale is recomputed.
             this.UpdateCompucentricCenter();
 
-            //Fix for Bug 35941 - Wrong Delta Position display in FA  
             // Keeps displayed deltas accurate.
             this.ShiftX = this.initPosX + new Rendario.Types.Length(fineAlignmentMatrix.OffsetX);
 
@@ -319,7 +318,6 @@ namespace Maps.UI.ViewModels
                 relativeRotation = (-angle);
             }
 
-            // Transform information was initially being applied backwards
             double degreesToUndo = -relativeRotation.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees);
             // Rotating on both sides turns the matrix into the layer's frame: the linear part
             // keeps its effect while the offset is rotated by the relative angle.
@@ -475,7 +473,7 @@ namespace Maps.UI.ViewModels
             get; private set;
         }
 
-        // Fix for 20650 - Fine Alignment Cancel button misses moves if layers are within a stitch sequence
+        // Cancel also undoes the moves of layers within a stitch sequence.
         private void Cancel()
         {
             // Removes only this session's entries, leaving earlier transforms on each layer
@@ -796,7 +794,8 @@ namespace Maps.UI.ViewModels
             var pt = new Point(moveVector.X, moveVector.Y);
             m.Transform(new[] { pt });
 
-            // The raw vector is added; the rotated point above is not used for the translation.
+            // The vector arrives in the layers' stage frame (the dragging layer rotates it), so it is
+            // added as it is; the rotated point above is not used.
             this.fineAlignmentMatrix.Translate(moveVector.X, moveVector.Y);
 
             this.UpdateLayers();

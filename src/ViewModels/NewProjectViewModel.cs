@@ -206,7 +206,7 @@ namespace Maps.UI.ViewModels
             {
                 selectedHolderType = value;
                 this.OnPropertyChanged(nameof(SelectedHolderType));
-                //Setting the value in this manner forces the control' reload. Used to be handled in the xaml with a binding
+                //Setting the value in this manner forces the control' reload.
                 this.HolderDefinition = selectedHolderType != null ? new HolderDefinitionViewModel(selectedHolderType) : null;
             }
         }

@@ -23,7 +23,7 @@ namespace Maps.UI.Views
             // Return is consumed here so it does not reach the window, where it would trigger the
             // default Create button.
             if (e.Key == Key.Return)
-                e.Handled = true;       // trying to fix this no longer being consumed at the window level 
+                e.Handled = true;
         }
     }
 }

@@ -1,4 +1,4 @@
-// The first commit imports these namespaces of the platform and its libraries but uses nothing from them; each
+// The program imports these namespaces of the platform and its libraries but uses nothing from them; each
 // holds one internal marker so that the usings resolve.
 namespace Common.CoreLib { internal static class NamespaceMarker { } }
 namespace GongSolutions.Wpf.DragDrop.Utilities { internal static class NamespaceMarker { } }

@@ -580,8 +580,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
             var finalPosition = DragLayer.StagePosition;
             finalPosition.R = DragLayer.LayerRotation.ToQuantity();
-            //checking for is rotation is present, initially layerrotation was saved after the position change was saved
-            //orginal position retrieved is updated and we always get it as a zero, this is done to fix the issue
+            // The drag is reported only when the start position has X, Y and R.
             if (startDragPosition.X != null && startDragPosition.Y != null && startDragPosition.R != null)
             {
                 var dx = (finalPosition.X ?? new Rendario.Common.Quantities.Length(0)) - startDragPosition.X;
