@@ -172,7 +172,7 @@ namespace Maps.UI.ViewModels
         /// </summary>
         public ApplySettingsResult Apply()
         {
-            Validate();
+            WriteSettings();
             return ApplySettingsResult.Okay;
         }
 
@@ -220,10 +220,9 @@ namespace Maps.UI.ViewModels
         {
         }
         /// <summary>
-        /// Despite its name this performs no checks; it copies every edited value into the
-        /// configuration service and clears the dirty flag.
+        /// Copies every edited value into the configuration service and clears the dirty flag.
         /// </summary>
-        private void Validate()
+        private void WriteSettings()
         {
             configService.GetSettings<IHistogramSettings>().WhiteTailPercent = (float)HistogramWhiteTail.RawValue;
             configService.GetSettings<IHistogramSettings>().BlackTailPercent = (float)HistogramBlackTail.RawValue;

@@ -59,7 +59,7 @@ namespace Maps.UI.ViewModels
         /// </summary>
         public ApplySettingsResult Apply()
         {
-            Validate();
+            WriteSettings();
             return ApplySettingsResult.Success;
         }
 
@@ -103,10 +103,9 @@ namespace Maps.UI.ViewModels
         }
 
         /// <summary>
-        /// Despite its name, this copies every field into the stored settings and clears the dirty
-        /// state.
+        /// Copies every field into the stored settings and clears the dirty state.
         /// </summary>
-        private void Validate()
+        private void WriteSettings()
         {
             var settings = configService.GetSettings<IStitchingSettings>();
             settings.StitchingPreset = currentProfile;
@@ -145,7 +144,7 @@ namespace Maps.UI.ViewModels
         {
             get => isDirty;
             // Raises AreSettingsChanged on every assignment, even when the value is unchanged, so
-            // Validate's reset also notifies listeners.
+            // WriteSettings's reset also notifies listeners.
             private set
             {
                 isDirty = value;

@@ -12,9 +12,8 @@ namespace Maps.UI.Views
             // Any non-boolean input, null included, throws instead of returning a fallback text.
             if (value is Boolean)
             {
-                // Despite its name, this flag says whether a stitching profile can be selected.
-                var canSelectChannel = (bool)value;
-                if (!canSelectChannel)
+                var canSelectProfile = (bool)value;
+                if (!canSelectProfile)
                 {
                     return "Only one stitching profile is available";
                 }

@@ -26,13 +26,13 @@ namespace Maps.UI.ViewModels.Dialogs
 
         public RegistrationDialogViewModel(string mainMessage,
             List<ChannelDefinition> channelDefinitions, int referenceChannelIndex,
-            List<StitchingProfile> profileDefinitions, StitchingProfile referenceProfileIndex)
+            List<StitchingProfile> profileDefinitions, StitchingProfile referenceProfile)
             : base(mainMessage, channelDefinitions, referenceChannelIndex)
         {
             Profiles = profileDefinitions;
-            // Despite its name, this parameter is a profile object, not an index, and it becomes
-            // the initial selection as given, even when null or absent from the list.
-            SelectedProfile = referenceProfileIndex;
+            // The profile becomes the initial selection as given, even when null or absent from
+            // the list.
+            SelectedProfile = referenceProfile;
         }
     }
 }

@@ -332,13 +332,11 @@ namespace Maps.UI.Views.ViewerControlComponents
 
                 double axisXOfTitleCenterPoint;
                 axisXOfTitleCenterPoint = axisXOfTitleCenterPoint = (noRotationPoints[1].X + noRotationPoints[0].X) / 2;
-                // Despite its name, this holds the length of the visible (clipped) part of the
-                // band.
-                var height = Math.Abs(noRotationPoints[1].X - noRotationPoints[0].X);
+                var visibleBandLength = Math.Abs(noRotationPoints[1].X - noRotationPoints[0].X);
                 // When the visible part is shorter than the text, the text is shifted to sit flush
                 // against whichever end of that part is inside the view, instead of being centered
                 // on it.
-                if (textSize.Width > height)
+                if (textSize.Width > visibleBandLength)
                 {
                     double leftX;
                     double rightX;

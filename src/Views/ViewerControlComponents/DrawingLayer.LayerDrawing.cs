@@ -436,14 +436,14 @@ namespace Maps.UI.Views.ViewerControlComponents
         }
 
         /// <summary>
-        /// Despite the parameter's name, DragHandleDiameter is used as the half-length of each arm.
+        /// DragHandleDiameter is used as the half-length of each arm.
         /// The pen defaults to null, so callers must pass one.
         /// </summary>
         private void DrawCrosshair(Graphics gfx, float x, float y, Pen pen = null)
         {
-            int crosshairDiameter = DragHandleDiameter;
-            gfx.DrawLine(pen, x - crosshairDiameter, y, x + crosshairDiameter, y);
-            gfx.DrawLine(pen, x, y - crosshairDiameter, x, y + crosshairDiameter);
+            int armLength = DragHandleDiameter;
+            gfx.DrawLine(pen, x - armLength, y, x + armLength, y);
+            gfx.DrawLine(pen, x, y - armLength, x, y + armLength);
         }
 
         private void DrawAnnotationCrosshair(Graphics gfx, Pen pen, SolidBrush brush,

@@ -129,14 +129,13 @@ namespace Maps.UI.Workflows.WorkflowSteps
             Length focus = microscopeFocus.GetCurrentFocus();
             FocalPoints[i] = new Tuple<Position, Length>(currentPos, focus);
 
-            UpdateCompleted();
+            UpdateCanCreateFocalPlane();
         }
 
         /// <summary>
-        /// Despite its name, this updates only CanCreateFocalPlane; IsCompleted changes only in
-        /// CreateFocalPlane.
+        /// IsCompleted changes only in CreateFocalPlane.
         /// </summary>
-        private void UpdateCompleted()
+        private void UpdateCanCreateFocalPlane()
         {
             bool canCreate = true;
 
@@ -163,7 +162,7 @@ namespace Maps.UI.Workflows.WorkflowSteps
         public void UnSetPosition(int i)
         {
             FocalPoints[i] = null;
-            UpdateCompleted();
+            UpdateCanCreateFocalPlane();
         }
     }
 }
