@@ -404,16 +404,16 @@ namespace Maps.UI.ViewModels
 
         private void Abort()
         {
-            bool? doit = true;
+            bool? confirmed = true;
             // Confirmation is asked only when located fiducials would be discarded; otherwise the
             // abort happens immediately.
             if (Holder != null && Holder.LocatedFiducialsNumber > 0)
             {
-                doit = DialogService.ShowMessage("Holder initialization",
+                confirmed = DialogService.ShowMessage("Holder initialization",
                     "Cancel the holder initialization? Current locations will be discarded",
                     ButtonPreset.YesNo, MessageDialog.DialogIcon.Question) == MessageDialog.Result.Yes;
             }
-            if (doit == true)
+            if (confirmed == true)
             {
                 OnFinished(true);
             }

@@ -2693,7 +2693,7 @@ namespace Maps.UI.ViewModels
             // The selection is captured before any move, because each move below re-selects
             // layers; it is restored once every source has been moved, so the user keeps the same
             // selection after the drop.
-            List<ILayer> delisessedSourcesSourceLayers = AllLayers<LayerViewModelBase>(selectedOnly: true)
+            List<ILayer> selectedLayersBeforeMove = AllLayers<LayerViewModelBase>(selectedOnly: true)
                 .Select(layer => layer.Layer).ToList();
 
             // Counts how many sources have been placed before the target so far in this drop. Each
@@ -2836,7 +2836,7 @@ namespace Maps.UI.ViewModels
             }
 
             // Restores the selection captured before the loop.
-            selectionServiceHandler.Select(delisessedSourcesSourceLayers);
+            selectionServiceHandler.Select(selectedLayersBeforeMove);
         }
 
         public void MoveTo(ILayer sourceLayer, ILayer targetLayer)

@@ -66,7 +66,7 @@ namespace Maps.UI.ViewModels
                     {
                         // On the first assignment there is no previous selection worth keeping, so
                         // the first tab is selected instead of an equivalent one.
-                        var fistUpdate = currentLayer == null;
+                        var firstUpdate = currentLayer == null;
 
                         // The stored layer is the value as given, not the visible ancestor found
                         // above.
@@ -74,7 +74,7 @@ namespace Maps.UI.ViewModels
 
                         OnPropertyChanged("CurrentLayer");
 
-                        UpdateTabContents(fistUpdate);
+                        UpdateTabContents(firstUpdate);
                     }
                 }
             }

@@ -1803,7 +1803,7 @@ namespace Maps.UI.Views
             }
             else if (e.Property.Equals(LinkedWithScanRotationProperty))
             {
-                drawingLayer.LinkedLinkedWithScanRotation = LinkedWithScanRotation;
+                drawingLayer.LinkedWithScanRotation = LinkedWithScanRotation;
             }
             else if (e.Property.Equals(CurrentInputProfilProperty))
             {

@@ -108,9 +108,9 @@ namespace Maps.UI.Views.Utilities
                         // Deletes recursively only the folder that did not exist before the save.
                         Directory.Delete(createdFolder, true);
                     }
-                    catch (Exception ednx)
+                    catch (Exception ex2)
                     {
-                        Plugins.Services.Log.Error("Exception thrown during deleting imagePyramid selection from disc", ednx);
+                        Plugins.Services.Log.Error("Exception thrown during deleting imagePyramid selection from disc", ex2);
                     }
                 }
             }

@@ -342,7 +342,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 }
             }
             string rotationString = currentRotation.ToString("0.0");
-            if (!LinkedLinkedWithScanRotation)
+            if (!LinkedWithScanRotation)
             {
                 // With no scan rotation link, the dial is hidden when the rotation rounds to 0.0.
                 if (Math.Abs(currentRotation) < 0.01) // Close enough to 0.0

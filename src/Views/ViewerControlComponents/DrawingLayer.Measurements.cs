@@ -31,31 +31,31 @@ namespace Maps.UI.Views.ViewerControlComponents
         #region affine dev stuff
         private System.Drawing.PointF FindTopRightCornerOfSelectedTile(System.Drawing.PointF[] rect)
         {
-            List<System.Drawing.PointF> foo = new List<System.Drawing.PointF>();
+            List<System.Drawing.PointF> rightMostCorners = new List<System.Drawing.PointF>();
             foreach (var item in rect)
             {
                 //if we dont have enough points keep collecting points
-                if (foo.Count < 2)
+                if (rightMostCorners.Count < 2)
                 {
-                    foo.Add(item);
+                    rightMostCorners.Add(item);
                 }
                 else
                 {
                     // Once two points are held, a point further right than either of them replaces
                     // the pair with the right-most held point plus the new one. This keeps the two
                     // largest-X corners seen so far.
-                    if (item.X > foo[0].X || item.X > foo[1].X)
+                    if (item.X > rightMostCorners[0].X || item.X > rightMostCorners[1].X)
                     {
-                        var max = foo[0].X < foo[1].X ? foo[1] : foo[0];
+                        var max = rightMostCorners[0].X < rightMostCorners[1].X ? rightMostCorners[1] : rightMostCorners[0];
                         var newlist = new List<System.Drawing.PointF>() { max, item };
-                        foo = newlist;
+                        rightMostCorners = newlist;
                     }
                 }
             }
             // Of the two right-most corners kept, returns the one with the smaller Y, which is the
             // upper corner in view space because Y grows downward. At least two points are
             // required, or the indexing here fails.
-            return foo[0].Y < foo[1].Y ? foo[0] : foo[1];
+            return rightMostCorners[0].Y < rightMostCorners[1].Y ? rightMostCorners[0] : rightMostCorners[1];
         }
 
         private void DrawEdge(System.Drawing.PointF p1, System.Drawing.PointF p2, double finalOpacity, System.Drawing.Graphics gfx, int lineThickness, bool tileValid, bool neighborValid, out Color edgeColor)

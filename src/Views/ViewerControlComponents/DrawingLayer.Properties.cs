@@ -312,7 +312,7 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         public bool IgnoreLayerVisibility { get; set; }
 
-        public bool LinkedLinkedWithScanRotation
+        public bool LinkedWithScanRotation
         {
             get
             {

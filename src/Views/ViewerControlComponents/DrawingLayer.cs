@@ -449,46 +449,46 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// </summary>
         private void InitializeColors()
         {
-            var tq = ConfigurationManager.AppSettings[nameof(TileStatusQueued)];
-            if (!String.IsNullOrEmpty(tq))
+            var colorName = ConfigurationManager.AppSettings[nameof(TileStatusQueued)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileStatusQueued = Color.FromName(tq);
+                TileStatusQueued = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileStatusDisabled)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileStatusDisabled)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileStatusDisabled = Color.FromName(tq);
+                TileStatusDisabled = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileStatusAlignedNone)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileStatusAlignedNone)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileStatusAlignedNone = Color.FromName(tq);
+                TileStatusAlignedNone = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileStatusAlignedGood)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileStatusAlignedGood)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileStatusAlignedGood = Color.FromName(tq);
+                TileStatusAlignedGood = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileEdgeGoodToGood)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileEdgeGoodToGood)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileEdgeGoodToGood = Color.FromName(tq);
+                TileEdgeGoodToGood = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileEdgeBadToBad)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileEdgeBadToBad)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileEdgeBadToBad = Color.FromName(tq);
+                TileEdgeBadToBad = Color.FromName(colorName);
             }
 
-            tq = ConfigurationManager.AppSettings[nameof(TileEdgeGoodToBad)];
-            if (!String.IsNullOrEmpty(tq))
+            colorName = ConfigurationManager.AppSettings[nameof(TileEdgeGoodToBad)];
+            if (!String.IsNullOrEmpty(colorName))
             {
-                TileEdgeGoodToBad = Color.FromName(tq);
+                TileEdgeGoodToBad = Color.FromName(colorName);
             }
         }
 
