@@ -183,8 +183,7 @@ namespace Maps.UI.ViewModels
         {
             if (!string.IsNullOrEmpty(projectFolderPath))
             {
-                string result = projectService.ReadProjectName(projectFolderPath);
-                ProjectName = result;
+                ProjectName = projectService.ReadProjectName(projectFolderPath);
             }
             else
             {

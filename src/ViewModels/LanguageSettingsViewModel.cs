@@ -45,8 +45,7 @@ namespace Maps.UI.ViewModels
 
         public ApplySettingsResult Apply()
         {
-            ApplySettingsResult result = ApplySettingsResult.NoChange;
-            return result;
+            return ApplySettingsResult.NoChange;
         }
 
         public void ImportSettings()

@@ -2101,8 +2101,7 @@ namespace Maps.UI.ViewModels
             }
 
             string name = projectService.CurrentProject.GetUniqueLayerName(targetGroup, tileLayer.DisplayName, true, null);
-            var copied = tileLayerService.CopyGrid(tileLayer, targetGroup, name);
-            return copied;
+            return tileLayerService.CopyGrid(tileLayer, targetGroup, name);
         }
 
         public void CopyLayerGroup(LayerGroup layerGroup)
@@ -2265,7 +2264,7 @@ namespace Maps.UI.ViewModels
                     // The target rotation is the layer's recorded stage rotation plus its tilt in
                     // the image.
                     current.R = new Rendario.Common.Quantities.Angle(layerTheta, Rendario.Common.Quantities.AngleUnit.Radians) + visibleLayer.StagePosition.GetRotation().ToQuantity();
-                    var angleOffset = (Rendario.Types.Angle)originalRotation - visibleLayer.StagePosition.GetRotation();
+                    var angleOffset = originalRotation - visibleLayer.StagePosition.GetRotation();
 
                     // Rotates the current X and Y by the difference between the present and
                     // recorded rotation, so the stage keeps the same area in view after rotating.

@@ -64,9 +64,7 @@ namespace Maps.UI.ViewModels
         /// <returns>New instance of project history view model</returns>
         public static ProjectHistoryViewModel CreateProjectHistoryViewModel()
         {
-            var vm = new ProjectHistoryViewModel();
-
-            return vm;
+            return new ProjectHistoryViewModel();
         }
 
         /// <summary>

@@ -596,8 +596,7 @@ namespace Maps.UI.ViewModels
         {
             if (PerseusApplication.ActiveMicroscopeManager != null)
             {
-                IFovRectangle fov = PerseusApplication.ActiveMicroscopeManager.CurrentFov;
-                MicroscopeFieldOfView = fov;
+                MicroscopeFieldOfView = PerseusApplication.ActiveMicroscopeManager.CurrentFov;
             }
         }
 

@@ -15,7 +15,7 @@ namespace Maps.UI.Views.Utilities
             else
             {
                 // Bold maps to 1 and Italic to 2, matching the FontStyle flag values.
-                FontStyle fontStyle = (FontStyle)((FontStyle)(Convert.ToInt32(fontFormat.BoldText) + (Convert.ToInt32(fontFormat.ItalicText) * 2)));
+                FontStyle fontStyle = (FontStyle)(Convert.ToInt32(fontFormat.BoldText) + (Convert.ToInt32(fontFormat.ItalicText) * 2));
 
                 // Size is in pixels, not points, so text does not change with DPI.
                 return new Font(fontFormat.FontFamily, (float)fontFormat.FontSize, fontStyle, GraphicsUnit.Pixel);

@@ -47,8 +47,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     if (item.X > rightMostCorners[0].X || item.X > rightMostCorners[1].X)
                     {
                         var max = rightMostCorners[0].X < rightMostCorners[1].X ? rightMostCorners[1] : rightMostCorners[0];
-                        var newlist = new List<System.Drawing.PointF>() { max, item };
-                        rightMostCorners = newlist;
+                        rightMostCorners = new List<System.Drawing.PointF>() { max, item };
                     }
                 }
             }

@@ -66,12 +66,12 @@ namespace Maps.UI.Views.ViewerControlComponents
                 foreach (var point in viewPointsToDraw)
                 {
                     const float Diameter = 15;
-                    float height = (float)Diameter;
-                    float width = (float)Diameter;
+                    float height = Diameter;
+                    float width = Diameter;
 
                     // This is a 15 px circle centred on the handle point; for a point at (100,
                     // 100) its box starts at (92.5, 92.5).
-                    gfx.DrawEllipse(new Pen(DrawingLayer.selectedLayerOutlineColor), (float)point.X - (float)Diameter / 2f, (float)point.Y - height / 2f, width, height);
+                    gfx.DrawEllipse(new Pen(DrawingLayer.selectedLayerOutlineColor), (float)point.X - Diameter / 2f, (float)point.Y - height / 2f, width, height);
                 }
             }
         }
@@ -115,7 +115,7 @@ namespace Maps.UI.Views.ViewerControlComponents
 
             // Points 0 and 2 are opposite corners, so this is the on-screen diagonal. With factor
             // 2 a layer counts as too small below 14 px.
-            bool isSmall = DistanceBetween(points[0], points[2]) < 7 * factor;
+            bool isSmall = DistanceBetween(points[0], points[2]) < MaxVisiblePixel * factor;
 
             return isSmall;
         }
@@ -164,7 +164,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             // This builds a square whose side is the minimum visible length, centred on the layer.
             // Detail counts as visible once that square's view diagonal exceeds 7 × factor px.
             var boundsPoints = this.viewportTransform.LayerToView(vectorGraphicsLayer, FovRectangleFactory.Create(layerCenter, new SizeLength(layerDiameter, layerDiameter)));
-            return DistanceBetween(boundsPoints[0], boundsPoints[2]) > 7 * factor;
+            return DistanceBetween(boundsPoints[0], boundsPoints[2]) > MaxVisiblePixel * factor;
         }
 
         private bool DrawVectorGraphicsLayer(Graphics gfx, VectorGraphicsLayer vectorGraphicsLayer, Color layerColor, double finalOpacity, Rectangle client, Rectangle dirty)

@@ -538,7 +538,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             // rectangle's Width and Height as the new offset. Example: offset 50, press at 120
             // gives X=70; moving to 150 gives Width 80, so the image moves 30 pixels with the
             // mouse.
-            dragRectangle = new RectangleD(point0.X - (long)CurrentOffsetX, point0.Y - (long)CurrentOffsetY, 0, 0);
+            dragRectangle = new RectangleD(point0.X - CurrentOffsetX, point0.Y - CurrentOffsetY, 0, 0);
 
             if (mode == ControlMode.RotatePan)
                 Rotate(client, point1);

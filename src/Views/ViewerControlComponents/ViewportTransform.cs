@@ -459,8 +459,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             var point2 = new System.Windows.Point(fovRect.Right.Meters * ScaleUpFactor, -(fovRect.Top.Meters * ScaleUpFactor));
             var point3 = new System.Windows.Point(fovRect.Left.Meters * ScaleUpFactor, -(fovRect.Bottom.Meters * ScaleUpFactor));
 
-            var destPoints = new[] { point1, point2, point3 };
-            return destPoints;
+            return new[] { point1, point2, point3 };
         }
         public RectangleF GetDestRect(FovRectangle fovRect)
         {
