@@ -669,9 +669,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                         {
                             // Fill and outline alpha are opacity * 255, truncated. At 0.5 opacity
                             // this gives 127.
-                            var sci = Color.FromArgb((int)(finalOpacity * 0xFF), fillColorTemp);
+                            var hatchColor = Color.FromArgb((int)(finalOpacity * 0xFF), fillColorTemp);
 
-                            gfx.FillPolygon(new HatchBrush(HatchStyle.Percent20, sci, Color.Transparent), tileViewRectF);
+                            gfx.FillPolygon(new HatchBrush(HatchStyle.Percent20, hatchColor, Color.Transparent), tileViewRectF);
                         }
 
                         if (!outlineColor.Equals(Color.Empty))

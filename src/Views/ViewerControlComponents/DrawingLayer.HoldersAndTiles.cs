@@ -97,9 +97,9 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
             // The label brush takes the pen colour here, while the enhanced variant always labels
             // in white.
-            using (var texBrush = new SolidBrush(pen.Color))
+            using (var textBrush = new SolidBrush(pen.Color))
             {
-                DrawHolderSampleAreaAnnotations(gfx, texBrush, holderDefinition);
+                DrawHolderSampleAreaAnnotations(gfx, textBrush, holderDefinition);
             }
         }
 
@@ -130,9 +130,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     }
                 }
                 // Labels come after all paths so they sit above fills and outlines.
-                using (var texBrush = new SolidBrush(Color.White))
+                using (var textBrush = new SolidBrush(Color.White))
                 {
-                    DrawHolderSampleAreaAnnotations(gfx, texBrush, holderDefinition);
+                    DrawHolderSampleAreaAnnotations(gfx, textBrush, holderDefinition);
                 }
             }
             finally

@@ -537,8 +537,8 @@ namespace Maps.UI.Views.ViewerControlComponents
                     crosshairPen = new Pen(color, 1);
                 }
 
-                SolidBrush tb = new SolidBrush(color);
-                DrawAnnotationCrosshair(gfx, crosshairPen, tb, location.X, location.Y, annotationLayer.DisplayName, crosshairOutlinePen, this.GetOrDefineFont(annotationLayer));
+                SolidBrush textBrush = new SolidBrush(color);
+                DrawAnnotationCrosshair(gfx, crosshairPen, textBrush, location.X, location.Y, annotationLayer.DisplayName, crosshairOutlinePen, this.GetOrDefineFont(annotationLayer));
             }
             else
             {
@@ -551,18 +551,18 @@ namespace Maps.UI.Views.ViewerControlComponents
                 Pen pen = new Pen(color, 1);
                 // The fill uses the layer's own colour even when it is selected. Its alpha is the
                 // product of the effective opacity and the fill opacity.
-                Brush tb = new SolidBrush(Color.FromArgb((int)(finalOpacity * annotationLayer.FillOpacity * 255), annotationLayer.Color));
+                Brush fillBrush = new SolidBrush(Color.FromArgb((int)(finalOpacity * annotationLayer.FillOpacity * 255), annotationLayer.Color));
                 if (annotationLayer.IsEllipse)
                 {
                     // The graphics transform is reset to identity afterwards, not restored to the
                     // previous one.
                     gfx.Transform = matrix;
-                    gfx.FillEllipse(tb, rectangle);
+                    gfx.FillEllipse(fillBrush, rectangle);
                     gfx.ResetTransform();
                 }
                 else
                 {
-                    gfx.FillPolygon(tb, visibleBounds.ToPointFArray());
+                    gfx.FillPolygon(fillBrush, visibleBounds.ToPointFArray());
                 }
 
                 // The outline, title and crosshair are hidden only while the selected annotation

@@ -18,7 +18,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Linq;
 using System.Numerics;
-using Color32 = System.Drawing.Color;
 using Length = Rendario.Types.Length;
 using Angle = Rendario.Types.Angle;
 using Position = Rendario.Applications.SAL.Position;
@@ -168,7 +167,7 @@ namespace Maps.UI.Views.ViewerControlComponents
         private Color GetOutlineColor(TileData tileData, bool hasAcquiredTiles, out Color fill, bool ignoreSelected = false)
         {
             fill = Color.Empty;
-            Color strk = Color.Empty;
+            Color stroke = Color.Empty;
 
             // Color the tile border based on the processing criteria
             if (tileData.IsSelected && !ignoreSelected)
@@ -176,10 +175,10 @@ namespace Maps.UI.Views.ViewerControlComponents
                 if (selectionModeToggle.SelectionMode == Maps.Plugins.Interfaces.Services.SelectionMode.SelectedTile ||
                     selectionModeToggle.SelectionMode == Maps.Plugins.Interfaces.Services.SelectionMode.MultiTile)
                 {
-                    strk = TileStatusSelectedForAutoFunction;
+                    stroke = TileStatusSelectedForAutoFunction;
                     fill =
                         TileStatusSelectedForAutoFunction; // this really means stroke and fill, but for now we just have one color for both
-                    return strk;
+                    return stroke;
                 }
             }
 
@@ -187,15 +186,15 @@ namespace Maps.UI.Views.ViewerControlComponents
             // coloured.
             if (tileData.Queued) // if there are queued tiles, highlight those
             {
-                strk = TileStatusQueued;
+                stroke = TileStatusQueued;
                 if (tileData.Acquired)
-                    fill = strk; // show fill if it is acquired
+                    fill = stroke; // show fill if it is acquired
             }
             else if (!tileData.Acquired)
             {
                 if (tileData.IsSelected && !ignoreSelected) // highlight the selected (unacquired) tile on a tile layer
                 {
-                    strk = TileStatusDisabled;
+                    stroke = TileStatusDisabled;
                     fill = TileStatusDisabled;
                 }
 
@@ -210,15 +209,15 @@ namespace Maps.UI.Views.ViewerControlComponents
                 if (tileData.RegistrationDetails.IsRegistered)
                 {
                     if (tileData.IsSelected && tileData.TileLayer.IsSelected && !ignoreSelected)
-                        strk = TileStatusAlignedGood; // this one was used for registration
+                        stroke = TileStatusAlignedGood; // this one was used for registration
                 }
                 else
                 {
-                    strk = TileStatusAlignedNone;
+                    stroke = TileStatusAlignedNone;
                 }
             }
 
-            return strk;
+            return stroke;
         }
 
         private void DrawImagePyramid(ImagePyramid pyramid, System.Windows.Point[] destPoints, Rectangle sourceRect, System.Drawing.Graphics gfx, ImageAttributes attributes, bool highQualityLowSpeed)
@@ -340,11 +339,11 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         private void DrawAngleMeasure(AngleMeasureDefinition angleMeasureDefinition, Color color, double opacity, bool isSelected, bool isActive, System.Drawing.Graphics gfx, System.Drawing.Font measureFont)
         {
-            Brush brush2 = new SolidBrush(Color32.FromArgb((int)(opacity * 128), MeasurementToolBackgroundColor));
+            Brush measureBackgroundBrush = new SolidBrush(Color.FromArgb((int)(opacity * 128), MeasurementToolBackgroundColor));
             Pen p = new Pen(System.Drawing.Color.FromArgb((int)(opacity * 255), color));
             var state = gfx.Save();
-            var sm = gfx.SmoothingMode;
-            var rh = gfx.TextRenderingHint;
+            var origSmoothingMode = gfx.SmoothingMode;
+            var origRenderingHint = gfx.TextRenderingHint;
 
             gfx.SmoothingMode = SmoothingMode.AntiAlias;
             gfx.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -401,8 +400,8 @@ namespace Maps.UI.Views.ViewerControlComponents
 
                 if (isSelected)
                 {
-                    System.Drawing.Color ca = System.Drawing.Color.FromArgb(160, 250, 250, 250);
-                    Pen pp = new Pen(ca, 2f);
+                    System.Drawing.Color selectedLineColor = System.Drawing.Color.FromArgb(160, 250, 250, 250);
+                    Pen pp = new Pen(selectedLineColor, 2f);
                     if (isActive)
                     {
                         gfx.DrawEllipse(pp, (Convert.ToSingle(PointA_view.X) - 8f), (Convert.ToSingle(PointA_view.Y) - 8f), 16f, 16f);
@@ -411,7 +410,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     }
                     // When selected, the label background switches to the light selection colour,
                     // at half the opacity scale.
-                    brush2 = new SolidBrush(Color.FromArgb((int)(opacity * 128), ca));
+                    measureBackgroundBrush = new SolidBrush(Color.FromArgb((int)(opacity * 128), selectedLineColor));
                 }
 
                 Angle measuredAngle = angleMeasureDefinition.BMeasuredAngle;
@@ -455,10 +454,10 @@ namespace Maps.UI.Views.ViewerControlComponents
                 // Append applies the move after the rotation. The text therefore rotates about its
                 // own origin and is then placed at B.
                 gfx.TranslateTransform(Convert.ToInt32(PointB_view.X), Convert.ToInt32(PointB_view.Y), MatrixOrder.Append);
-                gfx.FillRectangle(brush2, measureBorder.X, measureBorder.Y, measureTextSize.Width, measureTextSize.Height);
+                gfx.FillRectangle(measureBackgroundBrush, measureBorder.X, measureBorder.Y, measureTextSize.Width, measureTextSize.Height);
                 gfx.DrawString(measureText, measureFont, p.Brush, measureBorder.X, measureBorder.Y);
-                gfx.TextRenderingHint = rh;
-                gfx.SmoothingMode = sm;
+                gfx.TextRenderingHint = origRenderingHint;
+                gfx.SmoothingMode = origSmoothingMode;
             }
             finally
             {
@@ -470,7 +469,7 @@ namespace Maps.UI.Views.ViewerControlComponents
 
         private void DrawRuler(RulerDefinition ruler, Color color, double opacity, bool isSelected, bool isActive, System.Drawing.Graphics gfx, System.Drawing.Font rulerFont)
         {
-            Brush brush4 = new SolidBrush(Color32.FromArgb((int)(opacity * 128), MeasurementToolBackgroundColor));
+            Brush distanceBackgroundBrush = new SolidBrush(Color.FromArgb((int)(opacity * 128), MeasurementToolBackgroundColor));
             Pen p = new Pen(System.Drawing.Color.FromArgb((int)(opacity * 255), color));
             var state = gfx.Save();
 
@@ -514,7 +513,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                         gfx.DrawEllipse(pp, Convert.ToSingle(PointA_view.X) - 8f, Convert.ToSingle(PointA_view.Y) - 8f, 16f, 16f);
                         gfx.DrawEllipse(pp, Convert.ToSingle(PointB_view.X) - 8f, Convert.ToSingle(PointB_view.Y) - 8f, 16f, 16f);
                     }
-                    brush4 = new SolidBrush(System.Drawing.Color.FromArgb((int)(opacity * 128), selectedLineColor));
+                    distanceBackgroundBrush = new SolidBrush(System.Drawing.Color.FromArgb((int)(opacity * 128), selectedLineColor));
                 }
 
                 string distanceString = ruler.Distance.ToString("F2");
@@ -530,7 +529,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 // The label is centred horizontally on the midpoint of the segment, after rotating
                 // to follow the line.
                 gfx.TranslateTransform(Convert.ToInt32((PointA_view.X + PointB_view.X) / 2), Convert.ToInt32((PointA_view.Y + PointB_view.Y) / 2), MatrixOrder.Append);
-                gfx.FillRectangle(brush4, -Convert.ToInt32(distanceStringSize.Width / 2), 0, distanceStringSize.Width, distanceStringSize.Height);
+                gfx.FillRectangle(distanceBackgroundBrush, -Convert.ToInt32(distanceStringSize.Width / 2), 0, distanceStringSize.Width, distanceStringSize.Height);
                 gfx.DrawString(distanceString, rulerFont, p.Brush, -Convert.ToInt32(distanceStringSize.Width / 2), 0);
 
                 gfx.TextRenderingHint = origRenderingHint;
@@ -554,7 +553,7 @@ namespace Maps.UI.Views.ViewerControlComponents
             }
             // The name background uses 192 of 255 alpha, so it is more opaque than the ruler
             // labels, which use 128.
-            Brush brush3 = new SolidBrush(System.Drawing.Color.FromArgb((int)(opacity * 192), lineColor));
+            Brush nameBackgroundBrush = new SolidBrush(System.Drawing.Color.FromArgb((int)(opacity * 192), lineColor));
             Pen p = new Pen(System.Drawing.Color.FromArgb((int)(opacity * 255), lineColor));
             var state = gfx.Save();
 
@@ -582,7 +581,7 @@ namespace Maps.UI.Views.ViewerControlComponents
 
                 if (isActive)
                 {
-                    SolidBrush brush2 = new SolidBrush(System.Drawing.Color.White);
+                    SolidBrush handleBrush = new SolidBrush(System.Drawing.Color.White);
 
                     var width = 7.5f;
                     var height = 7.5f;
@@ -591,7 +590,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     // colour, at each end.
                     foreach (var pt in new[] { PointA_view, PointB_view })
                     {
-                        gfx.FillEllipse(brush2, Convert.ToSingle(pt.X) - width / 2f, Convert.ToSingle(pt.Y) - height / 2f, width, height);
+                        gfx.FillEllipse(handleBrush, Convert.ToSingle(pt.X) - width / 2f, Convert.ToSingle(pt.Y) - height / 2f, width, height);
                         gfx.DrawEllipse(new Pen(selectedLayerOutlineColor), Convert.ToSingle(pt.X) - width / 2f, Convert.ToSingle(pt.Y) - height / 2f, width, height);
                     }
                 }
@@ -608,7 +607,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                     }
 
                     gfx.TranslateTransform(Convert.ToInt32((PointA_view.X + PointB_view.X) / 2), Convert.ToInt32((PointA_view.Y + PointB_view.Y) / 2), MatrixOrder.Append);
-                    gfx.FillRectangle(brush3, -Convert.ToInt32(nameSize.Width / 2), 0, nameSize.Width, nameSize.Height);
+                    gfx.FillRectangle(nameBackgroundBrush, -Convert.ToInt32(nameSize.Width / 2), 0, nameSize.Width, nameSize.Height);
                     gfx.DrawString(line.Name, rulerFont, layerCaptionBrush, -Convert.ToInt32(nameSize.Width / 2), 0);
                 }
 
@@ -691,7 +690,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 // Created once, on first use: yellow, with 4-on, 2-off dashes.
                 if (areaSelectionPen == null)
                 {
-                    areaSelectionPen = new Pen(Color32.Yellow);
+                    areaSelectionPen = new Pen(Color.Yellow);
                     areaSelectionPen.DashPattern = new float[] { 4f, 2f };
                 }
                 return areaSelectionPen;

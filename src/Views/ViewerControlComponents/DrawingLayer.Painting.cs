@@ -265,9 +265,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     {
                         DrawFreeHandPoints(freeHandDrawPoints, drawGfx);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Log.Error("Error in viewer while drawing free hand selection", ex2);
+                        Log.Error("Error in viewer while drawing free hand selection", ex);
                     }
                 }
 
@@ -277,9 +277,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     {
                         drawGfx.DrawPolygon(AreaSelectionPen, stagePointGraphic.ToArray());
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        Log.Error("Error in viewer while drawing point selection polygon", ex3);
+                        Log.Error("Error in viewer while drawing point selection polygon", ex);
                     }
                 }
 
@@ -289,9 +289,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     {
                         DrawRuler(activeRuler, defaultMeasurementColor ?? Color.Lime, 1, false, false, drawGfx, GlobalAnnotationFont);
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        Log.Error("Error in viewer while drawing ruler", ex4);
+                        Log.Error("Error in viewer while drawing ruler", ex);
                     }
                 }
 
@@ -301,9 +301,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     {
                         DrawLine(activeLine, 1, false, false, drawGfx, GlobalAnnotationFont, null);
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        Log.Error("Error in viewer while drawing line", ex5);
+                        Log.Error("Error in viewer while drawing line", ex);
                     }
                 }
 
@@ -313,9 +313,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                     {
                         DrawAngleMeasure(this.angleMeasureDefinition, defaultMeasurementColor ?? Color.Lime, 1, false, false, drawGfx, GlobalAnnotationFont);
                     }
-                    catch (Exception ex6)
+                    catch (Exception ex)
                     {
-                        Log.Error("Error in viewer while drawing angle ruler", ex6);
+                        Log.Error("Error in viewer while drawing angle ruler", ex);
                     }
                 }
 
@@ -503,9 +503,9 @@ namespace Maps.UI.Views.ViewerControlComponents
                 {
                     DrawAlignmentPoints(drawGfx, client);
                 }
-                catch (Exception ex7)
+                catch (Exception ex)
                 {
-                    Log.Error("Error in viewer while drawing alignment points", ex7);
+                    Log.Error("Error in viewer while drawing alignment points", ex);
                 }
 
                 if (viewerObjectsService != null && hideAllAnnotations == false)
@@ -607,15 +607,15 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// </summary>
         private void DrawLayers(Rectangle client, Rectangle dirty, bool highQualityLowSpeed, Graphics targetGfx, bool drawAnnotations, bool drawImages) //draw all layers
         {
-            foreach (ILayer layer3 in data)
+            foreach (ILayer layer in data)
             {
                 try
                 {
-                    DrawLayer(layer3, targetGfx, client, dirty, 1.0, highQualityLowSpeed, drawAnnotations, drawImages, false);
+                    DrawLayer(layer, targetGfx, client, dirty, 1.0, highQualityLowSpeed, drawAnnotations, drawImages, false);
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(string.Format("Error in viewer while drawing layer {0}", layer3), ex);
+                    Log.Error(string.Format("Error in viewer while drawing layer {0}", layer), ex);
                 }
             }
         }
@@ -688,14 +688,14 @@ namespace Maps.UI.Views.ViewerControlComponents
                     float fiducialRealSizeW = viewportTransform.StageToView(new Length(2, LinearUnit.Millimeters));
                     float fiducialRealSizeH = viewportTransform.StageToView(new Length(1.5, LinearUnit.Millimeters));
 
-                    System.Windows.Point user = viewportTransform.StageToView(f.UserLocation.Value);
-                    gfx.DrawRectangle(p, Convert.ToSingle(user.X) - fiducialRealSizeW / 2, Convert.ToSingle(user.Y) - fiducialRealSizeH / 2, fiducialRealSizeW, fiducialRealSizeH);
+                    System.Windows.Point userLocation = viewportTransform.StageToView(f.UserLocation.Value);
+                    gfx.DrawRectangle(p, Convert.ToSingle(userLocation.X) - fiducialRealSizeW / 2, Convert.ToSingle(userLocation.Y) - fiducialRealSizeH / 2, fiducialRealSizeW, fiducialRealSizeH);
                     string name = f.Name;
                     SizeF nameSize = gfx.MeasureString(name, drawFont);
 
                     // The name is centred above the box. Its offset uses half the box width rather
                     // than half the height, so it sits slightly higher than the box top.
-                    gfx.DrawString(name, drawFont, Brushes.Yellow, new System.Drawing.PointF(Convert.ToSingle(user.X) - nameSize.Width / 2, Convert.ToSingle(user.Y) - fiducialRealSizeW / 2 - nameSize.Height));
+                    gfx.DrawString(name, drawFont, Brushes.Yellow, new System.Drawing.PointF(Convert.ToSingle(userLocation.X) - nameSize.Width / 2, Convert.ToSingle(userLocation.Y) - fiducialRealSizeW / 2 - nameSize.Height));
                 }
             }
         }

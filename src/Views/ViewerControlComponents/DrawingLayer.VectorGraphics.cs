@@ -359,17 +359,17 @@ namespace Maps.UI.Views.ViewerControlComponents
                         var crossRect = crossHairObject.GetBounds(position);
                         var loc = new System.Windows.Point(ViewportTransform.ToDouble(crossRect.Left.ToBaseType()), ViewportTransform.ToDouble(-(crossRect.Top.ToBaseType())));
                         var locationPointF = loc.ToPointF();
-                        var rectangle1 = new RectangleF(locationPointF.X, locationPointF.Y, (float)crossHairObject.Width, (float)crossHairObject.Height);
+                        var crossHairRect = new RectangleF(locationPointF.X, locationPointF.Y, (float)crossHairObject.Width, (float)crossHairObject.Height);
 
                         if (crossHairObject.IsDiagonal)
                         {
-                            gfx.DrawLine(pen, rectangle1.Left, rectangle1.Top, rectangle1.Right, rectangle1.Bottom);
-                            gfx.DrawLine(pen, rectangle1.Left, rectangle1.Bottom, rectangle1.Right, rectangle1.Top);
+                            gfx.DrawLine(pen, crossHairRect.Left, crossHairRect.Top, crossHairRect.Right, crossHairRect.Bottom);
+                            gfx.DrawLine(pen, crossHairRect.Left, crossHairRect.Bottom, crossHairRect.Right, crossHairRect.Top);
                         }
                         else
                         {
-                            gfx.DrawLine(pen, rectangle1.Left, rectangle1.Top + (float)crossHairObject.Height / 2, rectangle1.Right, rectangle1.Top + (float)crossHairObject.Height / 2);
-                            gfx.DrawLine(pen, rectangle1.Right - (float)crossHairObject.Width / 2, rectangle1.Top, rectangle1.Right - (float)crossHairObject.Width / 2, rectangle1.Bottom);
+                            gfx.DrawLine(pen, crossHairRect.Left, crossHairRect.Top + (float)crossHairObject.Height / 2, crossHairRect.Right, crossHairRect.Top + (float)crossHairObject.Height / 2);
+                            gfx.DrawLine(pen, crossHairRect.Right - (float)crossHairObject.Width / 2, crossHairRect.Top, crossHairRect.Right - (float)crossHairObject.Width / 2, crossHairRect.Bottom);
                         }
                         break;
 
