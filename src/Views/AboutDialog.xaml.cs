@@ -51,12 +51,12 @@ namespace Maps.UI.Views
             Matrix toDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
             toDevice.Invert();
 
-            double oneInci = 1.0d;
-            double oneInciy = 1.0d;
+            double oneDevicePixelX = 1.0d;
+            double oneDevicePixelY = 1.0d;
 
             // At 150% display scaling a 1x1 device vector becomes about 0.667 units, so Scale
             // becomes 0.667.
-            Size size = (Size)toDevice.Transform(new Vector(oneInci, oneInciy));
+            Size size = (Size)toDevice.Transform(new Vector(oneDevicePixelX, oneDevicePixelY));
             Scale = size.Width; //equal to size.Height
         }
     }
