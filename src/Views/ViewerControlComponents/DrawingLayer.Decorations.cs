@@ -233,7 +233,7 @@ namespace Maps.UI.Views.ViewerControlComponents
                 SizeF textSize = gfx.MeasureString(text, font);
 
                 // The band is one text line thick plus 6 px of padding.
-                float textHorizontalLengthPixels = textSize.Height + 6;
+                float textHorizontalLengthPixels = textSize.Height + headerPaddingPixels;
                 FovRectangle boundsMeters = layer.GetVisibleBounds();
                 var visibleTopLinePixels = viewportTransform.LayerToView(layer, new[]
                                 {

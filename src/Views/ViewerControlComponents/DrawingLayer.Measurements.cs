@@ -648,8 +648,8 @@ namespace Maps.UI.Views.ViewerControlComponents
         /// </summary>
         private static void DrawEndCross(System.Drawing.Graphics gfx, System.Windows.Point pt, Pen pen)
         {
-            gfx.DrawLine(pen, Convert.ToSingle(pt.X) - 5f, Convert.ToSingle(pt.Y), Convert.ToSingle(pt.X) + 5f, Convert.ToSingle(pt.Y));
-            gfx.DrawLine(pen, Convert.ToSingle(pt.X), Convert.ToSingle(pt.Y) - 5f, Convert.ToSingle(pt.X), Convert.ToSingle(pt.Y) + 5f);
+            gfx.DrawLine(pen, Convert.ToSingle(pt.X) - RulerEndPointSize, Convert.ToSingle(pt.Y), Convert.ToSingle(pt.X) + RulerEndPointSize, Convert.ToSingle(pt.Y));
+            gfx.DrawLine(pen, Convert.ToSingle(pt.X), Convert.ToSingle(pt.Y) - RulerEndPointSize, Convert.ToSingle(pt.X), Convert.ToSingle(pt.Y) + RulerEndPointSize);
         }
 
         private void DrawWorkingDistancePosition(Graphics graphics, Length distance, System.Drawing.PointF point, string label)
@@ -657,11 +657,11 @@ namespace Maps.UI.Views.ViewerControlComponents
             // A null distance draws neither the marker nor the label.
             if (distance != null)
             {
-                graphics.DrawEllipse(wdMarkerPen, point.X - 5, point.Y - 5, 10, 10);
+                graphics.DrawEllipse(wdMarkerPen, point.X - wdMarkerSize / 2, point.Y - wdMarkerSize / 2, wdMarkerSize, wdMarkerSize);
 
                 var textDimensions = graphics.MeasureString(label, GlobalAnnotationFont);
                 // The label is centred under the 10-pixel circle, starting at its bottom edge.
-                graphics.DrawString(label, GlobalAnnotationFont, wdLabelBrush, point.X - textDimensions.Width / 2, point.Y + 5);
+                graphics.DrawString(label, GlobalAnnotationFont, wdLabelBrush, point.X - textDimensions.Width / 2, point.Y + wdMarkerSize / 2);
             }
         }
 

@@ -355,8 +355,8 @@ namespace Maps.UI.Views.ViewerControlComponents
                             if (FovState != FovState.Disabled)
                             {
                                 drawGfx.TranslateTransform(Convert.ToSingle(stageInViewerPoint.X), Convert.ToSingle(stageInViewerPoint.Y), MatrixOrder.Append);
-                                drawGfx.DrawLine(StagePositionPen, -5, 0, 5, 0);
-                                drawGfx.DrawLine(StagePositionPen, 0, -5, 0, 5);
+                                drawGfx.DrawLine(StagePositionPen, -positionCrossSize, 0, positionCrossSize, 0);
+                                drawGfx.DrawLine(StagePositionPen, 0, -positionCrossSize, 0, positionCrossSize);
 
                             }
                         }
@@ -665,10 +665,10 @@ namespace Maps.UI.Views.ViewerControlComponents
         {
             // Each marker is a 32 pixel circle with a cross spanning 16 pixels each way, a fixed
             // screen size at any zoom.
-            gfx.DrawLine(crossPen, Convert.ToSingle(pixelPoint.X) - 16, Convert.ToSingle(pixelPoint.Y), Convert.ToSingle(pixelPoint.X) + 16, Convert.ToSingle(pixelPoint.Y));
-            gfx.DrawLine(crossPen, Convert.ToSingle(pixelPoint.X), Convert.ToSingle(pixelPoint.Y) - 16, Convert.ToSingle(pixelPoint.X), Convert.ToSingle(pixelPoint.Y) + 16);
+            gfx.DrawLine(crossPen, Convert.ToSingle(pixelPoint.X) - AlignmentPointCircleRadius, Convert.ToSingle(pixelPoint.Y), Convert.ToSingle(pixelPoint.X) + AlignmentPointCircleRadius, Convert.ToSingle(pixelPoint.Y));
+            gfx.DrawLine(crossPen, Convert.ToSingle(pixelPoint.X), Convert.ToSingle(pixelPoint.Y) - AlignmentPointCircleRadius, Convert.ToSingle(pixelPoint.X), Convert.ToSingle(pixelPoint.Y) + AlignmentPointCircleRadius);
 
-            gfx.DrawEllipse(circlePen, Convert.ToSingle(pixelPoint.X) - 16, Convert.ToSingle(pixelPoint.Y) - 16, 32, 32);
+            gfx.DrawEllipse(circlePen, Convert.ToSingle(pixelPoint.X) - AlignmentPointCircleRadius, Convert.ToSingle(pixelPoint.Y) - AlignmentPointCircleRadius, 2 * AlignmentPointCircleRadius, 2 * AlignmentPointCircleRadius);
         }
 
         private void DrawFiducialPlaces(Graphics gfx, HolderOutlineLayer holderOutlineLayer, Rectangle client, Rectangle dirty)
