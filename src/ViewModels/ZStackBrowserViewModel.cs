@@ -81,7 +81,7 @@ namespace Maps.UI.ViewModels
         private ObservableCollection<ZStackImageViewModel> imageStacks = new ObservableCollection<ZStackImageViewModel>();
         private int pixelDepth = 8;
         private double gamma = 1d;
-        private int zIndexMax = 1;
+        private int zIndexMax = zindexMaximum;
 
 
         public ZStackBrowserViewModel(IPerseusApplication application, IZStackBrowserService zStackBrowserService, MainWindowViewModel parent)
@@ -978,8 +978,8 @@ namespace Maps.UI.ViewModels
                 // With no layer or no selected tile, zIndex is -1 and the range is the placeholder
                 // 1..2 in one-based terms.
                 zIndex = -1;
-                ZIndexMax = 1;
-                ZIndexMin = 0;
+                ZIndexMax = zindexMaximum;
+                ZIndexMin = zindexMinimum;
             }
 
             OnImageStackRefreshed();
