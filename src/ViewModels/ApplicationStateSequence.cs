@@ -14,11 +14,11 @@ namespace Maps.UI.ViewModels
     /// </summary>
     class ApplicationStateSequence : IApplicationStateSequence
     {
-        private bool CanRequestStartExecute;
+        private bool CanRequestStartExecute = true;
         public ApplicationStateSequence()
         {
             // A parameter that is not IApplicationData arrives as null in the event arguments.
-            RequestStart = new MapsCommand(param => OnRequestStart(param as IApplicationData), "RequestStart", false);
+            RequestStart = new MapsCommand(param => OnRequestStart(param as IApplicationData), _ => CanRequestStartExecute, "RequestStart", false);
         }
 
         public IMapsCommand RequestStart { get; }

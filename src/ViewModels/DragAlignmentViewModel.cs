@@ -112,7 +112,10 @@ namespace Maps.UI.ViewModels
             {
                 if (layer is IVisibleLayer)
                 {
-                    initialTransforms.Add(new KeyValuePair<IVisibleLayer, TransformData>((IVisibleLayer)layer, ((IVisibleLayer)layer).TransformHistory.Last()));
+                    // A copy, because a realign updates the last history entry in place and Undo
+                    // puts these values back into it.
+                    TransformData last = ((IVisibleLayer)layer).TransformHistory.Last();
+                    initialTransforms.Add(new KeyValuePair<IVisibleLayer, TransformData>((IVisibleLayer)layer, new TransformData(last.Transform, last.Description, last.Points)));
 
                     // If not applied, default our 'cancel history' to the last entry in the history for the layer
                     cancelHistory.Add(new KeyValuePair<IVisibleLayer, TransformData>((IVisibleLayer)layer, ((IVisibleLayer)layer).TransformHistory.Last()));

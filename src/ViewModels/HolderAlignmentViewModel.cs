@@ -221,7 +221,7 @@ namespace Maps.UI.ViewModels
             this.AlignCommand = new MapsCommand(_ => this.AlignAction(), () => this.AlignCommandEnabled, "AlignCommand");
             this.QuickAlignCommand = new MapsCommand(param => this.QuickAlignToHolder(3, null, null), "QuickAlignCommand");
             this.InitializeCommand = new MapsCommand(param => this.InitializeHolder(), "InitializeCommand");
-            this.CloseAlignmentCommand = new MapsCommand(_ => this.CloseAlignmentMode(), "CloseAlignmentCommand");
+            this.CloseAlignmentCommand = new MapsCommand(_ => this.CloseAlignmentMode(), () => this.CloseAlignmentCommandEnabled, "CloseAlignmentCommand");
             this.AcquireFiducialHereCommand = new MapsCommand(param => this.AcquireFiducialHere(this.ParseCommandParameter((string)param)), "AcquireFiducialHereCommand");
             this.ReacquireFiducialCommand = new MapsCommand(_ => this.FinishManualFiducialAdjust(AdjustResponse.ReAcquire), () => this.ReacquireFiducialCommandEnabled, "ReacquireFiducialCommand");
             this.SkipFiducialCommand = new MapsCommand(_ => this.FinishManualFiducialAdjust(AdjustResponse.SkipFiducial), () => this.SkipFiducialCommandEnabled, "SkipFiducialCommand");
@@ -1278,8 +1278,7 @@ namespace Maps.UI.ViewModels
             }
 
             // The request for the selected fiducial gets the current stage position as its
-            // location. The job is then started with the full request list, not only with
-            // updatedFiducialRequests.
+            // location, and the job is started with that request alone.
             var updatedFiducialRequests = new List<FiducialRequest>(1);
             for (int i = 0; i < this.fiducialRequests.Count; i++)
             {
@@ -1294,7 +1293,7 @@ namespace Maps.UI.ViewModels
                 }
             }
 
-            this.AcquireFiducials(this.fiducialRequests, this.UpdateState);
+            this.AcquireFiducials(updatedFiducialRequests, this.UpdateState);
         }
 
         /// <summary>

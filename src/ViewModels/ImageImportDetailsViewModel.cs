@@ -126,9 +126,18 @@ namespace Maps.UI.ViewModels
             histograms = new Histogram[imageFileHelper.NumChannels];
 
             histogramCalculators = new ImageHistogramCalculator[imageFileHelper.NumChannels];
+            for (int channel = 0; channel < histogramCalculators.Length; channel++)
+            {
+                histogramCalculators[channel] = new ImageHistogramCalculator();
+            }
 
             // this call seems to be needed to actually update the transform matrix...
             importMatrix = imageFileHelper.Transform;
+
+            // PixelDepth resets RangeMax, RangeMin, GrayMax and GrayMin whenever the depth
+            // changes, so it is set before the parameters and the channel, whose stored limits
+            // it would otherwise overwrite.
+            PixelDepth = imageFileHelper.PixelFormat.BitsPerPixel;
 
             // The parameters are set before CurrentChannel, so that selecting the channel loads
             // its stored limits or seeds them from the sliders.
@@ -146,10 +155,6 @@ namespace Maps.UI.ViewModels
             // force update
             this.NumTimeFrames = imageFileHelper.NumTimeFrames;
             this.CurrentTimeFrame = imageFileHelper.CurrentTimeFrame;
-
-            // PixelDepth resets RangeMax, RangeMin, GrayMax and GrayMin whenever the depth
-            // changes.
-            PixelDepth = imageFileHelper.PixelFormat.BitsPerPixel;
 
             // The series name is only appended when the file holds more than one series.
             if (imageFileHelper.SeriesNames.Count > 1)
@@ -288,8 +293,9 @@ namespace Maps.UI.ViewModels
                         int grayStride = grayBitmap.PixelWidth * 2;
                         int imgStride = grayBitmap.PixelWidth * 4;
                         ushort[] gray = new ushort[grayBitmap.PixelHeight * grayBitmap.PixelWidth];
-                        // Each pixel gets the gray value in the first ushort and 0xFFFF in the
-                        // second, so the row layout lines up with a Bgra32 row of the same width.
+                        // Each pixel gets the gray value's high byte as blue and green in the
+                        // first ushort and as red, with an opaque alpha, in the second, so the row
+                        // layout lines up with a Bgra32 row of the same width.
                         ushort[] bgra = new ushort[grayBitmap.PixelHeight * grayBitmap.PixelWidth * 2];
                         grayBitmap.CopyPixels(gray, grayStride, 0);
 
@@ -300,8 +306,9 @@ namespace Maps.UI.ViewModels
                             for(int x = 0; x < pixWidth; ++x)
                             {
                                 // dest BGRA
-                                bgra[y * pixWidth * 2 + x * 2] = gray[y * pixWidth + x];
-                                bgra[y * pixWidth * 2 + x * 2 + 1] = 0xFFFF;
+                                int gray8 = gray[y * pixWidth + x] >> 8;
+                                bgra[y * pixWidth * 2 + x * 2] = (ushort)(gray8 << 8 | gray8);
+                                bgra[y * pixWidth * 2 + x * 2 + 1] = (ushort)(0xFF00 | gray8);
                             }
                         }
 
@@ -374,6 +381,7 @@ namespace Maps.UI.ViewModels
             OnImageUpdateFinish();
 
             ImageSource = t;
+            histograms[imageFileHelper.CurrentChannel] = histogramCalculators[imageFileHelper.CurrentChannel].Histogram;
             // Histogram goes through null so that views bound to it are reset even when the same
             // channel's Histogram instance is assigned again.
             Histogram = null;

@@ -221,16 +221,14 @@ namespace Maps.UI.ViewModels
             ProjectPropertiesEnabled = projectService.CurrentProject != null;
             OpenProjectFolderEnabled = projectService.CurrentProject != null;
             // A remembered screenshot path inside the old project folder is moved to the same file
-            // name in the new project folder. Later quick saves then land in the current project
-            // rather than the previous one.
+            // name in the new project folder, or kept as the bare name while no project is open.
+            // Later quick saves then land in the current project rather than the previous one.
             if (e.PreviousProject != null && lastSaveFilename.StartsWith(e.PreviousProject.FileSystemLocation))
             {
                 var savedFilename = Path.GetFileName(lastSaveFilename);
                 if (savedFilename != null)
                 {
-                    // This uses CurrentProject.FileSystemLocation, so it assumes the new project
-                    // is not null whenever a previous one existed under the saved path.
-                    lastSaveFilename = Path.Combine(e.CurrentProject.FileSystemLocation, savedFilename);
+                    lastSaveFilename = e.CurrentProject != null ? Path.Combine(e.CurrentProject.FileSystemLocation, savedFilename) : savedFilename;
                 }
             }
             // Screenshot availability depends on CurrentProject, so the state must be refreshed

@@ -52,9 +52,10 @@ namespace Maps.UI.ViewModels
 
         public MainTabControlTabItemViewModel()
         {
-            // The two rules split on severity. The first, registered with false, fails while all
-            // errors are non-blocking. The second, registered with true, fails while at least one
-            // error is blocking. Both fall back to the body's joined error text as the message.
+            // The two rules split on severity. The first, blocking (registered with false for
+            // not blocking), fails while at least one error is blocking. The second, not blocking,
+            // fails while all errors are non-blocking. Both give the body's joined error text as
+            // the message.
             this.Rules.Add("ContentViewModel", () => string.Join(System.Environment.NewLine, mapsValidationBody?.GetAllErrors()), () => mapsValidationBody == null
                                                                                                                                            || !mapsValidationBody.HasErrors
                                                                                                                                            || mapsValidationBody.GetAllErrors().All(error => error.IsNotBlocking), false);

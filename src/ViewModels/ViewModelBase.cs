@@ -13,6 +13,7 @@ using Maps.Plugins.Services;
 using Maps.UI.Properties;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 
 namespace Maps.UI.ViewModels
@@ -203,17 +204,17 @@ namespace Maps.UI.ViewModels
                 && !string.IsNullOrEmpty(values[1]))
             {
                 // X and Y are set together or not at all. If either field is empty, both stay
-                // null. float.Parse uses the current culture and throws on text that is not a
-                // number.
-                x = Length.FromMeters(float.Parse(values[0]));
-                y = Length.FromMeters(float.Parse(values[1]));
+                // null. float.Parse reads the fixed (invariant) format and throws on text that is
+                // not a number.
+                x = Length.FromMeters(float.Parse(values[0], CultureInfo.InvariantCulture));
+                y = Length.FromMeters(float.Parse(values[1], CultureInfo.InvariantCulture));
             }
             if (values.Length >= 3
                 && !string.IsNullOrEmpty(values[2]))
             {
                 // A missing or empty third field leaves the rotation null while X and Y may still
                 // be set.
-                r = Angle.FromDegrees(float.Parse(values[2]));
+                r = Angle.FromDegrees(float.Parse(values[2], CultureInfo.InvariantCulture));
             }
 
             // Z and the remaining axes are always null. Only X, Y and R come from the parameter.
@@ -243,15 +244,15 @@ namespace Maps.UI.ViewModels
             {
                 // The values are passed straight into Length with no conversion, unlike
                 // ParsePositionFromParameter, which uses FromMeters.
-                x = new Rendario.Common.Quantities.Length(float.Parse(values[0]));
-                y = new Rendario.Common.Quantities.Length(float.Parse(values[1]));
+                x = new Rendario.Common.Quantities.Length(float.Parse(values[0], CultureInfo.InvariantCulture));
+                y = new Rendario.Common.Quantities.Length(float.Parse(values[1], CultureInfo.InvariantCulture));
             }
             if (values.Length >= 3
                 && !string.IsNullOrEmpty(values[2]))
             {
                 // it's important to preserve trailing zeros in the angle, so
                 // convert to radians immediately rather than using FromDegrees
-                r = new Rendario.Common.Quantities.Angle(float.Parse(values[2]) * Math.PI / 180.0);
+                r = new Rendario.Common.Quantities.Angle(float.Parse(values[2], CultureInfo.InvariantCulture) * Math.PI / 180.0);
             }
 
             position = new Rendario.Applications.SAL.Position { X = x, Y = y, R = r };
@@ -267,15 +268,15 @@ namespace Maps.UI.ViewModels
                 && !string.IsNullOrEmpty(values[3])
                 && !string.IsNullOrEmpty(values[4]))
             {
-                x = new Rendario.Common.Quantities.Length(float.Parse(values[3]));
-                y = new Rendario.Common.Quantities.Length(float.Parse(values[4]));
+                x = new Rendario.Common.Quantities.Length(float.Parse(values[3], CultureInfo.InvariantCulture));
+                y = new Rendario.Common.Quantities.Length(float.Parse(values[4], CultureInfo.InvariantCulture));
             }
             if (values.Length >= 6
                 && !string.IsNullOrEmpty(values[5]))
             {
                 // it's important to preserve trailing zeros in the angle, so
                 // convert to radians immediately rather than using FromDegrees
-                r = new Rendario.Common.Quantities.Angle(float.Parse(values[5]) * Math.PI / 180.0);
+                r = new Rendario.Common.Quantities.Angle(float.Parse(values[5], CultureInfo.InvariantCulture) * Math.PI / 180.0);
             }
 
             // For example, "1;2;90;3;4;180" gives R = pi/2 for the regular position and R = pi for
@@ -290,7 +291,7 @@ namespace Maps.UI.ViewModels
         protected Rendario.Types.PointD ParseCommandParameter(string cmd)
         {
             string[] values = cmd.Split(';');
-            return new Rendario.Types.PointD(double.Parse(values[0]), double.Parse(values[1]));
+            return new Rendario.Types.PointD(double.Parse(values[0], CultureInfo.InvariantCulture), double.Parse(values[1], CultureInfo.InvariantCulture));
         }
 
         #endregion

@@ -627,7 +627,7 @@ namespace Maps.UI.ViewModels
 
         private void UseThisPlaneForDisplay()
         {
-            if (TileLayer != null && zIndex > TileLayer.FirstPlaneIndex)
+            if (TileLayer != null && zIndex >= TileLayer.FirstPlaneIndex)
             {
                 TileLayer.DisplayPlane = zIndex;
             }
@@ -637,7 +637,7 @@ namespace Maps.UI.ViewModels
 
         private void UseThisPlaneAsReference()
         {
-            if (TileLayer != null && zIndex > TileLayer.FirstPlaneIndex)
+            if (TileLayer != null && zIndex >= TileLayer.FirstPlaneIndex)
             {
                 TileLayer.ReferencePlane = zIndex;
             }

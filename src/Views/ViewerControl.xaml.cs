@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
@@ -567,23 +568,24 @@ namespace Maps.UI.Views
                     }
                 }
 
-                // X and Y are written in meters and R in degrees. A missing R is written as "0".
-                values[0] = stagePos.X.Value.Meters.ToString();
-                values[1] = stagePos.Y.Value.Meters.ToString();
+                // X and Y are written in meters and R in degrees, in the fixed (invariant) format
+                // that the view models parse. A missing R is written as "0".
+                values[0] = stagePos.X.Value.Meters.ToString(CultureInfo.InvariantCulture);
+                values[1] = stagePos.Y.Value.Meters.ToString(CultureInfo.InvariantCulture);
                 if (stagePos.R.HasValue)
                 {
-                    values[2] = stagePos.R.Value.Degrees.ToString();
+                    values[2] = stagePos.R.Value.Degrees.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
                     values[2] = "0";
                 }
 
-                values[3] = derotatedStagePos.X.Value.Meters.ToString();
-                values[4] = derotatedStagePos.Y.Value.Meters.ToString();
+                values[3] = derotatedStagePos.X.Value.Meters.ToString(CultureInfo.InvariantCulture);
+                values[4] = derotatedStagePos.Y.Value.Meters.ToString(CultureInfo.InvariantCulture);
                 if (derotatedStagePos.R.HasValue)
                 {
-                    values[5] = derotatedStagePos.R.Value.Degrees.ToString();
+                    values[5] = derotatedStagePos.R.Value.Degrees.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {

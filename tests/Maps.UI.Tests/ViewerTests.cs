@@ -1,3 +1,4 @@
+using System.Globalization;
 using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.UI.ViewModels;
 using Maps.Plugins.Interfaces;
@@ -29,6 +30,24 @@ namespace Maps.UI.Tests
 
             Assert.Equal(ImageFormat.Tiff, new SaveImageSelectionViewModel("small", 1000, size).ImageFormat);
             Assert.Equal(ImageFormat.TiledTiff, new SaveImageSelectionViewModel("large", 100000, size).ImageFormat);
+        }
+
+        [Fact]
+        public void ThePositionParameterOfTheViewersMenuReadsItsDotDecimalsUnderADecimalCommaCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var position = ViewModelBase.ParsePositionFromParameter("0.001;0.002;90");
+
+                Assert.Equal(0.002, position.Y.Value.Meters, 6);
+                Assert.Equal(90, position.R.Value.Degrees, 3);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -89,10 +89,10 @@ namespace Maps.UI.ViewModels.JobControlViewModels
                             currentQueuedJobs.Remove(oldJob);
                             currentQueuedJobs.Add(job);
                         }
+                        // Searched inside the lock, so the list is not changed by another thread
+                        // mid-search.
+                        UpdateMostImportantStatusMesssage(job);
                     }
-                    // Called outside the lock, so the search can see the list mid-update from
-                    // another thread.
-                    UpdateMostImportantStatusMesssage(job);
                 }
             }
         }
@@ -132,9 +132,9 @@ namespace Maps.UI.ViewModels.JobControlViewModels
                             currentQueuedJobs.Add(job);
                         }
                     }
-                }
 
-                UpdateMostImportantStatusMesssage();
+                    UpdateMostImportantStatusMesssage();
+                }
             }
         }
 

@@ -325,9 +325,9 @@ namespace Maps.UI.ViewModels.LayerControlViewModels
         /// </summary>
         public void ImportImage()
         {
-            // The importer type is always TileSet, and no target group is passed, even though the
-            // command belongs to this group.
-            this.LayerControlViewModel.ImportImage(Common.EventAggregatorTypes.ImporterType.TileSet, null);
+            // Imports as the layer panel's import image does; the images go into the group of the
+            // current layer.
+            this.LayerControlViewModel.ImportImage(Common.EventAggregatorTypes.ImporterType.SingleImage, null);
         }
 
         /// <summary>
